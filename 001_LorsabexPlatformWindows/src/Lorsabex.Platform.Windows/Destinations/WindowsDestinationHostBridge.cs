@@ -1,0 +1,16 @@
+using System.IO.Pipes;
+using Lorsabex.Core.Common;
+
+namespace Lorsabex.Platform.Windows.Destinations;
+
+internal interface IDestinationHostProcessLauncher
+{
+    IDestinationHostProcess Start(string executablePath, string pipeName, string nonce);
+}
+
+internal interface IDestinationHostProcess : IDisposable
+{
+    bool HasExited { get; }
+
+    void Kill();
+}

@@ -1,0 +1,9 @@
+namespace Lorsabex.Platform.Windows;
+
+internal sealed class NoOpRenderEndpointProvider : IRenderEndpointProvider
+{
+    public IReadOnlyList<IRenderEndpoint> EnumerateActiveRenderEndpoints()
+        => Array.Empty<IRenderEndpoint>();
+
+    public void Dispose() { }
+}

@@ -1,0 +1,8 @@
+namespace Lorsabex.Core.Acceleration;
+
+public enum AccelerationStartupMode
+{
+    FastNonBlocking,
+    FullValidation,
+    DiagnosticsOnly
+}

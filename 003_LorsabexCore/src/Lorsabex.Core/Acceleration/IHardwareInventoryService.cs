@@ -1,0 +1,7 @@
+namespace Lorsabex.Core.Acceleration
+{
+    public interface IHardwareInventoryService
+    {
+        HardwareInventory GetInventory();
+    }
+}

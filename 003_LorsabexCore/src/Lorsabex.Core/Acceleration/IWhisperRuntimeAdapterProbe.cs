@@ -1,0 +1,6 @@
+namespace Lorsabex.Core.Acceleration;
+
+public interface IWhisperRuntimeAdapterProbe
+{
+    WhisperRuntimeAdapterDiagnostic Probe(WhisperRuntimeAdapterProbeRequest request);
+}

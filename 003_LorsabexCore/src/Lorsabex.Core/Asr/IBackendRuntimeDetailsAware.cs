@@ -1,0 +1,6 @@
+namespace Lorsabex.Core.Asr;
+
+public interface IBackendRuntimeDetailsAware
+{
+    BackendRuntimeDetails? RuntimeDetails { get; }
+}

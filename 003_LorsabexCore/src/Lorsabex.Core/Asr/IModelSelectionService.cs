@@ -1,0 +1,6 @@
+namespace Lorsabex.Core.Asr;
+
+public interface IModelSelectionService
+{
+    ModelSelectionDecision Select(ModelSelectionRequest request);
+}

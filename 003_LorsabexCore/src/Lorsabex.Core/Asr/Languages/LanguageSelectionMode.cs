@@ -1,0 +1,7 @@
+namespace Lorsabex.Core.Asr.Languages;
+
+public enum LanguageSelectionMode
+{
+    Auto,
+    Fixed
+}

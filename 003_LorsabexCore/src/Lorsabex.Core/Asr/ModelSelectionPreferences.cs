@@ -1,0 +1,7 @@
+namespace Lorsabex.Core.Asr;
+
+public enum ModelSelectionMode
+{
+    Auto,
+    Manual
+}

@@ -1,0 +1,6 @@
+namespace Lorsabex.Core.Asr.Models;
+
+public interface IMachineWideModelProbe
+{
+    string? GetValidatedModelPath(ModelMetadata model);
+}

@@ -1,0 +1,6 @@
+namespace Lorsabex.Core.Asr.Models;
+
+public interface IModelPathResolver
+{
+    ModelPathResolution Resolve(ModelMetadata model);
+}

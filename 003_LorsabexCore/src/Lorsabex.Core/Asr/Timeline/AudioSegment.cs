@@ -1,0 +1,3 @@
+namespace Lorsabex.Core.Asr;
+
+public record AudioSegment(int StartSample, int EndSample);

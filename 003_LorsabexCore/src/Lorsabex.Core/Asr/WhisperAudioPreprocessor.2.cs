@@ -1,0 +1,3 @@
+namespace Lorsabex.Core.Asr;
+
+public sealed record WhisperAudioPreprocessResult(float[] Audio, int StartSample, int EndSample, bool Trimmed);

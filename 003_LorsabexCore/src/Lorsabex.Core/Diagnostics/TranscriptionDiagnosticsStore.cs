@@ -1,0 +1,3 @@
+using Lorsabex.Core.Asr;
+
+namespace Lorsabex.Core.Diagnostics;

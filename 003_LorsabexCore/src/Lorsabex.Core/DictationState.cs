@@ -1,0 +1,13 @@
+namespace Lorsabex.Core;
+
+public enum DictationState
+{
+    Idle,
+    Starting,
+    Listening,
+    Transcribing,
+    Pasting,
+    Inserted,
+    Error,
+    Cancelled
+}

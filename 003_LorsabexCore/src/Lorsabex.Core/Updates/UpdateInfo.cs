@@ -1,0 +1,9 @@
+using System;
+
+namespace Lorsabex.Core.Updates;
+
+public record UpdateInfo(
+    Version NewVersion,
+    string ReleaseNotes,
+    long DownloadSizeBytes,
+    bool IsDelta);

@@ -1,0 +1,7 @@
+namespace Lorsabex.App.Windows.Controls;
+
+public enum KpiMiniChartKind
+{
+    Line,
+    Bars
+}

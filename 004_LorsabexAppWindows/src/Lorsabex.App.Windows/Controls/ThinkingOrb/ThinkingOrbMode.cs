@@ -1,0 +1,11 @@
+namespace Lorsabex.App.Windows.Controls.ThinkingOrb;
+
+internal enum ThinkingOrbMode
+{
+    Orbits,
+    Globe,
+    Rubik,
+    Wave,
+    Ribbon,
+    Morph
+}

@@ -1,0 +1,11 @@
+namespace Lorsabex.App.Windows.Controls.ThinkingOrb;
+
+public enum ThinkingOrbState
+{
+    Working,
+    Searching,
+    Solving,
+    Listening,
+    Composing,
+    Shaping
+}

@@ -1,0 +1,8 @@
+namespace Lorsabex.App.Windows.Controls.ThinkingOrb;
+
+public enum ThinkingOrbTheme
+{
+    Auto,
+    Light,
+    Dark
+}

@@ -1,0 +1,6 @@
+namespace Lorsabex.App.Windows.Services.Audio;
+
+public interface IVoiceActivityMeter
+{
+    event EventHandler<VoiceLevelChangedEventArgs> LevelChanged;
+}

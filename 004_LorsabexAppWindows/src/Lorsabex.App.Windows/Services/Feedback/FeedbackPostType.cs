@@ -1,0 +1,7 @@
+namespace Lorsabex.App.Windows.Services.Feedback;
+
+public enum FeedbackPostType
+{
+    FeatureRequest,
+    BugReport
+}

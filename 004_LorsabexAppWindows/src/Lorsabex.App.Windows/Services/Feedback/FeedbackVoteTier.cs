@@ -1,0 +1,8 @@
+namespace Lorsabex.App.Windows.Services.Feedback;
+
+public enum FeedbackVoteTier
+{
+    Lowest,
+    Medium,
+    Most
+}

@@ -1,0 +1,6 @@
+namespace Lorsabex.App.Windows.Services.Feedback;
+
+public interface IFeedbackEnvironmentSummaryProvider
+{
+    string GetSummary();
+}

@@ -1,0 +1,6 @@
+namespace Lorsabex.App.Windows.Services.Feedback;
+
+public interface IFeedbackSubmissionService
+{
+    Task<FeedbackSubmissionResult> SubmitGuestFeedbackAsync(FeedbackDraft draft, CancellationToken cancellationToken);
+}

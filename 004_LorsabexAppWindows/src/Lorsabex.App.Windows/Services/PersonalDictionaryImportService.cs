@@ -1,0 +1,13 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using Lorsabex.Core.Dictionary;
+
+namespace Lorsabex.App.Windows.Services;
+
+public enum PersonalDictionaryImportDisposition
+{
+    New,
+    Unchanged,
+    Conflict,
+    Rejected
+}

@@ -1,0 +1,8 @@
+namespace Lorsabex.App.Windows.Services;
+
+public interface IStartupRegistrationService
+{
+    bool IsEnabled();
+
+    void SetEnabled(bool enabled);
+}

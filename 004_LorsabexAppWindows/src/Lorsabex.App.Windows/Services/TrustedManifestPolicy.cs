@@ -1,0 +1,8 @@
+namespace Lorsabex.App.Windows.Services;
+
+internal enum TrustedManifestSource
+{
+    Bundled,
+    Remote,
+    Cache
+}

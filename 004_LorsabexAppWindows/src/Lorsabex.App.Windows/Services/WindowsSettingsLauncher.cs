@@ -1,0 +1,6 @@
+namespace Lorsabex.App.Windows.Services;
+
+internal interface IWindowsSettingsLauncher
+{
+    Task OpenAsync(string settingsUri);
+}

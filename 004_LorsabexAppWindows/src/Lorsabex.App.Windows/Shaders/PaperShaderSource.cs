@@ -1,0 +1,8 @@
+namespace Lorsabex.App.Windows.Shaders;
+
+public enum PaperShaderPlaybackState
+{
+    Stopped,
+    Paused,
+    Running
+}

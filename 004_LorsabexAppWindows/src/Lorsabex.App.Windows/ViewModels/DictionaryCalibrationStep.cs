@@ -1,0 +1,9 @@
+namespace Lorsabex.App.Windows.ViewModels;
+
+internal enum DictionaryCalibrationStep
+{
+    Setup,
+    Capture,
+    Review,
+    Complete
+}

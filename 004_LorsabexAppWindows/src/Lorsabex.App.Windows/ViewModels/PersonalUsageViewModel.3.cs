@@ -1,0 +1,7 @@
+using Lorsabex.App.Windows.Services;
+
+namespace Lorsabex.App.Windows.ViewModels;
+
+public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivationAware
+{
+}

@@ -1,0 +1,8 @@
+namespace Lorsabex.App.Windows.Views.Windows;
+
+internal enum ShareImageFormat
+{
+    Square,
+    Story,
+    Landscape
+}
