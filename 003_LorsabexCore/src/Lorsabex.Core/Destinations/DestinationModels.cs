@@ -39,7 +39,7 @@ public static class DestinationHostProtocol
         && request.Observation.Generation >= 0
         && request.TargetWindowHandle != 0
         && request.ExpectedProcessId > 0
-        && request.ExpectedProcessStartTimeUtcTicks is not (<= 0 or > DateTime.MaxValue.Ticks)
+        && !(request.ExpectedProcessStartTimeUtcTicks <= 0 || request.ExpectedProcessStartTimeUtcTicks > DateTime.MaxValue.Ticks)
         && request.DeadlineMilliseconds is > 0 and <= 400
         && request.Flags != DestinationHostInspectionFlags.None
         && (request.Flags & ~DestinationHostInspectionFlags.All) == 0;

@@ -118,7 +118,8 @@ public enum DestinationHostInspectionFlags
     None = 0,
     NativeApplication = 1,
     FocusedField = 2,
-    BrowserAddressBar = 4
+    BrowserAddressBar = 4,
+    All = NativeApplication | FocusedField | BrowserAddressBar
 }
 
 public enum DestinationHostReplyStatus

@@ -95,8 +95,8 @@ internal sealed class DictationAudioAnalyzer
             RoundFeature(_smoothedFeatureActivity),
             RoundFeature(_smoothedFeatureTonality),
             pulseSignal,
-            AnalyserAvailable: true,
-            AudioState: "recording");
+            Enabled: true,
+            State: "recording");
     }
 
     private static float CalculateRmsLevel(ReadOnlySpan<short> samples)

@@ -229,7 +229,7 @@ public sealed class DictationSession : IDictationSession, IDisposable
             try
             {
                 _audioCaptureService.Start(new AudioCaptureStartOptions(
-                    DisableVoiceCallOptimization: false,
+                    RequireExclusiveMode: false,
                     DeviceId: string.IsNullOrWhiteSpace(_settings.PreferredAudioInputDeviceId)
                         ? null
                         : _settings.PreferredAudioInputDeviceId));
@@ -1139,13 +1139,13 @@ public sealed class DictationSession : IDictationSession, IDisposable
     private void PublishFinalizationAudioFeatures()
     {
         AudioFeaturesChanged?.Invoke(this, new DictationAudioFeatures(
-            Rms: 0,
-            SmoothedLevel: 0,
-            SpeechActivity: _engine.Capabilities.SupportsStreaming ? 0.35 : 0.55,
-            Confidence: 0.5,
-            IsSpeaking: false,
-            IsSilence: false,
-            TranscriptionPhase: _engine.Capabilities.SupportsStreaming ? "transcribing" : "finalizing"));
+            Volume: 0,
+            Speed: 0,
+            Activity: _engine.Capabilities.SupportsStreaming ? 0.35 : 0.55,
+            Tonality: 0.5,
+            Peak: false,
+            Enabled: true,
+            State: _engine.Capabilities.SupportsStreaming ? "transcribing" : "finalizing"));
     }
 
     private void OnAudioFeaturesChanged(DictationAudioFeatures features)
@@ -1779,8 +1779,8 @@ public sealed class DictationSession : IDictationSession, IDisposable
                                     receipt.ClipboardWriteSucceeded ||
                                     receipt.InputMayHaveBeenDispatched ||
                                     receipt.Outcome is
-                                        OutputDeliveryOutcome.Delivered or
-                                        OutputDeliveryOutcome.RestorationFailed or
+                                        OutputDeliveryOutcome.ConfirmedByAdapter or
+                                        OutputDeliveryOutcome.DispatchedUnconfirmed or
                                         OutputDeliveryOutcome.Indeterminate;
     }
 

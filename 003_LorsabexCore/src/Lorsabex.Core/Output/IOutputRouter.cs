@@ -40,8 +40,8 @@ public interface IOutputRouter
             Target = request.ExpectedTarget,
             Transport = OutputTransport.None,
             Outcome = inserted
-                ? OutputDeliveryOutcome.TransportConfirmed
-                : OutputDeliveryOutcome.Failed,
+                ? OutputDeliveryOutcome.ConfirmedByAdapter
+                : OutputDeliveryOutcome.NotDispatched,
             Reason = OutputDeliveryReason.None,
             ClipboardWriteSucceeded = false,
             InputMayHaveBeenDispatched = inserted

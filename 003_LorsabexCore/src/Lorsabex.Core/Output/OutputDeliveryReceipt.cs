@@ -13,7 +13,7 @@ public sealed record OutputDeliveryReceipt
 
     public bool HasUsableOutput =>
         Outcome is
-            OutputDeliveryOutcome.Delivered or
-            OutputDeliveryOutcome.DeliveredWithClipboardCopy or
-            OutputDeliveryOutcome.ClipboardOnly;
+            OutputDeliveryOutcome.ConfirmedByAdapter or
+            OutputDeliveryOutcome.DispatchedUnconfirmed or
+            OutputDeliveryOutcome.CopiedOnly;
 }

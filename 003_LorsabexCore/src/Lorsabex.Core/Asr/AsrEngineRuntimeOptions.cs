@@ -1,0 +1,24 @@
+using Lorsabex.Core.Acceleration;
+
+namespace Lorsabex.Core.Asr;
+
+/// <summary>Construction options for engines that choose an execution provider.</summary>
+public sealed record AsrEngineRuntimeOptions
+{
+    public AsrEngineRuntimeOptions()
+    {
+    }
+
+    public AsrEngineRuntimeOptions(AsrModelFile modelFile, string backendId)
+    {
+        ModelFile = modelFile;
+        BackendId = backendId;
+    }
+
+    public AsrModelFile? ModelFile { get; init; }
+    public string BackendId { get; init; } = "cpu";
+    public bool AllowFallback { get; init; } = true;
+    public int CpuThreadCount { get; init; } = Math.Max(1, Environment.ProcessorCount / 2);
+    public int? GpuDeviceId { get; init; }
+    public Action<BackendFailureRecord>? BackendFailureRecorder { get; init; }
+}
