@@ -267,7 +267,7 @@ public class ModelManager
             LogCategory.Engine,
             "ModelManager",
             outcome,
-            metadata: new Dictionary<string, object?>
+            properties: new Dictionary<string, object?>
             {
                 ["model_id"] = model.Id,
                 ["engine_id"] = model.EngineId,

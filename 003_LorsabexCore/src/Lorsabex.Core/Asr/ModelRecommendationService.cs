@@ -195,7 +195,7 @@ public class ModelRecommendationService : IModelRecommendationService
             return true;
         }
 
-        if (model.LanguageBehavior == ModelLanguageBehavior.Selectable || model.SupportsAutoDetect)
+        if (model.LanguageBehavior == ModelLanguageBehavior.AutoDetectOrExplicit || model.SupportsAutoDetect)
         {
             return true;
         }
@@ -236,7 +236,7 @@ public class ModelRecommendationService : IModelRecommendationService
 
     private static int GetTierSpecificPriority(ModelMetadata model, HardwareInfo hardware, string tier, bool preferSelectableLanguage)
     {
-        var exactnessPriority = preferSelectableLanguage && model.LanguageBehavior == ModelLanguageBehavior.Selectable
+        var exactnessPriority = preferSelectableLanguage && model.LanguageBehavior == ModelLanguageBehavior.AutoDetectOrExplicit
             ? 10
             : 0;
 

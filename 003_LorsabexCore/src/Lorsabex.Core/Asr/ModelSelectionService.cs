@@ -170,7 +170,7 @@ public sealed class ModelSelectionService : IModelSelectionService
     {
         if (languageCode == "auto")
         {
-            if (model.LanguageBehavior == ModelLanguageBehavior.Selectable || model.SupportsAutoDetect)
+            if (model.LanguageBehavior == ModelLanguageBehavior.AutoDetectOrExplicit || model.SupportsAutoDetect)
             {
                 reasons.Add("Selectable or auto-detect language support fits first-run setup.");
                 return 25;
@@ -179,7 +179,7 @@ public sealed class ModelSelectionService : IModelSelectionService
             return 15;
         }
 
-        if (model.LanguageBehavior == ModelLanguageBehavior.Selectable || model.SupportsAutoDetect)
+        if (model.LanguageBehavior == ModelLanguageBehavior.AutoDetectOrExplicit || model.SupportsAutoDetect)
         {
             reasons.Add($"Selectable language support covers '{languageCode}'.");
             return 25;

@@ -86,8 +86,8 @@ namespace Lorsabex.Core.Asr
                         $"[SherpaOnnx] Requested backend={_options.BackendId}, provider={requestedProvider}",
                         LogSeverity.Info,
                         LogCategory.Engine,
-                        source: nameof(SherpaOnnxEngine),
-                        details: new System.Collections.Generic.Dictionary<string, object?>
+                        component: nameof(SherpaOnnxEngine),
+                        properties: new System.Collections.Generic.Dictionary<string, object?>
                         {
                             ["requestedBackendId"] = _options.BackendId,
                             ["requestedProvider"] = requestedProvider,
@@ -103,7 +103,7 @@ namespace Lorsabex.Core.Asr
                         TranscriptionBackendDiagnostics.LogFallback(
                             engineId: EngineId,
                             requestedBackendId: _options.BackendId,
-                            actualBackendId: "cpu",
+                            fallbackBackendId: "cpu",
                             reason: failureMessage);
                         RecordBackendFailure(failureMessage);
 
@@ -122,9 +122,9 @@ namespace Lorsabex.Core.Asr
                         $"[SherpaOnnx] Recognizer created. requested={_options.BackendId}, actual={_actualBackendId}",
                         LogSeverity.Info,
                         LogCategory.Engine,
-                        source: nameof(SherpaOnnxEngine),
-                        currentStep: "initialized",
-                        details: new System.Collections.Generic.Dictionary<string, object?>
+                        component: nameof(SherpaOnnxEngine),
+                        result: "initialized",
+                        properties: new System.Collections.Generic.Dictionary<string, object?>
                         {
                             ["requestedBackendId"] = _options.BackendId,
                             ["actualBackendId"] = _actualBackendId
@@ -240,9 +240,9 @@ namespace Lorsabex.Core.Asr
                     $"[SherpaOnnx] Recognizer creation failed with provider '{provider}': {ex.Message}",
                     LogSeverity.Warning,
                     LogCategory.Engine,
-                    source: nameof(SherpaOnnxEngine),
-                    currentStep: "failed",
-                    details: new System.Collections.Generic.Dictionary<string, object?>
+                    component: nameof(SherpaOnnxEngine),
+                    result: "failed",
+                    properties: new System.Collections.Generic.Dictionary<string, object?>
                     {
                         ["provider"] = provider,
                         ["errorMessage"] = ex.Message

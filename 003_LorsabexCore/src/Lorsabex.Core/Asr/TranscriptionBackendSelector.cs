@@ -22,8 +22,8 @@ public static class TranscriptionBackendDiagnostics
             LogSeverity.Info,
             LogCategory.Engine,
             component: "TranscriptionBackend",
-            operation: "selected",
-            data: new Dictionary<string, object?>
+            result: "selected",
+            properties: new Dictionary<string, object?>
             {
                 ["modelId"] = modelId,
                 ["engineId"] = decision.EngineId,
@@ -46,8 +46,8 @@ public static class TranscriptionBackendDiagnostics
             LogSeverity.Warning,
             LogCategory.Engine,
             component: "TranscriptionBackend",
-            operation: "fallback",
-            data: new Dictionary<string, object?>
+            result: "fallback",
+            properties: new Dictionary<string, object?>
             {
                 ["engineId"] = engineId,
                 ["requestedBackendId"] = requestedBackendId,

@@ -17,7 +17,3 @@ public enum TranscriptionExecutionClassification
     /// </summary>
     UserControlledRelayFirst
 }
-
-public sealed record TranscriptionPathDecision(
-    TranscriptionExecutionClassification Classification,
-    string Engine);

@@ -78,7 +78,7 @@ public sealed class CalibrationEndpointDetector
             return Complete(CalibrationSampleRejectionReason.MaximumDurationExceeded, level);
         if (_trailingSilenceSamples >= _configuration.Samples(_configuration.EndOfSpeechSilenceDuration))
             return Complete(_activeSpeechSamples < _configuration.Samples(_configuration.MinimumSpeechActiveDuration) || _utterance.Count < _configuration.Samples(_configuration.MinimumUsableCapturedAudioDuration)
-                ? CalibrationSampleRejectionReason.AudioTooShort : CalibrationSampleRejectionReason.None, level);
+                ? CalibrationSampleRejectionReason.SpeechTooShort : CalibrationSampleRejectionReason.None, level);
         return new(State, null, CalibrationSampleRejectionReason.None, null, level);
     }
 
@@ -87,7 +87,7 @@ public sealed class CalibrationEndpointDetector
         short[]? pcm = reason == CalibrationSampleRejectionReason.None ? [.. _utterance] : null;
         TimeSpan speech = TimeSpan.FromSeconds((double)_activeSpeechSamples / _configuration.SampleRate);
         ClearBuffers();
-        State = reason == CalibrationSampleRejectionReason.None ? CalibrationCaptureState.UtteranceCompleted : CalibrationCaptureState.SampleRejected;
+        State = reason == CalibrationSampleRejectionReason.None ? CalibrationCaptureState.SampleFinalizing : CalibrationCaptureState.SampleRejected;
         return new(State, pcm, reason, speech, level);
     }
 

@@ -611,7 +611,7 @@ public sealed class DictationSession : IDictationSession, IDisposable
             LogSeverity.Info,
             LogCategory.Engine,
             "DictationSession",
-            context: new Dictionary<string, object?>
+            properties: new Dictionary<string, object?>
             {
                 ["backendId"] = ResolveMetricsBackendId(),
                 ["engineId"] = _sessionConfig.EngineId,
@@ -665,8 +665,8 @@ public sealed class DictationSession : IDictationSession, IDisposable
         var entry = new HistoryEntry(
             Id: Guid.NewGuid().ToString(),
             Timestamp: DateTimeOffset.UtcNow,
-            Text: text,
-            AppName: null,
+            Transcript: text,
+            AppContext: null!,
             EngineId: _sessionConfig.EngineId,
             ModelName: _sessionConfig.ModelName,
             SpeechDurationSeconds: speechDurationSeconds,
@@ -1066,7 +1066,7 @@ public sealed class DictationSession : IDictationSession, IDisposable
             diagnosticCategory,
             "DictationSession",
             result: diagnosticResult,
-            context: new Dictionary<string, object?>
+            properties: new Dictionary<string, object?>
             {
                 ["callbacks"] = result.CallbackCount,
                 ["callbacksAfterStopRequest"] = result.CallbacksAfterStopRequest,
@@ -1256,10 +1256,10 @@ public sealed class DictationSession : IDictationSession, IDisposable
         // Read the rule-set language, not the ASR hint: auto-detect Whisper
         // carries a literal "auto" hint that could never match a language code.
         var result = _transformationPipeline.Transform(new TranscriptTransformationRequest(
-            FinalText: text ?? string.Empty,
-            Language: _sessionConfig.DictionaryLanguageCode ?? _sessionConfig.Language,
-            Timestamp: DateTimeOffset.Now,
-            CurrentCulture: CultureInfo.CurrentCulture,
+            Text: text ?? string.Empty,
+            LanguageCode: _sessionConfig.DictionaryLanguageCode ?? _sessionConfig.Language!,
+            LocalNow: DateTimeOffset.Now,
+            Culture: CultureInfo.CurrentCulture,
             EngineId: _sessionConfig.EngineId,
             ModelId: _sessionConfig.ModelId));
         DebugLog.LogDiagnostic(
@@ -1273,7 +1273,7 @@ public sealed class DictationSession : IDictationSession, IDisposable
             LogCategory.System,
             "TranscriptTransformationPipeline",
             result.Succeeded ? "success" : "failure",
-            context: new Dictionary<string, object?>
+            properties: new Dictionary<string, object?>
             {
                 ["durationMs"] = result.Duration.TotalMilliseconds,
                 ["appliedRuleCount"] = result.AppliedRuleCount,
@@ -1823,7 +1823,7 @@ public sealed class DictationSession : IDictationSession, IDisposable
                 LogCategory.System,
                 "DictationDeliveryCoordinator",
                 deliveryReceipt.Outcome.ToString(),
-                context: new Dictionary<string, object?>
+                properties: new Dictionary<string, object?>
                 {
                     ["transport"] = deliveryReceipt.Transport.ToString(),
                     ["reason"] = deliveryReceipt.Reason.ToString(),
@@ -1933,7 +1933,8 @@ public sealed class DictationSession : IDictationSession, IDisposable
         _usageSessionRecorder.RecordStop(new UsageSessionStop(
             metrics.DictationSessionId,
             (metrics.StopPressedTs ?? DateTimeOffset.UtcNow).ToUniversalTime(),
-            GetCapturedAudioDurationSeconds()));
+            GetCapturedAudioDurationSeconds(),
+            null));
     }
 
     private void CompleteUsage(DictationMetrics metrics)
@@ -2006,7 +2007,7 @@ public sealed class DictationSession : IDictationSession, IDisposable
                 LogCategory.Engine,
                 nameof(DictationSession),
                 result: result.Passed ? "success" : "failure",
-                context: new Dictionary<string, object?>
+                properties: new Dictionary<string, object?>
                 {
                     ["capabilityId"] = result.CapabilityId,
                     ["backendId"] = result.BackendId,
@@ -2257,8 +2258,8 @@ public sealed class DictationSession : IDictationSession, IDisposable
                 metrics.Outcome,
                 "dictation:" + metrics.DictationSessionId + ":" + incident.Value.UserVisibleOutcome,
                 new IncidentEvidenceLinks(
-                    OrderedEvents: new[] { IncidentEventName(incident.Value.UserVisibleOutcome), "dictation_session_completed" },
-                    OutputEventKey: metrics.DictationSessionId)).GetAwaiter().GetResult();
+                    DiagnosticEventNames: new[] { IncidentEventName(incident.Value.UserVisibleOutcome), "dictation_session_completed" },
+                    MetricsCorrelationId: metrics.DictationSessionId)).GetAwaiter().GetResult();
         }
         catch (Exception ex)
         {

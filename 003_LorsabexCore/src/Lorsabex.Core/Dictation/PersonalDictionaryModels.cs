@@ -1,7 +1,5 @@
 namespace Lorsabex.Core.Dictation;
 
-public enum PersonalDictionaryVariantOrigin { Manual, LearnedFromCorrection }
-
 public sealed record PersonalDictionaryEntry(
     Guid Id,
     string SpokenForm,

@@ -2,28 +2,6 @@ using System.Text;
 
 namespace Lorsabex.Core.Dictation;
 
-public enum PersonalDictionaryVariantOrigin
-{
-    User,
-    System,
-    Learned,
-    Inferred,
-}
-
-public enum PersonalDictionaryCorrectionPolicy
-{
-    Automatic,
-    Suggested,
-    Disabled,
-}
-
-public enum PersonalDictionaryEntryKind
-{
-    LegacyReplacement,
-    SemanticConcept,
-    System,
-}
-
 public sealed record PersonalDictionaryValidationError(
     string Field,
     string Code,

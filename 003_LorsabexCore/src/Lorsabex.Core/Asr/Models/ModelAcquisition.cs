@@ -4,14 +4,6 @@ using System.Security.Cryptography;
 
 namespace Lorsabex.Core.Asr.Models;
 
-public enum ModelAcquisitionState
-{
-    ManifestVerified,
-    ArtifactDownloaded,
-    SourceValidated,
-    Installed
-}
-
 public sealed class ModelAcquisitionException : Exception
 {
     public ModelAcquisitionException(

@@ -20,7 +20,12 @@ public enum ModelLanguageBehavior
     /// <summary>
     /// The model has no language selection and always outputs one language.
     /// </summary>
-    MonolingualOnly = 2
+    MonolingualOnly = 2,
+
+    /// <summary>
+    /// The model detects the spoken language itself and takes no language hint.
+    /// </summary>
+    AutoDetectOnly = 3
 }
 
 public record ModelMetadata

@@ -22,13 +22,6 @@ public enum ModelInstallationState
     Error
 }
 
-public enum ModelLanguageBehavior
-{
-    Fixed,
-    Selectable,
-    AutoDetectOnly
-}
-
 public enum ModelOnnxCompatibility
 {
     Unknown,
