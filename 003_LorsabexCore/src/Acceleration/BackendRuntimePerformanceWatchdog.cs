@@ -98,7 +98,7 @@ public sealed class BackendRuntimePerformanceWatchdog : IBackendRuntimePerforman
             passed
                 ? $"[BackendRuntimePerformanceWatchdog] Runtime performance passed for {context.BackendId}."
                 : $"[BackendRuntimePerformanceWatchdog] Runtime performance failed for {context.BackendId}: {failureReason}",
-            passed ? LogSeverity.Information : LogSeverity.Warning,
+            passed ? LogSeverity.Info : LogSeverity.Warning,
             LogCategory.Engine,
             nameof(BackendRuntimePerformanceWatchdog),
             passed ? "passed" : "failed",

@@ -31,9 +31,9 @@ public static class AccelerationFieldHardwareClassifier
             ContainsAny(npu.Name, "Intel", "NPU", "AI Boost")
             || ContainsAny(npu.Vendor, "Intel"));
 
-        foreach (GpuDiagnosticsSummary gpu in gpus)
+        foreach (GpuDiagnosticsSummary detectedGpu in gpus)
         {
-            signals.Add($"{gpu.Vendor} {gpu.Name} detected");
+            signals.Add($"{detectedGpu.Vendor} {detectedGpu.Name} detected");
         }
 
         foreach (NpuDiagnosticsSummary npu in snapshot.Npus)

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using Lorsabex.Core.Asr;
-using Lorsabex.Core.Management;
 using Lorsabex.Core.Diagnostics;
 
 namespace Lorsabex.Core.Acceleration;
@@ -10,9 +9,9 @@ public sealed record AccelerationActivationResult
 {
     public required string RequestedCapabilityId { get; init; }
 
-    public string RequestedBackendId { get; init; } = TranscriptionRuntimeSelectionPolicy.CpuBackendId;
+    public string RequestedBackendId { get; init; } = TranscriptionBackendIds.Cpu;
 
-    public string ActiveBackendId { get; init; } = TranscriptionRuntimeSelectionPolicy.CpuBackendId;
+    public string ActiveBackendId { get; init; } = TranscriptionBackendIds.Cpu;
 
     public required bool Activated { get; init; }
 

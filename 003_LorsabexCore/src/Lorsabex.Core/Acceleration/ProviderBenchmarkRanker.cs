@@ -123,7 +123,7 @@ public static class ProviderBenchmarkRanker
             reasons.Add("Transcript stability score is missing or below the configured threshold.");
         }
 
-        if (result.FailureCategory != ProviderBenchmarkFailureCategory.None)
+        if (result.FailureCategory != BackendValidationFailureCategory.None)
         {
             reasons.Add($"Benchmark failure: {result.FailureCategory}.");
         }

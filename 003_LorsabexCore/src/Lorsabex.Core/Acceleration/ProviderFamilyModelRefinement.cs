@@ -34,7 +34,7 @@ public sealed record ProviderFamilyModelRefinementResult
         {
             Passed: true,
             CpuFallbackOccurred: false,
-            FailureCategory: ValidationFailureCategory.None,
+            FailureCategory: BackendValidationFailureCategory.None,
             ModelFit.State: not ModelProviderFitState.Blocked
         } validation &&
         string.Equals(
@@ -52,7 +52,7 @@ public sealed record ProviderFamilyModelRefinementResult
             CpuFallbackOccurred: false,
             TimedOut: false,
             Cancelled: false,
-            FailureCategory: ValidationFailureCategory.None
+            FailureCategory: BackendValidationFailureCategory.None
         } probe &&
         string.Equals(probe.EngineId, EngineId, StringComparison.OrdinalIgnoreCase) &&
         string.Equals(probe.ModelId, ModelId, StringComparison.OrdinalIgnoreCase) &&

@@ -1,5 +1,3 @@
-using Lorsabex.Core.Transcription;
-
 namespace Lorsabex.Core.Acceleration;
 
 /// <summary>

@@ -3,7 +3,6 @@ namespace Lorsabex.Core.Accounts;
 public enum UserKind { Human, ServiceAccount }
 public enum AccountStatus { Active, Suspended, Disabled }
 public enum OrganizationKind { Personal, Professional }
-public enum OrganizationRole { Owner, Admin, Member, Auditor }
 public enum IdentityProviderType
 {
     LocalPassword,
@@ -19,8 +18,6 @@ public enum IdentityProviderType
     GithubEnterprise,
     GoDaddy
 }
-public enum SubscriptionState { None, Trialing, Active, PastDue, Canceled, Suspended }
-public enum EntitlementKind { Feature, Quota }
 public enum DirectoryProvisioningEvent
 {
     UserCreated,

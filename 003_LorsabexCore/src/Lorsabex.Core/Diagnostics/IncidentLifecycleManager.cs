@@ -96,7 +96,7 @@ public sealed class IncidentLifecycleManager : IIncidentLifecycleManager
             nameof(IncidentLifecycleManager),
             "failure",
             "DIAG-CORRELATION-001",
-            dataPreview: new Dictionary<string, object?>
+            properties: new Dictionary<string, object?>
             {
                 ["missingCorrelationFields"] = missing.ToArray(),
                 ["missingCorrelationFieldCount"] = missing.Count

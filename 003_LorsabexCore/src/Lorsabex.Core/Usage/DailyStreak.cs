@@ -51,8 +51,8 @@ public static class DailyStreakProjection
                 : missing || hasUncertainCompletion ? DailyStreakQualification.Unknown
                 : DailyStreakQualification.NoQualifyingUsageRecorded;
             return new DailyStreakDay(pair.Key, words, rows.Count, qualification, valid.Length == 0 ? null : valid.Sum(static row => row.TimeSavedSeconds!.Value),
-                hasUncertainCompletion ? DailyStreakEvidence.Uncertain
-                    : missing || valid.Length < rows.Count ? DailyStreakEvidence.Estimated
+                hasUncertainCompletion ? DailyStreakEvidence.Unavailable
+                    : missing || valid.Length < rows.Count ? DailyStreakEvidence.Partial
                     : DailyStreakEvidence.Exact);
         }).ToArray();
         var byDate = recordedDays.ToDictionary(static day => day.LocalDate);

@@ -46,7 +46,7 @@ public static class SpeakingSpeedBenchmarkCalculator
             .Where(recording =>
                 recording.LifecycleState == UsageLifecycleState.Terminal &&
                 recording.Outcome == UsageSessionOutcome.Completed &&
-                recording.Precision == UsageMeasurementPrecision.Exact &&
+                recording.Precision == UsageRecordPrecision.Exact &&
                 recording.WordCount is >= 1 &&
                 recording.ActiveSpeechDurationSeconds is > 0 and var activeSeconds &&
                 double.IsFinite(activeSeconds) &&

@@ -37,7 +37,7 @@ public static class StreakPotentialSavings
             day.LocalDate >= startDay &&
             day.LocalDate <= latestCompletedDay &&
             day.Qualification == DailyStreakQualification.Qualified &&
-            day.Evidence == DailyStreakEvidence.DurableExactRecordings &&
+            day.Evidence == DailyStreakEvidence.Exact &&
             day.EstimatedReclaimedSeconds is >= 0 and var seconds &&
             double.IsFinite(seconds) &&
             !summary.Observation.CollectionUnavailableDates.Contains(day.LocalDate))

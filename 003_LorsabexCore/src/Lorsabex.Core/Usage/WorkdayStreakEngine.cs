@@ -49,7 +49,7 @@ public static class WorkdayStreakEngine
         var freezes = seed.FreezeCredits;
         var toward = seed.ActiveDaysTowardNextFreeze;
         var starterGranted = seed.StarterGranted;
-        var status = active > 0 ? WorkdayStreakStatus.Active : WorkdayStreakStatus.NoStreak;
+        var status = active > 0 ? WorkdayStreakStatus.Active : WorkdayStreakStatus.NotStarted;
 
         for (var index = 0; index < days.Length; index++)
         {
@@ -93,11 +93,11 @@ public static class WorkdayStreakEngine
             if (!day.EvidenceComplete || nowUtc < day.EndUtc + policy.SynchronizationGrace)
             {
                 results.Add(new(day.LocalDate, WorkdayStreakDayStatus.Pending, active, freezes));
-                status = !day.EvidenceComplete && nowUtc >= day.EndUtc + policy.SynchronizationGrace ? WorkdayStreakStatus.EvidenceUnavailable :
+                status = !day.EvidenceComplete && nowUtc >= day.EndUtc + policy.SynchronizationGrace ? WorkdayStreakStatus.PendingEvidence :
                     active > 0 && nowUtc >= day.EndUtc - policy.AtRiskLeadTime && nowUtc < day.EndUtc ?
-                    (freezes > 0 ? WorkdayStreakStatus.ProtectedAtRisk : WorkdayStreakStatus.AtRisk) : status;
+                    (freezes > 0 ? WorkdayStreakStatus.AtRiskCovered : WorkdayStreakStatus.AtRiskUncovered) : status;
                 for (var next = index + 1; next < days.Length; next++)
-                    results.Add(new(days[next].LocalDate, days[next].IsEligible ? WorkdayStreakDayStatus.Future : WorkdayStreakDayStatus.Rest, active, freezes));
+                    results.Add(new(days[next].LocalDate, days[next].IsEligible ? WorkdayStreakDayStatus.Pending : WorkdayStreakDayStatus.Rest, active, freezes));
                 break;
             }
 

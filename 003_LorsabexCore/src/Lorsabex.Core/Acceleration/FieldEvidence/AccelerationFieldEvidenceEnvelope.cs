@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Lorsabex.Core.Settings;
 
 namespace Lorsabex.Core.Acceleration.FieldEvidence;
 

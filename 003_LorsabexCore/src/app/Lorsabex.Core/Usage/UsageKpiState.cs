@@ -56,7 +56,7 @@ public static class KpiTrendCalculator
                 null);
         }
 
-        var change = definition.ChangeKind == KpiTrendChangeKind.Percentage
+        var change = definition.ChangeKind == KpiTrendChangeKind.RelativePercent
             ? (current.Value - previous.Value) / Math.Abs(previous.Value) * 100
             : current.Value - previous.Value;
         var direction = change > 0 ? KpiTrendDirection.Up
