@@ -1,0 +1,80 @@
+using System.Text.Json.Nodes;
+using Lorsabex.Core.Acceleration;
+using Lorsabex.Core.Acceleration.FieldEvidence;
+
+namespace Lorsabex.Tests;
+
+public class CoreAccelerationTests
+{
+    private static readonly string Sha = new('a', 64);
+
+    private static ProviderBenchmarkResult Benchmark(string provider, double realTimeFactor, bool cpuFallback = false) => new()
+    {
+        EngineId = "whisper", ModelId = "base", ModelArtifactVersion = "1", RequestedProviderId = provider, ActualProviderId = provider,
+        FixtureSetId = "fixtures-v1", FixtureSetSha256 = Sha, MeasuredAt = DateTimeOffset.UnixEpoch,
+        CorrectnessEvidenceKind = ProviderCorrectnessEvidenceKinds.ReviewedSpeechCorpus, ReferenceCorpusId = "corpus", ReferenceCorpusSha256 = Sha,
+        ReferenceWordErrorRate = 0.05, TranscriptParityScore = 1, TranscriptStabilityScore = 1, CpuFallbackOccurred = cpuFallback,
+        PassedCorrectnessGate = true, PassedStabilityGate = true, OnAcPower = true, BatterySaverEnabled = false,
+        CacheKey = new ValidationCacheKey { AppVersion = "1.0.0", ModelArtifactSha256 = Sha },
+        Samples = new[] { "short", "medium", "long" }.SelectMany(sampleClass => Enumerable.Range(0, 4).Select(run => new ProviderBenchmarkSample
+        {
+            SampleClass = sampleClass, IsWarmup = run == 0, RunNumber = run + 1, AudioDurationSeconds = 10,
+            InitializationMs = 0, ProcessingMs = (long)(realTimeFactor * 10000), TotalMs = (long)(realTimeFactor * 10000), RealTimeFactor = realTimeFactor
+        })).ToArray()
+    };
+
+    [Fact]
+    public void RankerPicksTheProviderThatBeatsCpuByTheMargin()
+    {
+        var ranking = ProviderBenchmarkRanker.Rank("whisper", "base",
+            [Benchmark("cpu", 0.5), Benchmark("vulkan", 0.45), Benchmark("cuda", 0.2)], new HashSet<string>());
+
+        Assert.Equal("cuda", ranking.WinningProviderId);
+        Assert.All(ranking.Entries, entry => Assert.True(entry.Passed));
+    }
+
+    [Fact]
+    public void RankerRejectsBenchmarksThatFellBackToCpu()
+    {
+        var ranking = ProviderBenchmarkRanker.Rank("whisper", "base",
+            [Benchmark("cpu", 0.5), Benchmark("cuda", 0.2, cpuFallback: true)], new HashSet<string>());
+
+        Assert.Null(ranking.WinningProviderId);
+        Assert.Contains("CPU fallback occurred.", ranking.Entries.Single(e => e.Benchmark.RequestedProviderId == "cuda").Reasons);
+    }
+
+    [Fact]
+    public void ModelFitBlocksOversizedModelsUnlessAMatchingProbeSucceeded()
+    {
+        var budget = new GpuMemoryBudget
+        {
+            IntegrationKind = GpuIntegrationKind.Discrete, IntegrationSource = "test", IntegrationConfidence = "high",
+            DedicatedMemoryBytes = 4L << 30, ConservativeReservableBytes = 2L << 30, BudgetSource = "test", BudgetConfidence = "medium"
+        };
+        var probe = new ModelLoadProbeResult
+        {
+            EngineId = "whisper", ModelId = "large", ModelArtifactVersion = "1", RequestedProviderId = "cuda",
+            InitializationSucceeded = true, InferenceSucceeded = true
+        };
+        var expectation = new ModelLoadProbeExpectation { EngineId = "whisper", ModelId = "large", ModelArtifactVersion = "1", RequestedProviderId = "cuda" };
+
+        Assert.Equal(ModelProviderFitState.Blocked, ModelProviderFitEvaluator.Evaluate(3L << 30, budget, null).State);
+        Assert.Equal(ModelProviderFitState.Supported, ModelProviderFitEvaluator.Evaluate(3L << 30, budget, probe, expectation).State);
+        Assert.Equal(ModelProviderFitState.Blocked,
+            ModelProviderFitEvaluator.Evaluate(3L << 30, budget, probe, expectation with { ModelId = "small" }).State);
+    }
+
+    [Fact]
+    public void FieldEvidenceSanitizerRedactsForbiddenPropertiesPathsAndEmails()
+    {
+        var result = new AccelerationFieldEvidenceSanitizer().SanitizeJson(
+            """{"machineName":"PC1","log":"C:\\Users\\bob\\a.txt","note":"mail bob@example.com"}""");
+
+        var json = JsonNode.Parse(result.SanitizedContent)!;
+        Assert.Equal("[redacted]", (string?)json["machineName"]);
+        Assert.Equal("[user-profile-path]", (string?)json["log"]);
+        Assert.Equal("mail [email-redacted]", (string?)json["note"]);
+        Assert.True(result.Report.Passed);
+        Assert.Equal(3, result.Report.RedactionCount);
+    }
+}
