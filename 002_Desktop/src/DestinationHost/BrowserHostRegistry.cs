@@ -21,12 +21,12 @@ internal static class BrowserHostRegistry
         new Dictionary<string, DestinationSite>(StringComparer.Ordinal)
         {
             ["mail.google.com"] = DestinationSite.Gmail,
-            ["outlook.office.com"] = DestinationSite.Outlook,
-            ["outlook.office365.com"] = DestinationSite.Outlook,
-            ["outlook.live.com"] = DestinationSite.Outlook,
-            ["mail.gmx.com"] = DestinationSite.Gmx,
-            ["mail.yahoo.com"] = DestinationSite.Yahoo,
-            ["mail.proton.me"] = DestinationSite.Proton,
+            ["outlook.office.com"] = DestinationSite.OutlookWeb,
+            ["outlook.office365.com"] = DestinationSite.OutlookWeb,
+            ["outlook.live.com"] = DestinationSite.OutlookWeb,
+            ["mail.gmx.com"] = DestinationSite.GmxMail,
+            ["mail.yahoo.com"] = DestinationSite.YahooMail,
+            ["mail.proton.me"] = DestinationSite.ProtonMail,
             ["reddit.com"] = DestinationSite.Reddit,
             ["www.reddit.com"] = DestinationSite.Reddit,
             ["www.linkedin.com"] = DestinationSite.LinkedIn,
@@ -34,11 +34,11 @@ internal static class BrowserHostRegistry
             ["www.x.com"] = DestinationSite.X,
             ["www.instagram.com"] = DestinationSite.Instagram,
             ["www.tiktok.com"] = DestinationSite.TikTok,
-            ["web.whatsapp.com"] = DestinationSite.WhatsApp,
-            ["discord.com"] = DestinationSite.Discord,
-            ["app.slack.com"] = DestinationSite.Slack,
-            ["teams.microsoft.com"] = DestinationSite.Teams,
-            ["docs.google.com"] = DestinationSite.GoogleDocs,
+            ["web.whatsapp.com"] = DestinationSite.WhatsAppWeb,
+            ["discord.com"] = DestinationSite.DiscordWeb,
+            ["app.slack.com"] = DestinationSite.SlackWeb,
+            ["teams.microsoft.com"] = DestinationSite.TeamsWeb,
+            ["docs.google.com"] = DestinationSite.GoogleWorkspace,
             ["www.notion.so"] = DestinationSite.Notion,
             ["notion.so"] = DestinationSite.Notion,
             ["github.com"] = DestinationSite.GitHub,
@@ -50,18 +50,18 @@ internal static class BrowserHostRegistry
     {
         if (!TryParseSupportedAddress(address, out Uri? uri))
         {
-            return BrowserHostClassification.Unknown(DestinationDetectionReason.UnsupportedAddress);
+            return BrowserHostClassification.Unknown(DestinationDetectionReason.ValueUnreadable);
         }
 
         string? host = NormalizeDnsHost(uri!.IdnHost);
         if (host is null || !ExactHosts.TryGetValue(host, out DestinationSite site))
         {
-            return BrowserHostClassification.Unknown(DestinationDetectionReason.SiteNotRecognized);
+            return BrowserHostClassification.Unknown(DestinationDetectionReason.NotSupported);
         }
 
         return new BrowserHostClassification(
             site,
-            DestinationDetectionReason.BrowserHostMatch,
+            DestinationDetectionReason.None,
             DestinationDetectionConfidence.High);
     }
 

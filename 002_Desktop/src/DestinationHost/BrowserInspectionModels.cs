@@ -20,9 +20,9 @@ internal sealed record FocusedFieldInspection
 
     public DestinationDetectionReason Reason { get; init; }
 
-    public DestinationSurface Surface { get; init; } = DestinationSurface.None;
+    public DestinationSurface Surface { get; init; } = DestinationSurface.Unknown;
 
-    public DestinationSensitivity Sensitivity { get; init; } = DestinationSensitivity.None;
+    public DestinationSensitivity Sensitivity { get; init; } = DestinationSensitivity.Unknown;
 
     public DestinationEditCapabilities EditCapabilities { get; init; } =
         DestinationEditCapabilities.Unknown;
@@ -38,7 +38,7 @@ internal sealed record BrowserAddressInspection
     public DestinationSite Site { get; init; } = DestinationSite.Unknown;
 
     public DestinationDetectionReason Reason { get; init; } =
-        DestinationDetectionReason.FailClosedFallback;
+        DestinationDetectionReason.NotAttempted;
 
     public DestinationDetectionConfidence Confidence { get; init; } =
         DestinationDetectionConfidence.None;

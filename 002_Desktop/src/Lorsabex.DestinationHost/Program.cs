@@ -16,7 +16,7 @@ internal static class Program
         using var worker = new MtaInspectionWorker();
         var inspector = new HostInspectionService(
             new WindowsHostForegroundTargetProvider(),
-            new WindowsFocusedFieldInspector(),
+            new WindowsHostFocusedFieldInspector(),
             new WindowsHostBrowserAddressInspector());
 
         if (Array.Exists(args, argument => string.Equals(argument, "--developer-stdio", StringComparison.Ordinal)))
@@ -78,7 +78,7 @@ internal static class Program
             await DestinationHostProtocolChannel
                 .WriteReplyAsync(output, reply, CancellationToken.None)
                 .ConfigureAwait(false);
-            if (reply.Status == DestinationHostReplyStatus.DeadlineExpired)
+            if (reply.Status == DestinationHostReplyStatus.TimedOut)
             {
                 return 4;
             }
@@ -96,8 +96,8 @@ internal static class Program
             return WithDuration(new DestinationHostInspectionReply
             {
                 RequestId = request.RequestId,
-                Status = DestinationHostReplyStatus.InvalidRequest,
-                Reason = DestinationDetectionReason.Unavailable
+                Status = DestinationHostReplyStatus.ProtocolRejected,
+                Reason = DestinationDetectionReason.NotAttempted
             }, stopwatch);
         }
         Task<DestinationHostInspectionReply> operation;
@@ -115,8 +115,8 @@ internal static class Program
             return WithDuration(new DestinationHostInspectionReply
             {
                 RequestId = request.RequestId,
-                Status = DestinationHostReplyStatus.DeadlineExpired,
-                Reason = DestinationDetectionReason.DeadlineExpired
+                Status = DestinationHostReplyStatus.TimedOut,
+                Reason = DestinationDetectionReason.TimedOut
             }, stopwatch, request.DeadlineMilliseconds);
         }
         try
@@ -127,8 +127,8 @@ internal static class Program
                 return WithDuration(new DestinationHostInspectionReply
                 {
                     RequestId = request.RequestId,
-                    Status = DestinationHostReplyStatus.DeadlineExpired,
-                    Reason = DestinationDetectionReason.DeadlineExpired
+                    Status = DestinationHostReplyStatus.TimedOut,
+                    Reason = DestinationDetectionReason.TimedOut
                 }, stopwatch, request.DeadlineMilliseconds);
             }
             return WithDuration(reply, stopwatch);
@@ -157,7 +157,7 @@ internal static class Program
         {
             RequestId = requestId,
             Status = DestinationHostReplyStatus.Unavailable,
-            Reason = DestinationDetectionReason.Unavailable
+            Reason = DestinationDetectionReason.NotAttempted
         };
 
     private static string? ReadOption(string[] args, string name)

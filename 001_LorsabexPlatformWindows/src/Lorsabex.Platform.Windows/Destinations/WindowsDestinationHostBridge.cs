@@ -1,5 +1,4 @@
 using System.IO.Pipes;
-using Lorsabex.Core.Common;
 
 namespace Lorsabex.Platform.Windows.Destinations;
 
