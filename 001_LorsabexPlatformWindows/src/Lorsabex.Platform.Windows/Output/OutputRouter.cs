@@ -65,7 +65,7 @@ public sealed class OutputRouter : IOutputRouter
                 request,
                 target: null,
                 transport: OutputTransport.None,
-                outcome: OutputDeliveryOutcome.NotDelivered,
+                outcome: OutputDeliveryOutcome.NotDispatched,
                 reason: OutputDeliveryReason.EmptyText,
                 clipboardWriteSucceeded: false,
                 inputMayHaveBeenDispatched: false);
@@ -80,7 +80,7 @@ public sealed class OutputRouter : IOutputRouter
                 request,
                 target: request.ExpectedTarget,
                 transport: OutputTransport.None,
-                outcome: OutputDeliveryOutcome.Cancelled,
+                outcome: OutputDeliveryOutcome.CancelledBeforeDispatch,
                 reason: OutputDeliveryReason.Cancelled,
                 clipboardWriteSucceeded: false,
                 inputMayHaveBeenDispatched: false);
@@ -90,7 +90,7 @@ public sealed class OutputRouter : IOutputRouter
         {
             ct.ThrowIfCancellationRequested();
 
-            if (request.InsertionMode == InsertionMode.CopyOnly)
+            if (request.InsertionMode == InsertionMode.ClipboardOnly)
             {
                 LastTargetApplicationId = null;
                 return await CopyOnlyAsync(request, ct).ConfigureAwait(false);
@@ -105,8 +105,8 @@ public sealed class OutputRouter : IOutputRouter
                     request,
                     target: null,
                     transport: OutputTransport.None,
-                    outcome: OutputDeliveryOutcome.NotDelivered,
-                    reason: OutputDeliveryReason.MissingExpectedTarget,
+                    outcome: OutputDeliveryOutcome.NotDispatched,
+                    reason: OutputDeliveryReason.NoForegroundTarget,
                     clipboardWriteSucceeded: false,
                     inputMayHaveBeenDispatched: false);
             }
@@ -118,14 +118,14 @@ public sealed class OutputRouter : IOutputRouter
 
             return request.InsertionMode switch
             {
-                InsertionMode.Paste => await PasteAsync(request, actualTarget, ct).ConfigureAwait(false),
-                InsertionMode.Type => await TypeAsync(request, actualTarget, ct).ConfigureAwait(false),
-                InsertionMode.Smart => await PasteThenCompatibleFallbackAsync(request, actualTarget, ct).ConfigureAwait(false),
+                InsertionMode.PasteOnly => await PasteAsync(request, actualTarget, ct).ConfigureAwait(false),
+                InsertionMode.TypeOnly => await TypeAsync(request, actualTarget, ct).ConfigureAwait(false),
+                InsertionMode.Auto => await PasteThenCompatibleFallbackAsync(request, actualTarget, ct).ConfigureAwait(false),
                 _ => CreateReceipt(
                     request,
                     actualTarget,
                     transport: OutputTransport.None,
-                    outcome: OutputDeliveryOutcome.NotDelivered,
+                    outcome: OutputDeliveryOutcome.NotDispatched,
                     reason: OutputDeliveryReason.UnsupportedMode,
                     clipboardWriteSucceeded: false,
                     inputMayHaveBeenDispatched: false),
@@ -137,7 +137,7 @@ public sealed class OutputRouter : IOutputRouter
                 request,
                 target: request.ExpectedTarget,
                 transport: OutputTransport.None,
-                outcome: OutputDeliveryOutcome.Cancelled,
+                outcome: OutputDeliveryOutcome.CancelledBeforeDispatch,
                 reason: OutputDeliveryReason.Cancelled,
                 clipboardWriteSucceeded: false,
                 inputMayHaveBeenDispatched: false);
@@ -157,16 +157,16 @@ public sealed class OutputRouter : IOutputRouter
             ? CreateReceipt(
                 request,
                 target: request.ExpectedTarget,
-                transport: OutputTransport.ClipboardCopy,
-                outcome: OutputDeliveryOutcome.Copied,
+                transport: OutputTransport.ClipboardOnly,
+                outcome: OutputDeliveryOutcome.CopiedOnly,
                 reason: OutputDeliveryReason.None,
                 clipboardWriteSucceeded: true,
                 inputMayHaveBeenDispatched: false)
             : CreateReceipt(
                 request,
                 target: request.ExpectedTarget,
-                transport: OutputTransport.ClipboardCopy,
-                outcome: OutputDeliveryOutcome.NotDelivered,
+                transport: OutputTransport.ClipboardOnly,
+                outcome: OutputDeliveryOutcome.NotDispatched,
                 reason: OutputDeliveryReason.ClipboardWriteFailed,
                 clipboardWriteSucceeded: false,
                 inputMayHaveBeenDispatched: false);
@@ -178,7 +178,7 @@ public sealed class OutputRouter : IOutputRouter
         CancellationToken ct)
     {
         var pasteReceipt = await PasteAsync(request, target, ct).ConfigureAwait(false);
-        if (pasteReceipt.Outcome != OutputDeliveryOutcome.NotDelivered
+        if (pasteReceipt.Outcome != OutputDeliveryOutcome.NotDispatched
             || pasteReceipt.Reason != OutputDeliveryReason.ClipboardWriteFailed)
         {
             return pasteReceipt;
@@ -193,7 +193,7 @@ public sealed class OutputRouter : IOutputRouter
         CancellationToken ct)
     {
         if (!IsCurrentTarget(target))
-            return TargetChangedReceipt(request, target, OutputTransport.Paste, clipboardWriteSucceeded: false);
+            return TargetChangedReceipt(request, target, OutputTransport.ClipboardPaste, clipboardWriteSucceeded: false);
 
         var copied = await _clipboardService
             .SetTextWithSequenceAsync(request.Text, ct)
@@ -203,8 +203,8 @@ public sealed class OutputRouter : IOutputRouter
             return CreateReceipt(
                 request,
                 target,
-                OutputTransport.Paste,
-                OutputDeliveryOutcome.NotDelivered,
+                OutputTransport.ClipboardPaste,
+                OutputDeliveryOutcome.NotDispatched,
                 OutputDeliveryReason.ClipboardWriteFailed,
                 clipboardWriteSucceeded: false,
                 inputMayHaveBeenDispatched: false);
@@ -219,15 +219,15 @@ public sealed class OutputRouter : IOutputRouter
             return CreateReceipt(
                 request,
                 target,
-                OutputTransport.Paste,
-                OutputDeliveryOutcome.Cancelled,
+                OutputTransport.ClipboardPaste,
+                OutputDeliveryOutcome.CancelledBeforeDispatch,
                 OutputDeliveryReason.Cancelled,
                 clipboardWriteSucceeded: true,
                 inputMayHaveBeenDispatched: false);
         }
 
         if (!IsCurrentTarget(target))
-            return TargetChangedReceipt(request, target, OutputTransport.Paste, clipboardWriteSucceeded: true);
+            return TargetChangedReceipt(request, target, OutputTransport.ClipboardPaste, clipboardWriteSucceeded: true);
 
         if (copied.SequenceNumber.HasValue)
         {
@@ -237,9 +237,9 @@ public sealed class OutputRouter : IOutputRouter
                 return CreateReceipt(
                     request,
                     target,
-                    OutputTransport.Paste,
-                    OutputDeliveryOutcome.NotDelivered,
-                    OutputDeliveryReason.ClipboardChangedBeforeInput,
+                    OutputTransport.ClipboardPaste,
+                    OutputDeliveryOutcome.NotDispatched,
+                    OutputDeliveryReason.ClipboardChanged,
                     clipboardWriteSucceeded: true,
                     inputMayHaveBeenDispatched: false);
             }
@@ -249,16 +249,16 @@ public sealed class OutputRouter : IOutputRouter
             ? CreateReceipt(
                 request,
                 target,
-                OutputTransport.Paste,
-                OutputDeliveryOutcome.MayHaveBeenDispatched,
+                OutputTransport.ClipboardPaste,
+                OutputDeliveryOutcome.DispatchedUnconfirmed,
                 OutputDeliveryReason.None,
                 clipboardWriteSucceeded: true,
                 inputMayHaveBeenDispatched: true)
             : CreateReceipt(
                 request,
                 target,
-                OutputTransport.Paste,
-                OutputDeliveryOutcome.Partial,
+                OutputTransport.ClipboardPaste,
+                OutputDeliveryOutcome.Indeterminate,
                 OutputDeliveryReason.InputDispatchFailed,
                 clipboardWriteSucceeded: true,
                 inputMayHaveBeenDispatched: true);
@@ -274,8 +274,8 @@ public sealed class OutputRouter : IOutputRouter
             return CreateReceipt(
                 request,
                 target,
-                OutputTransport.KeyboardInput,
-                OutputDeliveryOutcome.Unsupported,
+                OutputTransport.CharacterTyping,
+                OutputDeliveryOutcome.Blocked,
                 OutputDeliveryReason.MultilineTypingUnsupported,
                 clipboardWriteSucceeded: false,
                 inputMayHaveBeenDispatched: false);
@@ -293,12 +293,12 @@ public sealed class OutputRouter : IOutputRouter
                         ? CreateReceipt(
                             request,
                             target,
-                            OutputTransport.KeyboardInput,
-                            OutputDeliveryOutcome.Partial,
-                            OutputDeliveryReason.TargetChangedDuringInput,
+                            OutputTransport.CharacterTyping,
+                            OutputDeliveryOutcome.Indeterminate,
+                            OutputDeliveryReason.TypingInterrupted,
                             clipboardWriteSucceeded: false,
                             inputMayHaveBeenDispatched: true)
-                        : TargetChangedReceipt(request, target, OutputTransport.KeyboardInput, clipboardWriteSucceeded: false);
+                        : TargetChangedReceipt(request, target, OutputTransport.CharacterTyping, clipboardWriteSucceeded: false);
                 }
 
                 if (!_keyboardInjector.SendUnicodeChar(character))
@@ -306,10 +306,10 @@ public sealed class OutputRouter : IOutputRouter
                     return CreateReceipt(
                         request,
                         target,
-                        OutputTransport.KeyboardInput,
+                        OutputTransport.CharacterTyping,
                         inputMayHaveBeenDispatched
-                            ? OutputDeliveryOutcome.Partial
-                            : OutputDeliveryOutcome.NotDelivered,
+                            ? OutputDeliveryOutcome.Indeterminate
+                            : OutputDeliveryOutcome.NotDispatched,
                         OutputDeliveryReason.InputDispatchFailed,
                         clipboardWriteSucceeded: false,
                         inputMayHaveBeenDispatched);
@@ -324,12 +324,12 @@ public sealed class OutputRouter : IOutputRouter
             return CreateReceipt(
                 request,
                 target,
-                OutputTransport.KeyboardInput,
+                OutputTransport.CharacterTyping,
                 inputMayHaveBeenDispatched
-                    ? OutputDeliveryOutcome.Partial
-                    : OutputDeliveryOutcome.Cancelled,
+                    ? OutputDeliveryOutcome.Indeterminate
+                    : OutputDeliveryOutcome.CancelledBeforeDispatch,
                 inputMayHaveBeenDispatched
-                    ? OutputDeliveryReason.TargetChangedDuringInput
+                    ? OutputDeliveryReason.TypingInterrupted
                     : OutputDeliveryReason.Cancelled,
                 clipboardWriteSucceeded: false,
                 inputMayHaveBeenDispatched);
@@ -338,8 +338,8 @@ public sealed class OutputRouter : IOutputRouter
         return CreateReceipt(
             request,
             target,
-            OutputTransport.KeyboardInput,
-            OutputDeliveryOutcome.MayHaveBeenDispatched,
+            OutputTransport.CharacterTyping,
+            OutputDeliveryOutcome.DispatchedUnconfirmed,
             OutputDeliveryReason.None,
             clipboardWriteSucceeded: false,
             inputMayHaveBeenDispatched: true);
@@ -390,7 +390,7 @@ public sealed class OutputRouter : IOutputRouter
             target,
             transport,
             OutputDeliveryOutcome.TargetChanged,
-            OutputDeliveryReason.TargetChangedBeforeInput,
+            OutputDeliveryReason.TargetChanged,
             clipboardWriteSucceeded,
             inputMayHaveBeenDispatched: false);
     }
