@@ -146,10 +146,10 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                 var eventType = kind switch
                 {
                     AudioCaptureErrorKind.PermissionDenied => "audio_capture_permission_denied",
-                    AudioCaptureErrorKind.DeviceMissing => "audio_capture_device_missing",
+                    AudioCaptureErrorKind.NoDevice => "audio_capture_device_missing",
                     AudioCaptureErrorKind.DeviceUnavailable => "audio_capture_device_unavailable",
-                    AudioCaptureErrorKind.DeviceBusy => "audio_capture_device_in_use",
-                    AudioCaptureErrorKind.ServiceUnavailable => "audio_capture_service_unavailable",
+                    AudioCaptureErrorKind.DeviceInUse => "audio_capture_device_in_use",
+                    AudioCaptureErrorKind.AudioServiceUnavailable => "audio_capture_service_unavailable",
                     _ => "audio_capture_init_failed"
                 };
 
@@ -157,7 +157,7 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                     eventType,
                     $"[WasapiCaptureService] Failed to start audio capture: {ex.GetType().Name}: {ex.Message}",
                     Core.Diagnostics.LogSeverity.Error,
-                    outcome: "failure",
+                    result: "failure",
                     errorCode: errorCode);
                 OnError?.Invoke(this, new AudioCaptureErrorEventArgs
                 {
@@ -177,7 +177,7 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                 "audio_capture_init_failed",
                 "[WasapiCaptureService] Audio capture initialization timed out.",
                 Core.Diagnostics.LogSeverity.Error,
-                outcome: "timeout",
+                result: "timeout",
                 errorCode: "AUDIO-CAPTURE-001");
             var timeoutException = new TimeoutException("WASAPI initialization timeout");
             OnError?.Invoke(this, new AudioCaptureErrorEventArgs
@@ -256,7 +256,7 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                     "audio_capture_stop_failed",
                     $"[WasapiCaptureService] StopRecording failed: {ex.GetType().Name}: {ex.Message}",
                     Core.Diagnostics.LogSeverity.Warning,
-                    outcome: "failure",
+                    result: "failure",
                     errorCode: "AUDIO-CAPTURE-004");
                 CompleteCapture(ex, timedOut: false);
             }
@@ -272,7 +272,7 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                 "audio_capture_stop_drain_timeout",
                 $"[WasapiCaptureService] RecordingStopped was not received within {StopDrainTimeout.TotalMilliseconds:0} ms; forcing final PCM flush.",
                 Core.Diagnostics.LogSeverity.Warning,
-                outcome: "timeout",
+                result: "timeout",
                 errorCode: "AUDIO-CAPTURE-005");
             CompleteCapture(stopException: null, timedOut: true);
             return await completion.ConfigureAwait(false);
@@ -298,7 +298,7 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                     "audio_capture_zero_bytes",
                     "[WasapiCaptureService] Audio callback returned zero bytes.",
                     Core.Diagnostics.LogSeverity.Warning,
-                    outcome: "empty",
+                    result: "empty",
                     errorCode: "AUDIO-CAPTURE-002");
                 return;
             }
@@ -327,7 +327,7 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                     "audio_capture_corrupted",
                     $"[WasapiCaptureService] Error processing audio frame: {ex.GetType().Name}: {ex.Message}",
                     Core.Diagnostics.LogSeverity.Error,
-                    outcome: "failure",
+                    result: "failure",
                     errorCode: "AUDIO-CAPTURE-006");
                 OnError?.Invoke(this, new AudioCaptureErrorEventArgs
                 {
@@ -395,16 +395,16 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                 stopRequested = _stopRequested;
             }
             result = new AudioCaptureStopResult(
-                StopRequested: stopRequested,
+                WasCapturing: stopRequested,
                 TimedOut: timedOut,
-                CallbacksReceived: _captureCallbacks,
+                CallbackCount: _captureCallbacks,
                 CallbacksAfterStopRequest: stopRequested
                     ? Math.Max(0, _captureCallbacks - callbacksAtStopRequest)
                     : 0,
-                FramesFlushed: _engineFramesOut,
+                EngineFrameCount: _engineFramesOut,
                 FinalPartialFrameSamples: _finalPartialFrameSamples,
                 FinalPartialFramePaddingSamples: _finalPartialFramePaddingSamples,
-                StopDrainDuration: stopRequestedAt is { } requestedAt
+                DrainDuration: stopRequestedAt is { } requestedAt
                     ? DateTimeOffset.UtcNow - requestedAt
                     : null);
         }
@@ -570,7 +570,7 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                     "audio_chunk_gap_detected",
                     $"[WasapiCaptureService] Audio frame gap detected: {gapSincePrevious.Value.TotalMilliseconds:0.0} ms.",
                     Core.Diagnostics.LogSeverity.Warning,
-                    outcome: "gap",
+                    result: "gap",
                     errorCode: "AUDIO-CAPTURE-007");
             }
             _isFirstFrame = false;
@@ -687,8 +687,8 @@ public sealed class WasapiCaptureService : IAudioCaptureService
             "audio_signal_level_summary",
             "[WasapiCaptureService] Audio signal summary recorded.",
             Core.Diagnostics.LogSeverity.Info,
-            outcome: "success",
-            context: context);
+            result: "success",
+            properties: context);
 
         if (snapshot.IsSilence)
         {
@@ -696,9 +696,9 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                 "audio_silence_detected",
                 "[WasapiCaptureService] Captured audio remained below the signal threshold.",
                 Core.Diagnostics.LogSeverity.Warning,
-                outcome: "silence",
+                result: "silence",
                 errorCode: "AUDIOQUALITY-SIGNAL-001",
-                context: context);
+                properties: context);
         }
 
         if (snapshot.IsClipping)
@@ -707,9 +707,9 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                 "audio_clipping_detected",
                 "[WasapiCaptureService] Captured audio exceeded the clipping threshold.",
                 Core.Diagnostics.LogSeverity.Warning,
-                outcome: "clipping",
+                result: "clipping",
                 errorCode: "AUDIOQUALITY-SIGNAL-002",
-                context: context);
+                properties: context);
         }
 
         Core.Diagnostics.DebugLog.LogDiagnostic(
@@ -720,9 +720,9 @@ public sealed class WasapiCaptureService : IAudioCaptureService
             _recordingStopException is null
                 ? Core.Diagnostics.LogSeverity.Info
                 : Core.Diagnostics.LogSeverity.Error,
-            outcome: _recordingStopException is null ? "success" : "failure",
+            result: _recordingStopException is null ? "success" : "failure",
             errorCode: _recordingStopException is null ? null : "AUDIO-CAPTURE-003",
-            context: context);
+            properties: context);
 
         _streamStarted = false;
     }
@@ -765,7 +765,7 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                 "audio_capture_saved_device_inactive",
                 "[WasapiCaptureService] The saved microphone is inactive; using the current default communications input.",
                 Core.Diagnostics.LogSeverity.Warning,
-                outcome: "fallback");
+                result: "fallback");
         }
         catch (Exception ex) when (ShouldFallbackToDefaultInput(ClassifyStartFailure(ex, false)))
         {
@@ -773,14 +773,14 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                 "audio_capture_saved_device_unavailable",
                 $"[WasapiCaptureService] The saved microphone could not be opened ({ex.HResult:X8}); using the current default communications input.",
                 Core.Diagnostics.LogSeverity.Warning,
-                outcome: "fallback");
+                result: "fallback");
         }
 
         return enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
     }
 
     internal static bool ShouldFallbackToDefaultInput(AudioCaptureErrorKind kind) =>
-        kind is AudioCaptureErrorKind.DeviceMissing or AudioCaptureErrorKind.DeviceUnavailable;
+        kind is AudioCaptureErrorKind.NoDevice or AudioCaptureErrorKind.DeviceUnavailable;
 
     internal static AudioCaptureErrorKind ClassifyStartFailure(Exception ex, bool exclusiveModeRequired)
     {
@@ -790,7 +790,7 @@ public sealed class WasapiCaptureService : IAudioCaptureService
         }
         if (ex.HResult == ElementNotFound)
         {
-            return AudioCaptureErrorKind.DeviceMissing;
+            return AudioCaptureErrorKind.NoDevice;
         }
         if (ex.HResult == AudclntDeviceInvalidated)
         {
@@ -798,12 +798,12 @@ public sealed class WasapiCaptureService : IAudioCaptureService
         }
         if (ex.HResult == AudclntServiceNotRunning)
         {
-            return AudioCaptureErrorKind.ServiceUnavailable;
+            return AudioCaptureErrorKind.AudioServiceUnavailable;
         }
         if (ex.HResult == AudclntDeviceInUse ||
             (exclusiveModeRequired && ex.HResult == AudclntExclusiveModeNotAllowed))
         {
-            return AudioCaptureErrorKind.DeviceBusy;
+            return AudioCaptureErrorKind.DeviceInUse;
         }
 
         return AudioCaptureErrorKind.Unknown;
@@ -812,24 +812,24 @@ public sealed class WasapiCaptureService : IAudioCaptureService
     internal static string GetDiagnosticErrorCode(AudioCaptureErrorKind kind) => kind switch
     {
         AudioCaptureErrorKind.PermissionDenied => "AUDIO-MIC-PERMISSION-001",
-        AudioCaptureErrorKind.DeviceMissing => "AUDIO-MIC-DEVICE-001",
+        AudioCaptureErrorKind.NoDevice => "AUDIO-MIC-DEVICE-001",
         AudioCaptureErrorKind.DeviceUnavailable => "AUDIO-MIC-DEVICE-002",
-        AudioCaptureErrorKind.DeviceBusy => "AUDIO-MIC-DEVICE-003",
-        AudioCaptureErrorKind.ServiceUnavailable => "AUDIO-MIC-SERVICE-001",
+        AudioCaptureErrorKind.DeviceInUse => "AUDIO-MIC-DEVICE-003",
+        AudioCaptureErrorKind.AudioServiceUnavailable => "AUDIO-MIC-SERVICE-001",
         AudioCaptureErrorKind.Timeout => "AUDIO-MIC-SERVICE-002",
-        AudioCaptureErrorKind.SilentCapture => "AUDIO-MIC-SIGNAL-001",
+        AudioCaptureErrorKind.NoSignal => "AUDIO-MIC-SIGNAL-001",
         _ => "AUDIO-CAPTURE-001"
     };
 
     internal static string GetUserMessage(AudioCaptureErrorKind kind) => kind switch
     {
         AudioCaptureErrorKind.PermissionDenied => "Windows is blocking microphone access for Lorsabex.",
-        AudioCaptureErrorKind.DeviceMissing => "No microphone is connected or enabled.",
+        AudioCaptureErrorKind.NoDevice => "No microphone is connected or enabled.",
         AudioCaptureErrorKind.DeviceUnavailable => "The selected microphone is no longer available.",
-        AudioCaptureErrorKind.DeviceBusy => "Another app is preventing private microphone access.",
-        AudioCaptureErrorKind.ServiceUnavailable => "The Windows audio service is not available.",
+        AudioCaptureErrorKind.DeviceInUse => "Another app is preventing private microphone access.",
+        AudioCaptureErrorKind.AudioServiceUnavailable => "The Windows audio service is not available.",
         AudioCaptureErrorKind.Timeout => "Windows did not respond while Lorsabex was opening the microphone.",
-        AudioCaptureErrorKind.SilentCapture => "Lorsabex could not detect any microphone input.",
+        AudioCaptureErrorKind.NoSignal => "Lorsabex could not detect any microphone input.",
         _ => "Lorsabex could not start the microphone."
     };
 
