@@ -401,7 +401,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             "acceleration_startup_selection_completed",
             $"[AccelerationOrchestrator] Startup selected {result.ActiveBackendId} for {result.RequestedBackendId}.",
             result.FailureReasons.Count > 0 ? LogSeverity.Warning : LogSeverity.Info,
-            LogCategory.Acceleration,
+            LogCategory.Engine,
             "AccelerationOrchestrator",
             result.UsedFallback ? "fallback" : "selected",
             null,
@@ -434,7 +434,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             "acceleration_activation_completed",
             $"[AccelerationOrchestrator] Activation request {result.RequestedBackendId} -> {result.ActiveBackendId}.",
             result.Activated ? LogSeverity.Info : LogSeverity.Warning,
-            LogCategory.Acceleration,
+            LogCategory.Engine,
             "AccelerationOrchestrator",
             result.Activated ? "activated" : "fallback",
             null,
@@ -463,7 +463,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 ? $"[AccelerationOrchestrator] Repair completed for {result.CapabilityId}."
                 : $"[AccelerationOrchestrator] Repair failed for {result.CapabilityId}: {result.ErrorMessage}",
             result.Succeeded ? LogSeverity.Info : LogSeverity.Warning,
-            LogCategory.Acceleration,
+            LogCategory.Engine,
             "AccelerationOrchestrator",
             result.Succeeded ? "passed" : "failed",
             null,
@@ -489,7 +489,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             "acceleration_diagnostics_snapshot_built",
             $"[AccelerationOrchestrator] Diagnostics snapshot built: active={snapshot.ActiveBackendId}, requested={snapshot.RequestedBackendId}.",
             LogSeverity.Info,
-            LogCategory.Acceleration,
+            LogCategory.Engine,
             "AccelerationOrchestrator",
             metrics: new Dictionary<string, object?>
             {

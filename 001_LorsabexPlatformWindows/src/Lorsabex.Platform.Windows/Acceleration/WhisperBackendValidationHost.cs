@@ -26,7 +26,7 @@ public sealed class WhisperBackendValidationProcessRunner
         {
             return Failure(
                 "The Lorsabex validation host executable could not be resolved.",
-                BackendValidationFailureCategory.ArtifactMissing,
+                BackendValidationFailureCategory.RuntimeComponentMissing,
                 -1);
         }
 
@@ -64,7 +64,7 @@ public sealed class WhisperBackendValidationProcessRunner
             {
                 return Failure(
                     "The Whisper validation host did not start.",
-                    BackendValidationFailureCategory.LoadFailed,
+                    BackendValidationFailureCategory.ProviderLoadFailed,
                     -1);
             }
 
@@ -84,7 +84,7 @@ public sealed class WhisperBackendValidationProcessRunner
 
                 return Failure(
                     $"Whisper backend validation timed out after {timeout.TotalSeconds:0.#} seconds.",
-                    BackendValidationFailureCategory.Timeout,
+                    BackendValidationFailureCategory.TimedOut,
                     -1);
             }
 
@@ -92,7 +92,7 @@ public sealed class WhisperBackendValidationProcessRunner
             {
                 return Failure(
                     $"Whisper validation host exited with code {process.ExitCode} without a result.",
-                    BackendValidationFailureCategory.ProtocolError,
+                    BackendValidationFailureCategory.UnknownFailure,
                     process.ExitCode);
             }
 
@@ -101,7 +101,7 @@ public sealed class WhisperBackendValidationProcessRunner
             return result is null
                 ? Failure(
                     "Whisper validation host returned an invalid result.",
-                    BackendValidationFailureCategory.ProtocolError,
+                    BackendValidationFailureCategory.UnknownFailure,
                     process.ExitCode)
                 : result with { ExitCode = process.ExitCode };
         }
@@ -184,7 +184,7 @@ public static class WhisperBackendValidationHost
             }
 
             using var engine = new WhisperCppRuntimeEngineFactory().Create(
-                native: true,
+                preferGpu: true,
                 request.RequestedBackendId,
                 request.RequestedGpuDeviceId);
             await engine.InitializeAsync(request.ModelPath, ct).ConfigureAwait(false);
@@ -242,10 +242,10 @@ public static class WhisperBackendValidationHost
                     actualBackendId,
                     request.RequestedBackendId,
                     StringComparison.OrdinalIgnoreCase)
-                    ? BackendValidationFailureCategory.FallbackRejected
+                    ? BackendValidationFailureCategory.BackendMismatch
                     : fixtureAssessment.Passed
                         ? BackendValidationFailureCategory.None
-                        : BackendValidationFailureCategory.BehaviorRejected,
+                        : BackendValidationFailureCategory.CorrectnessCheckFailed,
                 ExitCode = 0
             };
         }
@@ -295,22 +295,22 @@ public static class WhisperBackendValidationHost
         var text = (ex.GetType().Name + " " + ex.Message).ToLowerInvariant();
         if (text.Contains("hash mismatch") || text.Contains("artifact integrity"))
         {
-            return BackendValidationFailureCategory.IntegrityRejected;
+            return BackendValidationFailureCategory.ArtifactIntegrityFailed;
         }
         if (text.Contains("not found") || text.Contains("missing"))
         {
-            return BackendValidationFailureCategory.ArtifactMissing;
+            return BackendValidationFailureCategory.RuntimeComponentMissing;
         }
         if (text.Contains("adapter") || text.Contains("device") || text.Contains("unsupported"))
         {
-            return BackendValidationFailureCategory.AdapterMissing;
+            return BackendValidationFailureCategory.AdapterUnsupported;
         }
         if (text.Contains("load") || text.Contains("dll")
             || text.Contains("runtime") || text.Contains("vulkan") || text.Contains("cuda"))
         {
-            return BackendValidationFailureCategory.LoadFailed;
+            return BackendValidationFailureCategory.ProviderLoadFailed;
         }
-        return BackendValidationFailureCategory.ProtocolError;
+        return BackendValidationFailureCategory.UnknownFailure;
     }
 }
 

@@ -49,8 +49,11 @@ internal static class WhisperValidationArtifactIdentity
                      .OrderBy(Path.GetFileName, StringComparer.OrdinalIgnoreCase))
         {
             ct.ThrowIfCancellationRequested();
-            var file = new RuntimeBinaryArtifactIdentity { FileName = Path.GetFileName(path) };
-            file.Sha256 = await ComputeFileSha256Async(path, ct).ConfigureAwait(false);
+            var file = new RuntimeBinaryArtifactIdentity
+            {
+                FileName = Path.GetFileName(path),
+                Sha256 = await ComputeFileSha256Async(path, ct).ConfigureAwait(false)
+            };
             files.Add(file);
         }
         if (files.Count == 0) return null;

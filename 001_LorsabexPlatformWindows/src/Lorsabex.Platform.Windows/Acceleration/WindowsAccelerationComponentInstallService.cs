@@ -4,7 +4,6 @@ using System.Net;
 using System.Text.Json;
 using Lorsabex.Core.Acceleration;
 using Lorsabex.Core.Diagnostics;
-using Lorsabex.Platform.Windows.Diagnostics;
 namespace Lorsabex.Platform.Windows.Acceleration;
 public sealed class WindowsAccelerationComponentInstallService : IAccelerationComponentInstallService
 {
@@ -95,7 +94,7 @@ public sealed class WindowsAccelerationComponentInstallService : IAccelerationCo
                 "acceleration_component_download_started",
                 $"[AccelerationInstall] Downloading {component.ComponentId}.",
                 LogSeverity.Info,
-                LogCategory.Acceleration,
+                LogCategory.Engine,
                 "AccelerationComponentInstallService",
                 properties: AddDownloadDiagnostics(new Dictionary<string, object?>
                 {
@@ -158,7 +157,7 @@ public sealed class WindowsAccelerationComponentInstallService : IAccelerationCo
                 "acceleration_component_download_completed",
                 $"[AccelerationInstall] Installed {component.ComponentId}.",
                 LogSeverity.Info,
-                LogCategory.Acceleration,
+                LogCategory.Engine,
                 "AccelerationComponentInstallService",
                 result: "installed",
                 properties: AddDownloadDiagnostics(new Dictionary<string, object?>
@@ -183,7 +182,7 @@ public sealed class WindowsAccelerationComponentInstallService : IAccelerationCo
                 "acceleration_component_download_failed",
                 $"[AccelerationInstall] Failed to install {component.ComponentId}: {ex.Message}",
                 LogSeverity.Error,
-                LogCategory.Acceleration,
+                LogCategory.Engine,
                 "AccelerationComponentInstallService",
                 result: "failed",
                 properties: AddDownloadDiagnostics(new Dictionary<string, object?>
@@ -455,7 +454,7 @@ public sealed class WindowsAccelerationComponentInstallService : IAccelerationCo
             "acceleration_component_repair_completed",
             $"[AccelerationInstall] Restored {component.ComponentId} from bundled payload.",
             LogSeverity.Info,
-            LogCategory.Acceleration,
+            LogCategory.Engine,
             "AccelerationComponentInstallService",
             result: "restored_from_bundle",
             properties: new Dictionary<string, object?>

@@ -1,7 +1,3 @@
-using Lorsabex.Core.Asr.Diagnostics;
-using Lorsabex.Core.Asr.Onnx;
-using Lorsabex.Core.Asr.Whisper;
-using Lorsabex.Core.Common;
 using Lorsabex.Platform.Windows.Whisper;
 
 namespace Lorsabex.Platform.Windows.Acceleration;
