@@ -114,15 +114,15 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
 
     private static bool CanValidateCapability(AccelerationCapability? capability)
     {
-        return capability?.Status is AccelerationStatus.RuntimeProbed
-            or AccelerationStatus.AvailableNotValidated
-            or AccelerationStatus.RuntimeProbeFailed;
+        return capability?.Status is AccelerationStatus.InstalledButUnvalidated
+            or AccelerationStatus.InstalledButUnvalidated
+            or AccelerationStatus.FailedValidation;
     }
 
     private string GetRequestSource() =>
         _startupPreference switch
         {
-            AccelerationPreference.PreferEmbeddedSpeed => "preference-prefer-speed",
+            AccelerationPreference.PreferSpeed => "preference-prefer-speed",
             AccelerationPreference.PreferBattery => "preference-prefer-battery",
             AccelerationPreference.CpuOnly => "preference-cpu-only",
             _ => "automatic"
@@ -188,7 +188,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
     {
         var status = validation is null
             ? capability.Status
-            : validation.Passed ? AccelerationStatus.RuntimeProbed : AccelerationStatus.RuntimeProbeFailed;
+            : validation.Passed ? AccelerationStatus.InstalledButUnvalidated : AccelerationStatus.FailedValidation;
         var applicability = ResolveActiveModelApplicability(capability, activeModel);
         var validationState = validation is null ? "not-run" : validation.Passed ? "passed" : "failed";
         var detectionReasons = capability.Reasons
@@ -210,7 +210,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             validationReasons.Add(error);
             summary = "Validation failed: " + error;
         }
-        else if (capability.Status == AccelerationStatus.AvailableNotValidated)
+        else if (capability.Status == AccelerationStatus.InstalledButUnvalidated)
         {
             notValidatedReason = capability.BackendId == "vulkan" && selectedBackendId == "cuda"
                 ? "inactive-backend-skipped"
@@ -288,7 +288,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
     }
 
     private static bool IsProviderAvailable(AccelerationStatus status) =>
-        status is AccelerationStatus.AvailableNotValidated or AccelerationStatus.RuntimeProbed or AccelerationStatus.RuntimeProbeFailed;
+        status is AccelerationStatus.InstalledButUnvalidated or AccelerationStatus.InstalledButUnvalidated or AccelerationStatus.FailedValidation;
 
     private static string RemoveValidationPendingText(string reason) =>
         reason.Replace(" Validation pending.", ".", StringComparison.OrdinalIgnoreCase)
@@ -307,7 +307,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             return RuntimeAdapterConfirmationState.Inferred;
         }
 
-        return validation.ValidationStage == BackendValidationStage.Basic
+        return validation.ValidationStage == BackendValidationStage.SmokeInference
             ? RuntimeAdapterConfirmationState.NotAttempted
             : RuntimeAdapterConfirmationState.Inferred;
     }

@@ -6,7 +6,7 @@ namespace Lorsabex.Platform.Windows.Acceleration;
 
 public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrchestrator
 {
-    public async Task<AccelerationStartupResult> DetectStartupBackendAsync(
+    public async Task<AccelerationStartupResult> InitializeAsync(
         AccelerationStartupMode mode,
         CancellationToken ct = default)
     {
@@ -17,8 +17,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
         DebugLog.LogDiagnostic(
             "acceleration_inventory_started",
             $"[AccelerationOrchestrator] Starting {mode} acceleration inventory.",
-            LogSeverity.Information,
-            LogCategory.Startup,
+            LogSeverity.Info,
+            LogCategory.System,
             source: "AccelerationOrchestrator");
 
         var inventory = BuildInventorySnapshot();
@@ -26,8 +26,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             "acceleration_inventory_completed",
             $"[AccelerationOrchestrator] Inventory complete: DirectML={HasDirectMlRuntime(inventory.Runtime)}, " +
             $"ORT_DML={inventory.Runtime.OnnxRuntimeDirectMlPackagePresent}, Vulkan={inventory.Runtime.SystemVulkanPresent}, CUDA={inventory.Runtime.NvCudaPresent}.",
-            LogSeverity.Information,
-            LogCategory.Startup,
+            LogSeverity.Info,
+            LogCategory.System,
             source: "AccelerationOrchestrator");
         var policyDecisions = BuildPolicyDecisions(inventory);
 

@@ -18,7 +18,7 @@ namespace Lorsabex.Platform.Windows.Acceleration;
 
 public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrchestrator
 {
-    public async Task<BackendValidationResult> ValidateBackendAsync(
+    public async Task<BackendValidationResult> RunValidationAsync(
         string capabilityId,
         string? modelPath,
         CancellationToken ct = default)
@@ -34,8 +34,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 ValidatedAt = DateTimeOffset.UtcNow,
                 DurationMs = 0,
                 ErrorMessage = decision.Reason ?? $"Acceleration policy rule '{decision.RuleId}' disabled this backend.",
-                ValidationStage = BackendValidationStage.HardwareProbe,
-                FailureCategory = BackendValidationFailureCategory.PolicyBlocked,
+                ValidationStage = BackendValidationStage.AvailabilityCheck,
+                FailureCategory = BackendValidationFailureCategory.ValidationDisabled,
                 CacheKey = ValidationCacheKey.Build(_appVersion, snapshot.Hardware, snapshot.Runtime, null)
             };
         }
@@ -50,8 +50,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 ValidatedAt = DateTimeOffset.UtcNow,
                 DurationMs = 0,
                 ErrorMessage = "DirectML validation is disabled by the current feature flags.",
-                ValidationStage = BackendValidationStage.HardwareProbe,
-                FailureCategory = BackendValidationFailureCategory.PolicyBlocked,
+                ValidationStage = BackendValidationStage.AvailabilityCheck,
+                FailureCategory = BackendValidationFailureCategory.ValidationDisabled,
                 CacheKey = ValidationCacheKey.Build(_appVersion, snapshot.Hardware, snapshot.Runtime, null)
             };
         }
@@ -66,8 +66,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 ValidatedAt = DateTimeOffset.UtcNow,
                 DurationMs = 0,
                 ErrorMessage = "CUDA detection is disabled by the current feature flags.",
-                ValidationStage = BackendValidationStage.HardwareProbe,
-                FailureCategory = BackendValidationFailureCategory.PolicyBlocked,
+                ValidationStage = BackendValidationStage.AvailabilityCheck,
+                FailureCategory = BackendValidationFailureCategory.ValidationDisabled,
                 CacheKey = ValidationCacheKey.Build(_appVersion, snapshot.Hardware, snapshot.Runtime, null)
             };
         }
@@ -107,12 +107,12 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 CandidateAdapterName = adapter?.Name,
                 RuntimeAdapterConfirmationState = modelProbe.DeviceId is null
                     ? RuntimeAdapterConfirmationState.Unknown
-                    : RuntimeAdapterConfirmationState.DeviceMatched,
+                    : RuntimeAdapterConfirmationState.Confirmed,
                 ProviderName = modelProbe.ActualProviderId,
                 RequestedBackendId = "directml",
                 ActualBackendId = modelProbe.ActualProviderId,
                 ErrorMessage = passed ? null : modelProbe.FailureReason ?? "The active-model DirectML probe did not confirm the requested provider.",
-                ValidationStage = BackendValidationStage.TranscriptionSlice,
+                ValidationStage = BackendValidationStage.SmokeInference,
                 FailureCategory = passed ? BackendValidationFailureCategory.None : modelProbe.FailureCategory,
                 CacheKey = cacheKey
             };

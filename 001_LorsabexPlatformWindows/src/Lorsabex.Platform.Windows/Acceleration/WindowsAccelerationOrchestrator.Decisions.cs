@@ -135,7 +135,7 @@ public sealed partial class WindowsAccelerationOrchestrator
 			};
 		}
 
-		if (speedResult.CampaignState == WhisperBenchmarkCampaignState.Passed
+		if (speedResult.CampaignState == WhisperBenchmarkCampaignState.Completed
 			&& speedResult.FailureCategory == BackendValidationFailureCategory.None
 			&& string.Equals(speedResult.PreferredBackendId, "cpu", StringComparison.OrdinalIgnoreCase)
 			&& decision.BackendId == "vulkan")
@@ -498,7 +498,7 @@ public sealed partial class WindowsAccelerationOrchestrator
 
 		string state = speedResult.CampaignState == WhisperBenchmarkCampaignState.TimedOut
 			? "timed-out"
-			: speedResult.CampaignState != WhisperBenchmarkCampaignState.Passed
+			: speedResult.CampaignState != WhisperBenchmarkCampaignState.Completed
 				|| speedResult.FailureCategory != BackendValidationFailureCategory.None
 				? "failed"
 				: string.Equals(speedResult.PreferredBackendId, "vulkan", StringComparison.OrdinalIgnoreCase)

@@ -243,7 +243,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
         return validation with
         {
             Passed = false,
-            FailureCategory = BackendValidationFailureCategory.PolicyGateFailure,
+            FailureCategory = BackendValidationFailureCategory.ValidationDisabled,
             ErrorMessage = decision.Reason
                 ?? $"Acceleration policy rule '{decision.RuleId}' disabled this backend after model validation."
         };
@@ -254,7 +254,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
         if (_activeModel is null ||
             !validation.Passed ||
             validation.FailureCategory != BackendValidationFailureCategory.None ||
-            validation.ValidationStage is not (BackendValidationStage.ModelInference or BackendValidationStage.CorrectnessOracle) ||
+            validation.ValidationStage is not (BackendValidationStage.ModelLoadProbe or BackendValidationStage.CorrectnessCheck) ||
             string.IsNullOrWhiteSpace(validation.RequestedBackendId) ||
             !string.Equals(validation.RequestedBackendId, validation.ActualBackendId, StringComparison.OrdinalIgnoreCase) ||
             !string.Equals(validation.RequestedBackendId, ToRequestedBackendId(validation.CapabilityId), StringComparison.OrdinalIgnoreCase))
@@ -276,7 +276,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             return false;
         }
 
-        if (validation.ValidationStage == BackendValidationStage.ModelInference)
+        if (validation.ValidationStage == BackendValidationStage.ModelLoadProbe)
         {
             return string.Equals(validation.CorrectnessFixtureId, "digital-silence-stability-16khz-v2", StringComparison.Ordinal) &&
                 validation.CorrectnessMeasuredRunCount >= 2 &&
@@ -302,7 +302,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
         HardwareInventory hardware,
         List<string> skipReasons)
     {
-        if (_startupPreference == AccelerationPreference.ExtremePerformance)
+        if (_startupPreference == AccelerationPreference.PreferSpeed)
         {
             if (!_featureFlags.EnableDirectMlOptInSelection)
             {
@@ -340,7 +340,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             return true;
         }
 
-        if (preference == AccelerationPreference.Balanced && !hardware.OnAcPower)
+        if (preference == AccelerationPreference.Automatic && !hardware.OnAcPower)
         {
             reasons.Add("Acceleration preference favors battery life while the device is not on AC power.");
             return true;
@@ -407,7 +407,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             !validation.Passed ||
             validation.CpuFallbackOccurred ||
             validation.FailureCategory != BackendValidationFailureCategory.None ||
-            validation.ModelFit.State == ModelProviderFitState.Rejected ||
+            validation.ModelFit.State == ModelProviderFitState.Blocked ||
             !string.Equals(validation.Provider.ProviderId, providerId, StringComparison.OrdinalIgnoreCase) ||
             !string.Equals(validation.RequestedProviderId, providerId, StringComparison.OrdinalIgnoreCase) ||
             !string.Equals(validation.ActualProviderId, providerId, StringComparison.OrdinalIgnoreCase))

@@ -76,7 +76,7 @@ public sealed class WindowsWhisperBackendSpeedBenchmarkService
             DebugLog.LogDiagnostic(
                 "whisper_backend_speed_probe_skipped",
                 $"[WhisperSpeedProbe] Skipping CPU-vs-Vulkan proof for model '{model.Id}' because CUDA is the preferred startup candidate.",
-                LogSeverity.Debug, LogCategory.General, "WhisperSpeedProbe", "not-applicable");
+                LogSeverity.Verbose, LogCategory.System, "WhisperSpeedProbe", "not-applicable");
             return null;
         }
 
@@ -88,7 +88,7 @@ public sealed class WindowsWhisperBackendSpeedBenchmarkService
         DebugLog.LogDiagnostic(
             "whisper_backend_speed_probe_started",
             $"[WhisperSpeedProbe] Measuring CPU vs Vulkan for model '{model.Id}'.",
-            LogSeverity.Debug, LogCategory.General, "WhisperSpeedProbe", null);
+            LogSeverity.Verbose, LogCategory.System, "WhisperSpeedProbe", null);
 
         var measuredAt = DateTimeOffset.UtcNow;
         var fixtures = new List<WhisperBackendBenchmarkFixtureResult>();
@@ -218,8 +218,8 @@ public sealed class WindowsWhisperBackendSpeedBenchmarkService
             $"[WhisperSpeedProbe] campaign={campaignState}, CPU={cpuProbe.Measurement?.TotalMs.ToString() ?? "failed"} ms, " +
             $"Vulkan={vulkanProbe.Measurement?.TotalMs.ToString() ?? "failed"} ms, preferred={result.PreferredBackendId}, " +
             $"sustainedProcessingSpeedup={speedupRatio:0.##}.",
-            errorMessage is null ? LogSeverity.Debug : LogSeverity.Warning,
-            LogCategory.General, "WhisperSpeedProbe", result.PreferredBackendId);
+            errorMessage is null ? LogSeverity.Verbose : LogSeverity.Warning,
+            LogCategory.System, "WhisperSpeedProbe", result.PreferredBackendId);
 
         return result;
     }
@@ -259,7 +259,7 @@ public sealed class WindowsWhisperBackendSpeedBenchmarkService
                 BackendId = backendId, FixtureId = fixtureId, DurationSeconds = durationSeconds, IsColdStart = true,
                 State = WhisperBenchmarkFixtureState.TimedOut,
                 ElapsedMs = sw.ElapsedMilliseconds,
-                FailureCategory = BackendValidationFailureCategory.Timeout,
+                FailureCategory = BackendValidationFailureCategory.TimedOut,
                 FailureDetail = message
             });
             return new FixtureMeasurement(null, false);
@@ -347,7 +347,7 @@ public sealed class WindowsWhisperBackendSpeedBenchmarkService
                 LoadedBackendId = actualBackend
             });
             if (!string.Equals(actualBackend, "vulkan", StringComparison.OrdinalIgnoreCase) ||
-                diagnostic.BindingOutcome != WhisperRuntimeAdapterBindingOutcome.Matched)
+                diagnostic.BindingOutcome != WhisperRuntimeAdapterBindingOutcome.Confirmed)
                 throw new InvalidOperationException(
                     diagnostic.Detail ?? $"Vulkan probe loaded '{actualBackend}' without confirming the requested adapter.");
         }
@@ -367,7 +367,7 @@ public sealed class WindowsWhisperBackendSpeedBenchmarkService
             return false;
 
         return result.VulkanRuntimeAdapterDiagnostic is
-                   { BindingOutcome: WhisperRuntimeAdapterBindingOutcome.Matched } &&
+                   { BindingOutcome: WhisperRuntimeAdapterBindingOutcome.Confirmed } &&
                IsBoundedInitialization(result.VulkanInitializationMs) &&
                IsBoundedInitialization(result.VulkanShortBenchmarkInitializationMs) &&
                IsBoundedInitialization(result.VulkanMediumBenchmarkInitializationMs) &&
@@ -424,17 +424,17 @@ public sealed class WindowsWhisperBackendSpeedBenchmarkService
 
     private static BackendValidationFailureCategory ClassifyProbeFailure(Exception exception) =>
         exception is ObjectDisposedException
-            ? BackendValidationFailureCategory.ValidationUnavailable
+            ? BackendValidationFailureCategory.ValidationDisabled
             : ClassifyProbeFailure(exception.Message);
 
     private static BackendValidationFailureCategory ClassifyProbeFailure(string message)
     {
         var normalized = message.ToLowerInvariant();
-        return normalized.Contains("loaded '") || normalized.Contains("instead of") ? BackendValidationFailureCategory.RuntimeFallback
-            : normalized.Contains("not found") || normalized.Contains("missing") ? BackendValidationFailureCategory.MissingFiles
-            : normalized.Contains("load") || normalized.Contains("vulkan") || normalized.Contains("dll") ? BackendValidationFailureCategory.RuntimeLoadFailure
-            : normalized.Contains("encode") || normalized.Contains("inference") || normalized.Contains("transcribe") || normalized.Contains("whisper") ? BackendValidationFailureCategory.InferenceFailure
-            : BackendValidationFailureCategory.ValidationUnavailable;
+        return normalized.Contains("loaded '") || normalized.Contains("instead of") ? BackendValidationFailureCategory.BackendMismatch
+            : normalized.Contains("not found") || normalized.Contains("missing") ? BackendValidationFailureCategory.RuntimeComponentMissing
+            : normalized.Contains("load") || normalized.Contains("vulkan") || normalized.Contains("dll") ? BackendValidationFailureCategory.ProviderLoadFailed
+            : normalized.Contains("encode") || normalized.Contains("inference") || normalized.Contains("transcribe") || normalized.Contains("whisper") ? BackendValidationFailureCategory.InferenceSmokeTestFailed
+            : BackendValidationFailureCategory.ValidationDisabled;
     }
 
     public static bool IsCudaStartupCandidate(HardwareInventory hardware, RuntimeInventory runtime)

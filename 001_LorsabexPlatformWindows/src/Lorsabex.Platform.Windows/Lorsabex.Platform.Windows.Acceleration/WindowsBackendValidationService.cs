@@ -114,7 +114,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             "backend_validation_started",
             $"[Validation] Starting validation for '{capabilityId}'.",
             LogSeverity.Info,
-            LogCategory.Capability,
+            LogCategory.Engine,
             source: "BackendValidation",
             data: new Dictionary<string, object?>
             {
@@ -181,7 +181,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             $"RequestedBackend={result.RequestedBackendId ?? "n/a"}, ActualBackend={result.ActualBackendId ?? "unconfirmed"}, " +
             $"Provider={result.ProviderName ?? "n/a"}, RuntimeAdapter={result.AdapterName ?? "unknown"}, CandidateAdapter={result.CandidateAdapterName ?? "n/a"}{attribution}",
             severity: result.Passed ? LogSeverity.Info : LogSeverity.Warning,
-            category: LogCategory.Capability,
+            category: LogCategory.Engine,
             source: "BackendValidation",
             eventKind: result.Passed ? "pass" : "fail",
             data: new Dictionary<string, object?>
@@ -241,8 +241,8 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                 started,
                 sw,
                 $"Whisper smoke validation is not available for capability '{capabilityId}'.",
-                validationStage: BackendValidationStage.BackendSelection,
-                failureCategory: BackendValidationFailureCategory.Unsupported);
+                validationStage: BackendValidationStage.AvailabilityCheck,
+                failureCategory: BackendValidationFailureCategory.AdapterUnsupported);
             await PersistAsync(unsupported, ct).ConfigureAwait(false);
             return unsupported;
         }
@@ -275,8 +275,8 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                 started,
                 sw,
                 $"The active model '{model.Id}' does not use whisper.cpp.",
-                validationStage: BackendValidationStage.BackendSelection,
-                failureCategory: BackendValidationFailureCategory.Unsupported);
+                validationStage: BackendValidationStage.AvailabilityCheck,
+                failureCategory: BackendValidationFailureCategory.AdapterUnsupported);
             await PersistAsync(unsupported, ct).ConfigureAwait(false);
             return unsupported;
         }
@@ -292,8 +292,8 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                 started,
                 sw,
                 "Whisper model file is not available for real-model backend smoke validation.",
-                validationStage: BackendValidationStage.ArtifactVerification,
-                failureCategory: BackendValidationFailureCategory.MissingArtifact);
+                validationStage: BackendValidationStage.AvailabilityCheck,
+                failureCategory: BackendValidationFailureCategory.RuntimeComponentMissing);
             await PersistAsync(unsupported, ct).ConfigureAwait(false);
             return unsupported;
         }
@@ -331,7 +331,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                 {
                     Passed = false,
                     ErrorMessage = "The isolated Whisper validation host did not return current correctness and transcript-stability evidence.",
-                    FailureCategory = BackendValidationFailureCategory.EvidenceMissing
+                    FailureCategory = BackendValidationFailureCategory.CorrectnessCheckFailed
                 };
             }
 
@@ -348,9 +348,9 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                     processResult.ErrorDetails,
                     requestedBackendId,
                     actualBackendId,
-                    validationStage: processResult.FailureCategory == BackendValidationFailureCategory.CorrectnessFailure
-                        ? BackendValidationStage.Inference
-                        : BackendValidationStage.ModelLoad,
+                    validationStage: processResult.FailureCategory == BackendValidationFailureCategory.CorrectnessCheckFailed
+                        ? BackendValidationStage.SmokeInference
+                        : BackendValidationStage.ModelLoadProbe,
                     failureCategory: processResult.FailureCategory) with
                 {
                     RuntimeAdapterDiagnostic = adapterDiagnostic,
@@ -385,8 +385,8 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                     "The isolated Whisper validation host did not return adapter-binding evidence.",
                     requestedBackendId: requestedBackendId,
                     actualBackendId: actualBackendId,
-                    validationStage: BackendValidationStage.ModelLoad,
-                    failureCategory: BackendValidationFailureCategory.Unknown) with
+                    validationStage: BackendValidationStage.ModelLoadProbe,
+                    failureCategory: BackendValidationFailureCategory.UnknownFailure) with
                 {
                     ValidationHostExitCode = processResult.ExitCode,
                     ModelArtifactSha256 = processResult.ModelArtifactSha256,
@@ -406,7 +406,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
 
             var requiresExactAdapter = string.Equals(requestedBackendId, "vulkan", StringComparison.OrdinalIgnoreCase);
             if (!WhisperRuntimeAdapterBindingPolicy.IsAcceptedForSelection(selectedGpuDeviceId, adapterDiagnostic)
-                || (requiresExactAdapter && adapterDiagnostic.BindingOutcome != WhisperRuntimeAdapterBindingOutcome.ConfirmedSameAdapter))
+                || (requiresExactAdapter && adapterDiagnostic.BindingOutcome != WhisperRuntimeAdapterBindingOutcome.Confirmed))
             {
                 var failed = Fail(
                     capabilityId,
@@ -418,10 +418,10 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                     adapterDiagnostic.Detail ?? "The loaded runtime did not confirm the signed GPU ordinal.",
                     requestedBackendId: requestedBackendId,
                     actualBackendId: actualBackendId,
-                    validationStage: BackendValidationStage.ModelLoad,
-                    failureCategory: adapterDiagnostic.BindingOutcome == WhisperRuntimeAdapterBindingOutcome.MismatchedAdapter
-                        ? BackendValidationFailureCategory.RuntimeAdapterMismatch
-                        : BackendValidationFailureCategory.Unknown) with
+                    validationStage: BackendValidationStage.ModelLoadProbe,
+                    failureCategory: adapterDiagnostic.BindingOutcome == WhisperRuntimeAdapterBindingOutcome.Mismatch
+                        ? BackendValidationFailureCategory.BackendMismatch
+                        : BackendValidationFailureCategory.UnknownFailure) with
                 {
                     RuntimeAdapterDiagnostic = adapterDiagnostic,
                     ValidationHostExitCode = processResult.ExitCode,
@@ -448,7 +448,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                 cacheKey,
                 started,
                 sw,
-                BackendValidationStage.ModelLoad,
+                BackendValidationStage.ModelLoadProbe,
                 requestedBackendId: requestedBackendId,
                 actualBackendId: actualBackendId) with
             {
@@ -482,7 +482,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                 sw,
                 ex.Message,
                 ex.ToString(),
-                validationStage: BackendValidationStage.ModelLoad,
+                validationStage: BackendValidationStage.ModelLoadProbe,
                 failureCategory: ClassifyWhisperSmokeException(ex));
             await PersistAsync(failed, ct).ConfigureAwait(false);
             return failed;
@@ -622,8 +622,8 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                 timeout.ToString(),
                 requestedBackendId: null,
                 actualBackendId: null,
-                validationStage: BackendValidationStage.None,
-                failureCategory: BackendValidationFailureCategory.ValidationTimedOut);
+                validationStage: BackendValidationStage.Unknown,
+                failureCategory: BackendValidationFailureCategory.TimedOut);
         }
     }
 
@@ -661,12 +661,12 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                     $"Identity inference returned unexpected value {output:G} (expected 1.0).",
                     requestedBackendId: "directml",
                     actualBackendId: "directml",
-                    validationStage: BackendValidationStage.Inference,
-                    failureCategory: BackendValidationFailureCategory.SmokeFailed);
+                    validationStage: BackendValidationStage.SmokeInference,
+                    failureCategory: BackendValidationFailureCategory.InferenceSmokeTestFailed);
             }
 
             return Pass(capabilityId, adapter, "DmlExecutionProvider", cacheKey, started, sw,
-                BackendValidationStage.Inference,
+                BackendValidationStage.SmokeInference,
                 requestedBackendId: "directml",
                 actualBackendId: "directml");
         }
@@ -701,7 +701,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             sw.Stop();
             return Fail(capabilityId, candidateAdapterName, null, cacheKey, started, sw,
                 "nvcuda.dll not found — NVIDIA driver may be missing or outdated.",
-                validationStage: BackendValidationStage.ArtifactVerification);
+                validationStage: BackendValidationStage.AvailabilityCheck);
         }
 
         if (!runtime.CudartPresent || !runtime.CublasPresent || !runtime.CublasLtPresent)
@@ -709,7 +709,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             sw.Stop();
             return Fail(capabilityId, candidateAdapterName, null, cacheKey, started, sw,
                 "Lorsabex CUDA acceleration pack libraries are missing.",
-                validationStage: BackendValidationStage.ArtifactVerification);
+                validationStage: BackendValidationStage.AvailabilityCheck);
         }
 
         try
@@ -720,7 +720,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                 sw.Stop();
                 return Fail(capabilityId, candidateAdapterName, null, cacheKey, started, sw,
                     "nvcuda.dll exists but could not be loaded.",
-                    validationStage: BackendValidationStage.RuntimeLoad);
+                    validationStage: BackendValidationStage.InitializationCheck);
             }
 
             System.Runtime.InteropServices.NativeLibrary.Free(handle);
@@ -731,12 +731,12 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                 sw.Stop();
                 return Fail(capabilityId, candidateAdapterName, null, cacheKey, started, sw,
                     cudaRuntimeFailure,
-                    validationStage: BackendValidationStage.RuntimeLoad);
+                    validationStage: BackendValidationStage.InitializationCheck);
             }
 
             sw.Stop();
             return Pass(capabilityId, candidateAdapterName, "CUDA", cacheKey, started, sw,
-                BackendValidationStage.RuntimeLoad);
+                BackendValidationStage.InitializationCheck);
         }
         catch (Exception ex)
         {
@@ -827,7 +827,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             sw.Stop();
             return Fail(capabilityId, candidateAdapterName, null, cacheKey, started, sw,
                 "vulkan-1.dll not found — GPU driver may not include Vulkan support.",
-                validationStage: BackendValidationStage.ArtifactVerification);
+                validationStage: BackendValidationStage.AvailabilityCheck);
         }
 
         try
@@ -838,14 +838,14 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                 sw.Stop();
                 return Fail(capabilityId, candidateAdapterName, null, cacheKey, started, sw,
                     "vulkan-1.dll exists but could not be loaded.",
-                    validationStage: BackendValidationStage.RuntimeLoad);
+                    validationStage: BackendValidationStage.InitializationCheck);
             }
 
             System.Runtime.InteropServices.NativeLibrary.Free(handle);
 
             sw.Stop();
             return Pass(capabilityId, candidateAdapterName, "Vulkan", cacheKey, started, sw,
-                BackendValidationStage.RuntimeLoad);
+                BackendValidationStage.InitializationCheck);
         }
         catch (Exception ex)
         {
@@ -893,23 +893,23 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
     internal static BackendValidationFailureCategory ClassifyDirectMlException(Exception ex)
     {
         if (ex is EntryPointNotFoundException)
-            return BackendValidationFailureCategory.LoadFailed;
+            return BackendValidationFailureCategory.ProviderLoadFailed;
 
         var text = (ex.GetType().Name + " " + ex.Message).ToLowerInvariant();
         if (text.Contains("opset") || text.Contains("modelproto") || text.Contains("invalid graph") ||
             text.Contains("invalid model") || text.Contains("schema"))
         {
-            return BackendValidationFailureCategory.SmokeFailed;
+            return BackendValidationFailureCategory.InferenceSmokeTestFailed;
         }
 
         if (text.Contains("not found") || text.Contains("unable to load dll") || text.Contains("missing"))
-            return BackendValidationFailureCategory.MissingArtifact;
+            return BackendValidationFailureCategory.RuntimeComponentMissing;
         if (text.Contains("provider") || text.Contains("executionprovider") || text.Contains("load"))
-            return BackendValidationFailureCategory.LoadFailed;
+            return BackendValidationFailureCategory.ProviderLoadFailed;
         if (text.Contains("adapter") || text.Contains("device") || text.Contains("unsupported"))
-            return BackendValidationFailureCategory.RuntimeAdapterUnconfirmed;
+            return BackendValidationFailureCategory.AdapterUnsupported;
 
-        return BackendValidationFailureCategory.SmokeFailed;
+        return BackendValidationFailureCategory.InferenceSmokeTestFailed;
     }
 
     private static BackendValidationFailureCategory ClassifyValidationFailure(
@@ -918,35 +918,35 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
     {
         var text = errorMessage.ToLowerInvariant();
         if (text.Contains("not found") || text.Contains("missing"))
-            return BackendValidationFailureCategory.MissingArtifact;
+            return BackendValidationFailureCategory.RuntimeComponentMissing;
         if (text.Contains("loaded '") || text.Contains("instead of"))
-            return BackendValidationFailureCategory.RuntimeAdapterMismatch;
+            return BackendValidationFailureCategory.BackendMismatch;
         if (text.Contains("unsupported") || text.Contains("adapter") || text.Contains("device"))
-            return BackendValidationFailureCategory.RuntimeAdapterUnconfirmed;
+            return BackendValidationFailureCategory.AdapterUnsupported;
         if (text.Contains("load") || text.Contains("provider") || text.Contains("dll"))
-            return BackendValidationFailureCategory.LoadFailed;
+            return BackendValidationFailureCategory.ProviderLoadFailed;
         if (string.Equals(capabilityId, "directml-onnx", StringComparison.OrdinalIgnoreCase))
-            return BackendValidationFailureCategory.SmokeFailed;
+            return BackendValidationFailureCategory.InferenceSmokeTestFailed;
 
-        return BackendValidationFailureCategory.Unknown;
+        return BackendValidationFailureCategory.UnknownFailure;
     }
 
     private static BackendValidationFailureCategory ClassifyWhisperSmokeException(Exception ex)
     {
         var text = (ex.GetType().Name + " " + ex.Message).ToLowerInvariant();
         if (text.Contains("not found") || text.Contains("missing"))
-            return BackendValidationFailureCategory.MissingArtifact;
+            return BackendValidationFailureCategory.RuntimeComponentMissing;
         if (text.Contains("loaded '") || text.Contains("instead of"))
-            return BackendValidationFailureCategory.RuntimeAdapterMismatch;
+            return BackendValidationFailureCategory.BackendMismatch;
         if (text.Contains("unsupported") || text.Contains("adapter") || text.Contains("device"))
-            return BackendValidationFailureCategory.RuntimeAdapterUnconfirmed;
+            return BackendValidationFailureCategory.AdapterUnsupported;
         if (text.Contains("load") || text.Contains("dll") || text.Contains("runtime") ||
             text.Contains("vulkan") || text.Contains("cuda"))
         {
-            return BackendValidationFailureCategory.LoadFailed;
+            return BackendValidationFailureCategory.ProviderLoadFailed;
         }
 
-        return BackendValidationFailureCategory.SmokeFailed;
+        return BackendValidationFailureCategory.InferenceSmokeTestFailed;
     }
 
     private static BackendValidationStage ClassifyValidationStage(
@@ -954,21 +954,21 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
         string errorMessage,
         BackendValidationFailureCategory failureCategory)
     {
-        var resolved = failureCategory == BackendValidationFailureCategory.Unknown
+        var resolved = failureCategory == BackendValidationFailureCategory.UnknownFailure
             ? ClassifyValidationFailure(capabilityId, errorMessage)
             : failureCategory;
 
         return resolved switch
         {
-            BackendValidationFailureCategory.MissingArtifact => BackendValidationStage.ArtifactVerification,
-            BackendValidationFailureCategory.LoadFailed => BackendValidationStage.RuntimeLoad,
-            BackendValidationFailureCategory.RuntimeAdapterUnconfirmed => BackendValidationStage.RuntimeLoad,
-            BackendValidationFailureCategory.RuntimeAdapterMismatch => BackendValidationStage.ModelLoad,
-            BackendValidationFailureCategory.SmokeFailed when string.Equals(capabilityId, "directml-onnx", StringComparison.OrdinalIgnoreCase) =>
-                BackendValidationStage.Inference,
-            BackendValidationFailureCategory.SmokeFailed => BackendValidationStage.ModelLoad,
-            BackendValidationFailureCategory.Unsupported => BackendValidationStage.BackendSelection,
-            _ => BackendValidationStage.None
+            BackendValidationFailureCategory.RuntimeComponentMissing => BackendValidationStage.AvailabilityCheck,
+            BackendValidationFailureCategory.ProviderLoadFailed => BackendValidationStage.InitializationCheck,
+            BackendValidationFailureCategory.AdapterUnsupported => BackendValidationStage.InitializationCheck,
+            BackendValidationFailureCategory.BackendMismatch => BackendValidationStage.ModelLoadProbe,
+            BackendValidationFailureCategory.InferenceSmokeTestFailed when string.Equals(capabilityId, "directml-onnx", StringComparison.OrdinalIgnoreCase) =>
+                BackendValidationStage.SmokeInference,
+            BackendValidationFailureCategory.InferenceSmokeTestFailed => BackendValidationStage.ModelLoadProbe,
+            BackendValidationFailureCategory.AdapterUnsupported => BackendValidationStage.AvailabilityCheck,
+            _ => BackendValidationStage.Unknown
         };
     }
 
@@ -986,7 +986,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             ProviderName = providerName,
             RequestedBackendId = "cpu",
             ActualBackendId = "cpu",
-            ValidationStage = BackendValidationStage.BackendSelection,
+            ValidationStage = BackendValidationStage.AvailabilityCheck,
             CacheKey = cacheKey
         };
 
@@ -1045,8 +1045,8 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
         string? errorDetails = null,
         string? requestedBackendId = null,
         string? actualBackendId = null,
-        BackendValidationStage validationStage = BackendValidationStage.None,
-        BackendValidationFailureCategory failureCategory = BackendValidationFailureCategory.Unknown) =>
+        BackendValidationStage validationStage = BackendValidationStage.Unknown,
+        BackendValidationFailureCategory failureCategory = BackendValidationFailureCategory.UnknownFailure) =>
         new()
         {
             CapabilityId = capabilityId,
@@ -1062,10 +1062,10 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             CacheKey = cacheKey,
             ErrorMessage = errorMessage,
             ErrorDetails = errorDetails,
-            ValidationStage = validationStage == BackendValidationStage.None
+            ValidationStage = validationStage == BackendValidationStage.Unknown
                 ? ClassifyValidationStage(capabilityId, errorMessage, failureCategory)
                 : validationStage,
-            FailureCategory = failureCategory == BackendValidationFailureCategory.Unknown
+            FailureCategory = failureCategory == BackendValidationFailureCategory.UnknownFailure
                 ? ClassifyValidationFailure(capabilityId, errorMessage)
                 : failureCategory
         };
@@ -1074,12 +1074,12 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
         WhisperRuntimeAdapterBindingOutcome outcome) =>
         outcome switch
         {
-            WhisperRuntimeAdapterBindingOutcome.ConfirmedSameAdapter =>
+            WhisperRuntimeAdapterBindingOutcome.Confirmed =>
                 RuntimeAdapterConfirmationState.Confirmed,
-            WhisperRuntimeAdapterBindingOutcome.ConfirmedSameAdapterTypeUnconfirmedDevice =>
+            WhisperRuntimeAdapterBindingOutcome.Unconfirmed =>
                 RuntimeAdapterConfirmationState.PartiallyConfirmed,
-            WhisperRuntimeAdapterBindingOutcome.MismatchedAdapter =>
-                RuntimeAdapterConfirmationState.Mismatched,
+            WhisperRuntimeAdapterBindingOutcome.Mismatch =>
+                RuntimeAdapterConfirmationState.Mismatch,
             _ => RuntimeAdapterConfirmationState.Unconfirmed
         };
 
@@ -1107,7 +1107,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
         catch (Exception ex)
         {
             DebugLog.Log($"[Validation] Failed to persist cache for '{result.CapabilityId}': {ex.Message}",
-                         LogSeverity.Warning, LogCategory.Capability);
+                         LogSeverity.Warning, LogCategory.Engine);
         }
     }
 

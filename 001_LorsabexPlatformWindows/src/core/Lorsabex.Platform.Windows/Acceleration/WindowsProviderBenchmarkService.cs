@@ -85,7 +85,7 @@ public sealed class WindowsProviderBenchmarkService : IProviderBenchmarkService
                 !correct && actualProvider == "cpu",
                 correct && stable && emptyRate >= 0.95
                     ? BackendValidationFailureCategory.None
-                    : correct ? BackendValidationFailureCategory.Correctness : BackendValidationFailureCategory.ProviderMismatch,
+                    : correct ? BackendValidationFailureCategory.CorrectnessCheckFailed : BackendValidationFailureCategory.BackendMismatch,
                 correct && stable && emptyRate >= 0.95
                     ? null : "Provider identity, non-speech correctness, or transcript stability gate failed.");
         }
@@ -94,7 +94,7 @@ public sealed class WindowsProviderBenchmarkService : IProviderBenchmarkService
             return BuildResult(
                 request, cacheKey, samples, actualProvider, deviceId,
                 FixtureSetId, fixtureSetHash, null, null, false, false, false,
-                BackendValidationFailureCategory.Timeout, "Provider benchmark timed out.");
+                BackendValidationFailureCategory.TimedOut, "Provider benchmark timed out.");
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -171,7 +171,7 @@ public sealed class WindowsProviderBenchmarkService : IProviderBenchmarkService
                     !string.Equals(request.Provider.ProviderId, actualProvider, StringComparison.OrdinalIgnoreCase) && actualProvider == "cpu",
                     correctnessPassed && stabilityPassed ? BackendValidationFailureCategory.None :
                     string.Equals(request.Provider.ProviderId, actualProvider, StringComparison.OrdinalIgnoreCase)
-                        ? BackendValidationFailureCategory.Correctness : BackendValidationFailureCategory.ProviderMismatch,
+                        ? BackendValidationFailureCategory.CorrectnessCheckFailed : BackendValidationFailureCategory.BackendMismatch,
                     correctnessPassed && stabilityPassed ? null : "Speech reference, CPU parity, transcript stability, or provider identity gate failed.") with
                 {
                     CorrectnessEvidenceKind = "reviewed-speech-corpus",
@@ -190,7 +190,7 @@ public sealed class WindowsProviderBenchmarkService : IProviderBenchmarkService
         {
             return new ReviewedSpeechBenchmarkObservation(
                 BuildResult(request, cacheKey, samples, actualProvider, deviceId, corpus.Id, corpus.FixtureSetSha256,
-                    null, null, false, false, false, BackendValidationFailureCategory.Timeout,
+                    null, null, false, false, false, BackendValidationFailureCategory.TimedOut,
                     "Reviewed speech benchmark timed out.") with
                 {
                     CorrectnessEvidenceKind = "reviewed-speech-corpus",
@@ -399,10 +399,10 @@ public sealed class WindowsProviderBenchmarkService : IProviderBenchmarkService
     {
         var message = ex.Message.ToLowerInvariant();
         return message.Contains("instead") || message.Contains("provider identity") || message.Contains("identity changed")
-            ? BackendValidationFailureCategory.ProviderMismatch
+            ? BackendValidationFailureCategory.BackendMismatch
             : message.Contains("missing") || message.Contains("not found")
-                ? BackendValidationFailureCategory.ArtifactUnavailable
-                : BackendValidationFailureCategory.Runtime;
+                ? BackendValidationFailureCategory.RuntimeComponentMissing
+                : BackendValidationFailureCategory.ProviderLoadFailed;
     }
 
     private sealed record MeasuredSample(

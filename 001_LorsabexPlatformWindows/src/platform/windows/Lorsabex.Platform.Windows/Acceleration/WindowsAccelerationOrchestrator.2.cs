@@ -10,16 +10,6 @@ namespace Lorsabex.Platform.Windows.Acceleration;
 
 public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrchestrator
 {
-    private sealed record WhisperAdapterResolution(
-        AccelerationPolicyDecision Decision,
-        WhisperAdapterSelectionPolicy Policy,
-        string BackendId,
-        HardwareAdapter? Adapter,
-        int? ResolvedOrdinal,
-        string Source,
-        string Outcome,
-        string Reason);
-
     public async Task<AccelerationActivationResult> ActivateAsync(
         string capabilityId,
         AccelerationPreference preference,

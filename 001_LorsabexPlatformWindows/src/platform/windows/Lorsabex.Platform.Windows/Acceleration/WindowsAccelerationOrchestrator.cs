@@ -47,7 +47,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
         AccelerationFeatureFlags? featureFlags = null,
         AccelerationCompatibilityPolicy? accelerationPolicy = null,
         AccelerationPolicyProvenance? accelerationPolicyProvenance = null,
-        AccelerationPreference startupPreference = AccelerationPreference.Unavailable,
+        AccelerationPreference startupPreference = AccelerationPreference.Automatic,
         string? appVersion = null,
         TimeSpan? failureCooldown = null,
         int failureSkipThreshold = 1,
@@ -319,7 +319,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             if (!validation.Passed
                 || validation.CpuFallbackOccurred
                 || validation.FailureCategory != BackendValidationFailureCategory.None
-                || validation.ModelFit.State == ModelProviderFitState.ResourceRisk
+                || validation.ModelFit.State == ModelProviderFitState.Blocked
                 || !string.Equals(validation.ActualProviderId, candidate.Descriptor.ProviderId, StringComparison.OrdinalIgnoreCase)
                 || refinementProbe is null || !refinementProbe.InitializationSucceeded
                 || !refinementProbe.InferenceSucceeded || refinementProbe.CpuFallbackOccurred
@@ -336,7 +336,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 continue;
             }
 
-            if (validation.ModelFit.State == ModelProviderFitState.PerformanceRisk)
+            if (validation.ModelFit.State == ModelProviderFitState.SupportedWithWarning)
             {
                 reasons.Add(validation.ModelFit.Reason);
             }

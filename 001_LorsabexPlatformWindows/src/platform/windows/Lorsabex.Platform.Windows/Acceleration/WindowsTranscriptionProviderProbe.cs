@@ -77,7 +77,7 @@ public sealed class WindowsTranscriptionProviderProbe : ITranscriptionProviderPr
                     InitializationSucceeded = backendResult.Passed,
                     InferenceSucceeded = backendResult.Passed,
                     CpuFallbackOccurred = backendResult.ActualBackendId == "cpu",
-                    TimedOut = backendResult.FailureCategory == BackendValidationFailureCategory.Timeout,
+                    TimedOut = backendResult.FailureCategory == BackendValidationFailureCategory.TimedOut,
                     FailureCategory = backendResult.FailureCategory,
                     FailureReason = backendResult.ErrorMessage,
                     ProbedAt = backendResult.ValidatedAt,
@@ -111,7 +111,7 @@ public sealed class WindowsTranscriptionProviderProbe : ITranscriptionProviderPr
 
             string? actual = probe?.ActualProviderId ?? backendResult?.ActualBackendId;
             bool fallback = probe?.CpuFallbackOccurred == true || actual == "cpu";
-            bool passed = fit.State != ModelProviderFitState.NotLoadable
+            bool passed = fit.State != ModelProviderFitState.Blocked
                 && !fallback
                 && string.Equals(ProviderId, actual, StringComparison.OrdinalIgnoreCase);
             return Build(
@@ -135,7 +135,7 @@ public sealed class WindowsTranscriptionProviderProbe : ITranscriptionProviderPr
                 deviceId: null,
                 fit,
                 probe: null,
-                category: BackendValidationFailureCategory.Timeout,
+                category: BackendValidationFailureCategory.TimedOut,
                 reason: "Provider validation timed out.");
         }
     }
@@ -187,7 +187,7 @@ public sealed class WindowsTranscriptionProviderProbe : ITranscriptionProviderPr
 
     private static GpuMemoryBudget CpuBudget(long? availableBytes) => new()
     {
-        IntegrationKind = GpuIntegrationKind.NotApplicable,
+        IntegrationKind = GpuIntegrationKind.Unknown,
         IntegrationSource = "not-applicable",
         IntegrationConfidence = "high",
         DedicatedMemoryBytes = 0,

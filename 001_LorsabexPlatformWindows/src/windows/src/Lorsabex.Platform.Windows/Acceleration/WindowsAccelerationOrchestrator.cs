@@ -7,10 +7,10 @@ namespace Lorsabex.Platform.Windows.Acceleration;
 
 public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrchestrator
 {
-    private async Task<TranscriptionPathDecision> OrchestrateAsync(
-        InventorySnapshot snapshot, TranscriptionPathDecision current, CancellationToken ct, List<string> reasons)
+    private async Task<TranscriptionPathDecision> ApplyProviderNeutralSelectionAsync(
+        InventorySnapshot snapshot, TranscriptionPathDecision current, List<string> reasons, CancellationToken ct)
     {
-        if (_activeModel is null || _startupPreference != AccelerationPreference.Auto
+        if (_activeModel is null || _startupPreference != AccelerationPreference.Automatic
             || ShouldBatteryPolicyBlock(snapshot.Hardware, _startupPreference, new List<string>()))
         {
             return current;

@@ -180,7 +180,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
 
     private bool IsProviderEligibleForAutomaticRanking(ProviderDescriptor provider)
     {
-        return provider.Maturity == ProviderMaturity.Stable
+        return provider.Maturity == ProviderMaturity.Production
                && provider.UnavailableReason == null
                && IsProviderAutomaticRankingAllowed(provider.ProviderId)
                && provider.CompatibleEngineIds.Contains(_activeModel!.EngineId, StringComparer.OrdinalIgnoreCase);
