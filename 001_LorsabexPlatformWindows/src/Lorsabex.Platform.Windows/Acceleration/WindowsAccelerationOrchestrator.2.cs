@@ -106,7 +106,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
         var all = new List<BackendFailureRecord>();
         foreach (var capId in new[] { "directml-onnx", "cuda-nvidia", "vulkan-cross-vendor" })
         {
-            var records = await _failureStore.GetRecentFailuresAsync(capId, limit: 5, ct: ct).ConfigureAwait(false);
+            var records = await _failureStore.GetRecentFailuresAsync(capId, maxCount: 5, ct: ct).ConfigureAwait(false);
             all.AddRange(records);
         }
         return all.OrderByDescending(f => f.FailedAt).Take(15).ToList();

@@ -19,7 +19,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             $"[AccelerationOrchestrator] Starting {mode} acceleration inventory.",
             LogSeverity.Info,
             LogCategory.System,
-            source: "AccelerationOrchestrator");
+            component: "AccelerationOrchestrator");
 
         var inventory = BuildInventorySnapshot();
         DebugLog.LogDiagnostic(
@@ -28,7 +28,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             $"ORT_DML={inventory.Runtime.OnnxRuntimeDirectMlPackagePresent}, Vulkan={inventory.Runtime.SystemVulkanPresent}, CUDA={inventory.Runtime.NvCudaPresent}.",
             LogSeverity.Info,
             LogCategory.System,
-            source: "AccelerationOrchestrator");
+            component: "AccelerationOrchestrator");
         var policyDecisions = BuildPolicyDecisions(inventory);
 
         if (mode != AccelerationStartupMode.DiagnosticsOnly)
@@ -77,7 +77,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
 
             var decision = BuildCpuDecision(
                 reason: "Diagnostics-only mode does not activate acceleration.",
-                localModelRequirement: "sherpa-onnx");
+                engineId: "sherpa-onnx");
 
             var result = new AccelerationStartupResult
             {

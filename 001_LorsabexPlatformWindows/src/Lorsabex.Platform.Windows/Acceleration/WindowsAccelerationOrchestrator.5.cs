@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Lorsabex.Core.Models;
 using Lorsabex.Platform.Windows.Whisper;
 using Timer = System.Threading.Timer;
 

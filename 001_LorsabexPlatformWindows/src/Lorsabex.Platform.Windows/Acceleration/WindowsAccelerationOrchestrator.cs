@@ -164,7 +164,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
         }
 
         ModelLoadProbeResult? probe;
-        if (mode == AccelerationStartupMode.Probe &&
+        if (mode == AccelerationStartupMode.FullValidation &&
             !string.IsNullOrWhiteSpace(_activeModelPath) &&
             Directory.Exists(_activeModelPath))
         {

@@ -24,8 +24,8 @@ public sealed class WindowsWhisperBackendSpeedBenchmarkService
     private const double MediumBenchmarkDurationSeconds = 15.0;
     private const double ContinuousBenchmarkDurationSeconds = 30.0;
     private static readonly WhisperBenchmarkTimeouts ProductionTimeouts = new(
-        PerFixture: TimeSpan.FromMinutes(8),
-        GlobalCampaign: TimeSpan.FromMinutes(2));
+        perFixture: TimeSpan.FromMinutes(8),
+        globalCampaign: TimeSpan.FromMinutes(2));
 
     private sealed record BenchmarkMeasurement(
         long TotalMs, long InitializationMs, long ProcessingMs,

@@ -90,7 +90,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
         _timeoutSignalFactory = timeoutSignalFactory ?? (timeout => Task.Delay(timeout));
         _runtimeAdapterProbe = runtimeAdapterProbe
             ?? new WhisperNetRuntimeAdapterProbe(
-                runtimeAdapterIdentityBridge: null);
+                nativeBridge: null);
         _whisperRuntimeFactory = whisperRuntimeFactory ?? new WhisperCppRuntimeEngineFactory();
         _whisperValidationProcessRunner = whisperValidationProcessRunner
             ?? new WhisperBackendValidationProcessRunner();
@@ -115,7 +115,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             $"[Validation] Starting validation for '{capabilityId}'.",
             LogSeverity.Info,
             LogCategory.Engine,
-            source: "BackendValidation",
+            component: "BackendValidation",
             data: new Dictionary<string, object?>
             {
                 ["capabilityId"] = capabilityId,
@@ -182,7 +182,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             $"Provider={result.ProviderName ?? "n/a"}, RuntimeAdapter={result.AdapterName ?? "unknown"}, CandidateAdapter={result.CandidateAdapterName ?? "n/a"}{attribution}",
             severity: result.Passed ? LogSeverity.Info : LogSeverity.Warning,
             category: LogCategory.Engine,
-            source: "BackendValidation",
+            component: "BackendValidation",
             eventKind: result.Passed ? "pass" : "fail",
             data: new Dictionary<string, object?>
             {
@@ -366,7 +366,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                     NonSpeechOutputDetected = processResult.NonSpeechOutputDetected,
                     TranscriptSha256 = processResult.TranscriptSha256,
                     RuntimeAdapterConfirmationState = adapterDiagnostic is null
-                        ? RuntimeAdapterConfirmationState.Unconfirmed
+                        ? RuntimeAdapterConfirmationState.Unknown
                         : ToConfirmationState(adapterDiagnostic.BindingOutcome)
                 };
                 await PersistAsync(failed, ct).ConfigureAwait(false);
@@ -967,7 +967,6 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             BackendValidationFailureCategory.InferenceSmokeTestFailed when string.Equals(capabilityId, "directml-onnx", StringComparison.OrdinalIgnoreCase) =>
                 BackendValidationStage.SmokeInference,
             BackendValidationFailureCategory.InferenceSmokeTestFailed => BackendValidationStage.ModelLoadProbe,
-            BackendValidationFailureCategory.AdapterUnsupported => BackendValidationStage.AvailabilityCheck,
             _ => BackendValidationStage.Unknown
         };
     }
@@ -1004,7 +1003,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
         {
             CandidateAdapterName = result.CandidateAdapterName ?? result.AdapterName,
             AdapterName = null,
-            RuntimeAdapterConfirmationState = RuntimeAdapterConfirmationState.Unconfirmed
+            RuntimeAdapterConfirmationState = RuntimeAdapterConfirmationState.Unknown
         };
     }
 
@@ -1026,7 +1025,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             DurationMs = sw.ElapsedMilliseconds,
             CandidateAdapterName = adapterName,
             AdapterName = null,
-            RuntimeAdapterConfirmationState = RuntimeAdapterConfirmationState.Unconfirmed,
+            RuntimeAdapterConfirmationState = RuntimeAdapterConfirmationState.Unknown,
             ProviderName = providerName,
             RequestedBackendId = requestedBackendId ?? ToBackendId(capabilityId),
             ActualBackendId = actualBackendId,
@@ -1055,7 +1054,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             DurationMs = sw.ElapsedMilliseconds,
             CandidateAdapterName = adapterName,
             AdapterName = null,
-            RuntimeAdapterConfirmationState = RuntimeAdapterConfirmationState.Unconfirmed,
+            RuntimeAdapterConfirmationState = RuntimeAdapterConfirmationState.Unknown,
             ProviderName = providerName,
             RequestedBackendId = requestedBackendId ?? ToBackendId(capabilityId),
             ActualBackendId = actualBackendId,
@@ -1080,7 +1079,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                 RuntimeAdapterConfirmationState.PartiallyConfirmed,
             WhisperRuntimeAdapterBindingOutcome.Mismatch =>
                 RuntimeAdapterConfirmationState.Mismatch,
-            _ => RuntimeAdapterConfirmationState.Unconfirmed
+            _ => RuntimeAdapterConfirmationState.Unknown
         };
 
     private static string? ToBackendId(string capabilityId) =>

@@ -48,7 +48,9 @@ namespace Lorsabex.Core.Acceleration
         Confirmed,
         Unsupported,
         Failed,
-        Mismatch
+        Mismatch,
+        PartiallyConfirmed,
+        Inferred
     }
 
     public enum WhisperRuntimeAdapterBindingOutcome

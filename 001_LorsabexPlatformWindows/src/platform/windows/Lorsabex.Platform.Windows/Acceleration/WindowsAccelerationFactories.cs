@@ -60,7 +60,7 @@ public sealed class WindowsTranscriptionProviderFactory : ITranscriptionProvider
         return model.EngineId switch
         {
             "whisper-cpp" => new WhisperCppEngine(
-                useGpu: requestedProviderId != "cpu",
+                preferGpu: requestedProviderId != "cpu",
                 requestedBackendId: requestedProviderId),
             "sherpa-onnx" => new SherpaOnnxEngine(new AsrEngineRuntimeOptions
             {

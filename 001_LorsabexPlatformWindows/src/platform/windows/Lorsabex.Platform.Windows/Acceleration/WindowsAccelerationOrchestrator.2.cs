@@ -28,8 +28,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 capabilityId,
                 ToRequestedBackendId(capabilityId),
                 "cpu",
-                usedFallback: false,
-                validationResult: null,
+                activated: false,
+                validation: null,
                 reasons: reasons);
         }
 
@@ -65,7 +65,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             capabilityId,
             ToRequestedBackendId(capabilityId),
             snapshot,
-            validationResults: null);
+            verifiedProviderContext: null);
 
         if (policyDecision.BlocksAcceleration)
         {
@@ -75,8 +75,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 capabilityId,
                 ToRequestedBackendId(capabilityId),
                 "cpu",
-                usedFallback: false,
-                validationResult: null,
+                activated: false,
+                validation: null,
                 reasons: reasons,
                 policyDecision: policyDecision);
         }
@@ -87,8 +87,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 capabilityId,
                 ToRequestedBackendId(capabilityId),
                 "cpu",
-                usedFallback: false,
-                validationResult: null,
+                activated: false,
+                validation: null,
                 reasons: reasons);
         }
 
@@ -102,8 +102,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 capabilityId,
                 ToRequestedBackendId(capabilityId),
                 "cpu",
-                usedFallback: false,
-                validationResult: null,
+                activated: false,
+                validation: null,
                 reasons: reasons);
         }
 
@@ -114,8 +114,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 capabilityId,
                 ToRequestedBackendId(capabilityId),
                 "cpu",
-                usedFallback: false,
-                validationResult: null,
+                activated: false,
+                validation: null,
                 reasons: reasons);
         }
 
