@@ -166,7 +166,7 @@ public sealed class AnimatedSidebarIcon : Viewbox
             var geometry = Geometry.Parse(definition.PathData);
             geometry.Freeze();
 
-            var path = new Path
+            var path = new System.Windows.Shapes.Path
             {
                 Data = geometry,
                 Fill = Brushes.Transparent,
@@ -524,7 +524,7 @@ public sealed class AnimatedSidebarIcon : Viewbox
     private sealed class IconPart
     {
         public required PartRole Role { get; init; }
-        public required Path Path { get; init; }
+        public required System.Windows.Shapes.Path Path { get; init; }
         public required ScaleTransform Scale { get; init; }
         public required RotateTransform Rotation { get; init; }
         public required TranslateTransform Translation { get; init; }

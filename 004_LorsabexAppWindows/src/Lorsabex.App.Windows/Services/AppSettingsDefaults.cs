@@ -9,11 +9,11 @@ public static class AppSettingsDefaults
 
     public static List<string> CreateDefaultFavoriteTranscriptionLanguageCodes()
     {
-        var codes = new List<string> { TranscriptionLanguagePreference.Auto };
+        var codes = new List<string> { TranscriptionLanguagePreference.AutoCode };
         var localeCode = TranscriptionLanguagePreference.Normalize(
             CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
 
-        if (localeCode != TranscriptionLanguagePreference.Auto &&
+        if (localeCode != TranscriptionLanguagePreference.AutoCode &&
             WhisperLanguageCatalog.IsKnownLanguage(localeCode, "whisper") &&
             !codes.Contains(localeCode, StringComparer.OrdinalIgnoreCase))
         {
@@ -31,7 +31,7 @@ public static class AppSettingsDefaults
 
         return languageCodes
             .Select(TranscriptionLanguagePreference.Normalize)
-            .Where(code => code == TranscriptionLanguagePreference.Auto || WhisperLanguageCatalog.IsKnownLanguage(code, "whisper"))
+            .Where(code => code == TranscriptionLanguagePreference.AutoCode || WhisperLanguageCatalog.IsKnownLanguage(code, "whisper"))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Take(MaxFavoriteTranscriptionLanguages)
             .ToList();

@@ -2,7 +2,6 @@ using NAudio.CoreAudioApi;
 using Lorsabex.Platform.Windows;
 
 namespace Lorsabex.App.Windows.Services;
-using CoreMic = Lorsabex.Core.Asr.Microphone;
 
 internal interface IMicrophoneTestService
 {
