@@ -145,7 +145,7 @@ public partial class EarlyAccessBadge : System.Windows.Controls.UserControl, Sys
         else ApplyActiveVisuals();
 
         ShaderView.Visibility = activeShader ? Visibility.Visible : Visibility.Collapsed;
-        ShaderView.PlaybackState = animate ? PaperShaderPlaybackState.Playing : PaperShaderPlaybackState.Stopped;
+        ShaderView.PlaybackState = animate ? PaperShaderPlaybackState.Running : PaperShaderPlaybackState.Stopped;
         ContentShade.Visibility = activeShader ? Visibility.Visible : Visibility.Collapsed;
     }
 
