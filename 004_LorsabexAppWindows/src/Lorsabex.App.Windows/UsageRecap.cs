@@ -1,4 +1,4 @@
-using Lorsabex.Core.Analytics;
+using Lorsabex.App.Windows.Services;
 
 namespace Lorsabex.App.Windows;
 

@@ -128,7 +128,7 @@ SELECT EventId, LocalDate, EventType, CreditDelta, PolicyVersion,
                 transaction,
                 removed,
                 current: false,
-                type: removed.Type == WorkdayStreakEventType.ConsumedCredit ? "Refunded" : "Reversed",
+                type: removed.Type == WorkdayStreakEventType.Consumed ? "Refunded" : "Reversed",
                 -removed.Delta,
                 nowUtc,
                 cancellationToken).ConfigureAwait(false);
@@ -273,11 +273,11 @@ VALUES ($id, $event, $date, $type, $delta, $version, $now);
         }
         var previous = WorkdayStreakEngine.Calculate(before, nowUtc, state.Policy, state.BaselineSeed);
         var baseline = new WorkdayStreakSeed(
-            previous.Status == WorkdayStreakStatus.Broken ? 0 : previous.CurrentActiveDays,
+            previous.Status == WorkdayStreakStatus.Ended ? 0 : previous.CurrentActiveDays,
             previous.LongestActiveDays,
             previous.FreezeCredits,
             previous.ActiveDaysTowardNextFreeze,
-            state.BaselineSeed.StarterGranted || previous.Events.Any(item => item.Type == WorkdayStreakEventType.StarterCredit));
+            state.BaselineSeed.StarterGranted || previous.Events.Any(item => item.Type == WorkdayStreakEventType.StarterGranted));
 
         await using (var delete = connection.CreateCommand())
         {
@@ -303,7 +303,7 @@ UPDATE WorkdayStreakState SET BaselineDate=$baseline,
             delete.Parameters.AddWithValue("$starter", baseline.StarterGranted ? 1 : 0);
             delete.Parameters.AddWithValue("$status", baseline.CurrentActiveDays > 0
                 ? WorkdayStreakStatus.Active.ToString()
-                : WorkdayStreakStatus.NoBaseline.ToString());
+                : WorkdayStreakStatus.NotStarted.ToString());
             delete.Parameters.AddWithValue("$now", Format(nowUtc));
             await delete.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
@@ -336,7 +336,7 @@ UPDATE WorkdayStreakState SET BaselineDate=$baseline,
         double? TimeSavedSeconds,
         int? WordCount);
 
-    private sealed record CoveredSums(
+    private sealed partial record CoveredSums(
         double ImportedWords,
         double NativeWords,
         double ImportedDuration,

@@ -93,7 +93,7 @@ public sealed partial class UsageSessionRepository : IUsageSessionRepository, ID
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
             if (inserted == 0 && await GetByIdCoreAsync(connection, session.SessionId, cancellationToken).ConfigureAwait(false) != session)
             {
-                throw new UsageStoreException(UsageStoreFailureKind.InvalidSession,
+                throw new UsageStoreException(UsageStoreFailureKind.InvalidRecord,
                     "A different usage session already exists for the supplied session ID.");
             }
         }
@@ -104,7 +104,7 @@ public sealed partial class UsageSessionRepository : IUsageSessionRepository, ID
 
     public async Task<UsageSessionRecord?> GetByIdAsync(string sessionId, CancellationToken cancellationToken = default)
     {
-        if (string.IsNullOrWhiteSpace(sessionId)) throw new UsageStoreException(UsageStoreFailureKind.InvalidSession, "Session ID is required.");
+        if (string.IsNullOrWhiteSpace(sessionId)) throw new UsageStoreException(UsageStoreFailureKind.InvalidRecord, "Session ID is required.");
         await InitializeAsync(cancellationToken).ConfigureAwait(false);
         try { await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false); return await GetByIdCoreAsync(connection, sessionId, cancellationToken).ConfigureAwait(false); }
         catch (OperationCanceledException) { throw; }

@@ -5,14 +5,14 @@ namespace Lorsabex.App.Windows.Services;
 
 public sealed partial class UsageSessionRepository : IUsageSessionRepository, IDisposable
 {
-    public async Task<WorkdayStreakResult> AdvanceWorkdayStreakAsync(
+    public async Task<WorkdayStreakResult> AdvanceWorkdayStreakFromUsageAsync(
         DateOnly today,
         DateTimeOffset nowUtc,
-        IReadOnlySet<DayOfWeek> eligibleWeekdays,
         string effectiveTimeZoneId,
-        WorkdayStreakSeed? migrationSeed,
+        IReadOnlySet<DayOfWeek> eligibleWeekdays,
         bool collectionAvailable,
-        CancellationToken cancellationToken)
+        WorkdayStreakSeed? migrationSeed = null,
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(eligibleWeekdays);
         if (eligibleWeekdays.Count == 0
@@ -106,7 +106,7 @@ public sealed partial class UsageSessionRepository : IUsageSessionRepository, ID
                     cancellationToken)
                 .ConfigureAwait(false);
             DailyStreakSummary legacy = DailyStreakProjection.Calculate(
-                sessions.Where(session => session.StartedAtUtc <= nowUtc),
+                sessions.Where(session => session.CompletedAtUtc <= nowUtc),
                 today);
             WorkdayStreakSeed? seed = needsMigration && migrationSeed is null
                 ? WorkdayStreakMigration.CreateSeed(legacy, today, eligibleWeekdays)

@@ -86,7 +86,7 @@ public sealed class PersonalUsageQueryService : IPersonalUsageQueryService
             zone.Id,
             sundayFamily,
             collectionAvailable,
-            seed: null,
+            migrationSeed: null,
             cancellationToken);
     }
 
@@ -106,13 +106,13 @@ public sealed class PersonalUsageQueryService : IPersonalUsageQueryService
             .ToArray();
         var completeness = new PersonalUsageCompleteness(
             sessions.Length,
-            sessions.Count(row => row.Precision == UsageRecordPrecision.Exact),
+            sessions.Count(row => row.Precision == UsageRecordPrecision.LegacyReconstructed),
             sessions.Count(row => row.ActiveSpeechDurationSeconds is null
                 && row.CapturedAudioDurationSeconds is null),
             sessions.Count(row => row.WordCount is null),
             sessions.Count(row => row.TimeSavedSeconds is null),
             distributions.Count(result =>
-                result.Availability == UsageDistributionAvailability.Complete),
+                result.Availability == UsageDistributionAvailability.Estimated),
             distributions.Count(result =>
                 result.Availability == UsageDistributionAvailability.Unavailable));
         return new PersonalUsageSnapshot(
@@ -124,7 +124,7 @@ public sealed class PersonalUsageQueryService : IPersonalUsageQueryService
     }
 
     internal static bool IsCurrentUsageEligible(UsageSessionRecord row)
-        => row.LifecycleState == UsageLifecycleState.Sealed
+        => row.LifecycleState == UsageLifecycleState.Terminal
            && row.Outcome is UsageSessionOutcome.Completed
-               or UsageSessionOutcome.CompletedWithDeliveryWarning;
+               or UsageSessionOutcome.Empty;
 }

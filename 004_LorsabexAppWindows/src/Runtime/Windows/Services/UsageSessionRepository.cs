@@ -64,7 +64,7 @@ public sealed partial class UsageSessionRepository : IUsageSessionRepository, ID
                 lastObserved = DateOnly.ParseExact(reader.GetString(1), "yyyy-MM-dd", CultureInfo.InvariantCulture);
                 wasAvailable = reader.GetInt32(2) != 0;
                 if (reader.GetInt32(3) != 1)
-                    throw new UsageStoreException(UsageStoreFailureKind.Migration, "The streak freeze rule version is newer than this app supports.");
+                    throw new UsageStoreException(UsageStoreFailureKind.UnsupportedSchema, "The streak freeze rule version is newer than this app supports.");
             }
             else
             {
@@ -456,7 +456,7 @@ public sealed partial class UsageSessionRepository : IUsageSessionRepository, ID
             CultureInfo.InvariantCulture)!;
         if (!string.Equals(result, "ok", StringComparison.OrdinalIgnoreCase))
             throw new UsageStoreException(
-                UsageStoreFailureKind.Integrity,
+                UsageStoreFailureKind.CorruptDatabase,
                 "The personal usage database failed its integrity check.");
     }
 

@@ -35,7 +35,7 @@ namespace Lorsabex.App.Windows.Services
                 start.SessionId,
                 start.StartedAtUtc,
                 start.TimeZoneIdAtStart,
-                UsageLifecycleState.Active,
+                UsageLifecycleState.Open,
                 null,
                 DateTimeOffset.UtcNow,
                 null,
@@ -58,7 +58,7 @@ namespace Lorsabex.App.Windows.Services
                 start.BackendId,
                 start.EffectiveLanguageCode,
                 start.AppVersion,
-                UsageRecordPrecision.ExactMeasurement);
+                UsageRecordPrecision.Exact);
             if (_sessions.TryAdd(start.SessionId, record))
             {
                 Enqueue(() => _repository.InsertAsync(record));
@@ -143,7 +143,7 @@ namespace Lorsabex.App.Windows.Services
                             $"[UsageSessionRecorder] Recovered {recovered} "
                                 + "interrupted usage session(s).",
                             LogSeverity.Info,
-                            LogCategory.General,
+                            LogCategory.System,
                             "UsageSessionRecorder");
                     }
                     completion.TrySetResult();
@@ -183,7 +183,7 @@ namespace Lorsabex.App.Windows.Services
                             + $"completed: imported={result.ImportedCount}; "
                             + $"skipped={result.SkippedCount}.",
                         LogSeverity.Info,
-                        LogCategory.General,
+                        LogCategory.System,
                         "UsageSessionRecorder");
                     completion.TrySetResult();
                 }
@@ -299,7 +299,7 @@ namespace Lorsabex.App.Windows.Services
                     "[UsageSessionRecorder] Usage operation was skipped because "
                         + "the recorder is stopping.",
                     LogSeverity.Warning,
-                    LogCategory.General,
+                    LogCategory.System,
                     "UsageSessionRecorder");
             }
         }
@@ -326,7 +326,7 @@ namespace Lorsabex.App.Windows.Services
                     + $"content-free usage record ({exception.GetType().Name}). "
                     + "Dictation was not affected.",
                 LogSeverity.Error,
-                LogCategory.General,
+                LogCategory.System,
                 "UsageSessionRecorder",
                 "failure");
         }
