@@ -6,7 +6,7 @@ namespace Lorsabex.Platform.Windows.Acceleration;
 
 public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrchestrator
 {
-    public async Task<AccelerationStartupResult> DetectStartupBackendAsync(
+    public async Task<AccelerationStartupResult> InitializeAsync(
         AccelerationStartupMode mode,
         CancellationToken ct = default)
     {
@@ -17,18 +17,18 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
         DebugLog.LogDiagnostic(
             "acceleration_inventory_started",
             $"[AccelerationOrchestrator] Starting {mode} acceleration inventory.",
-            LogSeverity.Information,
-            LogCategory.Startup,
-            source: "AccelerationOrchestrator");
+            LogSeverity.Info,
+            LogCategory.System,
+            component: "AccelerationOrchestrator");
 
         var inventory = BuildInventorySnapshot();
         DebugLog.LogDiagnostic(
             "acceleration_inventory_completed",
             $"[AccelerationOrchestrator] Inventory complete: DirectML={HasDirectMlRuntime(inventory.Runtime)}, " +
             $"ORT_DML={inventory.Runtime.OnnxRuntimeDirectMlPackagePresent}, Vulkan={inventory.Runtime.SystemVulkanPresent}, CUDA={inventory.Runtime.NvCudaPresent}.",
-            LogSeverity.Information,
-            LogCategory.Startup,
-            source: "AccelerationOrchestrator");
+            LogSeverity.Info,
+            LogCategory.System,
+            component: "AccelerationOrchestrator");
         var policyDecisions = BuildPolicyDecisions(inventory);
 
         if (mode != AccelerationStartupMode.DiagnosticsOnly)
@@ -77,7 +77,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
 
             var decision = BuildCpuDecision(
                 reason: "Diagnostics-only mode does not activate acceleration.",
-                localModelRequirement: "sherpa-onnx");
+                engineId: "sherpa-onnx");
 
             var result = new AccelerationStartupResult
             {
