@@ -218,6 +218,32 @@ public class CoreDictationTests
     }
 
     [Fact]
+    public void SelectionAsksBeforeDownloadingTheBestFitAndKeepsAnInstalledFallback()
+    {
+        const long GiB = 1L << 30;
+        var models = new[]
+        {
+            Model("tiny", "fast") with { LanguageBehavior = ModelLanguageBehavior.AutoDetectOrExplicit },
+            Model("small", "accurate") with { LanguageBehavior = ModelLanguageBehavior.AutoDetectOrExplicit },
+            Model("english", "studio") with { LanguageBehavior = ModelLanguageBehavior.FixedLanguage, FixedLanguageCode = "en" }
+        };
+        ModelSelectionDecision Select(ModelDownloadPolicy policy, Func<ModelMetadata, bool> installed) => new ModelSelectionService().Select(new ModelSelectionRequest
+        {
+            Models = models, PreferredLanguageCode = "de", IsModelInstalled = installed,
+            Hardware = new HardwareInfo { HasCuda = true, GpuVramBytes = 8 * GiB, TotalRamBytes = 32 * GiB, CpuCores = 12 },
+            Settings = new AutoModelSelectionSettings { Priority = AutoModelPriority.BestQuality, DownloadPolicy = policy }
+        });
+
+        var ask = Select(ModelDownloadPolicy.AskBeforeDownloading, m => m.Id == "tiny");
+        var never = Select(ModelDownloadPolicy.NeverAutoDownload, _ => false);
+
+        Assert.Equal(("small", "tiny", ModelSelectionAction.AskToDownloadModel), (ask.RecommendedModel?.Id, ask.SelectedModel?.Id, ask.RequiredAction));
+        Assert.DoesNotContain(ask.RankedCandidates, c => c.ModelId == "english");
+        Assert.Equal(ModelSelectionAction.ManualSelectionRequired, never.RequiredAction);
+        Assert.Null(never.SelectedModel);
+    }
+
+    [Fact]
     public void PathDecisionPrefersCudaAndStaysOnCpuOnBatterySaver()
     {
         var decider = new WindowsTranscriptionPathDecider();
