@@ -241,7 +241,7 @@ public class WhisperCppEngine : IAsrEngine, IBackendAwareAsrEngine
                             LogCategory.System,
                             component: "WhisperCppEngine",
                             result: repetitionRecoveryApplied ? "recovered" : "primary_retained",
-                            extra: new Dictionary<string, object?>
+                            properties: new Dictionary<string, object?>
                             {
                                 ["decodeAttemptCount"] = decodeAttemptCount,
                                 ["primaryRepeatedWordCount"] = primaryAssessment.RepeatedWordCount,

@@ -1,0 +1,104 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Lorsabex.Core.Acceleration;
+using Lorsabex.Platform.Windows.Acceleration;
+
+namespace Lorsabex.Tests;
+
+public sealed class PlatformAccelerationTests : IDisposable
+{
+    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+    private readonly string _root = Directory.CreateTempSubdirectory("lorsabex-accel-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    [Fact]
+    public async Task ValidationHost_WithMissingModel_WritesFailedResult()
+    {
+        var requestPath = Path.Combine(_root, "request.json");
+        var resultPath = Path.Combine(_root, "response.json");
+        await File.WriteAllTextAsync(requestPath, JsonSerializer.Serialize(new WhisperBackendValidationProcessRequest
+        {
+            ModelPath = Path.Combine(_root, "absent.bin"),
+            RequestedBackendId = "vulkan"
+        }, Web));
+
+        var exitCode = await WhisperBackendValidationHost.RunAsync(
+            [WhisperBackendValidationProcessRunner.HostArgument, requestPath, resultPath]);
+
+        var result = JsonSerializer.Deserialize<WhisperBackendValidationProcessResult>(await File.ReadAllTextAsync(resultPath), Web)!;
+        Assert.Equal(1, exitCode);
+        Assert.False(result.Passed);
+        Assert.Equal(1, result.ExitCode);
+        Assert.False(string.IsNullOrWhiteSpace(result.ErrorMessage));
+    }
+
+    [Fact]
+    public void ValidationHost_StabilityFixture_RejectsDifferingTranscripts()
+    {
+        Assert.True(WhisperBackendValidationHost.AssessStabilityFixture(["", " "]).Passed);
+        Assert.False(WhisperBackendValidationHost.AssessStabilityFixture(["hello", "Hello world"]).Passed);
+    }
+
+    [Fact]
+    public async Task InstallService_AcceptsLocalFileWithMatchingSizeAndSha256()
+    {
+        var payload = "runtime bytes"u8.ToArray();
+        var component = Component(payload.Length, Sha(payload));
+        var service = new WindowsAccelerationComponentInstallService(new HttpClient(), _root, Path.Combine(_root, "bundle"));
+        Directory.CreateDirectory(Path.Combine(_root, "dml"));
+        await File.WriteAllBytesAsync(Path.Combine(_root, "dml", "DirectML.dll"), payload);
+
+        var result = await service.RepairAsync(component);
+
+        Assert.True(result.Installed);
+        Assert.True(service.IsInstalled(component));
+    }
+
+    [Fact]
+    public void InstallService_RejectsLocalFileWithWrongSha256()
+    {
+        var payload = "runtime bytes"u8.ToArray();
+        var component = Component(payload.Length, Sha("other bytes!!"u8.ToArray()));
+        Directory.CreateDirectory(Path.Combine(_root, "dml"));
+        File.WriteAllBytes(Path.Combine(_root, "dml", "DirectML.dll"), payload);
+
+        Assert.False(new WindowsAccelerationComponentInstallService(new HttpClient(), _root).IsInstalled(component));
+    }
+
+    [Fact]
+    public async Task InstallService_RejectsDownloadOfWrongSize()
+    {
+        var payload = "runtime bytes"u8.ToArray();
+        var component = Component(payload.Length + 1, Sha(payload));
+        var http = new HttpClient(new FixedResponseHandler(payload));
+        var service = new WindowsAccelerationComponentInstallService(http, _root, Path.Combine(_root, "bundle"));
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => service.InstallAsync(component));
+        Assert.False(File.Exists(Path.Combine(_root, "dml", "DirectML.dll")));
+    }
+
+    private static string Sha(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
+
+    private static AccelerationComponentCatalogEntry Component(long size, string sha256) => new()
+    {
+        ComponentId = "directml-redist",
+        CapabilityId = CapabilityIds.DirectMlOnnx,
+        DisplayName = "DirectML",
+        Vendor = "Microsoft",
+        Version = "1.0.0",
+        DownloadUri = new Uri("https://updates.lorsabex.example/components/DirectML.dll"),
+        Sha256 = sha256,
+        SizeBytes = size,
+        IsArchive = false,
+        DestinationSubdirectory = "dml",
+        Files = [new AccelerationComponentFile { SourcePath = "DirectML.dll", RelativeInstallPath = "DirectML.dll", Sha256 = sha256, SizeBytes = size }]
+    };
+
+    private sealed class FixedResponseHandler(byte[] body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+            => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) });
+    }
+}
