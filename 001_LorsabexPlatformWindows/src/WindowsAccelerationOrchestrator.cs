@@ -233,163 +233,6 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 targetedProviderId));
     }
 
-    public async Task<AccelerationRepairResult> RepairAsync(
-        string capabilityId,
-        IProgress<double>? progress = null,
-        CancellationToken ct = default)
-    {
-        var startedAt = DateTimeOffset.UtcNow;
-        var normalizedCapabilityId = NormalizeCapabilityId(capabilityId);
-
-        try
-        {
-            return normalizedCapabilityId switch
-            {
-                "directml-onnx"
-                    => await RepairDirectMlAsync(
-                            normalizedCapabilityId,
-                            startedAt,
-                            progress,
-                            ct)
-                        .ConfigureAwait(false),
-                "whispercpp-cuda" or "whispercpp-vulkan"
-                    => await RepairExecutableBackendAsync(
-                            normalizedCapabilityId,
-                            normalizedCapabilityId switch
-                            {
-                                "whispercpp-cuda" => AccelerationComponentIds.WhisperCpuExecutable,
-                                "whispercpp-vulkan" => AccelerationComponentIds.WhisperCpuExecutable,
-                                _ => throw new InvalidOperationException("Unsupported executable backend capability.")
-                            },
-                            startedAt,
-                            progress,
-                            ct)
-                        .ConfigureAwait(false),
-                "whispercpp-cpu"
-                    => await RepairExecutableBackendAsync(
-                            "whispercpp-cpu",
-                            AccelerationComponentIds.WhisperCpuExecutable,
-                            startedAt,
-                            progress,
-                            ct)
-                        .ConfigureAwait(false),
-                "orpheus-gpu"
-                    => await RepairOrpheusGpuAsync(
-                            normalizedCapabilityId,
-                            startedAt,
-                            progress,
-                            ct)
-                        .ConfigureAwait(false),
-                _ => throw new AccelerationComponentRepairOutcomeException(
-                    AccelerationRepairOutcome.UnsupportedCapability,
-                    $"Unsupported acceleration capability '{capabilityId}'.")
-            };
-        }
-        catch (Exception ex)
-        {
-            var validation = new BackendValidationResult
-            {
-                BackendId = normalizedCapabilityId is "orpheus-gpu"
-                    ? OrpheusGpuFeatureAvailability.VulkanRuntimeBackendId
-                    : normalizedCapabilityId is "whispercpp-cuda" or "whispercpp-vulkan"
-                        ? "whispercpp-cpu"
-                        : normalizedCapabilityId,
-                Passed = false,
-                FailureCategory = NormalizeFailureCategory(
-                    capabilityId: normalizedCapabilityId,
-                    successful: false),
-                ErrorMessage = ex.Message,
-                ExceptionDetails = ex.ToString()
-            };
-
-            await RecordValidationFailureAsync(validation, repairAttempt: true, ct).ConfigureAwait(false);
-            var status = await BuildInstallStateStore()
-                .GetStatusAsync(ct)
-                .ConfigureAwait(false);
-            var result = new AccelerationRepairResult(
-                normalizedCapabilityId,
-                normalizedCapabilityId,
-                false,
-                validation,
-                ex.Message,
-                startedAt,
-                DateTimeOffset.UtcNow,
-                InstalledState: status,
-                Outcome: ex is AccelerationComponentRepairOutcomeException outcome
-                    ? outcome.Outcome
-                    : AccelerationRepairOutcome.VerificationFailed,
-                DiagnosticFailureReason: ex.ToString());
-            LogRepairResult(result);
-            return result;
-        }
-    }
-
-    public async Task<AccelerationDiagnosticsSnapshot> BuildDiagnosticsSnapshotAsync(CancellationToken ct = default)
-    {
-        try
-        {
-            var snapshot = BuildInventorySnapshot();
-            var startup = await DetectAndActivateAsync(AccelerationStartupMode.Background, ct)
-                .ConfigureAwait(false);
-            var validationResults = startup.ValidationResults.ToList();
-            var failures = await _failureStore.ListRecentAsync(15, ct).ConfigureAwait(false);
-            RegisterProductionInventory(snapshot);
-            await ApplyProvenanceFilteringAsync(
-                snapshot, validationResults, ct).ConfigureAwait(false);
-
-            var result = new AccelerationDiagnosticsSnapshot(
-                snapshot.Hardware,
-                snapshot.Runtime,
-                snapshot.Capabilities,
-                validationResults,
-                failures,
-                startup.RequestedBackendId,
-                startup.ActiveBackendId,
-                startup.UsedFallback,
-                startup.FailureReasons.FirstOrDefault(),
-                startup.SelectedBackendDecision?.Reasons ?? Array.Empty<string>(),
-                startup.ProviderScopes,
-                ModelSourceContext);
-            LogDiagnosticsSnapshot(result);
-            return result;
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch
-        {
-            var snapshot = BuildInventorySnapshot();
-            var validationResults = new List<BackendValidationResult>();
-            RegisterProductionInventory(snapshot);
-            await ApplyProvenanceFilteringAsync(
-                snapshot, validationResults, ct).ConfigureAwait(false);
-            var failures = await _failureStore.ListRecentAsync(15, ct).ConfigureAwait(false);
-
-            var fallback = new AccelerationDiagnosticsSnapshot(
-                snapshot.Hardware,
-                snapshot.Runtime,
-                snapshot.Capabilities,
-                validationResults,
-                failures,
-                ActiveProviderBookkeeping.RequestedAutomatic,
-                ActiveProviderBookkeeping.Cpu,
-                false,
-                "Diagnostics snapshot fell back to deterministic previews.",
-                Array.Empty<string>(),
-                snapshot.GetProviderScopeEvidence(ActiveProviderBookkeeping.RequestedAutomatic)
-                    is { } requestedScopes
-                    ? new Dictionary<ActiveProviderScope, ProviderScopeEvidence>
-                    {
-                        [ActiveProviderScope.Stt] = requestedScopes
-                    }
-                    : null,
-                ModelSourceContext);
-            LogDiagnosticsSnapshot(fallback);
-            return fallback;
-        }
-    }
-
     public Task ResetFailuresAsync(string capabilityId, CancellationToken ct = default)
     {
         return _failureStore.ClearAsync(capabilityId, ct);
@@ -406,7 +249,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             result.UsedFallback ? "fallback" : "selected",
             null,
             null,
-            metrics: new Dictionary<string, object?>
+            properties: new Dictionary<string, object?>
             {
                 ["mode"] = result.Mode.ToString(),
                 ["preference"] = result.Preference.ToString(),
@@ -439,7 +282,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             result.Activated ? "activated" : "fallback",
             null,
             null,
-            metrics: new Dictionary<string, object?>
+            properties: new Dictionary<string, object?>
             {
                 ["requestedCapabilityId"] = result.RequestedCapabilityId,
                 ["requestedBackendId"] = result.RequestedBackendId,
@@ -468,7 +311,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             result.Succeeded ? "passed" : "failed",
             null,
             null,
-            metrics: new Dictionary<string, object?>
+            properties: new Dictionary<string, object?>
             {
                 ["capabilityId"] = result.CapabilityId,
                 ["componentId"] = result.ComponentId,
@@ -491,7 +334,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             LogSeverity.Info,
             LogCategory.Engine,
             "AccelerationOrchestrator",
-            metrics: new Dictionary<string, object?>
+            properties: new Dictionary<string, object?>
             {
                 ["requestedBackendId"] = snapshot.RequestedBackendId,
                 ["activeBackendId"] = snapshot.ActiveBackendId,
@@ -539,7 +382,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             capabilityId: "directml-onnx",
             backendId: "directml",
             snapshot: snapshot,
-            probeResult: null);
+            verifiedProviderContext: null);
         if (policyDecision.BlocksAcceleration)
         {
             skipReasons.Add(policyDecision.Reason
@@ -548,7 +391,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
         }
 
         BackendValidationResult? result;
-        if (mode == AccelerationStartupMode.Explicit)
+        if (mode == AccelerationStartupMode.FullValidation)
         {
             result = await _validationService
                 .ValidateAsync("directml-onnx", snapshot.Hardware, snapshot.Runtime, ct)

@@ -14,17 +14,13 @@ using System.Threading.Tasks;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using Microsoft.Win32;
-using Lorsabex.Core.Accessibility;
 using Lorsabex.Core.Acceleration;
-using Lorsabex.Core.Logging;
-using Lorsabex.Core.Speech;
-using Lorsabex.Platform.Windows.Speech;
 
 namespace Lorsabex.Platform.Windows.Acceleration;
 
 public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrchestrator
 {
-    public async Task<AccelerationDiagnosticsSnapshot> GetDiagnosticsAsync(CancellationToken ct)
+    public async Task<AccelerationDiagnosticsSnapshot> BuildDiagnosticsSnapshotAsync(CancellationToken ct = default)
     {
         InventorySnapshot snapshot = BuildInventorySnapshot();
         Dictionary<string, BackendValidationResult> validationResults = await LoadCachedValidationResultsAsync(snapshot, ct).ConfigureAwait(false);
@@ -32,7 +28,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
         List<string> reasons = new();
         List<string> evidence = new();
         SelectionResult selection = await SelectStartupBackendAsync(
-            AccelerationStartupMode.NoVoiceLoadedSendVoices,
+            AccelerationStartupMode.DiagnosticsOnly,
             snapshot,
             validationResults.GetValueOrDefault("directml-onnx"),
             reasons,
@@ -54,16 +50,15 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             RequestSource = GetRequestSource(),
             SelectionEvidence = BuildSelectionEvidence(selection.Decision.BackendId, validationResults),
             PerformanceEvidence = BuildPerformanceEvidence(selection.Decision.BackendId, whisperSpeedResult),
-        };
-        diagnostics.UsedFallback = selection.Decision.BackendId == "cpu" && selection.RequestedBackendId != "cpu";
-        diagnostics.InactiveReason = BuildInactiveReason(selection.Decision, selection.RequestedBackendId, whisperSpeedResult);
-        diagnostics.SelectionReasons = BuildSelectionReasons(selection.Decision, GetRequestSource(), BuildSelectionEvidence(selection.Decision.BackendId, validationResults));
-        diagnostics.CpuBaselineBenchmark = BuildCpuBaselineBenchmarkDiagnostics(snapshot, selection.Decision.BackendId, whisperSpeedResult);
-        diagnostics.WhisperSpeedProof = BuildWhisperSpeedProofDiagnostics(snapshot, whisperSpeedResult);
-        diagnostics.BatterySaverEnabled = snapshot.Hardware.BatterySaverEnabled;
-        diagnostics.OnAcPower = snapshot.Hardware.OnAcPower;
-        diagnostics.PowerThermal = BuildPowerThermalDiagnostics(snapshot.Hardware);
-        diagnostics.Cpu = new CpuDiagnosticsSummary
+        UsedFallback = selection.Decision.BackendId == "cpu" && selection.RequestedBackendId != "cpu",
+        InactiveReason = BuildInactiveReason(selection.Decision, selection.RequestedBackendId, whisperSpeedResult),
+        SelectionReasons = BuildSelectionReasons(selection.Decision, GetRequestSource(), BuildSelectionEvidence(selection.Decision.BackendId, validationResults)),
+        CpuBaselineBenchmark = BuildCpuBaselineBenchmarkDiagnostics(snapshot, selection.Decision.BackendId, whisperSpeedResult),
+        WhisperSpeedProof = BuildWhisperSpeedProofDiagnostics(snapshot, whisperSpeedResult),
+        BatterySaverEnabled = snapshot.Hardware.BatterySaverEnabled,
+        OnAcPower = snapshot.Hardware.OnAcPower,
+        PowerThermal = BuildPowerThermalDiagnostics(snapshot.Hardware),
+        Cpu = new CpuDiagnosticsSummary
         {
             Name = snapshot.Hardware.CpuName,
             LogicalCores = snapshot.Hardware.CpuLogicalCores,
@@ -84,31 +79,32 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             ProcessWorkingSetBytes = GetCurrentProcessWorkingSetBytes(),
             ProcessArchitecture = snapshot.Hardware.ProcessArchitecture,
             OsArchitecture = snapshot.Hardware.OsArchitecture,
-        };
-        diagnostics.FeatureFlags = _featureFlags;
-        diagnostics.Preference = _startupPreference;
-        diagnostics.NpuInventoryState = snapshot.Hardware.NpuInventoryState;
-        diagnostics.Gpus = snapshot.Hardware.GpuAdapters.Select(ToGpuDiagnostics).ToList();
-        diagnostics.Npus = snapshot.Hardware.NpuAdapters.Select(n => new NpuDiagnosticsSummary
+        },
+        FeatureFlags = _featureFlags,
+        Preference = _startupPreference,
+        NpuInventoryState = snapshot.Hardware.NpuInventoryState,
+        Gpus = snapshot.Hardware.GpuAdapters.Select(ToGpuDiagnostics).ToList(),
+        Npus = snapshot.Hardware.NpuAdapters.Select(n => new NpuDiagnosticsSummary
         {
             Name = n.Name,
             Vendor = n.Vendor,
             DeviceId = n.DeviceId,
             DriverVersion = n.DriverVersion,
-        }).ToList();
-        diagnostics.PolicyDecisions = BuildPolicyDecisions(snapshot)
+        }).ToList(),
+        PolicyDecisions = BuildPolicyDecisions(snapshot)
             .Select(d => new AccelerationPolicyDiagnosticsSummary
             {
-                Name = d.Name,
-                StartupMode = d.StartupMode,
-                Reason = d.Reason,
-                Source = d.Source,
-                SelectedBackendId = d.SelectedBackendId,
-                UsedNpuPath = d.UsedNpuPath,
-                UsedGpuPath = d.UsedGpuPath,
-            }).ToList();
-        diagnostics.PolicyProvenance = BuildPolicyProvenance();
-        diagnostics.RuntimeComponents = new RuntimeComponentDiagnostics
+                CapabilityId = d.CapabilityId,
+                BackendId = d.BackendId,
+                Matched = d.Decision.Matched,
+                RuleId = d.Decision.RuleId,
+                Action = d.Decision.Action,
+                Reason = d.Decision.Reason,
+                RolloutBucket = d.Decision.RolloutBucket,
+                RolloutPercentage = d.Decision.RolloutPercentage,
+            }).ToList(),
+        PolicyProvenance = BuildPolicyProvenance(),
+        RuntimeComponents = new RuntimeComponentDiagnostics
         {
             SystemDirectMlPresent = snapshot.Runtime.SystemDirectMlPresent,
             AppPrivateDirectMlPresent = snapshot.Runtime.AppPrivateDirectMlPresent,
@@ -155,26 +151,12 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             QnnRuntimePath = snapshot.Runtime.QnnRuntimePath,
             QnnProviderVersion = snapshot.Runtime.QnnProviderVersion,
             QnnRuntimeVersion = snapshot.Runtime.QnnRuntimeVersion,
-        };
-        diagnostics.Capabilities = snapshot.Capabilities.Select(c => new CapabilityDiagnosticsSummary
-        {
-            BackendId = c.BackendId,
-            BackendFamily = c.BackendFamily,
-            BackendLabel = c.BackendLabel,
-            State = c.State,
-            AdapterName = c.AdapterName,
-            AdapterVendor = c.AdapterVendor,
-            ExecutionProvider = c.ExecutionProvider,
-            DevicePath = c.DevicePath,
-            DeviceHandle = c.DeviceHandle,
-            SelectionReason = c.SelectionReason,
-            RuntimeEvidence = c.RuntimeEvidence,
-            ManagedExecutionState = c.ManagedExecutionState is { } managed
-                ? WindowsManagedPerformanceProbeClassifier.NormalizeState(managed)
-                : null,
-        }).ToList();
-        diagnostics.BackendCandidates = BuildBackendCandidates(snapshot);
-        diagnostics.ValidationResults = validationResults.Values.Select(v => new ValidationDiagnosticsSummary
+        },
+        Capabilities = snapshot.Capabilities
+            .Select(c => BuildCapabilityDiagnostics(c, validationResults.GetValueOrDefault(c.CapabilityId), selection.Decision.BackendId, _activeModel!))
+            .ToList(),
+        BackendCandidates = BuildBackendCandidates(snapshot),
+        ValidationResults = validationResults.Values.Select(v => new ValidationDiagnosticsSummary
         {
             CapabilityId = v.CapabilityId,
             Passed = v.Passed,
@@ -202,18 +184,18 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             ErrorMessage = v.ErrorMessage,
             ValidationStage = v.ValidationStage,
             FailureCategory = v.FailureCategory,
-        }).ToList();
-        diagnostics.RecentFailures = failures.Select(f => new BackendFailureDiagnosticsSummary
+        }).ToList(),
+        RecentFailures = failures.Select(f => new BackendFailureDiagnosticsSummary
         {
-            OccurredAt = f.OccurredAt,
+            CapabilityId = f.CapabilityId,
             BackendId = f.BackendId,
-            FailureClass = f.FailureClass,
-            Summary = f.Summary,
-            ErrorClass = f.ErrorClass,
-            ReasonCode = f.ReasonCode,
-            CacheKey = f.CacheKey,
-        }).ToList();
+            FailedAt = f.FailedAt,
+            ErrorMessage = f.ErrorMessage,
+            CooldownUntilUtc = f.FailedAt + _failureCooldown,
+            CooldownActive = f.FailedAt + _failureCooldown > DateTimeOffset.UtcNow,
+        }).ToList(),
 
+        };
         LogDiagnosticsSnapshot(diagnostics);
         return diagnostics;
     }

@@ -110,7 +110,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
         }
     }
 
-    public async Task<AccelerationRepairResult> RepairCapabilityAsync(
+    public async Task<AccelerationRepairResult> RepairAsync(
         string capabilityId,
         IProgress<double>? progress,
         CancellationToken ct = default)

@@ -116,7 +116,7 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             LogSeverity.Info,
             LogCategory.Engine,
             component: "BackendValidation",
-            data: new Dictionary<string, object?>
+            properties: new Dictionary<string, object?>
             {
                 ["capabilityId"] = capabilityId,
                 ["gpuAdapter"] = hardware.PrimaryGpu?.Name
@@ -183,8 +183,8 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
             severity: result.Passed ? LogSeverity.Info : LogSeverity.Warning,
             category: LogCategory.Engine,
             component: "BackendValidation",
-            eventKind: result.Passed ? "pass" : "fail",
-            data: new Dictionary<string, object?>
+            result: result.Passed ? "pass" : "fail",
+            properties: new Dictionary<string, object?>
             {
                 ["capabilityId"] = capabilityId,
                 ["durationMs"] = result.DurationMs,
