@@ -102,7 +102,7 @@ public
             {
                 var percent = (int)Math.Max(0, Math.Min(100, Math.Round(p * 100, MidpointRounding.AwayFromZero)));
                 _viewModel.Status = $"Downloading model ({percent}%)";
-                if (_viewModel.ModelSelectionMode == ModelSelectionMode.Automatic)
+                if (_viewModel.ModelSelectionMode == ModelSelectionMode.Auto)
                 {
                     _viewModel.UpdateAutoSetup($"Preparing transcription files ({percent}%).", Math.Min(80, 10 + (percent * 0.6)));
                 }

@@ -245,7 +245,7 @@ namespace Lorsabex.App.Windows
 
         private async Task<AccelerationStartupResult> EnsureAccelerationBackgroundPrepData(AccelerationStartupResult result, CancellationToken ct, IAccelerationOrchestrator orchestrator)
         {
-            if (_viewModel?.ModelSelectionMode != ModelSelectionMode.Automatic ||
+            if (_viewModel?.ModelSelectionMode != ModelSelectionMode.Auto ||
                 !result.FeatureFlags.EnableComponentRepair ||
                 !result.FeatureFlags.EnableComponentDownloads)
             {
@@ -300,7 +300,7 @@ namespace Lorsabex.App.Windows
         private async Task<StartupFallbackInitialization?> TryInitializeInstalledFallbackModelAsync(
             ModelMetadata failedModel)
         {
-            if (_modelManager == null || _viewModel?.ModelSelectionMode != ModelSelectionMode.Automatic)
+            if (_modelManager == null || _viewModel?.ModelSelectionMode != ModelSelectionMode.Auto)
                 return null;
 
             IReadOnlyList<ModelMetadata> installedFallbackCandidates = AppStartupPolicy
@@ -336,7 +336,7 @@ namespace Lorsabex.App.Windows
                     {
                         _viewModel.SelectModel(
                             fallbackModel,
-                            ModelSelectionMode.Automatic,
+                            ModelSelectionMode.Auto,
                             AppText.Get(
                                 "ModelMessage.FallbackLoaded",
                                 failedModel.DisplayName,

@@ -103,7 +103,7 @@ public partial class App : System.Windows.Application
             await Dispatcher.InvokeAsync(() => _viewModel.HardwareInfo = hardwareService.Detect());
             await Dispatcher.InvokeAsync(() =>
             {
-                if (_viewModel.ModelSelectionMode == ModelSelectionMode.Automatic)
+                if (_viewModel.ModelSelectionMode == ModelSelectionMode.Auto)
                 {
                     _viewModel.BeginAutoSetup("Lorsabex is setting up this device for fast, reliable transcription.");
                 }
@@ -125,7 +125,7 @@ public partial class App : System.Windows.Application
                 });
 
             // Detect hardware and apply automatic model selection if applicable
-            if (_viewModel?.ModelSelectionMode == ModelSelectionMode.Automatic)
+            if (_viewModel?.ModelSelectionMode == ModelSelectionMode.Auto)
             {
                 ApplyAutomaticModelSelection();
             }
@@ -148,7 +148,7 @@ public partial class App : System.Windows.Application
                     _ = Dispatcher.InvokeAsync(() =>
                     {
                         _viewModel.Status = $"Downloading model ({percent}%)";
-                        if (_viewModel.ModelSelectionMode == ModelSelectionMode.Automatic)
+                        if (_viewModel.ModelSelectionMode == ModelSelectionMode.Auto)
                         {
                             _viewModel.UpdateAutoSetup(
                                 $"Preparing transcription files ({percent}%).",
@@ -525,7 +525,7 @@ public partial class App : System.Windows.Application
 
             if (selectedModel != null && !string.IsNullOrWhiteSpace(modelPath))
             {
-                if (_viewModel?.ModelSelectionMode == ModelSelectionMode.Automatic)
+                if (_viewModel?.ModelSelectionMode == ModelSelectionMode.Auto)
                 {
                     await Dispatcher.InvokeAsync(() => _viewModel.UpdateAutoSetup(
                         "Testing transcription performance on this device.",
@@ -534,7 +534,7 @@ public partial class App : System.Windows.Application
 
                 StartAccelerationInitializationInBackground(selectedModel!, modelPath, modelResolutionContext);
             }
-            else if (_viewModel?.ModelSelectionMode == ModelSelectionMode.Automatic)
+            else if (_viewModel?.ModelSelectionMode == ModelSelectionMode.Auto)
             {
                 await Dispatcher.InvokeAsync(() => _viewModel.FailAutoSetup(
                     "Automatic setup could not prepare a local transcription model. Check your network connection or choose a model manually."));

@@ -14,6 +14,7 @@ namespace Lorsabex.App.Windows.Services
 
     public enum TranscriptionOverlayStyle
     {
+        Unset = -1,
         [Obsolete("Retained only to migrate settings saved by older Lorsabex versions.")]
         Circular,
         ParticleOrb3D,

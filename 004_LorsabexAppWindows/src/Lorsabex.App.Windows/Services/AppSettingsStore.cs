@@ -92,7 +92,7 @@ public sealed class AppSettingsStore
                 RestorePrimaryFromBackup();
                 DebugLog.Log(
                     "[AppSettingsStore] Restored settings from the last-known-good backup.",
-                    LogSeverity.Information);
+                    LogSeverity.Info);
                 return settings;
             }
             catch (Exception ex) when (IsRecoverableLoadFailure(ex))
@@ -195,8 +195,8 @@ public sealed class AppSettingsStore
     {
         // Do not persist the concrete DirectML provider; retain Auto as the
         // stable user-facing choice.
-        if (settings.AccelerationPreference == AccelerationPreference.DirectML)
-            settings.AccelerationPreference = AccelerationPreference.Auto;
+        if (!Enum.IsDefined(settings.AccelerationPreference))
+            settings.AccelerationPreference = AccelerationPreference.Automatic;
     }
 
     private static void NormalizeModelSelection(AppSettings settings, bool hasModelSelectionMode)
@@ -209,7 +209,7 @@ public sealed class AppSettingsStore
             return;
         }
 
-        if (settings.ModelSelectionMode == ModelSelectionMode.Automatic &&
+        if (settings.ModelSelectionMode == ModelSelectionMode.Auto &&
             !string.IsNullOrWhiteSpace(settings.ActiveModelId))
         {
             // Automatic setup selects exactly one eligible implicit default.

@@ -1,4 +1,3 @@
-using Lorsabex.Core.Localization;
 using Lorsabex.App.Windows.Services;
 
 namespace Lorsabex.App.Windows.ViewModels;

@@ -2,7 +2,6 @@ using Lorsabex.Core.Asr.Models;
 using Lorsabex.App.Windows.Controls;
 using System.Windows;
 using Lorsabex.App.Windows.ViewModels;
-using Lorsabex.Core.Localization;
 using Lorsabex.Core.Output;
 
 namespace Lorsabex.App.Windows.ViewModels;
