@@ -8,7 +8,8 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
+using BalloonIcon = H.NotifyIcon.Core.NotificationIcon;
 using Microsoft.Web.WebView2.Core;
 using Lorsabex.App.Windows.Data;
 using Lorsabex.App.Windows.Licensing;
@@ -82,7 +83,7 @@ namespace Lorsabex.App.Windows
                     return;
                 }
 
-                _trayIcon.ShowBalloonTip(
+                _trayIcon.ShowNotification(
                     "Lorsabex workday streak",
                     "Record 50 completed words before the workday ends to continue your streak.",
                     BalloonIcon.Info);

@@ -19,7 +19,7 @@ using Lorsabex.Platform.Windows.Clipboard;
 using Lorsabex.Platform.Windows.Hotkeys;
 using Lorsabex.Platform.Windows.Indicator;
 using Lorsabex.Platform.Windows.Input;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Lorsabex.App.Windows.Services;
 using Lorsabex.App.Windows.Startup;
 using Lorsabex.App.Windows.Windows;

@@ -32,7 +32,8 @@ using Lorsabex.Core.Platform;
 using Lorsabex.Core.Runtime;
 using Lorsabex.Core.Telemetry;
 using Lorsabex.Platform.Windows;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
+using BalloonIcon = H.NotifyIcon.Core.NotificationIcon;
 using MessageBox = System.Windows.MessageBox;
 
 namespace Lorsabex.App.Windows;
@@ -218,7 +219,7 @@ public partial class App : Application
     {
         try
         {
-            _trayIcon?.ShowBalloonTip(title, message, icon);
+            _trayIcon?.ShowNotification(title, message, icon);
         }
         catch (Exception ex)
         {

@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows;
 using System.Windows.Threading;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 
 #nullable enable
 namespace Lorsabex.App.Windows;

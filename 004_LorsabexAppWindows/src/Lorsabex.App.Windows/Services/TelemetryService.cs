@@ -1,0 +1,122 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Lorsabex.Core.Diagnostics;
+
+namespace Lorsabex.App.Windows.Services;
+
+/// <summary>
+/// Usage analytics: events are queued as JSON lines on disk and sent to the configured endpoint when
+/// the queue is processed. Without an endpoint nothing leaves the machine and the queue is kept short.
+/// </summary>
+public sealed class TelemetryService : ITelemetryService
+{
+    internal const int MaxQueuedEvents = 500;
+    private readonly HttpClient? _httpClient;
+    private readonly Uri? _endpoint;
+    private readonly string _queuePath;
+    private readonly SemaphoreSlim _queueLock = new(1, 1);
+
+    public TelemetryService(HttpClient? httpClient = null, Uri? endpoint = null, string? queueDirectory = null)
+    {
+        _httpClient = httpClient;
+        _endpoint = endpoint;
+        _queuePath = Path.Combine(
+            queueDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorsabex", "telemetry"),
+            "queue.jsonl");
+    }
+
+    /// <summary>Velopack's install/update/uninstall hooks run before the app exists: queue the lifecycle event only.</summary>
+    public static Task TrackAppLifecycleFastCallbackAsync(string eventName, string appVersion) =>
+        new TelemetryService().TrackAppLifecycleAsync(eventName, appVersion, "win-x64", "alpha");
+
+    public Task TrackEventAsync(string eventName, IDictionary<string, string>? properties = null, IDictionary<string, double>? metrics = null) =>
+        EnqueueAsync(new TelemetryEvent(eventName, DateTimeOffset.UtcNow, properties, metrics));
+
+    public Task TrackErrorAsync(Exception ex, string? context = null, IDictionary<string, string>? properties = null)
+    {
+        var values = new Dictionary<string, string>(properties ?? new Dictionary<string, string>())
+        {
+            ["exceptionType"] = ex.GetType().Name,
+            ["context"] = context ?? string.Empty
+        };
+        return TrackEventAsync("error", values);
+    }
+
+    public Task TrackInstallFirstRunAsync(string appVersion, string platform, string channel) =>
+        TrackEventAsync("install_first_run", Describe(appVersion, platform, channel));
+
+    public Task TrackAppLifecycleAsync(string eventName, string appVersion, string platform, string channel) =>
+        TrackEventAsync(eventName, Describe(appVersion, platform, channel));
+
+    public Task TrackAppSessionStartAsync(string appSessionId, string appVersion, string platform, string channel) =>
+        TrackEventAsync("app_session_start", Describe(appVersion, platform, channel, appSessionId));
+
+    public Task TrackAppSessionHeartbeatAsync(string appSessionId, string appVersion, string platform, string channel) =>
+        TrackEventAsync("app_session_heartbeat", Describe(appVersion, platform, channel, appSessionId));
+
+    public Task TrackAppSessionEndAsync(string appSessionId, string appVersion, string platform, string channel) =>
+        TrackEventAsync("app_session_end", Describe(appVersion, platform, channel, appSessionId));
+
+    /// <summary>Sends the queued events; on failure they stay queued for the next attempt.</summary>
+    public async Task ProcessQueueAsync()
+    {
+        await _queueLock.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            if (_endpoint == null || _httpClient == null || !File.Exists(_queuePath))
+                return;
+
+            var events = (await File.ReadAllLinesAsync(_queuePath).ConfigureAwait(false))
+                .Where(line => !string.IsNullOrWhiteSpace(line))
+                .Select(line => JsonSerializer.Deserialize<TelemetryEvent>(line))
+                .ToList();
+            if (events.Count == 0)
+                return;
+
+            using var response = await _httpClient.PostAsJsonAsync(_endpoint, events).ConfigureAwait(false);
+            if (response.IsSuccessStatusCode)
+                File.Delete(_queuePath);
+        }
+        finally
+        {
+            _queueLock.Release();
+        }
+    }
+
+    private async Task EnqueueAsync(TelemetryEvent telemetryEvent)
+    {
+        await _queueLock.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_queuePath)!);
+            var lines = File.Exists(_queuePath)
+                ? (await File.ReadAllLinesAsync(_queuePath).ConfigureAwait(false)).ToList()
+                : new List<string>();
+            lines.Add(JsonSerializer.Serialize(telemetryEvent));
+            await File.WriteAllLinesAsync(_queuePath, lines.TakeLast(MaxQueuedEvents)).ConfigureAwait(false);
+        }
+        finally
+        {
+            _queueLock.Release();
+        }
+    }
+
+    private static Dictionary<string, string> Describe(string appVersion, string platform, string channel, string? appSessionId = null)
+    {
+        var values = new Dictionary<string, string>
+        {
+            ["appVersion"] = appVersion,
+            ["platform"] = platform,
+            ["channel"] = channel
+        };
+        if (appSessionId != null)
+            values["appSessionId"] = appSessionId;
+        return values;
+    }
+
+    internal sealed record TelemetryEvent(
+        string Name,
+        DateTimeOffset TimestampUtc,
+        IDictionary<string, string>? Properties,
+        IDictionary<string, double>? Metrics);
+}
