@@ -10,16 +10,6 @@ namespace Lorsabex.Platform.Windows.Acceleration;
 
 public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrchestrator
 {
-    private sealed record WhisperAdapterResolution(
-        AccelerationPolicyDecision Decision,
-        WhisperAdapterSelectionPolicy Policy,
-        string BackendId,
-        HardwareAdapter? Adapter,
-        int? ResolvedOrdinal,
-        string Source,
-        string Outcome,
-        string Reason);
-
     public async Task<AccelerationActivationResult> ActivateAsync(
         string capabilityId,
         AccelerationPreference preference,
@@ -38,8 +28,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 capabilityId,
                 ToRequestedBackendId(capabilityId),
                 "cpu",
-                usedFallback: false,
-                validationResult: null,
+                activated: false,
+                validation: null,
                 reasons: reasons);
         }
 
@@ -75,7 +65,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             capabilityId,
             ToRequestedBackendId(capabilityId),
             snapshot,
-            validationResults: null);
+            verifiedProviderContext: null);
 
         if (policyDecision.BlocksAcceleration)
         {
@@ -85,8 +75,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 capabilityId,
                 ToRequestedBackendId(capabilityId),
                 "cpu",
-                usedFallback: false,
-                validationResult: null,
+                activated: false,
+                validation: null,
                 reasons: reasons,
                 policyDecision: policyDecision);
         }
@@ -97,8 +87,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 capabilityId,
                 ToRequestedBackendId(capabilityId),
                 "cpu",
-                usedFallback: false,
-                validationResult: null,
+                activated: false,
+                validation: null,
                 reasons: reasons);
         }
 
@@ -112,8 +102,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 capabilityId,
                 ToRequestedBackendId(capabilityId),
                 "cpu",
-                usedFallback: false,
-                validationResult: null,
+                activated: false,
+                validation: null,
                 reasons: reasons);
         }
 
@@ -124,8 +114,8 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
                 capabilityId,
                 ToRequestedBackendId(capabilityId),
                 "cpu",
-                usedFallback: false,
-                validationResult: null,
+                activated: false,
+                validation: null,
                 reasons: reasons);
         }
 
