@@ -114,8 +114,8 @@ internal sealed class DictionaryCalibrationCoordinator
             try
             {
                 _capture.Start(new AudioCaptureStartOptions(
-                    SendPcmFramesOnlyToClient: false,
-                    PreferredDeviceId: _preferredDeviceId()));
+                    RequireExclusiveMode: false,
+                    DeviceId: _preferredDeviceId()));
                 if (!_capture.IsCapturing)
                     throw new InvalidOperationException(
                         "The microphone did not enter an active capture state.");
@@ -127,7 +127,7 @@ internal sealed class DictionaryCalibrationCoordinator
                 throw;
             }
         }
-        PublishState(CalibrationCaptureState.Listening, message: "Waiting for speech…");
+        PublishState(CalibrationCaptureState.ListeningForSpeech, message: "Waiting for speech…");
         return Task.CompletedTask;
     }
 
@@ -148,7 +148,7 @@ internal sealed class DictionaryCalibrationCoordinator
             if (!IsRecording || _detector?.State != CalibrationCaptureState.Paused) return;
             _detector.ResumeListening();
         }
-        PublishState(CalibrationCaptureState.Listening, message: "Waiting for speech…");
+        PublishState(CalibrationCaptureState.ListeningForSpeech, message: "Waiting for speech…");
     }
 
     public void CancelCalibration()
@@ -177,17 +177,17 @@ internal sealed class DictionaryCalibrationCoordinator
                 _detector.State == CalibrationCaptureState.Paused) return;
             version = _operationVersion;
             result = _detector.Process(args.PcmData.Span);
-            if (result.State is CalibrationCaptureState.Completed or CalibrationCaptureState.Rejected)
+            if (result.State is CalibrationCaptureState.SampleFinalizing or CalibrationCaptureState.SampleRejected)
                 _processing = true;
         }
         AudioLevelChanged?.Invoke(this, Math.Clamp(result.InputLevel * 4f, 0f, 1f));
         PublishState(result.State, result.InputLevel, result.RejectionReason);
-        if (result.State == CalibrationCaptureState.Completed && result.Audio != null)
+        if (result.State == CalibrationCaptureState.SampleFinalizing && result.Audio != null)
             _ = ProcessSampleAsync(
                 result.Audio,
                 result.SpeechDuration ?? TimeSpan.Zero,
                 version);
-        else if (result.State == CalibrationCaptureState.Rejected)
+        else if (result.State == CalibrationCaptureState.SampleRejected)
             _ = RejectAndResumeAsync(
                 result.RejectionReason,
                 result.SpeechDuration ?? TimeSpan.Zero,
@@ -214,7 +214,7 @@ internal sealed class DictionaryCalibrationCoordinator
             cancellationToken = _cancellation!.Token;
         }
         PublishState(
-            CalibrationCaptureState.Processing,
+            CalibrationCaptureState.Transcribing,
             message: "Processing sample locally…");
         var transcripts = new List<CalibrationBoundaryTranscript>();
         var profileDiagnostics = new List<CalibrationBoundaryProfileDiagnostics>();
@@ -270,7 +270,7 @@ internal sealed class DictionaryCalibrationCoordinator
                         $"Calibration boundary ASR failed for profile {profile.Id}: " +
                         ex.GetType().Name + ".",
                         LogSeverity.Warning,
-                        LogCategory.Asr,
+                        LogCategory.Engine,
                         nameof(DictionaryCalibrationCoordinator),
                         "profile-failure");
                 }
@@ -319,8 +319,8 @@ internal sealed class DictionaryCalibrationCoordinator
             if (transcripts.Count == 0)
             {
                 var reason = failures == _boundaryConfiguration.Profiles.Count
-                    ? CalibrationSampleRejectionReason.RecognitionFailed
-                    : CalibrationSampleRejectionReason.NoTranscript;
+                    ? CalibrationSampleRejectionReason.AsrFailure
+                    : CalibrationSampleRejectionReason.EmptyTranscript;
                 await RejectAndResumeAsync(reason, speechDuration, version).ConfigureAwait(false);
                 return;
             }
@@ -333,7 +333,7 @@ internal sealed class DictionaryCalibrationCoordinator
                 prompt.Phase,
                 prompt.ExpectedText,
                 speechDuration,
-                CalibrationCaptureState.Completed,
+                CalibrationCaptureState.SampleAccepted,
                 CalibrationSampleRejectionReason.None,
                 baseline.Transcript,
                 transcripts);
@@ -346,7 +346,7 @@ internal sealed class DictionaryCalibrationCoordinator
             }
             SampleCompleted?.Invoke(this, sample);
             PublishState(
-                CalibrationCaptureState.Completed,
+                CalibrationCaptureState.SampleAccepted,
                 message: "Sample accepted.");
             if (_currentPrompt >= _prompts.Count)
                 CompleteCalibration(version);
@@ -407,7 +407,7 @@ internal sealed class DictionaryCalibrationCoordinator
             "dictionary_calibration_boundary_sample_evaluated",
             "Voice calibration boundary evaluation completed without retaining audio or transcript content.",
             LogSeverity.Info,
-            LogCategory.Asr,
+            LogCategory.Engine,
             nameof(DictionaryCalibrationCoordinator),
             result,
             details: new System.Collections.Generic.Dictionary<string, object?>
@@ -444,10 +444,10 @@ internal sealed class DictionaryCalibrationCoordinator
             prompt.Phase,
             prompt.ExpectedText,
             duration,
-            CalibrationCaptureState.Rejected,
+            CalibrationCaptureState.SampleRejected,
             reason));
         PublishState(
-            CalibrationCaptureState.Rejected,
+            CalibrationCaptureState.SampleRejected,
             rejectionReason: reason,
             message: RejectionMessage(reason));
         await CooldownAndListenAsync(version).ConfigureAwait(false);
@@ -466,7 +466,7 @@ internal sealed class DictionaryCalibrationCoordinator
                 _detector.StartListening();
                 _processing = false;
             }
-            PublishState(CalibrationCaptureState.Listening, message: "Waiting for speech…");
+            PublishState(CalibrationCaptureState.ListeningForSpeech, message: "Waiting for speech…");
         }
         catch (OperationCanceledException)
         {
@@ -487,7 +487,7 @@ internal sealed class DictionaryCalibrationCoordinator
         }
         PublishSessionDiagnostics(sessionDiagnostics);
         PublishState(
-            CalibrationCaptureState.AllSamplesCaptured,
+            CalibrationCaptureState.CalibrationComplete,
             message: "All calibration samples were captured.");
     }
 
@@ -510,7 +510,7 @@ internal sealed class DictionaryCalibrationCoordinator
             "dictionary_calibration_boundary_session_evaluated",
             "Voice calibration effectiveness and processing-cost summary completed without retaining audio or transcript content.",
             LogSeverity.Info,
-            LogCategory.Asr,
+            LogCategory.Engine,
             nameof(DictionaryCalibrationCoordinator),
             "completed",
             details: new System.Collections.Generic.Dictionary<string, object?>
@@ -552,11 +552,11 @@ internal sealed class DictionaryCalibrationCoordinator
                 prompt.Phase,
                 prompt.ExpectedText,
                 TimeSpan.Zero,
-                CalibrationCaptureState.Rejected,
-                CalibrationSampleRejectionReason.MicrophoneError));
+                CalibrationCaptureState.SampleRejected,
+                CalibrationSampleRejectionReason.MicrophoneFailure));
         PublishState(
-            CalibrationCaptureState.Failed,
-            rejectionReason: CalibrationSampleRejectionReason.MicrophoneError,
+            CalibrationCaptureState.Error,
+            rejectionReason: CalibrationSampleRejectionReason.MicrophoneFailure,
             message: args.Message);
         ErrorOccurred?.Invoke(this, args.Message);
     }
@@ -593,15 +593,15 @@ internal sealed class DictionaryCalibrationCoordinator
 
     private static string RejectionMessage(CalibrationSampleRejectionReason reason) => reason switch
     {
-        CalibrationSampleRejectionReason.NoSpeech =>
+        CalibrationSampleRejectionReason.NoSpeechDetected =>
             "No speech was detected. Continue speaking or retry this prompt.",
-        CalibrationSampleRejectionReason.TooShort =>
+        CalibrationSampleRejectionReason.SpeechTooShort =>
             "That sample was too short. Please say the prompt again.",
-        CalibrationSampleRejectionReason.TooLong =>
+        CalibrationSampleRejectionReason.MaximumDurationExceeded =>
             "The sample was too long. Please say the prompt again.",
-        CalibrationSampleRejectionReason.NoTranscript =>
+        CalibrationSampleRejectionReason.EmptyTranscript =>
             "No usable transcript was produced. Please try again.",
-        CalibrationSampleRejectionReason.RecognitionFailed =>
+        CalibrationSampleRejectionReason.AsrFailure =>
             "Local transcription failed. Please try this prompt again.",
         _ => "The sample could not be used. Please try again."
     };

@@ -1,6 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using Lorsabex.Core.Dictionary;
+using Lorsabex.Core.Dictation;
 
 namespace Lorsabex.App.Windows.Services;
 

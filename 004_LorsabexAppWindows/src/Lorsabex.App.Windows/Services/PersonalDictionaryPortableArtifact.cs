@@ -31,23 +31,23 @@ public sealed record PersonalDictionaryPortableEntry(
     string LanguageCode,
     bool IsEnabled,
     string? RuleKey = null,
-    PersonalDictionaryVariantOrigin Origin = PersonalDictionaryVariantOrigin.User,
+    PersonalDictionaryVariantOrigin Origin = PersonalDictionaryVariantOrigin.Manual,
     int ObservationCount = 1,
     string? EngineId = null,
     string? ModelId = null,
     bool IsVariantEnabled = true,
-    PersonalDictionaryCorrectionPolicy CorrectionPolicy = PersonalDictionaryCorrectionPolicy.ConfirmBeforeReplace,
+    PersonalDictionaryCorrectionPolicy CorrectionPolicy = PersonalDictionaryCorrectionPolicy.Suggest,
     bool HasExplicitPolicyOverride = false,
     string? AmbiguityReason = null);
 
 public sealed record PersonalDictionaryPortableVariant(
     string SpokenForm,
-    PersonalDictionaryVariantOrigin Origin = PersonalDictionaryVariantOrigin.User,
+    PersonalDictionaryVariantOrigin Origin = PersonalDictionaryVariantOrigin.Manual,
     int ObservationCount = 1,
     string? EngineId = null,
     string? ModelId = null,
     bool IsEnabled = true,
-    PersonalDictionaryCorrectionPolicy CorrectionPolicy = PersonalDictionaryCorrectionPolicy.ConfirmBeforeReplace,
+    PersonalDictionaryCorrectionPolicy CorrectionPolicy = PersonalDictionaryCorrectionPolicy.Suggest,
     bool HasExplicitPolicyOverride = false,
     string? AmbiguityReason = null);
 

@@ -31,11 +31,11 @@ public sealed class PersonalDictionaryImportItem
         Source = new PersonalDictionaryPortableEntry(
             first?.SpokenForm ?? sourceRule!.ReplacementTemplate, sourceRule!.ReplacementTemplate,
             sourceRule.LanguageCode, sourceRule.IsEnabled, sourceRule.RuleKey,
-            first?.Origin ?? PersonalDictionaryVariantOrigin.Learned,
+            first?.Origin ?? PersonalDictionaryVariantOrigin.TranscriptCorrection,
             first?.ObservationCount ?? 1,
             first?.EngineId, first?.ModelId,
             first?.IsEnabled ?? true,
-            first?.CorrectionPolicy ?? PersonalDictionaryCorrectionPolicy.Learned,
+            first?.CorrectionPolicy ?? PersonalDictionaryCorrectionPolicy.Suggest,
             first?.HasExplicitPolicyOverride ?? false,
             first?.AmbiguityReason);
     }

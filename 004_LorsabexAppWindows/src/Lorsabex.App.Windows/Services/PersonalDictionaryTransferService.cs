@@ -100,7 +100,7 @@ public sealed class PersonalDictionaryTransferService
             .Select(group =>
             {
                 var first = group.First().entry;
-                return new PersonalDictionaryPortableRule(group.Key, PersonalDictionaryEntryKind.ProperNoun,
+                return new PersonalDictionaryPortableRule(group.Key, PersonalDictionaryEntryKind.LegacyReplacement,
                     first.ReplacementTemplate ?? string.Empty, first.LanguageCode, first.IsEnabled,
                     group.Select(item => new PersonalDictionaryPortableVariant(item.entry.SpokenForm ?? string.Empty,
                         item.entry.Origin, item.entry.ObservationCount, item.entry.EngineId, item.entry.ModelId,

@@ -30,7 +30,7 @@ public sealed class TerminologyLearningService
         var rules = _repository.GetRuleSnapshot();
 
         var existingRule = rules.FirstOrDefault(rule =>
-            rule.EntryKind == PersonalDictionaryEntryKind.Replacement &&
+            rule.EntryKind == PersonalDictionaryEntryKind.LegacyReplacement &&
             rule.IsEnabled &&
             string.Equals(
                 PersonalDictionaryCanonicalComparer.CreateKey(rule.ReplacementTemplate),
@@ -88,7 +88,7 @@ public sealed class TerminologyLearningService
         var variant = new PersonalDictionaryVariant(
             Guid.NewGuid(),
             sourceText,
-            PersonalDictionaryVariantOrigin.InterpretingLearning,
+            PersonalDictionaryVariantOrigin.TranscriptCorrection,
             1,
             engineId,
             modelId,
@@ -96,7 +96,7 @@ public sealed class TerminologyLearningService
             now,
             true,
             policy,
-            AutoApplyConfirmed: request.ApplyAutomatically && !hasAutomaticConflict,
+            HasExplicitPolicyOverride: request.ApplyAutomatically && !hasAutomaticConflict,
             notice);
 
         if (existingRule is not null)
@@ -122,7 +122,7 @@ public sealed class TerminologyLearningService
                 Variants: [variant],
                 now,
                 now,
-                PersonalDictionaryEntryKind.Replacement),
+                PersonalDictionaryEntryKind.LegacyReplacement),
             cancellationToken).ConfigureAwait(false);
         return new TerminologyLearningCommit(
             createdRule,

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Lorsabex.App.ViewModels;
 using Lorsabex.Core.Dictation;
 
 namespace Lorsabex.App.Windows.ViewModels;
@@ -25,7 +24,7 @@ internal sealed class DictionaryCalibrationSampleViewModel : ViewModelBase
     public DictionaryCalibrationSampleKind Kind { get; }
     public int Number { get; }
     public string Label =>
-        $"{(Kind == DictionaryCalibrationSampleKind.BareTerm ? "Phrase" : "Sentence")} {Number - (Kind == DictionaryCalibrationSampleKind.BareTerm ? 0 : 3)}";
+        $"{(Kind == DictionaryCalibrationSampleKind.Isolated ? "Phrase" : "Sentence")} {Number - (Kind == DictionaryCalibrationSampleKind.Isolated ? 0 : 3)}";
 
     public string Transcript
     {

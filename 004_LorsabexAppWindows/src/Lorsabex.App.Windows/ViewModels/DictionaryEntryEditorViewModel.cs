@@ -28,7 +28,6 @@ public sealed class DictionaryEntryEditorViewModel : ViewModelBase
     public DictionaryEntryEditorViewModel(
         PersonalDictionaryRepository repository,
         IReplacementTemplateParser parser,
-        IPersonalDictionaryMatcher _,
         PersonalDictionaryEntry? original,
         string? sampleText,
         bool enableTranscriptWordPicker = false,
@@ -171,7 +170,7 @@ public sealed class DictionaryEntryEditorViewModel : ViewModelBase
             primary.EngineId,
             primary.ModelId,
             primary.IsEnabled,
-            PersonalDictionaryEntryKind.ReplacementRule,
+            PersonalDictionaryEntryKind.LegacyReplacement,
             primary.CorrectionPolicy,
             primary.HasExplicitPolicyOverride,
             primary.AmbiguityReason));
@@ -194,7 +193,7 @@ public sealed class DictionaryEntryEditorViewModel : ViewModelBase
             variant.EngineId,
             variant.ModelId,
             variant.IsEnabled,
-            _originalRule?.EntryKind ?? PersonalDictionaryEntryKind.ReplacementRule,
+            _originalRule?.EntryKind ?? PersonalDictionaryEntryKind.LegacyReplacement,
             variant.CorrectionPolicy,
             variant.HasExplicitPolicyOverride,
             variant.AmbiguityReason)).ToArray();
@@ -225,7 +224,7 @@ public sealed class DictionaryEntryEditorViewModel : ViewModelBase
                 candidate.AmbiguityReason)).ToArray(),
             _originalRule?.CreatedAtUtc ?? now,
             now,
-            _originalRule?.EntryKind ?? PersonalDictionaryEntryKind.ReplacementRule), _parser, code => WhisperLanguageCatalog.IsKnownLanguage(code, "whisper")).FirstOrDefault();
+            _originalRule?.EntryKind ?? PersonalDictionaryEntryKind.LegacyReplacement), _parser, code => WhisperLanguageCatalog.IsKnownLanguage(code, "whisper")).FirstOrDefault();
         ValidationMessage = error is not null
             ? error.Message
             : variantResult?.Error is null

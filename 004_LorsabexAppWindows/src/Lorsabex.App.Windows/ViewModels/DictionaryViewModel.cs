@@ -116,7 +116,7 @@ public sealed class DictionaryViewModel : ViewModelBase, IViewActivationAware, I
 
     public void OpenEditor(PersonalDictionaryEntry? entry = null, string? sampleText = null, bool enableTranscriptWordPicker = false, PersonalDictionaryEntry? variantSource = null)
     {
-        var window = new DictionaryEntryEditorWindow(new DictionaryEntryEditorViewModel(_repository, _parser, entry: entry, sampleText: sampleText, enableTranscriptWordPicker: enableTranscriptWordPicker, variantSource: variantSource));
+        var window = new DictionaryEntryEditorWindow(new DictionaryEntryEditorViewModel(_repository, _parser, original: entry, sampleText: sampleText, enableTranscriptWordPicker: enableTranscriptWordPicker, variantSource: variantSource));
         window.CloseRequested += (_, _) => ActiveWorkflowContent = null;
         ActiveWorkflowContent = window;
     }
@@ -208,7 +208,7 @@ public sealed class DictionaryViewModel : ViewModelBase, IViewActivationAware, I
                 "dictionary_calibration_workflow_open_failed",
                 $"Voice calibration workflow failed to open: {ex.GetType().Name}.",
                 Lorsabex.Core.Diagnostics.LogSeverity.Error,
-                Lorsabex.Core.Diagnostics.LogCategory.Ui,
+                Lorsabex.Core.Diagnostics.LogCategory.UI,
                 "DictionaryViewModel",
                 "failure");
             DictionaryDialogWindow.Alert(
@@ -379,10 +379,10 @@ public sealed class DictionaryViewModel : ViewModelBase, IViewActivationAware, I
             "dictionary_export_completed",
             "Personal dictionary export completed.",
             Lorsabex.Core.Diagnostics.LogSeverity.Info,
-            Lorsabex.Core.Diagnostics.LogCategory.General,
+            Lorsabex.Core.Diagnostics.LogCategory.System,
             "DictionaryViewModel",
             "success",
-            metadata: new Dictionary<string, object?> { ["ruleCount"] = _repository.GetRuleSnapshot().Count });
+            properties: new Dictionary<string, object?> { ["ruleCount"] = _repository.GetRuleSnapshot().Count });
     }
 
     private async Task ImportAsync()
@@ -410,10 +410,10 @@ public sealed class DictionaryViewModel : ViewModelBase, IViewActivationAware, I
                 "dictionary_import_completed",
                 "Personal dictionary import completed.",
                 Lorsabex.Core.Diagnostics.LogSeverity.Info,
-                Lorsabex.Core.Diagnostics.LogCategory.General,
+                Lorsabex.Core.Diagnostics.LogCategory.System,
                 "DictionaryViewModel",
                 "success",
-                metadata: new Dictionary<string, object?>
+                properties: new Dictionary<string, object?>
                 {
                     ["importedCount"] = rules.Length,
                     ["conflictCount"] = plan.ConflictCount,

@@ -131,7 +131,7 @@ public sealed class TerminologyCorrectionViewModel : ViewModelBase
 
         StatusMessage = _commit.WasAlreadyPresent
             ? _commit.Notice ?? "This correction is already in your dictionary."
-            : _commit.EffectivePolicy == Core.Dictation.PersonalDictionaryCorrectionPolicy.ApplyAutomatically
+            : _commit.EffectivePolicy == Core.Dictation.PersonalDictionaryCorrectionPolicy.Automatic
                 ? "Saved. Lorsabex will apply this correction to future dictation."
                 : "Saved for review. It will not automatically change future dictation.";
         OnPropertyChanged(nameof(HasCompletedLearning));

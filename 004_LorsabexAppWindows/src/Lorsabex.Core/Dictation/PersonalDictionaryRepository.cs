@@ -69,10 +69,10 @@ public sealed class PersonalDictionaryRepository : IPersonalDictionaryRepository
                     "dictionary_load_completed",
                     "Personal dictionary loaded.",
                     LogSeverity.Info,
-                    LogCategory.Dictionary,
-                    owner: nameof(PersonalDictionaryRepository),
-                    outcome: "success",
-                    data: new Dictionary<string, object?> { ["entryCount"] = rules.Count, ["durationMs"] = stopwatch.Elapsed.TotalMilliseconds });
+                    LogCategory.System,
+                    component: nameof(PersonalDictionaryRepository),
+                    result: "success",
+                    properties: new Dictionary<string, object?> { ["entryCount"] = rules.Count, ["durationMs"] = stopwatch.Elapsed.TotalMilliseconds });
             }
             catch (Exception ex)
             {
@@ -83,9 +83,9 @@ public sealed class PersonalDictionaryRepository : IPersonalDictionaryRepository
                     "dictionary_load_failed",
                     "Personal dictionary load failed: " + ex.GetType().Name + ".",
                     LogSeverity.Error,
-                    LogCategory.Dictionary,
-                    owner: nameof(PersonalDictionaryRepository),
-                    outcome: "failure");
+                    LogCategory.System,
+                    component: nameof(PersonalDictionaryRepository),
+                    result: "failure");
             }
         }
         finally

@@ -44,7 +44,7 @@ internal sealed class DictionaryCalibrationViewModel : ViewModelBase, IDisposabl
         _existingRule = existingRule;
         _intendedPhrase = existingRule?.ReplacementTemplate ?? string.Empty;
         _practiceSentence = string.IsNullOrWhiteSpace(_intendedPhrase) ? string.Empty : "I use " + _intendedPhrase + " every day.";
-        Samples = new(Enumerable.Range(0, 6).Select(index => new DictionaryCalibrationSampleViewModel(index < 3 ? DictionaryCalibrationSampleKind.IsolatedPhrase : DictionaryCalibrationSampleKind.Sentence, index + 1)));
+        Samples = new(Enumerable.Range(0, 6).Select(index => new DictionaryCalibrationSampleViewModel(index < 3 ? DictionaryCalibrationSampleKind.Isolated : DictionaryCalibrationSampleKind.Context, index + 1)));
         _coordinator.AudioLevelChanged += Coordinator_OnAudioLevelChanged;
         _coordinator.ErrorOccurred += Coordinator_OnErrorOccurred;
         _coordinator.StateChanged += Coordinator_OnStateChanged;
@@ -79,8 +79,8 @@ internal sealed class DictionaryCalibrationViewModel : ViewModelBase, IDisposabl
         ? $"Say “{IntendedPhrase}” by itself."
         : "Read: “" + (Samples.ElementAtOrDefault(CurrentSampleIndex)?.ExpectedText ?? PracticeSentence) + "”";
 
-    public bool CanStartRecording => IsCaptureStep && !IsBusy && CurrentSampleIndex < Samples.Count && RecordingState is CalibrationCaptureState.Ready or CalibrationCaptureState.Paused or CalibrationCaptureState.Failed;
-    public bool CanPause => IsCaptureStep && IsRecording && RecordingState is CalibrationCaptureState.Listening or CalibrationCaptureState.SpeechStarted or CalibrationCaptureState.SpeechEnded;
+    public bool CanStartRecording => IsCaptureStep && !IsBusy && CurrentSampleIndex < Samples.Count && RecordingState is CalibrationCaptureState.Idle or CalibrationCaptureState.Paused or CalibrationCaptureState.Error;
+    public bool CanPause => IsCaptureStep && IsRecording && RecordingState is CalibrationCaptureState.ListeningForSpeech or CalibrationCaptureState.SpeechActive or CalibrationCaptureState.PossibleEndOfSpeech;
     public string PrimaryActionText => _hasStartedSequence ? "Continue calibration" : "Start recording";
     public string RecordingTimeText => IsRecording
         ? $"Listening {DateTimeOffset.UtcNow - _recordingStartedAt:mm\\:ss}"
@@ -88,16 +88,16 @@ internal sealed class DictionaryCalibrationViewModel : ViewModelBase, IDisposabl
 
     public string StateLabel => RecordingState switch
     {
-        CalibrationCaptureState.Ready => "Ready to learn how you say “" + IntendedPhrase + "”",
-        CalibrationCaptureState.Listening => "Listening…",
-        CalibrationCaptureState.SpeechStarted => "Speech detected",
-        CalibrationCaptureState.SpeechEnded or CalibrationCaptureState.Draining => "Finishing sample…",
-        CalibrationCaptureState.EvaluatingBoundaries => "Processing sample…",
-        CalibrationCaptureState.Accepted => "Sample captured",
-        CalibrationCaptureState.Rejected => "Sample needs another try",
+        CalibrationCaptureState.Idle => "Ready to learn how you say “" + IntendedPhrase + "”",
+        CalibrationCaptureState.ListeningForSpeech => "Listening…",
+        CalibrationCaptureState.SpeechActive => "Speech detected",
+        CalibrationCaptureState.PossibleEndOfSpeech or CalibrationCaptureState.SampleFinalizing => "Finishing sample…",
+        CalibrationCaptureState.Transcribing => "Processing sample…",
+        CalibrationCaptureState.SampleAccepted => "Sample captured",
+        CalibrationCaptureState.SampleRejected => "Sample needs another try",
         CalibrationCaptureState.Paused => "Calibration paused",
-        CalibrationCaptureState.Completed => "Voice calibration complete",
-        CalibrationCaptureState.Failed => "Calibration error",
+        CalibrationCaptureState.CalibrationComplete => "Voice calibration complete",
+        CalibrationCaptureState.Error => "Calibration error",
         _ => "Ready"
     };
 
@@ -134,7 +134,7 @@ internal sealed class DictionaryCalibrationViewModel : ViewModelBase, IDisposabl
         for (var index = 3; index < Samples.Count; index++)
             Samples[index].ExpectedText = contextSentences[index - 3];
         Step = DictionaryCalibrationStep.Capture;
-        RecordingState = CalibrationCaptureState.Ready;
+        RecordingState = CalibrationCaptureState.Idle;
         StatusMessage = "Ready to learn how you say “" + IntendedPhrase + "”.";
     }
 
@@ -154,7 +154,7 @@ internal sealed class DictionaryCalibrationViewModel : ViewModelBase, IDisposabl
             var prompts = Samples
                 .Select((sample, index) => new { sample, index })
                 .Where(item => string.IsNullOrWhiteSpace(item.sample.Transcript))
-                .Select(item => new CalibrationCapturePrompt(item.index, item.sample.Kind, item.sample.Kind == DictionaryCalibrationSampleKind.IsolatedPhrase ? IntendedPhrase : item.sample.ExpectedText))
+                .Select(item => new CalibrationCapturePrompt(item.index, item.sample.Kind, item.sample.Kind == DictionaryCalibrationSampleKind.Isolated ? IntendedPhrase : item.sample.ExpectedText))
                 .ToArray();
             await _coordinator.BeginCalibrationAsync(prompts);
             _hasStartedSequence = true;
@@ -168,7 +168,7 @@ internal sealed class DictionaryCalibrationViewModel : ViewModelBase, IDisposabl
         {
             _hasStartedSequence = false;
             IsRecording = false;
-            RecordingState = CalibrationCaptureState.Failed;
+            RecordingState = CalibrationCaptureState.Error;
             StatusMessage = "The microphone could not start. Check that it is connected and available, then choose Start recording to try again.";
             throw;
         }
@@ -206,7 +206,7 @@ internal sealed class DictionaryCalibrationViewModel : ViewModelBase, IDisposabl
         Samples[index].Status = "Not recorded";
         CurrentSampleIndex = index;
         Step = DictionaryCalibrationStep.Capture;
-        RecordingState = CalibrationCaptureState.Ready;
+        RecordingState = CalibrationCaptureState.Idle;
     }
 
     public void Reanalyze()
@@ -225,7 +225,7 @@ internal sealed class DictionaryCalibrationViewModel : ViewModelBase, IDisposabl
         var newVariants = selected.Select(candidate => new PersonalDictionaryVariant(
             Guid.NewGuid(),
             candidate.SpokenForm,
-            PersonalDictionaryVariantOrigin.Calibration,
+            PersonalDictionaryVariantOrigin.VoiceCalibration,
             candidate.IndependentCaptureCount,
             _calibrationEngineId,
             _calibrationModelId,
@@ -306,20 +306,20 @@ internal sealed class DictionaryCalibrationViewModel : ViewModelBase, IDisposabl
             if (!string.IsNullOrWhiteSpace(args.Message))
                 StatusMessage = args.Message;
             CurrentSampleIndex = Math.Min(args.CurrentSampleIndex, Samples.Count);
-            IsRecording = args.State is CalibrationCaptureState.Listening or CalibrationCaptureState.SpeechStarted or CalibrationCaptureState.SpeechEnded;
-            if (args.State == CalibrationCaptureState.Completed)
+            IsRecording = args.State is CalibrationCaptureState.ListeningForSpeech or CalibrationCaptureState.SpeechActive or CalibrationCaptureState.PossibleEndOfSpeech;
+            if (args.State == CalibrationCaptureState.CalibrationComplete)
             {
                 _recordingTimer.Stop();
                 AudioLevel = 0;
             }
             OnPropertyChanged(nameof(RecordingTimeText));
         });
-        if (args.State == CalibrationCaptureState.Completed)
+        if (args.State == CalibrationCaptureState.CalibrationComplete)
         {
             await System.Threading.Tasks.Task.Delay(700);
             await dispatcher.InvokeAsync(() =>
             {
-                if (RecordingState != CalibrationCaptureState.Completed || Step != DictionaryCalibrationStep.Capture)
+                if (RecordingState != CalibrationCaptureState.CalibrationComplete || Step != DictionaryCalibrationStep.Capture)
                     return;
                 BuildReview();
                 Step = DictionaryCalibrationStep.Review;
@@ -334,7 +334,7 @@ internal sealed class DictionaryCalibrationViewModel : ViewModelBase, IDisposabl
             if (sample.SampleIndex < 0 || sample.SampleIndex >= Samples.Count)
                 return;
             var item = Samples[sample.SampleIndex];
-            if (sample.CaptureStatus == CalibrationCaptureState.Accepted)
+            if (sample.CaptureStatus == CalibrationCaptureState.SampleAccepted)
             {
                 item.Transcript = sample.Transcript ?? string.Empty;
                 item.BoundaryTranscripts = sample.BoundaryTranscripts ?? Array.Empty<CalibrationBoundaryTranscript>();

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Lorsabex.App.Windows.Controls;
-using Lorsabex.App.Windows.Helpers;
 using Lorsabex.App.Windows.ViewModels;
 
 namespace Lorsabex.App.Windows.Views.Windows;

@@ -76,7 +76,7 @@ public sealed class HistoryService : IHistoryService, IUsageHistoryService
             "history_write_started",
             "[HistoryService] Persisting history entry.",
             LogSeverity.Info,
-            LogCategory.General,
+            LogCategory.System,
             "HistoryService");
 
         try
@@ -119,10 +119,10 @@ public sealed class HistoryService : IHistoryService, IUsageHistoryService
                 "history_write_completed",
                 "[HistoryService] History entry persisted.",
                 LogSeverity.Info,
-                LogCategory.General,
+                LogCategory.System,
                 "HistoryService",
                 result: "success",
-                metadata: new Dictionary<string, object?> { ["rowsWritten"] = rowsWritten });
+                properties: new Dictionary<string, object?> { ["rowsWritten"] = rowsWritten });
 
             EntryAdded?.Invoke(this, entry);
         }
@@ -132,7 +132,7 @@ public sealed class HistoryService : IHistoryService, IUsageHistoryService
                 "history_write_failed",
                 $"[HistoryService] Failed to persist history entry: {ex.GetType().Name}: {ex.Message}",
                 LogSeverity.Error,
-                LogCategory.General,
+                LogCategory.System,
                 "HistoryService",
                 result: "failure",
                 errorCode: "PERSIST-HISTORY-001");
@@ -151,14 +151,14 @@ public sealed class HistoryService : IHistoryService, IUsageHistoryService
         try
         {
             await _incidentLifecycleManager.RecordFailureAsync(
-                    IncidentFailureClass.HistoryWriteFailed,
+                    IncidentFailureClass.AppLifecycle,
                     "history_write_failed",
                     LogSeverity.Error,
                     "PERSIST-HISTORY-001",
                     "Lorsabex could not save a completed dictation to local history.",
-                    fingerprint: $"history-write:{historyEntryId}",
+                    dedupeKey: $"history-write:{historyEntryId}",
                     evidenceLinks: new IncidentEvidenceLinks(
-                        DiagnosticEventIds: ["history_write_failed"]))
+                        DiagnosticEventNames: ["history_write_failed"]))
                 .ConfigureAwait(false);
         }
         catch (Exception incidentEx)
@@ -167,7 +167,7 @@ public sealed class HistoryService : IHistoryService, IUsageHistoryService
                 "incident_record_failed",
                 $"[HistoryService] Failed to record the history persistence incident: {incidentEx.GetType().Name}",
                 LogSeverity.Error,
-                LogCategory.General,
+                LogCategory.System,
                 "HistoryService",
                 result: "failure",
                 errorCode: "DIAG-PIPELINE-001");

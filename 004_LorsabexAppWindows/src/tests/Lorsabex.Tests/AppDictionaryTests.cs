@@ -1,0 +1,94 @@
+using Lorsabex.App.Windows.Services;
+using Lorsabex.Core.Dictation;
+
+namespace Lorsabex.Tests;
+
+public sealed class AppDictionaryTests
+{
+    private static readonly DateTimeOffset Now = DateTimeOffset.UtcNow;
+
+    private static PersonalDictionaryRule Rule(string replacement, string spoken) =>
+        new(Guid.NewGuid(), replacement, "en", true,
+            [new PersonalDictionaryVariant(Guid.NewGuid(), spoken, PersonalDictionaryVariantOrigin.Manual, 1, "", "", Now, Now)],
+            Now, Now);
+
+    [Fact]
+    public void ExportedDictionaryImportsBackAsTheSameRules()
+    {
+        var transfer = new PersonalDictionaryTransferService(new ReplacementTemplateParser());
+        var rule = Rule("Kubernetes", "cooper netties");
+        var json = transfer.Export([rule]);
+
+        var item = Assert.Single(transfer.PlanRules(json, []).Items);
+        Assert.Equal(PersonalDictionaryImportDisposition.New, item.Disposition);
+        var restored = transfer.Materialize(item.SourceRule!, Guid.NewGuid());
+        Assert.Equal("Kubernetes", restored.ReplacementTemplate);
+        Assert.Equal("cooper netties", Assert.Single(restored.Variants).SpokenForm);
+        Assert.Equal(1, transfer.PlanRules(json, [rule]).UnchangedCount);
+    }
+
+    [Fact]
+    public void ImportRefusesAFileOverTheSizeLimit()
+    {
+        var transfer = new PersonalDictionaryTransferService(new ReplacementTemplateParser());
+        var json = new string(' ', PersonalDictionaryTransferService.MaxPortableDocumentBytes + 1);
+        Assert.Throws<InvalidDataException>(() => transfer.PlanRules(json, []));
+    }
+
+    [Fact]
+    public async Task CorrectionIsLearnedOnceAsAnAutomaticVariant()
+    {
+        var repository = new MemoryRepository();
+        var learning = new TerminologyLearningService(repository);
+
+        var commit = await learning.RememberAsync(new TerminologyLearningRequest("cooper netties", "Kubernetes", ApplyAutomatically: true));
+        var again = await learning.RememberAsync(new TerminologyLearningRequest("Cooper  netties", "Kubernetes", ApplyAutomatically: true));
+
+        Assert.True(commit.CreatedRule);
+        Assert.Equal(PersonalDictionaryCorrectionPolicy.Automatic, commit.EffectivePolicy);
+        Assert.Equal(PersonalDictionaryVariantOrigin.TranscriptCorrection, commit.Variant.Origin);
+        Assert.True(again.WasAlreadyPresent);
+        Assert.Single(Assert.Single(repository.GetRuleSnapshot()).Variants);
+    }
+
+    [Fact]
+    public async Task CorrectionConflictingWithAnAutomaticRuleIsOnlySuggested()
+    {
+        var repository = new MemoryRepository();
+        await repository.SaveRuleAsync(Rule("Cooper Netties Inc.", "cooper netties"));
+
+        var commit = await new TerminologyLearningService(repository)
+            .RememberAsync(new TerminologyLearningRequest("cooper netties", "Kubernetes", ApplyAutomatically: true));
+
+        Assert.Equal(PersonalDictionaryCorrectionPolicy.Suggest, commit.EffectivePolicy);
+        Assert.NotNull(commit.Notice);
+    }
+
+    private sealed class MemoryRepository : IPersonalDictionaryRepository
+    {
+        private readonly List<PersonalDictionaryRule> _rules = [];
+        public event EventHandler? DictionaryChanged;
+        public bool IsAvailable => true;
+        public string AvailabilityMessage => string.Empty;
+        public IReadOnlyList<PersonalDictionaryRule> GetRuleSnapshot() => _rules.ToArray();
+
+        public Task<PersonalDictionaryRule> SaveRuleAsync(PersonalDictionaryRule rule, CancellationToken cancellationToken = default)
+        {
+            _rules.RemoveAll(item => item.Id == rule.Id);
+            _rules.Add(rule);
+            DictionaryChanged?.Invoke(this, EventArgs.Empty);
+            return Task.FromResult(rule);
+        }
+
+        public IReadOnlyList<PersonalDictionaryEntry> GetSnapshot() => throw new NotSupportedException();
+        public Task ReloadAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<PersonalDictionaryEntry> SaveAsync(PersonalDictionaryEntry entry, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<PersonalDictionaryRule> SetRuleEnabledAsync(Guid ruleId, bool isEnabled, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<PersonalDictionaryRule> MergeRulesAsync(Guid targetRuleId, Guid sourceRuleId, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task DeleteVariantAsync(Guid variantId, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task DeleteAsync(Guid id, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task DeleteAllAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<IReadOnlyList<PersonalDictionaryEntry>> ImportAsync(IReadOnlyList<PersonalDictionaryEntry> entries, IReadOnlySet<Guid> replaceExistingIds, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<IReadOnlyList<PersonalDictionaryRule>> ImportRulesAsync(IReadOnlyList<PersonalDictionaryRule> rules, IReadOnlySet<Guid> replaceExistingRuleIds, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    }
+}
