@@ -28,7 +28,7 @@ internal sealed record StreakShareSnapshot(
         var daysStreak = summary.CurrentCalendarDayStreak ?? 0;
         var isCurrent = daysStreak > 0;
         var days = isCurrent ? daysStreak : summary.LongestVerifiedRetainedStreak;
-        var tier = DailyStreakSummary.Tiers.Last(item => item.Threshold <= days);
+        var tier = DailyStreakSummary.Tiers.Last(item => item.Days <= days);
         var tierName = tier.Id switch
         {
             "spark" => "Spark",
@@ -45,11 +45,11 @@ internal sealed record StreakShareSnapshot(
         var reclaimedDays = month
             .Where(day => day.EstimatedReclaimedSeconds.HasValue)
             .ToArray();
-        var qualified = month.Count(day => day.Qualification == DailyStreakQualification.Yes);
+        var qualified = month.Count(day => day.Qualification == DailyStreakQualification.Qualified);
         var byDate = summary.RecordedDays.ToDictionary(day => day.LocalDate);
         var recent = Enumerable.Range(0, 7)
             .Select(index => summary.Today.AddDays(index - 6))
-            .Select(date => byDate.TryGetValue(date, out var day) && day.Qualification == DailyStreakQualification.Yes)
+            .Select(date => byDate.TryGetValue(date, out var day) && day.Qualification == DailyStreakQualification.Qualified)
             .ToArray();
         return new StreakShareSnapshot(
             tier.Id,
@@ -75,7 +75,7 @@ internal sealed record StreakShareSnapshot(
         var workday = snapshot.Workday;
         var isCurrent = workday.CurrentActiveDays > 0;
         var days = isCurrent ? workday.CurrentActiveDays : workday.LongestActiveDays;
-        var tier = DailyStreakSummary.Tiers.Last(item => item.Threshold <= days);
+        var tier = DailyStreakSummary.Tiers.Last(item => item.Days <= days);
         var tierName = tier.Id switch
         {
             "spark" => "Spark",
@@ -98,7 +98,7 @@ internal sealed record StreakShareSnapshot(
                 .Where(day => day.LocalDate < firstTracked &&
                               day.LocalDate.DayOfWeek >= DayOfWeek.Monday &&
                               day.LocalDate.DayOfWeek <= DayOfWeek.Friday &&
-                              day.Qualification == DailyStreakQualification.Yes)
+                              day.Qualification == DailyStreakQualification.Qualified)
                 .Select(day => day.LocalDate))
             .ToHashSet();
         var recent = Enumerable.Range(0, 7)

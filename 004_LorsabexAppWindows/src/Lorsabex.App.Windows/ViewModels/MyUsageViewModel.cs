@@ -1,7 +1,5 @@
 using System.Windows;
 using Lorsabex.App.Windows.Controls;
-using Lorsabex.Core.Application;
-using Lorsabex.Core.Database;
 using Lorsabex.Core.Usage;
 using Microsoft.Extensions.DependencyInjection;
 

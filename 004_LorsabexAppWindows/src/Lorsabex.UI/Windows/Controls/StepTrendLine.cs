@@ -7,8 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;
-using Lorsabex.Features.Kpi;
-using Lorsabex.Features.Kpi.Models;
 
 namespace Lorsabex.App.Windows.Controls;
 
