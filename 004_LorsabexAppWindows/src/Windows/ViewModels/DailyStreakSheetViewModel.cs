@@ -101,11 +101,11 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
                     return "Rest day. Your workday streak stays in place.";
                 if (todayStatus == WorkdayStreakDayStatus.Active)
                     return "Workday complete. Your streak has advanced.";
-                if (todayStatus == WorkdayStreakDayStatus.Ineligible || !_collectionAvailable)
+                if (todayStatus == WorkdayStreakDayStatus.Unavailable || !_collectionAvailable)
                     return "Usage collection is off. This date will not spend a freeze.";
-                if (workday.Status == WorkdayStreakStatus.VerificationPending)
+                if (workday.Status == WorkdayStreakStatus.PendingEvidence)
                     return "Some recorded activity cannot be confirmed. This date is awaiting verification.";
-                if (workday.Status is WorkdayStreakStatus.AtRisk or WorkdayStreakStatus.SafetyBoundaryReached)
+                if (workday.Status is WorkdayStreakStatus.AtRiskUncovered or WorkdayStreakStatus.AtRiskCovered)
                     return $"Today is at risk. {todayWords:N0} of 50 completed words recorded.";
                 if (todayStatus == WorkdayStreakDayStatus.Pending)
                     return $"Today is in progress. {todayWords:N0} of 50 completed words recorded.";
@@ -128,7 +128,7 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
                 return todayProjection.RecordedWords > 0
                     ? $"Keep your streak going today. {todayProjection.RecordedWords:N0} of 50 completed words recorded."
                     : "Keep your streak going today.";
-            if (todayProjection.Qualification == DailyStreakQualification.Unmeasured)
+            if (todayProjection.Qualification == DailyStreakQualification.Unknown)
                 return "Today’s recorded activity cannot be confirmed.";
             if (todayProjection.RecordedWords > 0)
                 return $"{todayProjection.RecordedWords:N0} of 50 completed words recorded today.";
@@ -145,7 +145,7 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
         {
             if (_workday is { } workday)
             {
-                var last = workday.Days.LastOrDefault(day => day.Status == WorkdayStreakDayStatus.Freeze);
+                var last = workday.Days.LastOrDefault(day => day.Status == WorkdayStreakDayStatus.Protected);
                 return last is not null && !workday.Days.Any(day => day.LocalDate > last.LocalDate && day.Status is WorkdayStreakDayStatus.Active or WorkdayStreakDayStatus.Missed);
             }
 
@@ -154,7 +154,7 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
                 && summary.CurrentCalendarDayStreak > 0
                 && summary.ProtectedDates.Contains(summary.Today.AddDays(-1))
                 && DailyStreakProjection.DayOrNoRecordedUsage(summary, summary.Today).Qualification
-                    is DailyStreakQualification.Unqualified or DailyStreakQualification.NoRecordedUsage;
+                    is DailyStreakQualification.BelowThreshold or DailyStreakQualification.NoQualifyingUsageRecorded;
         }
     }
 
@@ -164,7 +164,7 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
         get
         {
             var tierId = _workday is { } workday
-                ? DailyStreakSummary.Tiers.LastOrDefault(tier => tier.minimumDays <= workday.CurrentActiveDays).id
+                ? DailyStreakSummary.Tiers.LastOrDefault(tier => tier.Days <= workday.CurrentActiveDays).Id
                 : Summary?.CurrentTierId;
             return tierId is null || !IsStreakProtected
                 ? tierId
@@ -207,10 +207,10 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
         {
             if (_workday is { } workday)
             {
-                var next = DailyStreakSummary.Tiers.FirstOrDefault(tier => tier.minimumDays > workday.CurrentActiveDays);
-                return next.id is null
+                var next = DailyStreakSummary.Tiers.FirstOrDefault(tier => tier.Days > workday.CurrentActiveDays);
+                return next.Id is null
                     ? "All flame milestones reached."
-                    : $"{next.minimumDays - workday.CurrentActiveDays} active workdays until {TierNames[next.id]}.";
+                    : $"{next.Days - workday.CurrentActiveDays} active workdays until {TierNames[next.Id]}.";
             }
 
             if (Summary is not { } summary)
@@ -371,9 +371,9 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
     /// <summary>Gets selectable graphical milestones derived from immutable activity data.</summary>
     public IReadOnlyList<StreakMilestone> Milestones => DailyStreakSummary.Tiers.Select((tier, index) =>
     {
-        var detail = TierNames[tier.id];
+        var detail = TierNames[tier.Id];
         var longest = _workday?.LongestActiveDays ?? Summary?.LongestVerifiedRetainedStreak;
-        return new StreakMilestone(tier.id, detail, tier.minimumDays, longest >= tier.minimumDays,
+        return new StreakMilestone(tier.Id, detail, tier.Days, longest >= tier.Days,
             _workday?.LongestActiveDays ?? Summary?.LongestVerifiedRetainedStreak ?? 0);
     }).ToArray();
 
@@ -389,14 +389,14 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
         HasError = false;
         Summary = snapshot.Activity;
         _potentialSavings = StreakPotentialSavings.Calculate(snapshot.Activity, collectionAvailable);
-        var newlyReached = DailyStreakSummary.Tiers.LastOrDefault(tier => previousLongest < tier.minimumDays
-            && snapshot.Workday.LongestActiveDays >= tier.minimumDays
-            && snapshot.Workday.CurrentActiveDays >= tier.minimumDays);
-        if (newlyReached.id is not null)
+        var newlyReached = DailyStreakSummary.Tiers.LastOrDefault(tier => previousLongest < tier.Days
+            && snapshot.Workday.LongestActiveDays >= tier.Days
+            && snapshot.Workday.CurrentActiveDays >= tier.Days);
+        if (newlyReached.Id is not null)
         {
-            LatestUnlockText = $"{TierNames[newlyReached.id]} unlocked. {newlyReached.minimumDays}-workday streak milestone.";
+            LatestUnlockText = $"{TierNames[newlyReached.Id]} unlocked. {newlyReached.Days}-workday streak milestone.";
             _unlockDate = snapshot.Activity.Today;
-            _unlockDays = newlyReached.minimumDays;
+            _unlockDays = newlyReached.Days;
             _unlockAnimationPending = true;
         }
         else if (_unlockDate != snapshot.Activity.Today || snapshot.Workday.CurrentActiveDays < _unlockDays)
@@ -417,9 +417,9 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
         var newlyReached = previous is not null
             && summary.Today >= previous.Today
             && summary.CurrentCalendarDayStreak is { } currentRun
-                ? DailyStreakSummary.Tiers.LastOrDefault(tier => previous.LongestVerifiedRetainedStreak < tier.minimumDays
-                    && summary.LongestVerifiedRetainedStreak >= tier.minimumDays
-                    && currentRun >= tier.minimumDays)
+                ? DailyStreakSummary.Tiers.LastOrDefault(tier => previous.LongestVerifiedRetainedStreak < tier.Days
+                    && summary.LongestVerifiedRetainedStreak >= tier.Days
+                    && currentRun >= tier.Days)
                 : default;
         _weeklyStreak = weeklyStreak;
         _collectionAvailable = collectionAvailable;
@@ -428,11 +428,11 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
         HasError = false;
         Summary = summary;
         _potentialSavings = StreakPotentialSavings.Calculate(summary, collectionAvailable);
-        if (newlyReached.id is not null)
+        if (newlyReached.Id is not null)
         {
-            LatestUnlockText = $"{TierNames[newlyReached.id]} unlocked. {newlyReached.minimumDays}-day daily streak milestone.";
+            LatestUnlockText = $"{TierNames[newlyReached.Id]} unlocked. {newlyReached.Days}-day daily streak milestone.";
             _unlockDate = summary.Today;
-            _unlockDays = newlyReached.minimumDays;
+            _unlockDays = newlyReached.Days;
             _unlockAnimationPending = true;
         }
         else if (_unlockDate != summary.Today || summary.CurrentCalendarDayStreak is not { } unlockedRun || unlockedRun < _unlockDays)
@@ -492,9 +492,9 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
             var qualified = day <= summary.Today
                 && projection.Qualification == DailyStreakQualification.Qualified;
             var protectedDay = day < summary.Today
-                && projection.Qualification == DailyStreakQualification.ProtectedMiss;
+                && projection.Qualification == DailyStreakQualification.Protected;
             var displayed = day == summary.Today && !_collectionAvailable && !qualified
-                ? DailyStreakQualification.Unmeasured
+                ? DailyStreakQualification.Unknown
                 : projection.Qualification;
             var weekday = (offset + day.Day - 1) % 7;
             var connectedBefore = IsConnected(day) && day.Day > 1 && weekday > 0 && IsConnected(day.AddDays(-1));
@@ -509,18 +509,18 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
                         break;
                 }
 
-            var milestone = DailyStreakSummary.Tiers.FirstOrDefault(tier => tier.minimumDays == runLength);
-            var detail = milestone.id is null ? null : TierNames[milestone.id];
+            var milestone = DailyStreakSummary.Tiers.FirstOrDefault(tier => tier.Days == runLength);
+            var detail = milestone.Id is null ? null : TierNames[milestone.Id];
             var statusText = day > summary.Today
                 ? "Upcoming"
                 : displayed switch
                 {
                     DailyStreakQualification.Qualified => "Qualified",
-                    DailyStreakQualification.ProtectedMiss => "Streak protected; your freeze covered this day",
-                    DailyStreakQualification.Unqualified => $"{projection.RecordedWords:N0} of 50 words",
-                    DailyStreakQualification.Unmeasured when day == summary.Today && !_collectionAvailable => "Data unavailable; current usage collection is off",
-                    DailyStreakQualification.Unmeasured when projection.Evidence == DailyStreakEvidence.UncertainDay => "Data unavailable; original calendar day uncertain",
-                    DailyStreakQualification.Unmeasured => "Data unavailable; word total incomplete",
+                    DailyStreakQualification.Protected => "Streak protected; your freeze covered this day",
+                    DailyStreakQualification.BelowThreshold => $"{projection.RecordedWords:N0} of 50 words",
+                    DailyStreakQualification.Unknown when day == summary.Today && !_collectionAvailable => "Data unavailable; current usage collection is off",
+                    DailyStreakQualification.Unknown when projection.Evidence == DailyStreakEvidence.Unavailable => "Data unavailable; original calendar day uncertain",
+                    DailyStreakQualification.Unknown => "Data unavailable; word total incomplete",
                     _ when day == summary.Today => "In progress; no qualifying usage recorded yet",
                     _ => "No qualifying usage recorded"
                 };
@@ -533,9 +533,9 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
             var decoration = day > summary.Today ? string.Empty : displayed switch
             {
                 DailyStreakQualification.Qualified => "✓",
-                DailyStreakQualification.ProtectedMiss => "❄",
-                DailyStreakQualification.Unqualified => "•",
-                DailyStreakQualification.Unmeasured => "?",
+                DailyStreakQualification.Protected => "❄",
+                DailyStreakQualification.BelowThreshold => "•",
+                DailyStreakQualification.Unknown => "?",
                 _ => "–"
             };
             cells.Add(new(
@@ -549,7 +549,7 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
                 decoration,
                 connectedBefore,
                 connectedAfter,
-                protectedDay ? "freeze-token" : milestone.id,
+                protectedDay ? "freeze-token" : milestone.Id,
                 protectedDay ? "Freeze token" : detail));
         }
 
@@ -564,7 +564,7 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
         var states = workday.Days.ToDictionary(day => day.LocalDate);
         bool Connected(DateOnly date) => states.TryGetValue(date, out var state)
             && state.ActiveRunLength > 0
-            && state.Status is WorkdayStreakDayStatus.Active or WorkdayStreakDayStatus.Freeze or WorkdayStreakDayStatus.Rest;
+            && state.Status is WorkdayStreakDayStatus.Active or WorkdayStreakDayStatus.Protected or WorkdayStreakDayStatus.Rest;
         var cells = new List<StreakCalendarCell>();
         for (var f = 0; f < offset; f++)
             cells.Add(new("", "", "", false, false, false, true, "", false, false, null, null));
@@ -584,10 +584,10 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
                 status = dayStatus switch
                 {
                     WorkdayStreakDayStatus.Active => $"Active workday; {words:N0} completed words",
-                    WorkdayStreakDayStatus.Freeze => "Protected workday; one freeze used",
+                    WorkdayStreakDayStatus.Protected => "Protected workday; one freeze used",
                     WorkdayStreakDayStatus.Missed => $"Missed workday; {words:N0} of 50 completed words",
                     WorkdayStreakDayStatus.Rest => "Rest day; streak unchanged",
-                    WorkdayStreakDayStatus.Ineligible => "Usage unavailable; no freeze spent",
+                    WorkdayStreakDayStatus.Unavailable => "Usage unavailable; no freeze spent",
                     WorkdayStreakDayStatus.Pending => words > 0 ? $"Pending workday; {words:N0} of 50 completed words" : "Pending workday; no qualifying usage recorded",
                     _ => "Before workday streak tracking began"
                 };
@@ -596,23 +596,23 @@ public sealed class DailyStreakSheetViewModel : ViewModelBase
             var decoration = state?.Status switch
             {
                 WorkdayStreakDayStatus.Active => "✓",
-                WorkdayStreakDayStatus.Freeze => "❄",
+                WorkdayStreakDayStatus.Protected => "❄",
                 WorkdayStreakDayStatus.Rest => "·",
-                WorkdayStreakDayStatus.Ineligible => "?",
+                WorkdayStreakDayStatus.Unavailable => "?",
                 WorkdayStreakDayStatus.Pending => "…",
                 WorkdayStreakDayStatus.Missed => "–",
                 _ => retainedQualified ? "✓" : string.Empty
             };
             var milestone = state?.Status == WorkdayStreakDayStatus.Active
-                ? DailyStreakSummary.Tiers.FirstOrDefault(item => item.minimumDays == state.ActiveRunLength)
+                ? DailyStreakSummary.Tiers.FirstOrDefault(item => item.Days == state.ActiveRunLength)
                 : default;
             var weekday = (offset + day.Day - 1) % 7;
             var before = day.Day > 1 && weekday > 0 && Connected(day) && Connected(day.AddDays(-1));
             var after = day.Day < DateTime.DaysInMonth(day.Year, day.Month) && weekday < 6 && Connected(day) && Connected(day.AddDays(1));
             cells.Add(new(day.Day.ToString(CultureInfo.CurrentCulture), status, $"{day.ToString("D", CultureInfo.CurrentCulture)}, {status}",
-                state?.Status == WorkdayStreakDayStatus.Active || retainedQualified, state?.Status == WorkdayStreakDayStatus.Freeze, day == activity.Today, false,
-                decoration, before, after, state?.Status == WorkdayStreakDayStatus.Freeze ? "freeze-token" : milestone.id,
-                state?.Status == WorkdayStreakDayStatus.Freeze ? "Freeze token" : milestone.id is null ? null : TierNames[milestone.id]));
+                state?.Status == WorkdayStreakDayStatus.Active || retainedQualified, state?.Status == WorkdayStreakDayStatus.Protected, day == activity.Today, false,
+                decoration, before, after, state?.Status == WorkdayStreakDayStatus.Protected ? "freeze-token" : milestone.Id,
+                state?.Status == WorkdayStreakDayStatus.Protected ? "Freeze token" : milestone.Id is null ? null : TierNames[milestone.Id]));
         }
         return cells;
     }
