@@ -87,7 +87,7 @@ namespace Lorsabex.App.Windows.Views.Windows {
             return StreakShareRenderer.Render(_snapshot, template.Value, format.Value, IncludeStatistics.IsChecked == true);
         }
         private void HandleFailure(string action, Exception ex) {
-            DebugLog.Log($"[StreakShare] Image {action} failed: {ex.GetType().Name}: {ex.Message}", LogSeverity.Warning, LogCategory.Stats);
+            DebugLog.Log($"[StreakShare] Image {action} failed: {ex.GetType().Name}: {ex.Message}", LogSeverity.Warning, LogCategory.UI);
             SetStatus($"Lorsabex couldn't {action} the image. Please try again.");
         }
         private void SetStatus(string message) {
