@@ -53,14 +53,14 @@ public class CoreDictationTests
         public void Dispose() { }
     }
 
-    private sealed class FrameCapture(short[] audio) : IAudioCaptureService
+    private sealed class FrameCapture(short[] audio, Exception? startFailure = null) : IAudioCaptureService
     {
         public bool IsCapturing { get; private set; }
         public event EventHandler<PcmFrameEventArgs>? OnPcmFrame;
         public event EventHandler<AudioCaptureErrorEventArgs>? OnError { add { } remove { } }
         public void Start(AudioCaptureStartOptions? options = null)
         {
-            IsCapturing = true;
+            IsCapturing = startFailure is null ? true : throw startFailure;
             foreach (var frame in audio.Chunk(1600))
                 OnPcmFrame?.Invoke(this, new PcmFrameEventArgs { PcmData = frame });
         }
@@ -100,10 +100,10 @@ public class CoreDictationTests
         public string? PreferredAudioInputDeviceId => null;
     }
 
-    private static (DictationSession Session, Fakes Fakes, List<DictationState> States) NewSession(short[] audio, string transcript)
+    private static (DictationSession Session, Fakes Fakes, List<DictationState> States) NewSession(short[] audio, string transcript, Exception? startFailure = null)
     {
         var fakes = new Fakes();
-        var session = new DictationSession(new ScriptedEngine(transcript), fakes, fakes, fakes, fakes, new FrameCapture(audio), fakes, fakes, fakes,
+        var session = new DictationSession(new ScriptedEngine(transcript), fakes, fakes, fakes, fakes, new FrameCapture(audio, startFailure), fakes, fakes, fakes,
             new AsrSessionConfig { EngineId = "whisper-cpp", ModelName = "base", ModelId = "base", Language = "en", DictionaryLanguageCode = "en" },
             transformationPipeline: new TranscriptTransformationPipeline(Matcher(Entry("jon doe", "John Doe"))));
         var states = new List<DictationState>();
@@ -137,6 +137,34 @@ public class CoreDictationTests
         Assert.Empty(fakes.Inserted);
         Assert.Equal(AudioCaptureErrorKind.NoSignal, error?.AudioCaptureErrorKind);
         Assert.Equal(DictationState.Error, states[^1]);
+    }
+
+    [Fact]
+    public void MicrophoneStartFailureIsReportedAndLeavesTheSessionInactive()
+    {
+        var (session, _, states) = NewSession([], "", new AudioCaptureStartException(AudioCaptureErrorKind.PermissionDenied, "denied"));
+        DictationErrorEventArgs? error = null;
+        session.ErrorOccurred += (_, e) => error = e;
+
+        Assert.Throws<AudioCaptureStartException>(session.Start);
+
+        Assert.False(session.IsActive);
+        Assert.Equal(AudioCaptureErrorKind.PermissionDenied, error?.AudioCaptureErrorKind);
+        Assert.Equal(DictationState.Error, states[^1]);
+    }
+
+    [Fact]
+    public async Task WhisperEngineReportsAMissingModelAsALoadFailure()
+    {
+        using var engine = new WhisperCppEngine(preferGpu: false);
+        AsrErrorEventArgs? error = null;
+        engine.ErrorOccurred += (_, e) => error = e;
+
+        await Assert.ThrowsAsync<FileNotFoundException>(() => engine.InitializeAsync(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin")));
+
+        Assert.Equal(AsrEngineState.Error, engine.State);
+        Assert.Equal((AsrErrorCode.ModelLoadFailed, true), (error?.Code, error?.IsFatal));
+        Assert.Equal("", (await engine.StopAndFinalizeAsync()).Text);
     }
 
     [Fact]
