@@ -17,7 +17,8 @@ public sealed record AsrEngineRuntimeOptions
 
     public AsrModelFile? ModelFile { get; init; }
     public string BackendId { get; init; } = "cpu";
-    public bool AllowFallback { get; init; } = true;
+    /// <summary>Retry on CPU when the requested provider fails; off unless asked, so probes see the real provider.</summary>
+    public bool AllowFallback { get; init; }
     public int CpuThreadCount { get; init; } = Math.Max(1, Environment.ProcessorCount / 2);
     public int? GpuDeviceId { get; init; }
     public Action<BackendFailureRecord>? BackendFailureRecorder { get; init; }
