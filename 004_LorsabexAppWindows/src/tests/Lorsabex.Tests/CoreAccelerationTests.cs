@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Lorsabex.Core.Acceleration;
 using Lorsabex.Core.Acceleration.FieldEvidence;
@@ -76,5 +77,53 @@ public class CoreAccelerationTests
         Assert.Equal("mail [email-redacted]", (string?)json["note"]);
         Assert.True(result.Report.Passed);
         Assert.Equal(3, result.Report.RedactionCount);
+    }
+
+    private static HardwareInventory Hardware(string driverVersion) => new()
+    {
+        CpuName = "cpu", CpuLogicalCores = 8, TotalRamBytes = 16L << 30, OsVersion = "10", OsBuild = "22631",
+        OnAcPower = true, BatterySaverEnabled = false,
+        GpuAdapters = [new HardwareAdapter { Name = "GeForce GTX 1650", Vendor = "NVIDIA", DriverVersion = driverVersion, DedicatedVramBytes = 4L << 30, SupportsDx12 = true }]
+    };
+
+    [Fact]
+    public void PolicyRuleDisablesBackendOnlyForMatchingDriverRange()
+    {
+        var policy = new AccelerationCompatibilityPolicy
+        {
+            Rules = [new AccelerationCompatibilityRule
+            {
+                Id = "old-nvidia", Action = "disableBackend", BackendId = "cuda",
+                Match = new AccelerationCompatibilityMatch { GpuVendor = "nvidia", DriverVersionMaxExclusive = "500.0" }
+            }]
+        };
+
+        var old = AccelerationCompatibilityPolicyEvaluator.Evaluate(policy, "nvidia-cuda", "cuda", Hardware("472.12"), "1.0.0", null);
+        var current = AccelerationCompatibilityPolicyEvaluator.Evaluate(policy, "nvidia-cuda", "cuda", Hardware("551.86"), "1.0.0", null);
+
+        Assert.True(old.Matched);
+        Assert.True(old.BlocksAcceleration);
+        Assert.Equal("old-nvidia", old.RuleId);
+        Assert.False(current.Matched);
+        Assert.False(current.BlocksAcceleration);
+    }
+
+    [Fact]
+    public void PolicyWithUnknownDefaultActionFallsBackToAllow() =>
+        Assert.Equal("allow", AccelerationCompatibilityPolicyEvaluator.Evaluate(
+            new AccelerationCompatibilityPolicy { DefaultAction = "explode" }, "x", "cuda", Hardware("1.0"), "1.0.0", null).Action);
+
+    [Fact]
+    public void DiagnosticsJsonScrubsLocalPaths()
+    {
+        var json = AccelerationDiagnosticsJsonFormatter.Format(new AccelerationDiagnosticsSnapshot
+        {
+            GeneratedAt = DateTimeOffset.UnixEpoch, AppVersion = "1.0.0", OsVersion = "10", OsBuild = "22631", RuntimeActualBackendId = "cpu",
+            InactiveReason = @"load failed: C:\Users\bob\ggml-cuda.dll", FeatureFlags = new AccelerationFeatureFlags(), Preference = AccelerationPreference.Automatic
+        });
+
+        using var document = JsonDocument.Parse(json);
+        Assert.Equal("load failed: [local-path]", document.RootElement.GetProperty("acceleration").GetProperty("inactiveReason").GetString());
+        Assert.DoesNotContain("bob", json);
     }
 }
