@@ -47,7 +47,7 @@ internal static class Program
         }
     }
 
-    private static async Task<int> RunAsync(
+    internal static async Task<int> RunAsync(
         Stream input,
         Stream output,
         MtaInspectionWorker worker,

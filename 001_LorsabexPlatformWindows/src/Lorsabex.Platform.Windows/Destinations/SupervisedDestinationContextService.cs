@@ -216,12 +216,9 @@ public sealed class SupervisedDestinationContextService : IDestinationContextSer
 
         public void Dispose()
         {
-            Pipe.Dispose();
-            if (process is null)
-                return;
             try
             {
-                if (!process.HasExited)
+                if (process is { HasExited: false })
                     process.Kill();
             }
             catch (InvalidOperationException)
@@ -229,7 +226,8 @@ public sealed class SupervisedDestinationContextService : IDestinationContextSer
             }
             finally
             {
-                process.Dispose();
+                process?.Dispose();
+                Pipe.Dispose();
             }
         }
     }
