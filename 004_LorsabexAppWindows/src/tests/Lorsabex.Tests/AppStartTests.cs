@@ -1,0 +1,60 @@
+using Lorsabex.App.Windows.Services;
+
+namespace Lorsabex.Tests;
+
+public class AppStartTests
+{
+    private static string NewDirectory() =>
+        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lorsabex-app-start-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    [Fact]
+    public void UserDataSnapshotIsRestoredWhenTheDataIsGone()
+    {
+        string root = NewDirectory();
+        string data = Path.Combine(root, "data");
+        string snapshots = Path.Combine(root, "snapshots");
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "settings.json"), "{\"SaveHistory\":true}");
+        File.WriteAllText(Path.Combine(data, "history.db"), "rows");
+
+        Assert.True(UserDataLifecycleGuard.TryCreateSnapshot("app_uninstalled", "1.2.3", data, snapshots));
+        Directory.Delete(data, recursive: true);
+
+        Assert.True(UserDataLifecycleGuard.TryRestoreLatestSnapshot(data, snapshots));
+        Assert.Equal("{\"SaveHistory\":true}", File.ReadAllText(Path.Combine(data, "settings.json")));
+        Assert.Equal("rows", File.ReadAllText(Path.Combine(data, "history.db")));
+    }
+
+    [Fact]
+    public void UserDataRestoreLeavesExistingDataAlone()
+    {
+        string root = NewDirectory();
+        string data = Path.Combine(root, "data");
+        string snapshots = Path.Combine(root, "snapshots");
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "settings.json"), "old");
+        UserDataLifecycleGuard.TryCreateSnapshot("app_updated", "1.0.0", data, snapshots);
+        File.WriteAllText(Path.Combine(data, "settings.json"), "new");
+
+        Assert.False(UserDataLifecycleGuard.TryRestoreLatestSnapshot(data, snapshots));
+        Assert.Equal("new", File.ReadAllText(Path.Combine(data, "settings.json")));
+    }
+
+    [Fact]
+    public void UserDataSnapshotsKeepOnlyTheNewest()
+    {
+        string root = NewDirectory();
+        string data = Path.Combine(root, "data");
+        string snapshots = Path.Combine(root, "snapshots");
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "dictionary.db"), "d");
+
+        for (int i = 0; i < UserDataLifecycleGuard.SnapshotsToKeep + 2; i++)
+        {
+            UserDataLifecycleGuard.TryCreateSnapshot("app_updated", $"1.0.{i}", data, snapshots);
+            Thread.Sleep(5);
+        }
+
+        Assert.Equal(UserDataLifecycleGuard.SnapshotsToKeep, Directory.GetDirectories(snapshots).Length);
+    }
+}
