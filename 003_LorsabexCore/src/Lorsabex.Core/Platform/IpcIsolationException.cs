@@ -9,5 +9,6 @@ public enum AudioCaptureErrorKind
     DeviceInUse,
     Timeout,
     AudioServiceUnavailable,
-    NoSignal
+    NoSignal,
+    PrivateModeUnavailable
 }

@@ -18,7 +18,7 @@ internal static class DictationOverlayBinder
         {
             OverlayState overlayState = state switch
             {
-                DictationState.Arming => OverlayState.Arming,
+                DictationState.Starting => OverlayState.Arming,
                 DictationState.Listening => OverlayState.Listening,
                 DictationState.Transcribing => OverlayState.Transcribing,
                 DictationState.Pasting => OverlayState.Pasting,
@@ -45,19 +45,19 @@ internal static class DictationOverlayBinder
             }
             overlay.Update(new OverlayUpdate(
                 overlayState,
-                TranscriptText: null,
-                FinalTranscriptText: overlayState == OverlayState.RecoverableCancelled
+                InterimText: null,
+                FinalText: overlayState == OverlayState.RecoverableCancelled
                     ? session.RecoverableCancelledTranscript
                     : null,
-                RetainFinalTranscriptOnOpen: overlayState == OverlayState.RecoverableCancelled &&
+                CanUndo: overlayState == OverlayState.RecoverableCancelled &&
                     recoverCancelled is not null,
-                OnRecoverCancelledTranscript: overlayState == OverlayState.RecoverableCancelled
+                UndoAction: overlayState == OverlayState.RecoverableCancelled
                     ? recoverCancelled
                     : null,
-                RecoverableCancelledTimeout: overlayState == OverlayState.RecoverableCancelled
+                UndoWindowDuration: overlayState == OverlayState.RecoverableCancelled
                     ? undoWindow
                     : null,
-                RecoverableCancelledExpiresAt: overlayState == OverlayState.RecoverableCancelled &&
+                UndoExpiresAt: overlayState == OverlayState.RecoverableCancelled &&
                     undoWindow.HasValue
                         ? DateTimeOffset.UtcNow.Add(undoWindow.Value)
                         : null));
@@ -67,7 +67,7 @@ internal static class DictationOverlayBinder
         {
             if (session.IsActive)
             {
-                overlay.Update(new OverlayUpdate(OverlayState.Listening, TranscriptText: text));
+                overlay.Update(new OverlayUpdate(OverlayState.Listening, InterimText: text));
             }
         };
 

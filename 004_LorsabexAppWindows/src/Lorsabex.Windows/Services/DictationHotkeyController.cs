@@ -190,13 +190,13 @@ namespace Lorsabex.App.Windows.Services
         private void RecordHotkeyRegistrationIncident(string attempt)
         {
             _ = _incidentLifecycleManager?.RecordFailureAsync(
-                IncidentFailureClass.Trigger,
+                IncidentFailureClass.TriggerInteraction,
                 "hotkey_registration_failed",
                 LogSeverity.Error,
                 "TRIGGER-HOTKEY-001",
                 "Lorsabex could not register the configured dictation hotkey.",
-                collectionKey: $"hotkey-registration:{attempt}",
-                links: new IncidentEvidenceLinks(LogMarkers: ["hotkey_registration_failed"]));
+                dedupeKey: $"hotkey-registration:{attempt}",
+                evidenceLinks: new IncidentEvidenceLinks(DiagnosticEventNames: ["hotkey_registration_failed"]));
         }
 
         public void Dispose()
@@ -234,7 +234,7 @@ namespace Lorsabex.App.Windows.Services
                     DebugLog.LogDiagnostic("ptt_pressed", "[HotkeyController] Dictation hotkey pressed.");
                     if (_isRecording)
                     {
-                        if (_settings.ActivationMode == DictationActivationMode.ToggleSpeech)
+                        if (_settings.ActivationMode == DictationActivationMode.Toggle)
                         {
                             // Debounce check: avoid stop if it just started within last 250ms
                             if ((DateTimeOffset.UtcNow - _lastStartTs).TotalMilliseconds < 250)
@@ -273,7 +273,7 @@ namespace Lorsabex.App.Windows.Services
                 MarkActivationHotkeyReleased();
             }
 
-            if (_settings.ActivationMode != DictationActivationMode.PushToHoldSpeech) return;
+            if (_settings.ActivationMode != DictationActivationMode.PushToTalk) return;
 
             DispatchToUi(() =>
             {
@@ -503,12 +503,12 @@ namespace Lorsabex.App.Windows.Services
                         _viewModel.Status = audioCaptureStartException.Kind switch
                         {
                             AudioCaptureErrorKind.PermissionDenied => "Microphone permission blocked",
-                            AudioCaptureErrorKind.DeviceNotFound => "No microphone available",
-                            AudioCaptureErrorKind.DeviceDisconnected => "Microphone disconnected",
+                            AudioCaptureErrorKind.NoDevice => "No microphone available",
+                            AudioCaptureErrorKind.DeviceUnavailable => "Microphone disconnected",
                             AudioCaptureErrorKind.PrivateModeUnavailable => "Private recording unavailable",
-                            AudioCaptureErrorKind.BackendUnavailable => "Windows audio unavailable",
-                            AudioCaptureErrorKind.TimedOut => "Microphone timed out",
-                            AudioCaptureErrorKind.NoInputReceived => "No microphone input",
+                            AudioCaptureErrorKind.AudioServiceUnavailable => "Windows audio unavailable",
+                            AudioCaptureErrorKind.Timeout => "Microphone timed out",
+                            AudioCaptureErrorKind.NoSignal => "No microphone input",
                             _ => "Microphone unavailable"
                         };
                     });
@@ -520,11 +520,11 @@ namespace Lorsabex.App.Windows.Services
                         "dictation_session_start_failed",
                         $"[HotkeyController] Session start failed: {ex.GetType().Name}: {ex.Message}",
                         LogSeverity.Error,
-                        LogCategory.ON_CALL,
+                        LogCategory.System,
                         "HotkeyController",
                         "failure",
                         "TRIGGER-SESSION-001",
-                        additionalProperties: new Dictionary<string, object?>
+                        properties: new Dictionary<string, object?>
                         {
                             ["operation"] = "session-start",
                             ["failureCategory"] = "SessionStartFailed",
@@ -573,7 +573,7 @@ namespace Lorsabex.App.Windows.Services
                 _viewModel.Status = "Processing...";
             });
 
-            if (_settings.ActivationMode == DictationActivationMode.ToggleSpeech)
+            if (_settings.ActivationMode == DictationActivationMode.Toggle)
             {
                 await WaitForActivationHotkeyReleaseAsync(flowVersion).ConfigureAwait(false);
             }
@@ -585,7 +585,7 @@ namespace Lorsabex.App.Windows.Services
             {
                 while (await Task.WhenAny(stopTask, Task.Delay(StopWatchdogInterval)) != stopTask)
                 {
-                    DebugLog.Log($"[HotkeyController] StopRecording still running after {stopwatch.Elapsed.TotalSeconds:0.0}s", LogSeverity.Warning, LogCategory.DICTATION);
+                    DebugLog.Log($"[HotkeyController] StopRecording still running after {stopwatch.Elapsed.TotalSeconds:0.0}s", LogSeverity.Warning, LogCategory.Engine);
                 }
 
                 await stopTask;
@@ -657,7 +657,7 @@ namespace Lorsabex.App.Windows.Services
             {
                 while (await Task.WhenAny(cancelTask, Task.Delay(StopWatchdogInterval)) != cancelTask)
                 {
-                    DebugLog.Log($"[HotkeyController] CancelRecording still running after {stopwatch.Elapsed.TotalSeconds:0.0}s", LogSeverity.Warning, LogCategory.DICTATION);
+                    DebugLog.Log($"[HotkeyController] CancelRecording still running after {stopwatch.Elapsed.TotalSeconds:0.0}s", LogSeverity.Warning, LogCategory.Engine);
                 }
 
                 await cancelTask;
@@ -807,7 +807,7 @@ namespace Lorsabex.App.Windows.Services
         private bool CanStartCurrentEngine(out EngineStartBlockReason blockedReason)
         {
             var engineState = _session.EngineState;
-            if (engineState == AsrEngineState.Idle)
+            if (engineState == AsrEngineState.Ready)
             {
                 blockedReason = default;
                 return true;
@@ -846,10 +846,10 @@ namespace Lorsabex.App.Windows.Services
                 "dictation_start_queued_engine_preparing",
                 $"[HotkeyController] Queued dictation start while engine state is {engineState}.",
                 LogSeverity.Info,
-                LogCategory.DICTATION,
+                LogCategory.Engine,
                 "HotkeyController",
                 "queued",
-                additionalProperties: new Dictionary<string, object?>
+                properties: new Dictionary<string, object?>
                 {
                     ["operation"] = "session-start",
                     ["engineState"] = engineState.ToString(),
@@ -880,24 +880,24 @@ namespace Lorsabex.App.Windows.Services
                 "dictation_start_blocked_engine_unavailable",
                 $"[HotkeyController] Dictation start blocked because engine state is {engineState}.",
                 LogSeverity.Warning,
-                LogCategory.ON_CALL,
+                LogCategory.System,
                 "HotkeyController",
                 "blocked",
-                additionalProperties: new Dictionary<string, object?>
+                properties: new Dictionary<string, object?>
                 {
                     ["operation"] = "session-start",
                     ["failureCategory"] = "EngineNotReady",
                     ["userImpact"] = "dictation-start-blocked",
-                    ["recoverable"] = engineState != AsrEngineState.Failed,
+                    ["recoverable"] = engineState != AsrEngineState.Disposed,
                     ["engineState"] = engineState.ToString()
                 });
             DispatchToUi(() =>
             {
                 _viewModel.Status = engineState switch
                 {
-                    AsrEngineState.RecoveryRequired => "Engine needs recovery",
-                    AsrEngineState.Failed => "Engine unavailable",
-                    AsrEngineState.CapturingAudio => "Dictation already active",
+                    AsrEngineState.Error => "Engine needs recovery",
+                    AsrEngineState.Disposed => "Engine unavailable",
+                    AsrEngineState.SessionActive => "Dictation already active",
                     _ => "Preparing dictation..."
                 };
             });
@@ -916,7 +916,7 @@ namespace Lorsabex.App.Windows.Services
             }
             catch (Exception ex)
             {
-                DebugLog.Log($"[HotkeyController] Start suspension check failed: {ex.GetType().Name}: {ex.Message}", LogSeverity.Warning, LogCategory.DICTATION);
+                DebugLog.Log($"[HotkeyController] Start suspension check failed: {ex.GetType().Name}: {ex.Message}", LogSeverity.Warning, LogCategory.Engine);
                 return false;
             }
         }
@@ -988,7 +988,7 @@ namespace Lorsabex.App.Windows.Services
             var completed = await Task.WhenAny(releaseTask, Task.Delay(ActivationReleaseWaitTimeout)).ConfigureAwait(false);
             if (completed != releaseTask)
             {
-                DebugLog.Log("[HotkeyController] Proceeding with stop before activation hotkey release was observed.", LogSeverity.Warning, LogCategory.DICTATION);
+                DebugLog.Log("[HotkeyController] Proceeding with stop before activation hotkey release was observed.", LogSeverity.Warning, LogCategory.Engine);
             }
         }
 
@@ -1037,7 +1037,7 @@ namespace Lorsabex.App.Windows.Services
                 }
                 catch (Exception ex)
                 {
-                    DebugLog.Log($"[HotkeyController] UI state validation failed: {ex.GetType().Name}: {ex.Message}", LogSeverity.Warning, LogCategory.DICTATION);
+                    DebugLog.Log($"[HotkeyController] UI state validation failed: {ex.GetType().Name}: {ex.Message}", LogSeverity.Warning, LogCategory.Engine);
                 }
             });
         }
@@ -1132,7 +1132,7 @@ namespace Lorsabex.App.Windows.Services
                 DebugLog.LogDiagnostic(
                     "activation_cue_warmup_completed",
                     "[HotkeyController] Activation cue audio route warmup completed.",
-                    additionalProperties: new Dictionary<string, object?>
+                    properties: new Dictionary<string, object?>
                     {
                         ["duration_ms"] = warmupStopwatch.Elapsed.TotalMilliseconds
                     });
@@ -1144,9 +1144,9 @@ namespace Lorsabex.App.Windows.Services
                     "activation_cue_warmup_failed",
                     $"[HotkeyController] Activation cue audio route warmup failed: {ex.GetType().Name}: {ex.Message}",
                     LogSeverity.Warning,
-                    LogCategory.AUDIO,
+                    LogCategory.Audio,
                     result: "failure",
-                    additionalProperties: new Dictionary<string, object?>
+                    properties: new Dictionary<string, object?>
                     {
                         ["duration_ms"] = warmupStopwatch.Elapsed.TotalMilliseconds
                     });
@@ -1180,7 +1180,7 @@ namespace Lorsabex.App.Windows.Services
             }
             catch (Exception ex)
             {
-                DebugLog.Log($"[HotkeyController] Failed to play {soundName} cue: {ex.GetType().Name}: {ex.Message}", LogSeverity.Warning, LogCategory.AUDIO);
+                DebugLog.Log($"[HotkeyController] Failed to play {soundName} cue: {ex.GetType().Name}: {ex.Message}", LogSeverity.Warning, LogCategory.Audio);
             }
         }
 
@@ -1217,9 +1217,9 @@ namespace Lorsabex.App.Windows.Services
                 DebugLog.LogDiagnostic(
                     "activation_lifecycle_milestone",
                     $"[HotkeyController] Activation milestone reached: {milestone}.",
-                    LogSeverity.Debug,
+                    LogSeverity.Verbose,
                     correlationIds: CorrelationIds,
-                    additionalProperties: new Dictionary<string, object?>
+                    properties: new Dictionary<string, object?>
                     {
                         ["milestone"] = milestone,
                         ["elapsed_ms"] = elapsedMs
@@ -1304,7 +1304,7 @@ namespace Lorsabex.App.Windows.Services
                     result: result,
                     errorCode: errorCode,
                     correlationIds: CorrelationIds,
-                    additionalProperties: properties);
+                    properties: properties);
             }
 
             private static double? Get(IReadOnlyDictionary<string, double> milestones, string milestone)

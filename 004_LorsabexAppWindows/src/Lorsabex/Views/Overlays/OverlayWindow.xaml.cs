@@ -154,7 +154,7 @@ public partial class OverlayWindow : Window
 
     public void SetOverlayStyle(TranscriptionOverlayStyle style)
     {
-        if (style == TranscriptionOverlayStyle.Default)
+        if (style == TranscriptionOverlayStyle.Unset)
         {
             style = TranscriptionOverlayStyle.ParticleOrb3D;
         }
@@ -711,9 +711,9 @@ public partial class OverlayWindow : Window
                 "voice_sphere_3d_hide_failed",
                 $"3D voice sphere hide failed: {ex.GetType().Name}: {ex.Message}",
                 LogSeverity.Warning,
-                LogCategory.Diagnostics,
-                sourceModule: nameof(OverlayWindow),
-                performanceGate: "fallback");
+                LogCategory.UI,
+                component: nameof(OverlayWindow),
+                result: "fallback");
         }
     }
 
@@ -751,10 +751,10 @@ public partial class OverlayWindow : Window
             "overlay_first_present",
             $"Overlay reached its first WPF presentation opportunity in {elapsedMs:F1} ms.",
             LogSeverity.Info,
-            LogCategory.Diagnostics,
-            sourceModule: nameof(OverlayWindow),
-            performanceGate: elapsedMs <= FirstPresentBudgetMs ? "within_budget" : "over_budget",
-            numbers: new Dictionary<string, object?>
+            LogCategory.UI,
+            component: nameof(OverlayWindow),
+            result: elapsedMs <= FirstPresentBudgetMs ? "within_budget" : "over_budget",
+            properties: new Dictionary<string, object?>
             {
                 ["elapsedMs"] = Math.Round(elapsedMs, 1),
                 ["budgetMs"] = (int)FirstPresentBudgetMs
@@ -780,9 +780,9 @@ public partial class OverlayWindow : Window
                 "voice_sphere_3d_close_failed",
                 $"3D voice sphere close failed: {ex.GetType().Name}: {ex.Message}",
                 LogSeverity.Warning,
-                LogCategory.Diagnostics,
-                sourceModule: nameof(OverlayWindow),
-                performanceGate: "fallback");
+                LogCategory.UI,
+                component: nameof(OverlayWindow),
+                result: "fallback");
         }
 
         _voiceSphere3DWindow = null;
@@ -808,9 +808,9 @@ public partial class OverlayWindow : Window
                 ? message
                 : $"{message} {exception.GetType().Name}: {exception.Message}",
             LogSeverity.Warning,
-            LogCategory.Diagnostics,
-            sourceModule: nameof(OverlayWindow),
-            performanceGate: "fallback");
+            LogCategory.UI,
+            component: nameof(OverlayWindow),
+            result: "fallback");
         HideVoiceSphere3DWindow();
         DisposeVoiceSphere3DWindow();
         ApplyOverlayLayout();
@@ -856,9 +856,9 @@ public partial class OverlayWindow : Window
             "overlay_render_summary",
             "[OverlayWindow] Captured WPF overlay render cadence while the 3D voice sphere was visible.",
             LogSeverity.Info,
-            LogCategory.Diagnostics,
-            sourceModule: nameof(OverlayWindow),
-            numbers: new Dictionary<string, object?>
+            LogCategory.UI,
+            component: nameof(OverlayWindow),
+            properties: new Dictionary<string, object?>
             {
                 ["renderIntervalCount"] = _renderIntervalCount,
                 ["renderStallCount"] = _renderStallCount,

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Lorsabex.Core.Presentation;
 using Lorsabex.Core.Platform;
 
 namespace Lorsabex.App.Windows.Services;

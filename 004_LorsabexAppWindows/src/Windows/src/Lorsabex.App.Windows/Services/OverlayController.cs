@@ -5,7 +5,6 @@ using System.Diagnostics;
 using Lorsabex.App.Windows;
 using Lorsabex.Core;
 using Lorsabex.Core.Diagnostics;
-using Lorsabex.Core.Diagnostics.Events;
 
 namespace Lorsabex.App.Windows.Services;
 
@@ -105,7 +104,7 @@ public sealed class OverlayController : IOverlayController, IDisposable
                 "overlay_show_requested",
                 "[OverlayController] Overlay show requested.",
                 LogSeverity.Info,
-                LogCategory.Lifecycle,
+                LogCategory.UI,
                 "OverlayController");
         }
     }
@@ -349,7 +348,7 @@ public sealed class OverlayController : IOverlayController, IDisposable
                 "overlay_warmed",
                 "[OverlayController] Overlay warmed.",
                 LogSeverity.Info,
-                LogCategory.Lifecycle,
+                LogCategory.UI,
                 "OverlayController");
         });
     }
