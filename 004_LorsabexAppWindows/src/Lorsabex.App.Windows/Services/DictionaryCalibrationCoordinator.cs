@@ -410,7 +410,7 @@ internal sealed class DictionaryCalibrationCoordinator
             LogCategory.Engine,
             nameof(DictionaryCalibrationCoordinator),
             result,
-            details: new System.Collections.Generic.Dictionary<string, object?>
+            properties: new System.Collections.Generic.Dictionary<string, object?>
             {
                 ["phase"] = phase.ToString().ToLowerInvariant(),
                 ["configuredProfileCount"] = diagnostics.ConfiguredProfileCount,
@@ -513,7 +513,7 @@ internal sealed class DictionaryCalibrationCoordinator
             LogCategory.Engine,
             nameof(DictionaryCalibrationCoordinator),
             "completed",
-            details: new System.Collections.Generic.Dictionary<string, object?>
+            properties: new System.Collections.Generic.Dictionary<string, object?>
             {
                 ["humanSamplesProcessed"] = diagnostics.HumanSamplesProcessed,
                 ["acceptedHumanSamples"] = diagnostics.AcceptedHumanSamples,

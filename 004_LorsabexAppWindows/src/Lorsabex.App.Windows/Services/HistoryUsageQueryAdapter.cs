@@ -85,15 +85,15 @@ internal sealed class HistoryUsageQueryAdapter : IPersonalUsageQueryService
                 entry.Id,
                 entry.Timestamp.AddSeconds(-entry.SpeechDurationSeconds ?? 0),
                 "legacy-unknown",
-                UsageLifecycleState.Complete,
-                UsageSessionOutcome.Delivered,
+                UsageLifecycleState.Terminal,
+                UsageSessionOutcome.Completed,
                 entry.Timestamp,
                 null,
                 entry.Timestamp,
-                activeSpeechDurationSeconds: entry.SpeechDurationSeconds,
-                wordCount: entry.WordCount,
-                timeSavedSeconds: entry.TimeSavedSeconds,
-                precision: UsageRecordPrecision.Legacy))
+                ActiveSpeechDurationSeconds: entry.SpeechDurationSeconds,
+                WordCount: entry.WordCount,
+                TimeSavedSeconds: entry.TimeSavedSeconds,
+                Precision: UsageRecordPrecision.LegacyReconstructed))
             .ToArray();
         var totals = new PersonalUsageTotals(
             rows.Length,
