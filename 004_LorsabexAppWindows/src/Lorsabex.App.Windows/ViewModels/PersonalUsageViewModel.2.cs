@@ -13,18 +13,18 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
 {
     private static class KpiDefinitions
     {
-        internal static readonly KpiDefinition Words = new("Words dictated", KpiTrendSemantic.HigherIsBetter);
+        internal static readonly KpiDefinition Words = new("Words dictated", KpiTrendSemantic.HigherIsPositive, KpiTrendChangeKind.RelativePercent);
 
-        internal static readonly KpiDefinition Duration = new("Dictation time", KpiTrendSemantic.HigherIsBetter);
+        internal static readonly KpiDefinition Duration = new("Dictation time", KpiTrendSemantic.HigherIsPositive, KpiTrendChangeKind.RelativePercent);
 
-        internal static readonly KpiDefinition Sessions = new("Completed sessions", KpiTrendSemantic.HigherIsBetter);
+        internal static readonly KpiDefinition Sessions = new("Completed sessions", KpiTrendSemantic.HigherIsPositive, KpiTrendChangeKind.RelativePercent);
 
-        internal static readonly KpiDefinition TimeSaved = new("Estimated time saved", KpiTrendSemantic.HigherIsBetter);
+        internal static readonly KpiDefinition TimeSaved = new("Estimated time saved", KpiTrendSemantic.HigherIsPositive, KpiTrendChangeKind.RelativePercent);
 
         internal static readonly KpiDefinition ActiveDays = new(
             "Active days",
-            KpiTrendSemantic.HigherIsBetter,
-            KpiTrendChangeKind.PointDifference,
+            KpiTrendSemantic.HigherIsPositive,
+            KpiTrendChangeKind.Absolute,
             "days");
     }
 

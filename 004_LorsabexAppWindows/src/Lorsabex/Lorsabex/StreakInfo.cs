@@ -39,7 +39,7 @@ public static class StreakReminderPolicy
         // when it sits on today's own date. Ordinary pending coverage before
         // its window closes remains the only protected state.
         return DailyStreakProjection.DayOrNoRecordedUsage(summary, summary.Today).Qualification
-            is DailyStreakQualification.RecordedNoSession or DailyStreakQualification.NoRecordedUsage;
+            is DailyStreakQualification.BelowThreshold or DailyStreakQualification.NoQualifyingUsageRecorded;
     }
 
     public static bool ShouldNotify(
@@ -51,7 +51,7 @@ public static class StreakReminderPolicy
         var today = DateOnly.FromDateTime(localNow);
         if (!CanCheck(settings, localNow) || snapshot.Activity.Today != today
             || snapshot.Workday.CurrentActiveDays <= 0
-            || snapshot.Workday.Status is not (WorkdayStreakStatus.Pending
+            || snapshot.Workday.Status is not (WorkdayStreakStatus.Active or WorkdayStreakStatus.AtRiskCovered or WorkdayStreakStatus.AtRiskUncovered
                 or WorkdayStreakStatus.Protected))
             return false;
         var todayDay = snapshot.Workday.Days
@@ -60,11 +60,11 @@ public static class StreakReminderPolicy
         // window close even on today's own date; the freeze is the recovery
         // path.
         return todayDay?.Status is WorkdayStreakDayStatus.Pending
-            || (todayDay?.Status is WorkdayStreakDayStatus.RecordedNoSession
+            || (todayDay?.Status is WorkdayStreakDayStatus.Protected
                 && DailyStreakProjection.DayOrNoRecordedUsage(snapshot.Activity, today)
                         .Qualification
-                    is DailyStreakQualification.RecordedNoSession
-                        or DailyStreakQualification.NoRecordedUsage);
+                    is DailyStreakQualification.BelowThreshold
+                        or DailyStreakQualification.NoQualifyingUsageRecorded);
     }
 }
 

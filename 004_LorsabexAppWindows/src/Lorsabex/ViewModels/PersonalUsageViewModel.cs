@@ -202,11 +202,11 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
         try
         {
             var detailRange = GetDetailQueryRange(_selectedPeriod, DateTime.Today);
-            var detailTask = _queryService.GetSnapshotAsync(detailRange.Start, detailRange.End);
+            var detailTask = _queryService.GetSnapshotAsync(detailRange.From, detailRange.To);
             var comparisonRange = GetComparisonQueryRange(_selectedPeriod, DateTime.Today);
             var comparisonTask = comparisonRange is null
                 ? null
-                : _queryService.GetSnapshotAsync(comparisonRange.Value.Start, comparisonRange.Value.End);
+                : _queryService.GetSnapshotAsync(comparisonRange.Value.From, comparisonRange.Value.To);
             PersonalUsageSnapshot snapshot = await detailTask;
             _comparisonSnapshot = comparisonTask is null ? null : await comparisonTask;
             _usageSessions = snapshot.Sessions;
@@ -259,7 +259,7 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
                 "personal_usage_load_failed",
                 "[PersonalUsage] " + ex.GetType().Name + ": " + ex.Message,
                 LogSeverity.Error,
-                LogCategory.Usage,
+                LogCategory.System,
                 nameof(PersonalUsageViewModel),
                 "failure");
         }
@@ -318,9 +318,9 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
         var trend = KpiTrendCalculator.Calculate(definition, current, previous);
         var icon = trend.State switch
         {
-            KpiTrendState.NotEnoughData => HeroIconKind.Sparkles,
-            KpiTrendState.NoPriorActivity => HeroIconKind.MinusCircle,
-            KpiTrendState.Undefined => HeroIconKind.QuestionMarkCircle,
+            KpiTrendState.InsufficientData => HeroIconKind.Sparkles,
+            KpiTrendState.NoActivity => HeroIconKind.MinusCircle,
+            KpiTrendState.NewActivity => HeroIconKind.QuestionMarkCircle,
             _ when trend.Direction == KpiTrendDirection.Up => HeroIconKind.ArrowTrendingUp,
             _ when trend.Direction == KpiTrendDirection.Down => HeroIconKind.ArrowTrendingDown,
             _ => HeroIconKind.MinusCircle
@@ -328,19 +328,19 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
         var comparison = "vs. previous " + GetComparisonPeriodLabel(_selectedPeriod);
         var label = trend.State switch
         {
-            KpiTrendState.NotEnoughData => "No previous-period comparison",
-            KpiTrendState.NoPriorActivity => "No activity yet",
-            KpiTrendState.Undefined => "Not enough data",
-            _ when trend.Direction == KpiTrendDirection.Flat && definition.ChangeKind == KpiTrendChangeKind.Relative => "0%",
-            _ when trend.Direction == KpiTrendDirection.Flat => "No change",
-            _ when definition.ChangeKind == KpiTrendChangeKind.Relative =>
+            KpiTrendState.InsufficientData => "No previous-period comparison",
+            KpiTrendState.NoActivity => "No activity yet",
+            KpiTrendState.NewActivity => "Not enough data",
+            _ when trend.Direction == KpiTrendDirection.Unchanged && definition.ChangeKind == KpiTrendChangeKind.RelativePercent => "0%",
+            _ when trend.Direction == KpiTrendDirection.Unchanged => "No change",
+            _ when definition.ChangeKind == KpiTrendChangeKind.RelativePercent =>
                 Math.Abs(trend.Change!.Value).ToString("0.#", CultureInfo.CurrentCulture) + "%",
-            _ when definition.ChangeKind == KpiTrendChangeKind.AbsolutePercentagePoints =>
+            _ when definition.ChangeKind == KpiTrendChangeKind.PercentagePoints =>
                 Math.Abs(trend.Change!.Value).ToString("0.#", CultureInfo.CurrentCulture) + " percentage points",
             _ => Math.Abs(trend.Change!.Value).ToString("0.#", CultureInfo.CurrentCulture) + " " + definition.Unit
         };
-        var qualifiedLabel = trend.State is KpiTrendState.NotEnoughData
-            or KpiTrendState.NoPriorActivity or KpiTrendState.Undefined
+        var qualifiedLabel = trend.State is KpiTrendState.InsufficientData
+            or KpiTrendState.NoActivity or KpiTrendState.NewActivity
             ? label
             : label + " " + comparison;
         var direction = trend.Direction == KpiTrendDirection.Up
@@ -350,7 +350,7 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
         var estimateNote = isEstimated
             ? " Time saved is estimated from Lorsabex's configured typing-speed assumption."
             : string.Empty;
-        var tooltip = $"Compared with the immediately preceding {GetComparisonPeriodLabel(_selectedPeriod)} of equal length. The change is {(definition.ChangeKind == KpiTrendChangeKind.Relative ? "relative" : "absolute")}.{estimateNote}";
+        var tooltip = $"Compared with the immediately preceding {GetComparisonPeriodLabel(_selectedPeriod)} of equal length. The change is {(definition.ChangeKind == KpiTrendChangeKind.RelativePercent ? "relative" : "absolute")}.{estimateNote}";
         return new KpiTrendBadge(qualifiedLabel, automation, tooltip, trend.Tone, icon, trend.Direction);
     }
 
@@ -413,7 +413,7 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
         }
         catch (Exception ex)
         {
-            DebugLog.LogDiagnostic("workday_streak_advance_failed", "[WorkdayStreak] " + ex.GetType().Name + ": " + ex.Message, LogSeverity.Error, LogCategory.Usage, nameof(PersonalUsageViewModel), "failure");
+            DebugLog.LogDiagnostic("workday_streak_advance_failed", "[WorkdayStreak] " + ex.GetType().Name + ": " + ex.Message, LogSeverity.Error, LogCategory.System, nameof(PersonalUsageViewModel), "failure");
         }
     }
 }

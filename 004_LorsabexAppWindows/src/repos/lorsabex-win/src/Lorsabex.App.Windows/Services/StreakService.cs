@@ -1,5 +1,4 @@
 using Lorsabex.App.Windows.Controls;
-using Lorsabex.Core.Settings;
 
 namespace Lorsabex.App.Windows.Services;
 
