@@ -13,6 +13,7 @@ public enum UsageDashboardTab
 
 public enum UsageSheetView
 {
+    Usage,
     Recaps,
     Streaks
 }

@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Lorsabex.App.Windows.Services;
 using Lorsabex.Core.Dictation;
-using Lorsabex.Core.Formatting;
 using Lorsabex.Core.Usage;
 
 namespace Lorsabex.App.Windows.ViewModels;

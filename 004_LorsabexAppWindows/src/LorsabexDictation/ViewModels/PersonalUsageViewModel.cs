@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Lorsabex.App.Windows.Services;
-using Lorsabex.App.Windows.Services.Authentication;
 using Lorsabex.App.Windows.Views.Windows;
 using Lorsabex.Core.Dictation;
 using Lorsabex.Core.Usage;
@@ -70,9 +69,9 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
             daily.TryGetValue(date, out var entries);
             var seconds = entries?.Sum(entry => entry.SpeechDurationSeconds ?? 0) ?? 0;
             return new KpiWeekdayActivity(
-                date,
                 date.ToString("ddd", CultureInfo.CurrentCulture),
-                Math.Clamp(seconds / (6 * 60 * 60), 0, 1));
+                seconds > 0,
+                date.ToString("dddd", CultureInfo.CurrentCulture) + (seconds > 0 ? ", active" : ", no activity"));
         }).ToArray();
 
         OnPropertyChanged(nameof(HomeTimeSavedTrend));
@@ -209,7 +208,7 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
             .Where(row => row.InsertSucceeded == false
                 || (row.InsertSucceeded == true && !string.IsNullOrWhiteSpace(row.TargetApplicationId)))
             .GroupBy(row => row.InsertSucceeded == false
-                ? ApplicationArchetype.AttemptFailed
+                ? ApplicationArchetype.NotInserted
                 : ApplicationArchetypeClassifier.Classify(row.TargetApplicationId))
             .Select(group => new { Archetype = group.Key, Count = group.Count() })
             .OrderByDescending(item => item.Count)
@@ -222,7 +221,7 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
             return Array.Empty<ApplicationArchetypeUsage>();
         }
 
-        return grouped.Select(item => new ApplicationArchetypeUsage(
+        return grouped.Select(item => ApplicationArchetypeClassifier.Describe(
             item.Archetype,
             item.Count,
             item.Count / (double)total * 100)).ToArray();

@@ -37,7 +37,7 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
         {
             DailyStreaks.HasError = true;
             DailyStreaks.ErrorMessage = "Workday streaks could not be loaded. Your recaps and dictation are unaffected.";
-            DebugLog.LogDiagnostic("daily_streak_load_failed", $"[DailyStreaks] {ex.GetType().Name}: {ex.Message}", LogSeverity.Error, LogCategory.Settings, nameof(PersonalUsageViewModel), "failure");
+            DebugLog.LogDiagnostic("daily_streak_load_failed", $"[DailyStreaks] {ex.GetType().Name}: {ex.Message}", LogSeverity.Error, LogCategory.System, nameof(PersonalUsageViewModel), "failure");
         }
         finally
         {

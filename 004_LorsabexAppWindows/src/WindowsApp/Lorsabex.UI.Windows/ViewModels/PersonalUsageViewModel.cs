@@ -390,7 +390,7 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
         {
             var value = hours.Sum(hour => grouped.GetValueOrDefault((weekday, hour)));
             var level = HeatmapLevel(value, maximum);
-            var weekdayName = _selectedPeriod == UsagePeriod.Week
+            var weekdayName = _selectedPeriod == UsagePeriod.Last7Days
                 ? Enumerable.Range(0, 7)
                     .Select(offset => start.AddDays(offset))
                     .First(date => date.DayOfWeek == weekday)
