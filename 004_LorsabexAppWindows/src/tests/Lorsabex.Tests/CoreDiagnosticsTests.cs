@@ -30,6 +30,27 @@ public class CoreDiagnosticsTests
     }
 
     [Fact]
+    public void LogStoreKeepsEventsInMemoryWhenTheDirectoryCannotBeWritten()
+    {
+        var blocker = Path.GetTempFileName();
+        try
+        {
+            var store = new DiagnosticLogStore(blocker, 10, 1024, 1);
+            LogEntry? raised = null;
+            store.LogWritten += (_, entry) => raised = entry;
+
+            store.Write("disk unavailable", LogSeverity.Error, LogCategory.System, "probe_failed", errorCode: "DIAG-PIPELINE-001");
+
+            Assert.Equal("probe_failed", Assert.Single(store.GetRecentEvents()).EventName);
+            Assert.Equal("disk unavailable", raised?.Message);
+        }
+        finally
+        {
+            File.Delete(blocker);
+        }
+    }
+
+    [Fact]
     public void ScrubberRemovesPathsUserFoldersAndEmails()
     {
         Assert.Equal("open [local-path] for [email]", LogScrubber.Scrub(@"open C:\Users\bob\a.wav for bob@example.com"));
