@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Lorsabex.Core.Acceleration;
 using Lorsabex.Core.Acceleration.FieldEvidence;
+using Lorsabex.Core.Asr.Models;
 
 namespace Lorsabex.Tests;
 
@@ -125,5 +126,24 @@ public class CoreAccelerationTests
         using var document = JsonDocument.Parse(json);
         Assert.Equal("load failed: [local-path]", document.RootElement.GetProperty("acceleration").GetProperty("inactiveReason").GetString());
         Assert.DoesNotContain("bob", json);
+    }
+
+    [Fact]
+    public void ThresholdResolverUsesOnlyAUniqueSafeRuleForTheExactModelArtifact()
+    {
+        var model = new ModelMetadata { Id = "base", EngineId = "whisper", Version = "1", Sha256 = Sha };
+        var fallback = new ProviderSelectionThresholds();
+        ProviderModelSelectionThresholdRule Rule(ProviderSelectionThresholds thresholds) => new()
+        {
+            ModelEngineId = "whisper", ModelId = "base", ModelArtifactVersion = "1", ModelArtifactSha256 = Sha, Thresholds = thresholds
+        };
+        var custom = fallback with { MinimumSpeedupOverCpu = 0.3 };
+
+        Assert.Same(custom, ProviderSelectionThresholdResolver.Resolve(
+            new AccelerationCompatibilityPolicy { ModelSelectionThresholds = [Rule(custom)] }, model, fallback));
+        Assert.Same(fallback, ProviderSelectionThresholdResolver.Resolve(
+            new AccelerationCompatibilityPolicy { ModelSelectionThresholds = [Rule(fallback with { MinimumMeasuredRuns = 1 })] }, model, fallback));
+        Assert.Same(fallback, ProviderSelectionThresholdResolver.Resolve(
+            new AccelerationCompatibilityPolicy { ModelSelectionThresholds = [Rule(custom), Rule(custom)] }, model, fallback));
     }
 }
