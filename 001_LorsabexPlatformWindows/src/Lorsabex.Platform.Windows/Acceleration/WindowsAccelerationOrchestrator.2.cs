@@ -114,7 +114,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
 
     private static bool CanValidateCapability(AccelerationCapability? capability)
     {
-        return capability?.Status is AccelerationStatus.InstalledButUnvalidated
+        return capability?.Status is AccelerationStatus.Available
             or AccelerationStatus.InstalledButUnvalidated
             or AccelerationStatus.FailedValidation;
     }
@@ -188,7 +188,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
     {
         var status = validation is null
             ? capability.Status
-            : validation.Passed ? AccelerationStatus.InstalledButUnvalidated : AccelerationStatus.FailedValidation;
+            : validation.Passed ? AccelerationStatus.Available : AccelerationStatus.FailedValidation;
         var applicability = ResolveActiveModelApplicability(capability, activeModel);
         var validationState = validation is null ? "not-run" : validation.Passed ? "passed" : "failed";
         var detectionReasons = capability.Reasons
@@ -288,7 +288,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
     }
 
     private static bool IsProviderAvailable(AccelerationStatus status) =>
-        status is AccelerationStatus.InstalledButUnvalidated or AccelerationStatus.InstalledButUnvalidated or AccelerationStatus.FailedValidation;
+        status is AccelerationStatus.InstalledButUnvalidated or AccelerationStatus.Available or AccelerationStatus.FailedValidation;
 
     private static string RemoveValidationPendingText(string reason) =>
         reason.Replace(" Validation pending.", ".", StringComparison.OrdinalIgnoreCase)

@@ -79,6 +79,86 @@ public sealed class PlatformAccelerationTests : IDisposable
         Assert.False(File.Exists(Path.Combine(_root, "dml", "DirectML.dll")));
     }
 
+    [Fact]
+    public async Task Orchestrator_RecentFailureInStore_KeepsCpuWithoutValidating()
+    {
+        var store = new JsonBackendFailureStore(Path.Combine(_root, "failures"));
+        await store.RecordFailureAsync(new BackendFailureRecord
+        {
+            CapabilityId = CapabilityIds.DirectMlOnnx, BackendId = "directml", FailedAt = DateTimeOffset.UtcNow, ErrorMessage = "device removed"
+        });
+        var validation = new FakeValidation(passed: true);
+
+        var result = await Orchestrator(validation, store).ActivateAsync(CapabilityIds.DirectMlOnnx, AccelerationPreference.PreferSpeed);
+
+        Assert.Equal("cpu", result.ActiveBackendId);
+        Assert.False(result.Activated);
+        Assert.Equal(0, validation.Calls);
+        Assert.Contains(result.Reasons, reason => reason.Contains("cooldown", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task Orchestrator_FailedValidation_FallsBackToCpuWithItsError()
+    {
+        var validation = new FakeValidation(passed: false);
+
+        var result = await Orchestrator(validation, new JsonBackendFailureStore(Path.Combine(_root, "failures")))
+            .ActivateAsync(CapabilityIds.DirectMlOnnx, AccelerationPreference.PreferSpeed);
+
+        Assert.Equal(1, validation.Calls);
+        Assert.Equal("cpu", result.ActiveBackendId);
+        Assert.True(result.UsedFallback);
+        Assert.Equal("DirectML smoke inference failed.", result.ErrorMessage);
+    }
+
+    private IAccelerationOrchestrator Orchestrator(IBackendValidationService validation, IBackendFailureStore store) => new WindowsAccelerationOrchestrator(
+        hardwareInventoryService: new Fixed(),
+        runtimeInventoryService: new Fixed(),
+        validationService: validation,
+        failureStore: store,
+        whisperSpeedStore: new JsonWhisperBackendSpeedStore(Path.Combine(_root, "speed")),
+        appVersion: "1.0.0",
+        rolloutIdentityProvider: new LocalAccelerationRolloutIdentityProvider(Path.Combine(_root, "rollout-id")),
+        providerEvidenceStore: new JsonProviderEvidenceStore(Path.Combine(_root, "evidence")));
+
+    private sealed class Fixed : IHardwareInventoryService, IRuntimeInventoryService
+    {
+        public HardwareInventory GetInventory() => new()
+        {
+            CpuName = "cpu", CpuLogicalCores = 8, TotalRamBytes = 16L << 30, OsVersion = "10.0", OsBuild = "22631",
+            OnAcPower = true, BatterySaverEnabled = false,
+            GpuAdapters = [new HardwareAdapter { Name = "Radeon", Vendor = "AMD", DedicatedVramBytes = 8L << 30, SupportsDx12 = true }]
+        };
+
+        RuntimeInventory IRuntimeInventoryService.GetInventory() => new()
+        {
+            WindowsVersion = new Version(10, 0, 22631), IsWindows10v1903OrNewer = true, SystemDirectMlPresent = true,
+            AppPrivateDirectMlPresent = false, DirectMlVersion = "1.15", OnnxRuntimeDirectMlPackagePresent = true,
+            OnnxRuntimeVersion = "1.32.0", SystemVulkanPresent = false, NvCudaPresent = false, CublasPresent = false, CublasLtPresent = false
+        };
+    }
+
+    private sealed class FakeValidation(bool passed) : IBackendValidationService
+    {
+        public int Calls { get; private set; }
+
+        public Task<BackendValidationResult> ValidateAsync(string capabilityId, HardwareInventory hardware, RuntimeInventory runtime, CancellationToken ct = default)
+        {
+            Calls++;
+            return Task.FromResult(new BackendValidationResult
+            {
+                CapabilityId = capabilityId, Passed = passed, ValidatedAt = DateTimeOffset.UtcNow, DurationMs = 5,
+                ErrorMessage = passed ? null : "DirectML smoke inference failed.",
+                CacheKey = ValidationCacheKey.Build("1.0.0", hardware, runtime, hardware.PrimaryGpu)
+            });
+        }
+
+        public Task<BackendValidationResult?> GetCachedResultAsync(string capabilityId, ValidationCacheKey currentKey, CancellationToken ct = default)
+            => Task.FromResult<BackendValidationResult?>(null);
+
+        public Task InvalidateCacheAsync(string capabilityId, CancellationToken ct = default) => Task.CompletedTask;
+    }
+
     private static string Sha(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
 
     private static AccelerationComponentCatalogEntry Component(long size, string sha256) => new()
