@@ -58,6 +58,19 @@ public class PlatformOutputTests
     }
 
     [Fact]
+    public async Task DeliveryStopsWhenForegroundIsNotTheExpectedTarget()
+    {
+        var (router, clipboard, keyboard) = Router();
+        var request = Request("hello", InsertionMode.PasteOnly) with { ExpectedTarget = new() { WindowHandle = 99, ProcessId = 7 } };
+
+        var receipt = await router.DeliverAsync(request);
+
+        Assert.Equal(OutputDeliveryOutcome.TargetChanged, receipt.Outcome);
+        Assert.Null(clipboard.Text);
+        Assert.Empty(keyboard.Sent);
+    }
+
+    [Fact]
     public async Task TypingRefusesMultilineText()
     {
         var (router, _, keyboard) = Router();
