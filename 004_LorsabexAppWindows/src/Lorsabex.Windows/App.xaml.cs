@@ -215,7 +215,7 @@ namespace Lorsabex.App.Windows
                     "[App] Background initialization started.");
 
                 // Initialize Engine and critical services in background
-                _ = System.Threading.Tasks.Task.Run(BackgroundInitialization);
+                _ = System.Threading.Tasks.Task.Run(InitializeApplicationAsync);
 
                 DebugLog.Log("[App] OnStartup complete (Background init started).");
                 DebugLog.LogDiagnostic(

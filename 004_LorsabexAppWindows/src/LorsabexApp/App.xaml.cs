@@ -101,6 +101,7 @@ public partial class App : System.Windows.Application
             var hardwareService = new Lorsabex.Platform.Windows.Hardware.WindowsHardwareService();
             var hardwareStopwatch = Stopwatch.StartNew();
             await Dispatcher.InvokeAsync(() => _viewModel.HardwareInfo = hardwareService.Detect());
+            await Dispatcher.InvokeAsync(() => _viewModel.Initialize(_modelManager, hardwareService, _metricsRecorder));
             await Dispatcher.InvokeAsync(() =>
             {
                 if (_viewModel.ModelSelectionMode == ModelSelectionMode.Auto)
@@ -465,9 +466,9 @@ public partial class App : System.Windows.Application
             await Dispatcher.InvokeAsync(() =>
             {
                 // Register hotkey
-                _hotkeyController = new RecordingHotkeyController(_viewModel, _settings, soundPlayer);
-                _hotkeyController.StateChanged += (s, isRecording) => _dictationSession.IsRecording = isRecording;
-                hotkeyRegistered = _hotkeyController.TryRegister();
+                var registration = new InitializationScope { app = this, soundPlayer = soundPlayer };
+                registration.RegisterHotkeys();
+                hotkeyRegistered = registration.hotkeyRegistered;
             });
             hotkeyRegistrationStopwatch.Stop();
             DebugLog.LogDiagnostic(

@@ -60,6 +60,8 @@ public sealed partial class MainViewModel : IOnboardingHostContext
         _modelManager.ActiveModelChanged += (_, _) => RaiseModelStateChanged();
         if (HardwareInfo == null && _hardwareService != null)
             HardwareInfo = _hardwareService.GetHardwareInfo();
+        else if (HardwareInfo != null)
+            RecommendedModel = _modelManager.GetRecommendedModel(HardwareInfo);
 
         OnPropertyChanged(nameof(AvailableModels));
         RaiseModelStateChanged();

@@ -45,6 +45,8 @@ public sealed partial class MainViewModel : ViewModelBase, ITranscriptSink, IIns
 
     public AppSettings Settings { get; }
 
+    internal AppSettingsStore SettingsStore => _settingsStore;
+
     public string Status
     {
         get => _status;

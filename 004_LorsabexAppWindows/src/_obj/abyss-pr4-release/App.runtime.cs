@@ -1250,7 +1250,7 @@ public partial class App
             InitializeBackgroundAsync()
         {
             await
-                app.InitializeAppBackgroundAsync
+                app.InitializeApplicationAsync
                     ();
         }
     }

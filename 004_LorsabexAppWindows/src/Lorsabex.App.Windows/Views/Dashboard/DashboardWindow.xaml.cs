@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
+using Lorsabex.App.Windows.Services;
 
 namespace Lorsabex.App.Windows;
 
