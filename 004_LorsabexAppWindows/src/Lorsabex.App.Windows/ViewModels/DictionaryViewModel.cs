@@ -114,9 +114,9 @@ public sealed class DictionaryViewModel : ViewModelBase, IViewActivationAware, I
         ActiveWorkflowContent = null;
     }
 
-    public void OpenEditor(PersonalDictionaryEntry? entry = null, string? sampleText = null, bool enableTranscriptWordPicker = false, PersonalDictionaryEntry? variantSource = null)
+    public void OpenEditor(PersonalDictionaryEntry? entry = null, string? transcript = null, bool enableTranscriptWordPicker = false, PersonalDictionaryEntry? variantSource = null)
     {
-        var window = new DictionaryEntryEditorWindow(new DictionaryEntryEditorViewModel(_repository, _parser, original: entry, sampleText: sampleText, enableTranscriptWordPicker: enableTranscriptWordPicker, variantSource: variantSource));
+        var window = new DictionaryEntryEditorWindow(new DictionaryEntryEditorViewModel(_repository, _parser, original: entry, sampleText: transcript, enableTranscriptWordPicker: enableTranscriptWordPicker, variantSource: variantSource));
         window.CloseRequested += (_, _) => ActiveWorkflowContent = null;
         ActiveWorkflowContent = window;
     }

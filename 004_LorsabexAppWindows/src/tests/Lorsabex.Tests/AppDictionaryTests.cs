@@ -1,5 +1,11 @@
+using System.Reflection;
 using Lorsabex.App.Windows.Services;
+using Lorsabex.Core;
+using Lorsabex.Core.Asr;
+using Lorsabex.Core.Diagnostics;
 using Lorsabex.Core.Dictation;
+using Lorsabex.Core.Output;
+using Lorsabex.Core.Platform;
 
 namespace Lorsabex.Tests;
 
@@ -62,6 +68,68 @@ public sealed class AppDictionaryTests
 
         Assert.Equal(PersonalDictionaryCorrectionPolicy.Suggest, commit.EffectivePolicy);
         Assert.NotNull(commit.Notice);
+    }
+
+    [Fact]
+    public async Task VoiceCalibrationTranscribesACapturedSampleWithTheSessionEngine()
+    {
+        var session = new DictationSession(new ScriptedEngine("cooper netties"), Null<ITranscriptSink>(), Null<IOutputRouter>(),
+            Null<IInsertionModeProvider>(), Null<IMetricsRecorder>(), Null<IAudioCaptureService>(), Null<IHistoryService>(),
+            Null<ITelemetryService>(), Null<IPrivacySettings>(),
+            new AsrSessionConfig { EngineId = "whisper-cpp", ModelId = "base", ModelName = "base", Language = "en" });
+        var capture = new TestCapture();
+        using var coordinator = new DictionaryCalibrationCoordinator(() => session, () => capture, () => null);
+        var done = new TaskCompletionSource<CalibrationAudioSample>();
+        coordinator.SampleCompleted += (_, sample) => done.TrySetResult(sample);
+
+        await coordinator.BeginCalibrationAsync([new CalibrationCapturePrompt(0, DictionaryCalibrationSampleKind.Isolated, "Kubernetes")]);
+        Assert.Null(session.TryReserveEngineForCalibration());
+        var speech = Enumerable.Range(0, 16000).Select(i => (short)(8000 * Math.Sin(i * 0.2)));
+        foreach (var frame in speech.Concat(new short[16000]).Chunk(1600))
+            capture.Push(frame);
+
+        var result = await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(CalibrationCaptureState.SampleAccepted, result.CaptureStatus);
+        Assert.Equal("cooper netties", result.Transcript);
+    }
+
+    private static T Null<T>() where T : class => DispatchProxy.Create<T, NullProxy>();
+
+    public class NullProxy : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.ReturnType == typeof(Task) ? Task.CompletedTask
+            : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+    }
+
+    private sealed class ScriptedEngine(string transcript) : IAsrEngine
+    {
+        public string EngineId => "whisper-cpp";
+        public string DisplayName => "Scripted";
+        public AsrEngineState State => AsrEngineState.Ready;
+        public AsrEngineCapabilities Capabilities { get; } = new();
+        public event EventHandler<AsrPartialResultEventArgs>? PartialResultAvailable { add { } remove { } }
+        public event EventHandler<AsrFinalResultEventArgs>? FinalResultAvailable { add { } remove { } }
+        public event EventHandler<AsrErrorEventArgs>? ErrorOccurred { add { } remove { } }
+        public event EventHandler<AsrMetricsEventArgs>? MetricsAvailable { add { } remove { } }
+        public Task InitializeAsync(string modelPath, CancellationToken ct = default) => Task.CompletedTask;
+        public void StartSession(AsrSessionConfig config) { }
+        public void PushAudio(ReadOnlyMemory<short> pcm) { }
+        public Task<AsrFinalResult> StopAndFinalizeAsync(CancellationToken ct = default) => Task.FromResult(new AsrFinalResult { Text = transcript });
+        public void CancelSession() { }
+        public void Reset() { }
+        public void Dispose() { }
+    }
+
+    private sealed class TestCapture : IAudioCaptureService
+    {
+        public bool IsCapturing { get; private set; }
+        public event EventHandler<PcmFrameEventArgs>? OnPcmFrame;
+        public event EventHandler<AudioCaptureErrorEventArgs>? OnError { add { } remove { } }
+        public void Start(AudioCaptureStartOptions? options = null) => IsCapturing = true;
+        public void Stop() => IsCapturing = false;
+        public void Push(short[] frame) => OnPcmFrame?.Invoke(this, new PcmFrameEventArgs { PcmData = frame });
+        public void Dispose() { }
     }
 
     private sealed class MemoryRepository : IPersonalDictionaryRepository
