@@ -104,7 +104,7 @@ public sealed class DiagnosticLogStore
             TryAppend(TextLogPath, line);
             if (severity >= LogSeverity.Error)
                 TryAppend(ErrorLogPath, line);
-            TryAppend(EventLogPath, JsonSerializer.Serialize(diagnosticEvent));
+            TryAppend(EventLogPath, Serialize(diagnosticEvent));
         }
 
         LogWritten?.Invoke(this, new LogEntry(diagnosticEvent.UtcTimestamp.LocalDateTime, severity, category, scrubbed, diagnosticEvent));
@@ -114,6 +114,19 @@ public sealed class DiagnosticLogStore
     {
         lock (_gate)
             return _recent.ToArray();
+    }
+
+    // A property value the serializer cannot write must not fail the caller: the event is kept without properties.
+    private static string Serialize(DiagnosticEvent diagnosticEvent)
+    {
+        try
+        {
+            return JsonSerializer.Serialize(diagnosticEvent);
+        }
+        catch (Exception ex) when (ex is NotSupportedException or JsonException or InvalidOperationException)
+        {
+            return JsonSerializer.Serialize(diagnosticEvent with { Properties = null });
+        }
     }
 
     private void TryAppend(string path, string line)
