@@ -13,7 +13,7 @@ public sealed class WhisperRuntimeEngine : IWhisperRuntimeEngine
     public WhisperRuntimeEngine(bool preferGpu, string requestedBackendId, int? gpuDeviceId)
         => _engine = new WhisperCppEngine(preferGpu, requestedBackendId, gpuDeviceId);
 
-    public string ActualBackendId => _engine.ActualBackendId ?? _engine.RequestedBackendId;
+    public string ActualBackendId => _engine.ActualBackendId ?? "cpu";
 
     public Task InitializeAsync(string modelPath, CancellationToken ct) => _engine.InitializeAsync(modelPath, ct);
 
