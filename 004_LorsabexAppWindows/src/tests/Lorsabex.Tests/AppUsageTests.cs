@@ -137,4 +137,27 @@ public sealed class AppUsageTests : IDisposable
             [new WorkdayStreakInput(new DateOnly(2026, 12, 10), "UTC", true, 0, false, new DateTimeOffset(2026, 12, 11, 0, 0, 0, TimeSpan.Zero))],
             new DateTimeOffset(2026, 12, 10, 12, 0, 0, TimeSpan.Zero))).LongestActiveDays);
     }
+
+    [Fact]
+    public async Task PrivateModeSessionsAreNotRecorded()
+    {
+        await using var recorder = new UsageSessionRecorder(_repository);
+        recorder.BeginSession(new UsageSessionStart("p", DateTimeOffset.UtcNow, "UTC", "whisper", "base", "cpu", "en", "1.0", true));
+        recorder.CompleteSession(new UsageSessionCompletion("p", DateTimeOffset.UtcNow, UsageSessionOutcome.Completed, null, true,
+            1, 10, 50, 200, 1, null, null, null, null));
+        await recorder.DrainAsync();
+
+        Assert.Empty(await _repository.GetAllAsync());
+    }
+
+    [Fact]
+    public async Task ReusedSessionIdWithOtherValuesIsRejected()
+    {
+        var start = new DateTimeOffset(2026, 12, 9, 8, 0, 0, TimeSpan.Zero);
+        await _repository.InsertAsync(new UsageSessionRecord("x", start, "UTC", UsageLifecycleState.Open, null, start));
+
+        var error = await Assert.ThrowsAsync<UsageStoreException>(() =>
+            _repository.InsertAsync(new UsageSessionRecord("x", start.AddMinutes(1), "UTC", UsageLifecycleState.Open, null, start)));
+        Assert.Equal(UsageStoreFailureKind.InvalidRecord, error.FailureKind);
+    }
 }
