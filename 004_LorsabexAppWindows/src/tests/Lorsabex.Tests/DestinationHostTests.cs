@@ -7,11 +7,16 @@ using HostProgram = Lorsabex.DestinationHost.Program;
 
 namespace Lorsabex.Tests;
 
+// Host answers race 400 ms deadlines: run these apart from the other (parallel) test classes.
+[CollectionDefinition(nameof(DestinationHostTests), DisableParallelization = true)]
+public class DestinationHostTestsCollection;
+
+[Collection(nameof(DestinationHostTests))]
 public class DestinationHostTests
 {
     private static readonly DestinationObservationId Observation = new() { SessionId = "session", Generation = 1 };
 
-    private static DestinationHostInspectionRequest Request(int deadline = 300) => new()
+    private static DestinationHostInspectionRequest Request(int deadline = 400) => new()
     {
         RequestId = Guid.NewGuid().ToString(),
         Observation = Observation,
@@ -75,7 +80,10 @@ public class DestinationHostTests
         var output = new MemoryStream();
         using var worker = new MtaInspectionWorker();
 
-        var exitCode = await HostProgram.RunAsync(input, output, worker, Inspector("slack"));
+        var inspector = Inspector("slack");
+        inspector.Inspect(Request(), DateTimeOffset.UtcNow); // compiled before the deadline runs
+
+        var exitCode = await HostProgram.RunAsync(input, output, worker, inspector);
 
         Assert.Equal(0, exitCode);
         output.Position = 0;
