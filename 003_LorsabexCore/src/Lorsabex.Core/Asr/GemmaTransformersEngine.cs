@@ -59,6 +59,16 @@ public sealed class GemmaTransformersEngine : IAsrEngine, IBackendAwareAsrEngine
                 throw new InvalidOperationException($"The Gemma runner started on '{runtime.BackendId}', not '{RequestedBackendId}'.");
             }
 
+            var expected = RuntimeRequirements;
+            if (expected is not null
+                && (Differs(expected.ExpectedArchitecture, runtime.Architecture)
+                    || Differs(expected.ExpectedQuantization, runtime.Quantization)
+                    || Differs(expected.RuntimePackageVersion, runtime.RuntimeVersion)))
+            {
+                throw new InvalidOperationException(
+                    $"The Gemma runner reports {runtime.Architecture}/{runtime.Quantization}/{runtime.RuntimeVersion}, which the model's runtime requirements do not accept.");
+            }
+
             ActualBackendId = runtime.BackendId;
             State = AsrEngineState.Ready;
         }
@@ -75,6 +85,9 @@ public sealed class GemmaTransformersEngine : IAsrEngine, IBackendAwareAsrEngine
             throw;
         }
     }
+
+    private static bool Differs(string expected, string actual) =>
+        !string.IsNullOrWhiteSpace(expected) && !string.Equals(expected, actual, StringComparison.OrdinalIgnoreCase);
 
     public void StartSession(AsrSessionConfig config)
     {

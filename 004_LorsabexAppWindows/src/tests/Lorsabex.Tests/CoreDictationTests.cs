@@ -167,6 +167,34 @@ public class CoreDictationTests
         Assert.Equal("", (await engine.StopAndFinalizeAsync()).Text);
     }
 
+    private sealed class GemmaRunner(string architecture) : IGemmaTranscriptionRunner
+    {
+        public Task<GemmaRunnerRuntimeInfo> StartAsync(string modelPath, CancellationToken ct) =>
+            Task.FromResult(new GemmaRunnerRuntimeInfo("cuda", architecture, "none", "1.0"));
+        public Task<GemmaTranscriptionResponse> TranscribeAsync(GemmaTranscriptionRequest request, CancellationToken ct) =>
+            Task.FromResult(new GemmaTranscriptionResponse($" {request.Pcm.Length} samples ", TimeSpan.Zero));
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public async Task GemmaEngineTranscribesThroughItsRunnerAndRefusesAMismatchedRuntime()
+    {
+        var requirements = new GemmaRuntimeRequirements { RuntimePackageVersion = "1.0" };
+        using var engine = new GemmaTransformersEngine("cuda", false, requirements, new GemmaRunner(requirements.ExpectedArchitecture));
+        await engine.InitializeAsync("model");
+        engine.StartSession(new AsrSessionConfig());
+        engine.PushAudio(new short[320]);
+        Assert.Equal("320 samples", (await engine.StopAndFinalizeAsync()).Text);
+
+        using var mismatched = new GemmaTransformersEngine("cuda", false, requirements, new GemmaRunner("OtherModel"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => mismatched.InitializeAsync("model"));
+        using var missing = new GemmaTransformersEngine("cpu", true);
+        AsrErrorEventArgs? error = null;
+        missing.ErrorOccurred += (_, e) => error = e;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => missing.InitializeAsync("model"));
+        Assert.Equal((AsrErrorCode.EngineNotAvailable, AsrEngineState.Error), (error?.Code, missing.State));
+    }
+
     [Fact]
     public void DictionaryReplacesLongestSpokenFormsAndExpandsTemplates()
     {
