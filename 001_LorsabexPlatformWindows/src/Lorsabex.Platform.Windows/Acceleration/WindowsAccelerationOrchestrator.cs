@@ -340,7 +340,7 @@ public sealed partial class WindowsAccelerationOrchestrator : IAccelerationOrche
             return true;
         }
 
-        if (preference == AccelerationPreference.Automatic && !hardware.OnAcPower)
+        if (preference == AccelerationPreference.PreferBattery && !hardware.OnAcPower)
         {
             reasons.Add("Acceleration preference favors battery life while the device is not on AC power.");
             return true;
