@@ -6,7 +6,7 @@ using Lorsabex.Core.Destinations;
 using Lorsabex.Core.Usage;
 using DestinationServices = Lorsabex.Core.Destinations;
 using PlatformDestinations = Lorsabex.Platform.Windows.Destinations;
-using Platform = Lorsabex.Platform.Windows;
+using PlatformWindows = Lorsabex.Platform.Windows;
 
 namespace Lorsabex.App.Windows.Composition;
 
@@ -16,11 +16,11 @@ internal static class AppServiceRegistration
     {
         var services = new ServiceCollection();
         _ = services.AddSingleton<MainViewModel>();
-        _ = services.AddSingleton<Platform.ClipboardService>();
-        _ = services.AddSingleton<Platform.KeyboardInjector>();
-        _ = services.AddSingleton<Lorsabex.Core.Platform.IForegroundWindowService, Platform.ForegroundWindowService>();
-        _ = services.AddSingleton<Lorsabex.Core.Platform.ITextInputDetector, Platform.UiAutomationTextInputDetector>();
-        _ = services.AddSingleton<Lorsabex.Core.Output.IOutputRouter, Platform.OutputRouter>();
+        _ = services.AddSingleton<PlatformWindows.ClipboardService>();
+        _ = services.AddSingleton<PlatformWindows.KeyboardInjector>();
+        _ = services.AddSingleton<Lorsabex.Core.Platform.IForegroundWindowService, PlatformWindows.ForegroundWindowService>();
+        _ = services.AddSingleton<Lorsabex.Core.Platform.ITextInputDetector, PlatformWindows.UiAutomationTextInputDetector>();
+        _ = services.AddSingleton<Lorsabex.Core.Output.IOutputRouter, PlatformWindows.OutputRouter>();
         _ = services.AddSingleton<DestinationServices.IDestinationContextService>(provider =>
             new PlatformDestinations.SupervisedDestinationContextService(
                 provider.GetRequiredService<Lorsabex.Core.Platform.IForegroundWindowService>(),
