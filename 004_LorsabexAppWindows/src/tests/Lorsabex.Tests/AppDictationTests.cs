@@ -2,9 +2,16 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using Lorsabex.App.Windows.Services;
+using Lorsabex.Core;
 using Lorsabex.Core.Asr;
 using Lorsabex.Core.Asr.Models;
+using Lorsabex.Core.Destinations;
+using Lorsabex.Core.Diagnostics;
+using Lorsabex.Core.Dictation;
 using Lorsabex.Core.Hardware;
+using Lorsabex.Core.Output;
+using Lorsabex.Core.Platform;
+using Microsoft.Data.Sqlite;
 
 namespace Lorsabex.Tests;
 
@@ -14,6 +21,7 @@ public class AppDictationTests : IDisposable
 
     public void Dispose()
     {
+        SqliteConnection.ClearAllPools();
         if (Directory.Exists(_root)) Directory.Delete(_root, true);
     }
 
@@ -69,6 +77,99 @@ public class AppDictationTests : IDisposable
         Assert.Equal(payload, File.ReadAllBytes(install.GetInstalledModelPath(goodModel)));
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             install.DownloadModelAsync(goodModel with { File = goodModel.File with { Url = "http://models.test/m.bin" } }));
+    }
+
+    [Fact]
+    public async Task OneDictationAsTheAppJoinsItDeliversTheRewrittenTextAndWritesHistoryAndUsage()
+    {
+        // The pieces CreateDictationSession joins, with a test engine, capture and output; the App's
+        // HistoryService encrypts with DPAPI (Windows only), so history is observed at its interface.
+        var fakes = new Fakes();
+        var matcher = new PersonalDictionaryMatcher(new ReplacementTemplateParser());
+        matcher.Compile([new PersonalDictionaryEntry(Guid.NewGuid(), "jon doe", "John Doe", "en", true, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow)]);
+        using var repository = new UsageSessionRepository(Path.Combine(Directory.CreateDirectory(_root).FullName, "usage.db"));
+        await using var usage = new UsageSessionRecorder(repository);
+        var session = new DictationSession(new SpeechEngine("send it to jon doe"), fakes, fakes, fakes, new MetricsRecorder(dataDirectory: _root),
+            new SpeechCapture(), fakes, fakes, fakes,
+            new AsrSessionConfig { EngineId = "whisper-cpp", ModelName = "Whisper Base (English)", ModelId = "whisper-base-en", Language = "en", DictionaryLanguageCode = "en" },
+            usageSessionRecorder: usage, transformationPipeline: new TranscriptTransformationPipeline(matcher),
+            destinationContextService: new NoOpDestinationContextService(), outputPreparer: new IdentityDictationOutputPreparer());
+
+        session.Start();
+        await session.StopAsync();
+        await usage.DrainAsync();
+
+        Assert.Equal(["send it to John Doe"], fakes.Inserted);
+        Assert.Equal("send it to John Doe", Assert.Single(fakes.History).Transcript);
+        var row = Assert.Single((await new PersonalUsageQueryService(repository, usage).GetSnapshotAsync()).Sessions);
+        Assert.Equal(5, row.WordCount);
+    }
+
+    private sealed class SpeechEngine(string transcript) : IAsrEngine
+    {
+        private int _samples;
+        public string EngineId => "whisper-cpp";
+        public string DisplayName => "Test speech";
+        public AsrEngineState State { get; private set; } = AsrEngineState.Ready;
+        public AsrEngineCapabilities Capabilities { get; } = new();
+        public event EventHandler<AsrPartialResultEventArgs>? PartialResultAvailable { add { } remove { } }
+        public event EventHandler<AsrFinalResultEventArgs>? FinalResultAvailable { add { } remove { } }
+        public event EventHandler<AsrErrorEventArgs>? ErrorOccurred { add { } remove { } }
+        public event EventHandler<AsrMetricsEventArgs>? MetricsAvailable { add { } remove { } }
+        public Task InitializeAsync(string modelPath, CancellationToken ct = default) => Task.CompletedTask;
+        public void StartSession(AsrSessionConfig config) => State = AsrEngineState.SessionActive;
+        public void PushAudio(ReadOnlyMemory<short> pcm) => _samples += pcm.Length;
+        public Task<AsrFinalResult> StopAndFinalizeAsync(CancellationToken ct = default)
+        {
+            State = AsrEngineState.Ready;
+            return Task.FromResult(new AsrFinalResult { Text = _samples > 0 ? transcript : "", AudioDuration = TimeSpan.FromSeconds(_samples / 16000d) });
+        }
+        public void CancelSession() => State = AsrEngineState.Ready;
+        public void Reset() => State = AsrEngineState.Ready;
+        public void Dispose() { }
+    }
+
+    // One second of 16 kHz speech-level tone in 100 ms frames.
+    private sealed class SpeechCapture : IAudioCaptureService
+    {
+        public bool IsCapturing { get; private set; }
+        public event EventHandler<PcmFrameEventArgs>? OnPcmFrame;
+        public event EventHandler<AudioCaptureErrorEventArgs>? OnError { add { } remove { } }
+        public void Start(AudioCaptureStartOptions? options = null)
+        {
+            IsCapturing = true;
+            var tone = Enumerable.Range(0, 16000).Select(i => (short)(8000 * Math.Sin(i * 0.2))).ToArray();
+            foreach (var frame in tone.Chunk(1600)) OnPcmFrame?.Invoke(this, new PcmFrameEventArgs { PcmData = frame });
+        }
+        public void Stop() => IsCapturing = false;
+        public void Dispose() { }
+    }
+
+    private sealed class Fakes : IOutputRouter, ITranscriptSink, IInsertionModeProvider, IHistoryService, ITelemetryService, IPrivacySettings
+    {
+        public List<string> Inserted { get; } = [];
+        public List<HistoryEntry> History { get; } = [];
+        public Task<bool> InsertTextAsync(string text, InsertionMode mode, CancellationToken ct = default) { Inserted.Add(text); return Task.FromResult(true); }
+        public Task PreWarmClipboardAsync(CancellationToken ct = default) => Task.CompletedTask;
+        public void OnPartialResult(string text) { }
+        public void OnFinalResult(string text) { }
+        public InsertionMode PreferredInsertionMode => InsertionMode.Auto;
+        public event EventHandler<HistoryEntry> EntryAdded { add { } remove { } }
+        public Task AddEntryAsync(HistoryEntry entry) { History.Add(entry); return Task.CompletedTask; }
+        public Task<IEnumerable<HistoryEntry>> GetEntriesAsync(int limit) => Task.FromResult<IEnumerable<HistoryEntry>>(History);
+        public Task DeleteEntryAsync(string id) => Task.CompletedTask;
+        public Task ClearHistoryAsync() => Task.CompletedTask;
+        public Task CleanupOldEntriesAsync(int daysToKeep) => Task.CompletedTask;
+        public Task TrackEventAsync(string eventName, IDictionary<string, string>? properties = null, IDictionary<string, double>? metrics = null) => Task.CompletedTask;
+        public Task TrackErrorAsync(Exception ex, string? context = null, IDictionary<string, string>? properties = null) => Task.CompletedTask;
+        public Task ProcessQueueAsync() => Task.CompletedTask;
+        public bool SaveHistory => true;
+        public int HistoryLimit => 100;
+        public bool PrivateMode => false;
+        public bool HelpImproveTranscription => false;
+        public bool ShareTranscripts => false;
+        public bool ShareAudio => false;
+        public string? PreferredAudioInputDeviceId => null;
     }
 
     private static HttpListener StartListener(byte[] payload, out int port)
