@@ -1,4 +1,5 @@
 using Lorsabex.App.Windows.Controls;
+using Lorsabex.App.Windows.Services;
 using Lorsabex.Core.Usage;
 
 namespace Lorsabex.App.Windows;
