@@ -9,19 +9,15 @@ using System.Windows.Automation;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Lorsabex.App.Windows.Dictionary;
-using Lorsabex.App.Windows.Models;
-using Lorsabex.App.Windows.Notifications;
 using Lorsabex.App.Windows.Services;
 using Lorsabex.App.Windows.Startup;
+using Lorsabex.App.Windows.Tray;
 using Lorsabex.App.Windows.ViewModels;
 using Lorsabex.Core.Acceleration;
 using Lorsabex.Core.Diagnostics;
 using Lorsabex.Core.Asr;
 using Lorsabex.Core.Asr.Models;
 using Lorsabex.Core.Dictation;
-using Lorsabex.Core.Privacy;
-using Lorsabex.Core.ProductFeedback;
 using Lorsabex.Core.Updates;
 using NAudio.CoreAudioApi;
 
@@ -93,7 +89,7 @@ public
                 DebugLog.Log(
                     $"[App] Model '{currentModel.Id}' is not installed; keeping the user's selection and waiting for explicit download.",
                     LogSeverity.Warning,
-                    LogCategory.Path);
+                    LogCategory.System);
                 await Dispatcher.InvokeAsync(() => _viewModel.Status = "Missing Model");
                 return;
             }
@@ -127,7 +123,7 @@ public
                 "engine_init_started",
                 $"[App] Engine '{newEngine.EngineId}' initialization started for model switch.",
                 LogSeverity.Info,
-                LogCategory.General,
+                LogCategory.System,
                 "App");
             await Dispatcher.InvokeAsync(() => _viewModel.Status = "Initializing...");
             var initStopwatch = Stopwatch.StartNew();
@@ -137,7 +133,7 @@ public
                 "engine_init_completed",
                 $"[App] Engine '{newEngine.EngineId}' initialized for model switch.",
                 LogSeverity.Info,
-                LogCategory.General,
+                LogCategory.System,
                 "App");
             var actualBackendId = ResolveActualBackendId(newEngine, decision);
             DictationSession newSession;
@@ -199,7 +195,7 @@ public
             var reason = "model_switch_failed";
             var message = $"[App] Error during model switch: {ex.GetType().Name}: {ex.Message}";
             var severity = LogSeverity.Error;
-            var category = LogCategory.Path;
+            var category = LogCategory.System;
             var component = "App";
             var outcome = "failure";
             var fields = new Dictionary<string, object?>

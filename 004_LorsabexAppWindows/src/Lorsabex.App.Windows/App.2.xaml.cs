@@ -204,7 +204,7 @@ namespace Lorsabex.App.Windows
 		{
 			var hardware = _viewModel?.HardwareInfo ?? new HardwareInfoModel();
 			return AppStartupPolicy.ShouldUseCpuForPreference(
-				_settings?.AccelerationPreference ?? AccelerationPreference.Auto,
+				_settings?.AccelerationPreference ?? AccelerationPreference.Automatic,
 				hardware)
 					? AppStartupPolicy.BuildCpuDecision(
 						model,
@@ -276,7 +276,7 @@ namespace Lorsabex.App.Windows
 					: sessionConfig.ThreadCount,
 				EnableTimestamps = sessionConfig.EnableTimestamps,
 				BackendId = activeBackendId,
-				AccelerationPreference = (_settings?.AccelerationPreference ?? AccelerationPreference.Auto).ToString(),
+				AccelerationPreference = (_settings?.AccelerationPreference ?? AccelerationPreference.Automatic).ToString(),
 				AccelerationAnalysisPending = _accelerationAnalysisPending
 			};
 			var runtimePerformanceContext = CreateRuntimePerformanceContext(model, activeBackendId, engineInitializationMs);
@@ -327,7 +327,7 @@ namespace Lorsabex.App.Windows
 					? CpuInferenceThreadPolicy.GetRecommendedThreadCount()
 					: 0,
 				BackendId = _activeBackendId,
-				AccelerationPreference = (_settings?.AccelerationPreference ?? AccelerationPreference.Auto).ToString(),
+				AccelerationPreference = (_settings?.AccelerationPreference ?? AccelerationPreference.Automatic).ToString(),
 				AccelerationAnalysisPending = _accelerationAnalysisPending
 			});
 		}
@@ -385,7 +385,7 @@ namespace Lorsabex.App.Windows
 				"transcription_backend_runtime_performance_failure_recorded",
 				$"[App] Runtime watchdog recorded slow backend '{result.BackendId}'. The next acceleration selection will honor the cooldown signal.",
 				LogSeverity.Warning,
-				LogCategory.Lifecycle,
+				LogCategory.System,
 				"App",
 				"cooldown",
 				properties: new Dictionary<string, object>
@@ -429,7 +429,7 @@ namespace Lorsabex.App.Windows
 						"telemetry_track_failed",
 						$"[App] Telemetry tracking failed: {telemetryError.GetType().Name}: {telemetryError.Message}",
 						LogSeverity.Warning,
-						LogCategory.Startup,
+						LogCategory.System,
 						"App",
 						"failure");
 				}
@@ -514,7 +514,7 @@ namespace Lorsabex.App.Windows
 					"transcription_backend_fallback",
 					$"[App] CPU fallback restored after runtime watchdog failure for backend '{result.BackendId}'.",
 					LogSeverity.Warning,
-					LogCategory.Lifecycle,
+					LogCategory.System,
 					"App",
 					"fallback");
 			}
@@ -524,7 +524,7 @@ namespace Lorsabex.App.Windows
 					"transcription_backend_runtime_fallback_failed",
 					$"[App] Failed to restore CPU fallback after runtime watchdog failure: {fallbackError.GetType().Name}: {fallbackError.Message}",
 					LogSeverity.Warning,
-					LogCategory.Lifecycle,
+					LogCategory.System,
 					"App",
 					"failure");
 			}
@@ -553,7 +553,7 @@ namespace Lorsabex.App.Windows
 						"backend_failure_record_failed",
 						$"[App] Failed to record backend failure: {recordError}",
 						LogSeverity.Warning,
-						LogCategory.Lifecycle,
+						LogCategory.System,
 						"App",
 						"failed",
 						properties: new Dictionary<string, object>
@@ -570,7 +570,7 @@ namespace Lorsabex.App.Windows
 					"backend_failure_record_failed",
 					$"[App] Failed to record backend failure: {ex.Message}",
 					LogSeverity.Warning,
-					LogCategory.Lifecycle,
+					LogCategory.System,
 					"App",
 					"failed",
 					properties: new Dictionary<string, object>

@@ -10,36 +10,15 @@ using System.Windows;
 using System.Windows.Threading;
 using H.NotifyIcon;
 using BalloonIcon = H.NotifyIcon.Core.NotificationIcon;
-using Microsoft.Web.WebView2.Core;
-using Lorsabex.App.Windows.Data;
-using Lorsabex.App.Windows.Licensing;
 using Lorsabex.App.Windows.Services;
 using Lorsabex.Core.Acceleration;
 using Lorsabex.Core.Asr;
-using Lorsabex.Core.Asr.Mock;
 using Lorsabex.Core.Asr.Models;
-using Lorsabex.Core.Audio;
-using Lorsabex.Core.Clipboard;
-using Lorsabex.Core.Database;
 using Lorsabex.Core.Diagnostics;
-using Lorsabex.Core.Services;
-using Lorsabex.Core.Text;
-using Lorsabex.Core.Transcription;
 using Lorsabex.Core.Updates;
-using Lorsabex.Core.Configuration;
 using Lorsabex.Core.Licensing;
 using Lorsabex.Core.Usage;
-using Lorsabex.Platform.Windows.Hotkeys;
-using Lorsabex.Platform.Windows.Injection;
-using Lorsabex.App.Windows.Dictionary;
-using Lorsabex.App.Windows.Recorder;
 using Lorsabex.App.Windows.Startup;
-using Lorsabex.App.Windows.Translation;
-using Lorsabex.App.Windows.UI;
-using Lorsabex.App.Windows.UI.Views;
-using Lorsabex.App.Windows.UI.ViewModels;
-using TextPostProcessorEngine = Lorsabex.Core.Services.TextPostProcessor;
-using Lorsabex.App.Windows.Stats.Tabs;
 
 namespace Lorsabex.App.Windows
 {
@@ -96,7 +75,7 @@ namespace Lorsabex.App.Windows
                     "workday_streak_maintenance_failed",
                     "Could not advance the workday streak or check its reminder: " + ex.GetType().Name + ".",
                     LogSeverity.Warning,
-                    category: "WorkdayStreak");
+                    component: "WorkdayStreak");
             }
             finally
             {

@@ -12,7 +12,6 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Lorsabex.App.Windows.Mvvm;
 using Lorsabex.App.Windows.Services;
 using Lorsabex.App.Windows.Startup;
 using Lorsabex.App.Windows.ViewModels;
@@ -21,16 +20,10 @@ using Lorsabex.Core;
 using Lorsabex.Core.Acceleration;
 using Lorsabex.Core.Acceleration.FieldEvidence;
 using Lorsabex.Core.Asr;
-using Lorsabex.Core.Asr.Catalog;
 using Lorsabex.Core.Asr.Models;
-using Lorsabex.Core.Asr.Whisper;
 using Lorsabex.Core.Diagnostics;
-using Lorsabex.Core.Hotkeys;
-using Lorsabex.Core.Insertion;
 using Lorsabex.Core.Licensing;
 using Lorsabex.Core.Platform;
-using Lorsabex.Core.Runtime;
-using Lorsabex.Core.Telemetry;
 using Lorsabex.Platform.Windows;
 using H.NotifyIcon;
 using BalloonIcon = H.NotifyIcon.Core.NotificationIcon;
@@ -57,7 +50,7 @@ public partial class App : Application
                 DebugLog.LogDiagnostic(
                     "startup_remote_policy_refresh_started",
                     "[App] Startup remote app-control refresh started.",
-                    additionalContext: new Dictionary<string, object?>
+                    properties: new Dictionary<string, object?>
                     {
                         ["process_start_to_remote_policy_refresh_started_ms"] = ElapsedStartupMilliseconds()
                     });
@@ -67,7 +60,7 @@ public partial class App : Application
                 DebugLog.LogDiagnostic(
                     "startup_remote_policy_refresh_completed",
                     $"[App] Startup remote app-control refresh completed with status {result.Status}.",
-                    additionalContext: new Dictionary<string, object?>
+                    properties: new Dictionary<string, object?>
                     {
                         ["duration_ms"] = ElapsedMilliseconds(remoteRefreshStopwatch),
                         ["process_start_to_remote_policy_refresh_completed_ms"] = ElapsedStartupMilliseconds(),
@@ -105,9 +98,9 @@ public partial class App : Application
                     "startup_remote_policy_refresh_failed",
                     "[App] Startup remote app-control refresh failed: " + ex.GetType().Name + ": " + ex.Message,
                     severity: LogSeverity.Warning,
-                    category: LogCategory.Performance,
+                    category: LogCategory.Engine,
                     component: "App",
-                    outcome: "failure",
+                    result: "failure",
                     errorCode: "SERVICE-APPCONTROL-001");
             }
         });
@@ -251,10 +244,10 @@ public partial class App : Application
                     "crash_artifact_written",
                     "[App] Privacy-safe crash artifact " + artifact.ArtifactId + " was written.",
                     LogSeverity.Error,
-                    LogCategory.Diagnostics,
+                    LogCategory.System,
                     "App",
                     "written",
-                    additionalContext: new Dictionary<string, object?>
+                    properties: new Dictionary<string, object?>
                     {
                         ["artifactId"] = artifact.ArtifactId
                     });
@@ -265,7 +258,7 @@ public partial class App : Application
                     "crash_artifact_write_failed",
                     "[App] Crash artifact write failed: " + artifactException.GetType().Name + ".",
                     LogSeverity.Error,
-                    LogCategory.Diagnostics,
+                    LogCategory.System,
                     "App",
                     "failed",
                     errorCode: "DIAG-CRASH-001");
@@ -473,7 +466,7 @@ public partial class App : Application
                 "service_provider_disposal_failed",
                 "[App] Service-provider disposal failed during shutdown: " + ex.GetType().Name + ".",
                 LogSeverity.Warning,
-                LogCategory.Infrastructure,
+                LogCategory.System,
                 "App",
                 "failure");
         }
@@ -510,7 +503,7 @@ public partial class App : Application
                 "minimal_startup_telemetry_failed",
                 "[App] Minimal startup telemetry failed: " + telemetryEx.GetType().Name + ": " + telemetryEx.Message,
                 LogSeverity.Warning,
-                LogCategory.Infrastructure,
+                LogCategory.System,
                 "App",
                 "failure",
                 "PERSIST-TELEMETRY-002");
@@ -564,7 +557,7 @@ public partial class App : Application
                 "telemetry_queue_flush_failed",
                 "[App] Telemetry queue flush failed: " + telemetryEx.GetType().Name + ": " + telemetryEx.Message,
                 LogSeverity.Warning,
-                LogCategory.Infrastructure,
+                LogCategory.System,
                 "App",
                 "failure",
                 "PERSIST-TELEMETRY-002");
@@ -607,7 +600,7 @@ public partial class App : Application
             "overlay_forced_idle",
             "[App] Forcing overlay to idle after UI state validation. reason=" + e.Reason,
             LogSeverity.Warning,
-            LogCategory.Performance,
+            LogCategory.Engine,
             "App",
             "recovered");
 
@@ -757,7 +750,7 @@ public partial class App : Application
             return;
         }
 
-        if (_settings?.AccelerationPreference == AccelerationPreference.ManualGpu)
+        if (_settings?.AccelerationPreference == AccelerationPreference.PreferSpeed)
         {
             var runtimeResolution = _modelManager.GetModelRuntimeResolution(activeModel.Id);
             var activePath = runtimeResolution?.Path;

@@ -40,10 +40,10 @@ namespace Lorsabex.App.Windows
                     "crash_artifacts_discovered",
                     $"[App] Discovered {discoveredCrashArtifacts.Count} retained crash artifact(s).",
                     LogSeverity.Warning,
-                    LogCategory.Application,
+                    LogCategory.System,
                     component: "App",
-                    outcome: "discovered",
-                    values: new Dictionary<string, object?>
+                    result: "discovered",
+                    properties: new Dictionary<string, object?>
                     {
                         ["artifactCount"] = discoveredCrashArtifacts.Count,
                         ["latestArtifactId"] = discoveredCrashArtifacts[0].ArtifactId
@@ -79,12 +79,12 @@ namespace Lorsabex.App.Windows
                 DebugLog.LogDiagnostic(
                     "unhandled_appdomain_exception",
                     $"[UNHANDLED EXCEPTION] {ex.ExceptionObject?.GetType().Name ?? "UnknownException"}",
-                    LogSeverity.Critical,
-                    LogCategory.Application,
+                    LogSeverity.Error,
+                    LogCategory.System,
                     component: "App",
-                    outcome: "unhandled",
+                    result: "unhandled",
                     errorCode: DiagnosticErrorCodeRegistry.CrashArtifactCapture,
-                    values: new Dictionary<string, object?>
+                    properties: new Dictionary<string, object?>
                     {
                         ["isTerminating"] = ex.IsTerminating,
                         ["isRuntimeTerminating"] = ex.IsTerminating && ex.ExceptionObject is ExecutionEngineException
@@ -99,10 +99,10 @@ namespace Lorsabex.App.Windows
                         DebugLog.LogDiagnostic(
                             "crash_artifact_write_failed",
                             $"[App] Crash artifact write failed: {writeException.GetType().Name}.",
-                            LogSeverity.Critical,
-                            LogCategory.Application,
+                            LogSeverity.Error,
+                            LogCategory.System,
                             component: "App",
-                            outcome: "failure",
+                            result: "failure",
                             errorCode: DiagnosticErrorCodeRegistry.CrashArtifactCapture);
                     }
                 }
@@ -114,10 +114,10 @@ namespace Lorsabex.App.Windows
                         DebugLog.LogDiagnostic(
                             "crash_artifact_write_failed",
                             $"[App] Rust crash artifact write failed: {writeException.GetType().Name}.",
-                            LogSeverity.Critical,
-                            LogCategory.Application,
+                            LogSeverity.Error,
+                            LogCategory.System,
                             component: "App",
-                            outcome: "failure",
+                            result: "failure",
                             errorCode: DiagnosticErrorCodeRegistry.CrashArtifactRustWrite);
                     }
                 }
@@ -133,9 +133,9 @@ namespace Lorsabex.App.Windows
                         "language_change_after_disposal_suppressed",
                         "[App] Suppressed a localization observer update for a window that closed during a culture change.",
                         LogSeverity.Warning,
-                        LogCategory.Localization,
+                        LogCategory.UI,
                         component: "Localization",
-                        outcome: "degraded",
+                        result: "degraded",
                         errorCode: DiagnosticErrorCodeRegistry.UiLanguageProperty);
                     ex.Handled = true;
                     return;
@@ -144,10 +144,10 @@ namespace Lorsabex.App.Windows
                 DebugLog.LogDiagnostic(
                     "ui_dispatcher_exception",
                     $"[UI EXCEPTION] {ex.Exception.GetType().Name}",
-                    LogSeverity.Critical,
-                    LogCategory.Application,
+                    LogSeverity.Error,
+                    LogCategory.System,
                     component: "App",
-                    outcome: "unhandled",
+                    result: "unhandled",
                     errorCode: DiagnosticErrorCodeRegistry.CrashArtifactCapture);
                 CrashArtifact? artifact = null;
                 try { artifact = new CrashArtifactService().Write(ex.Exception, "ui-dispatcher-unhandled"); }
@@ -156,10 +156,10 @@ namespace Lorsabex.App.Windows
                     DebugLog.LogDiagnostic(
                         "crash_artifact_write_failed",
                         $"[App] Crash artifact write failed: {writeException.GetType().Name}.",
-                        LogSeverity.Critical,
-                        LogCategory.Application,
+                        LogSeverity.Error,
+                        LogCategory.System,
                         component: "App",
-                        outcome: "failure",
+                        result: "failure",
                         errorCode: DiagnosticErrorCodeRegistry.CrashArtifactCapture);
                 }
 
@@ -179,10 +179,10 @@ namespace Lorsabex.App.Windows
                             "ui_hang_artifact_written",
                             $"[App] UI hang artifact {artifact.ArtifactId} was written.",
                             LogSeverity.Error,
-                            LogCategory.Application,
+                            LogCategory.System,
                             component: "App",
-                            outcome: "written",
-                            values: new Dictionary<string, object?>
+                            result: "written",
+                            properties: new Dictionary<string, object?>
                             {
                                 ["artifactId"] = artifact.ArtifactId
                             });
@@ -193,9 +193,9 @@ namespace Lorsabex.App.Windows
                             "ui_hang_artifact_write_failed",
                             $"[App] UI hang artifact write failed: {writeException.GetType().Name}.",
                             LogSeverity.Error,
-                            LogCategory.Application,
+                            LogCategory.System,
                             component: "App",
-                            outcome: "failed",
+                            result: "failed",
                             errorCode: "DIAG-CRASH-001");
                     }
                 });
@@ -221,7 +221,7 @@ namespace Lorsabex.App.Windows
                 DebugLog.LogDiagnostic(
                     "ui_startup_completed",
                     "[App] UI startup completed.",
-                    values: new Dictionary<string, object?>
+                    properties: new Dictionary<string, object?>
                     {
                         ["process_start_to_ui_startup_completed_ms"] = ElapsedStartupMilliseconds()
                     });
@@ -235,9 +235,9 @@ namespace Lorsabex.App.Windows
                     "app_startup_failed",
                     $"[App] Application startup failed: {ex.GetType().Name}: {ex.Message}",
                     LogSeverity.Error,
-                    LogCategory.Application,
+                    LogCategory.System,
                     component: "App",
-                    outcome: "failure",
+                    result: "failure",
                     errorCode: "APP-STARTUP-001");
                 HandleCriticalError(ex);
             }
@@ -287,9 +287,9 @@ namespace Lorsabex.App.Windows
                         "auto_setup_acceleration_repair_failed",
                         $"[AutoSetup] Acceleration component repair failed for {capability.CapabilityId}: {repairResult.ErrorMessage}",
                         LogSeverity.Warning,
-                        LogCategory.Application,
+                        LogCategory.System,
                         component: "AutoSetup",
-                        outcome: "failure");
+                        result: "failure");
                 }
             }
 
@@ -326,7 +326,7 @@ namespace Lorsabex.App.Windows
                     TranscriptionPathDecision fallbackDecision = AppStartupPolicy.BuildInitialStartupDecision(
                         fallbackModel,
                         _viewModel.HardwareInfo,
-                        _settings?.AccelerationPreference ?? AccelerationPreference.Auto,
+                        _settings?.AccelerationPreference ?? AccelerationPreference.Automatic,
                         _pathDecider);
                     fallbackEngine = CreateEngineFromDecision(fallbackDecision, fallbackModel.Id);
                     await Task.Run(() => EnsureModelLoaded(fallbackEngine, runtimeResolution.Path));
@@ -347,10 +347,10 @@ namespace Lorsabex.App.Windows
                         "model_selection_startup_fallback",
                         $"[App] Automatic startup fell back from '{failedModel.Id}' to installed model '{fallbackModel.Id}'.",
                         LogSeverity.Warning,
-                        LogCategory.Model,
+                        LogCategory.Engine,
                         component: "App",
-                        outcome: "fallback",
-                        values: new Dictionary<string, object?>
+                        result: "fallback",
+                        properties: new Dictionary<string, object?>
                         {
                             ["failedModelId"] = failedModel.Id,
                             ["fallbackModelId"] = fallbackModel.Id,
@@ -372,9 +372,9 @@ namespace Lorsabex.App.Windows
                         "model_selection_startup_fallback_failed",
                         $"[App] Installed fallback model '{fallbackModel.Id}' failed to initialize: {fallbackEx.GetType().Name}: {fallbackEx.Message}",
                         LogSeverity.Warning,
-                        LogCategory.Model,
+                        LogCategory.Engine,
                         component: "App",
-                        outcome: "failure");
+                        result: "failure");
                 }
             }
 

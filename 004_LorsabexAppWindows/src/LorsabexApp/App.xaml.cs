@@ -51,7 +51,7 @@ public partial class App : System.Windows.Application
             DebugLog.LogDiagnostic(
                 "local_app_control_check_completed",
                 $"[App] Local startup application control check completed with status {controlResult.Status}.",
-                fields: new Dictionary<string, object?>
+                properties: new Dictionary<string, object?>
                 {
                     ["duration_ms"] = ElapsedMilliseconds(appControlStopwatch),
                     ["process_start_to_local_policy_completed_ms"] = ElapsedStartupMilliseconds(),
@@ -88,7 +88,7 @@ public partial class App : System.Windows.Application
             DebugLog.LogDiagnostic(
                 "dictation_readiness_started",
                 "[App] Dictation readiness initialization started.",
-                fields: new Dictionary<string, object?> { ["process_start_to_dictation_readiness_started_ms"] = ElapsedStartupMilliseconds() });
+                properties: new Dictionary<string, object?> { ["process_start_to_dictation_readiness_started_ms"] = ElapsedStartupMilliseconds() });
             var modelInstallService = new ModelInstallService(modelHttpClient, incidentLifecycleManager: _incidentLifecycleManager);
 
             // Initialize model manager
@@ -116,7 +116,7 @@ public partial class App : System.Windows.Application
             DebugLog.LogDiagnostic(
                 "hardware_detection_completed",
                 "[App] Hardware detection completed.",
-                fields: new Dictionary<string, object?>
+                properties: new Dictionary<string, object?>
                 {
                     ["duration_ms"] = ElapsedMilliseconds(hardwareStopwatch),
                     ["process_start_to_hardware_detection_completed_ms"] = ElapsedStartupMilliseconds(),
@@ -165,7 +165,7 @@ public partial class App : System.Windows.Application
                         "model_resolution_started",
                         $"[App] Built-in model '{selectedModel.Id}' is missing locally.",
                         LogSeverity.Warning,
-                        LogCategory.Lifecycle,
+                        LogCategory.System,
                         "App",
                         "warning",
                         "ASR-MODEL-001");
@@ -176,7 +176,7 @@ public partial class App : System.Windows.Application
                     !_modelManager.IsModelAvailable(selectedModel) &&
                     !ShouldAutoDownloadSelectedModel(selectedModel))
                 {
-                    DebugLog.Log($"[App] Selected model '{selectedModel.Id}' is not installed at startup; waiting for explicit user download.", LogSeverity.Information, LogCategory.Asr);
+                    DebugLog.Log($"[App] Selected model '{selectedModel.Id}' is not installed at startup; waiting for explicit user download.", LogSeverity.Info, LogCategory.Engine);
                     await Dispatcher.InvokeAsync(() =>
                     {
                         _viewModel.Status = "Download the selected model to use it";
@@ -210,7 +210,7 @@ public partial class App : System.Windows.Application
                             "model_resolution_failed",
                             $"[App] Model '{selectedModel.Id}' could not be prepared: {ex.GetType().Name}: {ex.Message}",
                             LogSeverity.Error,
-                            LogCategory.Asr,
+                            LogCategory.Engine,
                             "App",
                             "failure",
                             "ASR-MODEL-001");
@@ -222,11 +222,11 @@ public partial class App : System.Windows.Application
                     DebugLog.LogDiagnostic(
                         "model_resolution_completed",
                         $"[App] Model '{selectedModel.Id}' resolution completed.",
-                        LogSeverity.Information,
-                        LogCategory.Lifecycle,
+                        LogSeverity.Info,
+                        LogCategory.System,
                         "App",
                         string.IsNullOrWhiteSpace(modelPath) ? "unavailable" : "available",
-                        fields: new Dictionary<string, object?>
+                        properties: new Dictionary<string, object?>
                         {
                             ["duration_ms"] = ElapsedMilliseconds(modelResolutionStopwatch),
                             ["process_start_to_model_resolution_completed_ms"] = ElapsedStartupMilliseconds(),
@@ -243,10 +243,10 @@ public partial class App : System.Windows.Application
                     "model_resolution_completed",
                     "[App] Model resolution completed without a selected model.",
                     LogSeverity.Warning,
-                    LogCategory.Lifecycle,
+                    LogCategory.System,
                     "App",
                     "skipped",
-                    fields: new Dictionary<string, object?>
+                    properties: new Dictionary<string, object?>
                     {
                         ["process_start_to_model_resolution_completed_ms"] = ElapsedStartupMilliseconds(),
                         ["model_available"] = false
@@ -264,17 +264,17 @@ public partial class App : System.Windows.Application
                     var startupDecision = Lorsabex.App.Windows.Startup.AppStartupPolicy.BuildInitialStartupDecision(
                         activeModel,
                         _viewModel?.HardwareInfo,
-                        _settings?.AccelerationPreference ?? Lorsabex.Core.Acceleration.AccelerationPreference.Balanced,
+                        _settings?.AccelerationPreference ?? Lorsabex.Core.Acceleration.AccelerationPreference.Automatic,
                         _pathDecider);
                     var startupRoute = startupDecision.PreferGpu ? "accelerated-first" : "cpu-first";
                     DebugLog.LogDiagnostic(
                         "startup_backend_route_selected",
                         $"[App] Startup backend route selected: route={startupRoute}, requested={startupDecision.BackendId}.",
-                        LogSeverity.Information,
-                        LogCategory.Lifecycle,
+                        LogSeverity.Info,
+                        LogCategory.System,
                         "App",
                         startupRoute,
-                        fields: new Dictionary<string, object?>
+                        properties: new Dictionary<string, object?>
                         {
                             ["startup_route"] = startupRoute,
                             ["engine_id"] = startupDecision.EngineId,
@@ -311,7 +311,7 @@ public partial class App : System.Windows.Application
                             "startup_acceleration_backend_mismatch",
                             $"[App] Startup acceleration backend mismatch. {mismatchReason}",
                             LogSeverity.Warning,
-                            LogCategory.Asr,
+                            LogCategory.Engine,
                             "App",
                             "fallback");
                         RecordBackendActivationMismatch(activeModel, startupDecision, _activeBackendId, mismatchReason);
@@ -319,7 +319,7 @@ public partial class App : System.Windows.Application
                     DebugLog.LogDiagnostic(
                         "engine_init_completed",
                         $"[App] Engine '{engine.EngineId}' initialized successfully.",
-                        fields: new Dictionary<string, object?>
+                        properties: new Dictionary<string, object?>
                         {
                             ["duration_ms"] = ElapsedMilliseconds(engineInitStopwatch),
                             ["process_start_to_engine_init_completed_ms"] = ElapsedStartupMilliseconds(),
@@ -344,7 +344,7 @@ public partial class App : System.Windows.Application
                         "engine_init_failed",
                         $"[App] Engine initialization failed: {startupEngineException.GetType().Name}: {startupEngineException.Message}",
                         LogSeverity.Error,
-                        LogCategory.Lifecycle,
+                        LogCategory.System,
                         "App",
                         "failure",
                         "ASR-INIT-001");
@@ -455,11 +455,11 @@ public partial class App : System.Windows.Application
                 audioCapturePrimed
                     ? "[App] Microphone capture endpoint startup warm-up completed."
                     : "[App] Microphone capture endpoint startup warm-up was unavailable; normal capture will retry on hotkey activation.",
-                audioCapturePrimed ? LogSeverity.Information : LogSeverity.Warning,
+                audioCapturePrimed ? LogSeverity.Info : LogSeverity.Warning,
                 LogCategory.Audio,
                 "App",
                 audioCapturePrimed ? "success" : "unavailable",
-                fields: new Dictionary<string, object?> { ["duration_ms"] = audioCapturePrimeStopwatch.Elapsed.TotalMilliseconds });
+                properties: new Dictionary<string, object?> { ["duration_ms"] = audioCapturePrimeStopwatch.Elapsed.TotalMilliseconds });
 
             var hotkeyRegistrationStopwatch = Stopwatch.StartNew();
             var hotkeyRegistered = false;
@@ -474,12 +474,12 @@ public partial class App : System.Windows.Application
             DebugLog.LogDiagnostic(
                 "hotkey_registration_completed",
                 $"[App] Dictation hotkey registration completed. Registered={hotkeyRegistered}.",
-                hotkeyRegistered ? LogSeverity.Information : LogSeverity.Error,
-                LogCategory.Lifecycle,
+                hotkeyRegistered ? LogSeverity.Info : LogSeverity.Error,
+                LogCategory.System,
                 "App",
                 hotkeyRegistered ? "success" : "failure",
                 hotkeyRegistered ? null : "TRIGGER-HOTKEY-001",
-                fields: new Dictionary<string, object?>
+                properties: new Dictionary<string, object?>
                 {
                     ["duration_ms"] = ElapsedMilliseconds(hotkeyRegistrationStopwatch),
                     ["process_start_to_hotkey_registration_completed_ms"] = ElapsedStartupMilliseconds(),
@@ -503,7 +503,7 @@ public partial class App : System.Windows.Application
             DebugLog.LogDiagnostic(
                 "overlay_wiring_completed",
                 "[App] Prewarmed overlay and dictation wiring completed.",
-                fields: new Dictionary<string, object?>
+                properties: new Dictionary<string, object?>
                 {
                     ["duration_ms"] = ElapsedMilliseconds(overlayWiringStopwatch),
                     ["process_start_to_overlay_wiring_completed_ms"] = ElapsedStartupMilliseconds()
@@ -511,11 +511,11 @@ public partial class App : System.Windows.Application
             DebugLog.LogDiagnostic(
                 "dictation_ready",
                 "[App] Dictation is ready.",
-                LogSeverity.Information,
-                LogCategory.Lifecycle,
+                LogSeverity.Info,
+                LogCategory.System,
                 "App",
                 hotkeyRegistered ? "ready" : "hotkey_unavailable",
-                fields: new Dictionary<string, object?>
+                properties: new Dictionary<string, object?>
                 {
                     ["process_start_to_dictation_ready_ms"] = ElapsedStartupMilliseconds(),
                     ["engine_id"] = engine!.EngineId,
@@ -555,7 +555,7 @@ public partial class App : System.Windows.Application
                 "background_init_failed",
                 $"[App] Background initialization failed: {ex.GetType().Name}: {ex.Message}",
                 LogSeverity.Error,
-                LogCategory.Lifecycle,
+                LogCategory.System,
                 "App",
                 "failure",
                 "APP-INIT-001");

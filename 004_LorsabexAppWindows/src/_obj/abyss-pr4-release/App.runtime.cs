@@ -920,7 +920,7 @@ public partial class App
                     "dictionary_snapshot_compiled",
                     "Personal dictionary matcher snapshot compiled.",
                     LogSeverity.Info,
-                    LogCategory.Config,
+                    LogCategory.System,
                     "PersonalDictionaryMatcher",
                     "success",
                     null,
@@ -953,7 +953,7 @@ public partial class App
             catch (Exception ex)
             {
                 DebugLog.LogDiagnostic("streak_availability_record_failed", "Could not record streak collection availability: " + ex.GetType().Name + ".",
-                    LogSeverity.Info, LogCategory.Config, "StreakFreeze");
+                    LogSeverity.Info, LogCategory.System, "StreakFreeze");
             }
         }
 
@@ -1213,7 +1213,7 @@ public partial class App
                             LogSeverity
                                 .Warning,
                             LogCategory
-                                .Config,
+                                .System,
                             "App",
                             "failed",
                             "DIAG-CRASH-002"
@@ -1240,7 +1240,7 @@ public partial class App
             {
                 DebugLog.LogDiagnostic("crash_artifact_discard_failed",
                     "[App] Could not discard crash artifacts: " + ex.GetType().Name + ".",
-                    LogSeverity.Warning, LogCategory.Config, "App", "failed",
+                    LogSeverity.Warning, LogCategory.System, "App", "failed",
                     "DIAG-CRASH-002");
             }
         }

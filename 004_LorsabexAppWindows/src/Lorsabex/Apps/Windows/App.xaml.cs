@@ -11,8 +11,6 @@ using Lorsabex.App.Windows.Views;
 using Lorsabex.Core.Asr;
 using Lorsabex.Core.Asr.Models;
 using Lorsabex.Core.Diagnostics;
-using Lorsabex.Core.Session;
-using Lorsabex.Core.Text;
 using WpfApplication = System.Windows.Application;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
@@ -47,9 +45,9 @@ public partial class App : WpfApplication
             "auto_setup_model_selected",
             $"[AutoSetup] Selected model '{decision.SelectedModel.Id}' with action '{decision.RequiredAction}'.",
             LogSeverity.Info,
-            LogCategory.General,
+            LogCategory.System,
             "AutoSetup",
-            details: new Dictionary<string, object>
+            properties: new Dictionary<string, object>
             {
                 ["modelId"] = decision.SelectedModel.Id,
                 ["action"] = decision.RequiredAction.ToString(),
@@ -79,7 +77,7 @@ public partial class App : WpfApplication
         DebugLog.LogDiagnostic(
             "startup_installed_model_fallback_selected",
             $"[App] Trying installed cloud-free startup fallback model '{fallback.Id}' after '{failedModel.Id}' was not ready.",
-            details: new Dictionary<string, object>
+            properties: new Dictionary<string, object>
             {
                 ["failedModel"] = failedModel.Id,
                 ["fallbackModel"] = fallback.Id,
@@ -141,7 +139,7 @@ public partial class App : WpfApplication
         DebugLog.LogDiagnostic(
             "acceleration_background_init_skipped",
             "[App] User skipped the current background acceleration optimization run.",
-            outcome: "cancelled");
+            result: "cancelled");
     }
 
     private Task RerunAccelerationDiagnosticAsync()
@@ -472,7 +470,7 @@ public partial class App : WpfApplication
                     DebugLog.LogDiagnostic(
                         "acceleration_component_repair_completed",
                         "[App] Startup repair validated a pinned component update; retrying acceleration preparation once.",
-                        details: new Dictionary<string, object>
+                        properties: new Dictionary<string, object>
                         {
                             ["componentIds"] = repair.ComponentIds,
                             ["availableBackends"] = repairedRuntime.AvailableBackends
@@ -538,7 +536,7 @@ public partial class App : WpfApplication
                     "whisper_backend_speed_probe_skipped",
                     "[App] Whisper CPU-vs-Vulkan speed proof skipped because CUDA is the preferred startup candidate.",
                     LogSeverity.Info,
-                    LogCategory.General,
+                    LogCategory.System,
                     "WhisperSpeedProbe",
                     "not-applicable");
                 return;
@@ -570,7 +568,7 @@ public partial class App : WpfApplication
             DebugLog.LogDiagnostic(
                 "automatic_acceleration_field_evidence_cancelled",
                 "[App] Automatic acceleration field evidence campaign was cancelled before upload completed.",
-                outcome: "cancelled");
+                result: "cancelled");
         }
         catch (Exception ex)
         {
@@ -578,7 +576,7 @@ public partial class App : WpfApplication
                 "whisper_backend_speed_probe_failed",
                 $"[App] Whisper backend speed probe skipped after failure: {ex.GetType().Name}: {ex.Message}",
                 LogSeverity.Warning,
-                LogCategory.General,
+                LogCategory.System,
                 "WhisperSpeedProbe",
                 "failure");
         }
@@ -605,7 +603,7 @@ public partial class App : WpfApplication
         DebugLog.LogDiagnostic(
             "backend_recommendation_benchmark",
             "[App] Running Backend Recommendation benchmark",
-            details: new Dictionary<string, object>
+            properties: new Dictionary<string, object>
             {
                 ["hardwareLabel"] = hardware?.ProcessorName ?? "Unknown CPU (Vulkan/DXGI Metrics)",
                 ["gpuPresent"] = runtime?.SystemVulkanPresent ?? false
@@ -616,7 +614,7 @@ public partial class App : WpfApplication
         DebugLog.LogDiagnostic(
             "backend_recommendation_completed",
             "[App] Backend Recommendation benchmark completed",
-            details: new Dictionary<string, object>
+            properties: new Dictionary<string, object>
             {
                 ["selectedBackend"] = result.Diagnostics.RuntimeActualBackendId ?? "unknown",
                 ["benchmarkComplete"] = diagnostics.BenchmarkComplete
@@ -627,7 +625,7 @@ public partial class App : WpfApplication
             result.Diagnostics.UsedFallback
                 ? "[App] Backend Recommendation selected a fallback backend"
                 : "backend_recommendation_applied Backend Recommendation applied directly",
-            details: new Dictionary<string, object>
+            properties: new Dictionary<string, object>
             {
                 ["selectedBackend"] = result.Diagnostics.RuntimeActualBackendId ?? "unknown",
                 ["performanceGainPercent"] = diagnostics.BenchmarkSelectedBackend is null
@@ -846,7 +844,7 @@ public partial class App : WpfApplication
             DebugLog.LogDiagnostic(
                 "automatic_acceleration_field_evidence_started",
                 $"[App] Starting one-time automatic acceleration field evidence campaign with profile {profile}.",
-                details: new Dictionary<string, object>
+                properties: new Dictionary<string, object>
                 {
                     ["campaignId"] = currentCampaignId,
                     ["profile"] = profile.ToString(),
@@ -905,7 +903,7 @@ public partial class App : WpfApplication
                     "automatic_acceleration_field_evidence_upload_deferred",
                     $"[App] Automatic acceleration field evidence upload will retry on a later run: {upload.UploadError}",
                     LogSeverity.Warning,
-                    LogCategory.General,
+                    LogCategory.System,
                     "App",
                     "deferred",
                     "PERSIST-TELEMETRY-002");
@@ -936,7 +934,7 @@ public partial class App : WpfApplication
             DebugLog.LogDiagnostic(
                 "automatic_acceleration_field_evidence_uploaded",
                 $"[App] Uploaded the one-time automatic acceleration field evidence package with profile {profile}. submissionId={upload.SubmissionId}.",
-                outcome: "success");
+                result: "success");
             TrackAutomaticFieldEvidenceLifecycle(
                 stage: "completion",
                 result: "succeeded",
@@ -967,7 +965,7 @@ public partial class App : WpfApplication
                 "automatic_acceleration_field_evidence_upload_failed",
                 $"[App] Automatic acceleration field evidence upload failed and will retry later: {ex.GetType().Name}: {ex.Message}",
                 LogSeverity.Warning,
-                LogCategory.General,
+                LogCategory.System,
                 "App",
                 "failure",
                 "PERSIST-TELEMETRY-002");

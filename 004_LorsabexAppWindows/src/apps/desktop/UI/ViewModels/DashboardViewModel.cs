@@ -237,8 +237,8 @@ public sealed class DashboardViewModel : ViewModelBase
                 $"[Dashboard] View activation failed: {ex.GetType().Name}: {ex.Message}",
                 LogSeverity.Error,
                 LogCategory.UI,
-                eventName: activationAware.GetType().Name,
-                outcome: "failure");
+                component: activationAware.GetType().Name,
+                result: "failure");
         }
     }
 }
