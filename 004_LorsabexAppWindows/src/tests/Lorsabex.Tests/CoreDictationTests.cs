@@ -53,14 +53,14 @@ public class CoreDictationTests
         public void Dispose() { }
     }
 
-    private sealed class FrameCapture(short[] audio) : IAudioCaptureService
+    private sealed class FrameCapture(short[] audio, Exception? startFailure = null) : IAudioCaptureService
     {
         public bool IsCapturing { get; private set; }
         public event EventHandler<PcmFrameEventArgs>? OnPcmFrame;
         public event EventHandler<AudioCaptureErrorEventArgs>? OnError { add { } remove { } }
         public void Start(AudioCaptureStartOptions? options = null)
         {
-            IsCapturing = true;
+            IsCapturing = startFailure is null ? true : throw startFailure;
             foreach (var frame in audio.Chunk(1600))
                 OnPcmFrame?.Invoke(this, new PcmFrameEventArgs { PcmData = frame });
         }
@@ -100,10 +100,10 @@ public class CoreDictationTests
         public string? PreferredAudioInputDeviceId => null;
     }
 
-    private static (DictationSession Session, Fakes Fakes, List<DictationState> States) NewSession(short[] audio, string transcript)
+    private static (DictationSession Session, Fakes Fakes, List<DictationState> States) NewSession(short[] audio, string transcript, Exception? startFailure = null)
     {
         var fakes = new Fakes();
-        var session = new DictationSession(new ScriptedEngine(transcript), fakes, fakes, fakes, fakes, new FrameCapture(audio), fakes, fakes, fakes,
+        var session = new DictationSession(new ScriptedEngine(transcript), fakes, fakes, fakes, fakes, new FrameCapture(audio, startFailure), fakes, fakes, fakes,
             new AsrSessionConfig { EngineId = "whisper-cpp", ModelName = "base", ModelId = "base", Language = "en", DictionaryLanguageCode = "en" },
             transformationPipeline: new TranscriptTransformationPipeline(Matcher(Entry("jon doe", "John Doe"))));
         var states = new List<DictationState>();
@@ -137,6 +137,62 @@ public class CoreDictationTests
         Assert.Empty(fakes.Inserted);
         Assert.Equal(AudioCaptureErrorKind.NoSignal, error?.AudioCaptureErrorKind);
         Assert.Equal(DictationState.Error, states[^1]);
+    }
+
+    [Fact]
+    public void MicrophoneStartFailureIsReportedAndLeavesTheSessionInactive()
+    {
+        var (session, _, states) = NewSession([], "", new AudioCaptureStartException(AudioCaptureErrorKind.PermissionDenied, "denied"));
+        DictationErrorEventArgs? error = null;
+        session.ErrorOccurred += (_, e) => error = e;
+
+        Assert.Throws<AudioCaptureStartException>(session.Start);
+
+        Assert.False(session.IsActive);
+        Assert.Equal(AudioCaptureErrorKind.PermissionDenied, error?.AudioCaptureErrorKind);
+        Assert.Equal(DictationState.Error, states[^1]);
+    }
+
+    [Fact]
+    public async Task WhisperEngineReportsAMissingModelAsALoadFailure()
+    {
+        using var engine = new WhisperCppEngine(preferGpu: false);
+        AsrErrorEventArgs? error = null;
+        engine.ErrorOccurred += (_, e) => error = e;
+
+        await Assert.ThrowsAsync<FileNotFoundException>(() => engine.InitializeAsync(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin")));
+
+        Assert.Equal(AsrEngineState.Error, engine.State);
+        Assert.Equal((AsrErrorCode.ModelLoadFailed, true), (error?.Code, error?.IsFatal));
+        Assert.Equal("", (await engine.StopAndFinalizeAsync()).Text);
+    }
+
+    private sealed class GemmaRunner(string architecture) : IGemmaTranscriptionRunner
+    {
+        public Task<GemmaRunnerRuntimeInfo> StartAsync(string modelPath, CancellationToken ct) =>
+            Task.FromResult(new GemmaRunnerRuntimeInfo("cuda", architecture, "none", "1.0"));
+        public Task<GemmaTranscriptionResponse> TranscribeAsync(GemmaTranscriptionRequest request, CancellationToken ct) =>
+            Task.FromResult(new GemmaTranscriptionResponse($" {request.Pcm.Length} samples ", TimeSpan.Zero));
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public async Task GemmaEngineTranscribesThroughItsRunnerAndRefusesAMismatchedRuntime()
+    {
+        var requirements = new GemmaRuntimeRequirements { RuntimePackageVersion = "1.0" };
+        using var engine = new GemmaTransformersEngine("cuda", false, requirements, new GemmaRunner(requirements.ExpectedArchitecture));
+        await engine.InitializeAsync("model");
+        engine.StartSession(new AsrSessionConfig());
+        engine.PushAudio(new short[320]);
+        Assert.Equal("320 samples", (await engine.StopAndFinalizeAsync()).Text);
+
+        using var mismatched = new GemmaTransformersEngine("cuda", false, requirements, new GemmaRunner("OtherModel"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => mismatched.InitializeAsync("model"));
+        using var missing = new GemmaTransformersEngine("cpu", true);
+        AsrErrorEventArgs? error = null;
+        missing.ErrorOccurred += (_, e) => error = e;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => missing.InitializeAsync("model"));
+        Assert.Equal((AsrErrorCode.EngineNotAvailable, AsrEngineState.Error), (error?.Code, missing.State));
     }
 
     [Fact]
