@@ -4,8 +4,6 @@ using Microsoft.Win32;
 using Lorsabex.Core.Dictation;
 using Lorsabex.Core.Usage;
 using Lorsabex.Platform.Windows;
-using Lorsabex.Platform.Windows.Dictation;
-using Lorsabex.App.Windows.Resources;
 
 namespace Lorsabex.App.Windows.ViewModels;
 
