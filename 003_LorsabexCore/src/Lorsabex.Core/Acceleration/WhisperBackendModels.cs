@@ -12,7 +12,8 @@ namespace Lorsabex.Core.Acceleration
         CorrectnessCheckFailed,
         TimedOut,
         ValidationDisabled,
-        UnknownFailure
+        UnknownFailure,
+        CpuSlowerThresholdFailed
     }
 
     public enum BackendValidationStage

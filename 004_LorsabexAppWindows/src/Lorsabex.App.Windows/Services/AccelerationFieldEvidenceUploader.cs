@@ -93,9 +93,9 @@ public sealed class AccelerationFieldEvidenceUploader
             var status = (exception as HttpRequestException)?.StatusCode;
             var failureCategory = ClassifyFailure(exception);
             return new AccelerationFieldEvidenceUploadResult(
-                Success: false,
+                Uploaded: false,
                 SubmissionId: TryReadSubmissionId(bundlePath) ?? "unknown",
-                Error: exception.GetType().Name + ": " + exception.Message,
+                UploadError: exception.GetType().Name + ": " + exception.Message,
                 FailureStage: failureCategory == "sanitizer-rejected" ? "sanitization" : failureStage,
                 FailureCategory: failureCategory,
                 HttpStatusClass: ClassifyHttpStatus(status, exception),

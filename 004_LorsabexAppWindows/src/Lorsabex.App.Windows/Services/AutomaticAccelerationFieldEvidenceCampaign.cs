@@ -2,11 +2,9 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Lorsabex.Core.Application;
 using Lorsabex.Core.Asr.Models;
 using Lorsabex.Core.Dictation;
 using Lorsabex.Core.Usage;
-using Lorsabex.Updates;
 
 namespace Lorsabex.App.Windows.Services;
 

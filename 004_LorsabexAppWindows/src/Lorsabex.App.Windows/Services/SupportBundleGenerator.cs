@@ -132,8 +132,8 @@ public sealed class SupportBundleGenerator
                 "support_bundle_created",
                 $"[SupportBundleGenerator] Support bundle created: {Path.GetFileName(zipPath)}",
                 LogSeverity.Info,
-                LogCategory.Diagnostics,
-                source: nameof(SupportBundleGenerator),
+                LogCategory.System,
+                component: nameof(SupportBundleGenerator),
                 result: "created",
                 properties: new Dictionary<string, object?>
                 {
@@ -152,8 +152,8 @@ public sealed class SupportBundleGenerator
                 "support_bundle_create_failed",
                 $"[SupportBundleGenerator] Failed to create support bundle: {ex.GetType().Name}: {ex.Message}",
                 LogSeverity.Error,
-                LogCategory.Diagnostics,
-                source: nameof(SupportBundleGenerator),
+                LogCategory.System,
+                component: nameof(SupportBundleGenerator),
                 result: "failed",
                 errorCode: "DIAG-BUNDLE-001",
                 properties: new Dictionary<string, object?>

@@ -61,7 +61,7 @@ public sealed class AccelerationCapabilityViewModel : ViewModelBase
 
     public AccelerationStatus Status => ValidationResult is null
         ? Capability.Status
-        : ValidationResult.Passed ? AccelerationStatus.Ready : AccelerationStatus.Broken;
+        : ValidationResult.Passed ? AccelerationStatus.Available : AccelerationStatus.FailedValidation;
 
     public string StatusSummary => ValidationResult is null
         ? Capability.StatusSummary
@@ -90,33 +90,33 @@ public sealed class AccelerationCapabilityViewModel : ViewModelBase
     public bool RequiresRestart => Capability.RequiresRestart;
     public string StatusLabel => IsActive ? "Active" : Status switch
     {
-        AccelerationStatus.Ready => "Ready",
-        AccelerationStatus.NeedsValidation => "Needs speed check",
-        AccelerationStatus.DownloadRequired => "Available after download",
-        AccelerationStatus.DriverUpdateRequired => "Driver update required",
-        AccelerationStatus.UnsupportedDevice => "Not supported by this device",
+        AccelerationStatus.Available => "Ready",
+        AccelerationStatus.InstalledButUnvalidated => "Needs speed check",
+        AccelerationStatus.MissingAppComponent => "Available after download",
+        AccelerationStatus.MissingDriverComponent => "Driver update required",
+        AccelerationStatus.UnsupportedHardware => "Not supported by this device",
         AccelerationStatus.DisabledByPolicy => "Disabled by current settings",
-        AccelerationStatus.Broken => "Disabled for reliability",
-        AccelerationStatus.Evaluation => "Evaluation only",
+        AccelerationStatus.FailedValidation => "Disabled for reliability",
+        AccelerationStatus.EvaluationOnly => "Evaluation only",
         _ => "Unknown"
     };
 
     public HeroIconKind StatusIconKind => IsActive ? HeroIconKind.CheckBadge : Status switch
     {
-        AccelerationStatus.Ready => HeroIconKind.CheckBadge,
-        AccelerationStatus.NeedsValidation => HeroIconKind.QuestionMarkCircle,
-        AccelerationStatus.DownloadRequired => HeroIconKind.ArrowDownTray,
-        AccelerationStatus.DriverUpdateRequired => HeroIconKind.ExclamationTriangle,
-        AccelerationStatus.UnsupportedDevice => HeroIconKind.ExclamationTriangle,
+        AccelerationStatus.Available => HeroIconKind.CheckBadge,
+        AccelerationStatus.InstalledButUnvalidated => HeroIconKind.QuestionMarkCircle,
+        AccelerationStatus.MissingAppComponent => HeroIconKind.ArrowDownTray,
+        AccelerationStatus.MissingDriverComponent => HeroIconKind.ExclamationTriangle,
+        AccelerationStatus.UnsupportedHardware => HeroIconKind.ExclamationTriangle,
         AccelerationStatus.DisabledByPolicy => HeroIconKind.Bolt,
-        AccelerationStatus.Broken => HeroIconKind.ExclamationTriangle,
-        AccelerationStatus.Evaluation => HeroIconKind.QuestionMarkCircle,
+        AccelerationStatus.FailedValidation => HeroIconKind.ExclamationTriangle,
+        AccelerationStatus.EvaluationOnly => HeroIconKind.QuestionMarkCircle,
         _ => HeroIconKind.QuestionMarkCircle
     };
 
-    public bool IsStatusGood => IsActive || Status == AccelerationStatus.Ready;
-    public bool IsStatusWarning => !IsActive && Status is AccelerationStatus.NeedsValidation or AccelerationStatus.DownloadRequired or AccelerationStatus.DisabledByPolicy or AccelerationStatus.Evaluation;
-    public bool IsStatusBad => !IsActive && Status is AccelerationStatus.DriverUpdateRequired or AccelerationStatus.UnsupportedDevice or AccelerationStatus.Broken;
+    public bool IsStatusGood => IsActive || Status == AccelerationStatus.Available;
+    public bool IsStatusWarning => !IsActive && Status is AccelerationStatus.InstalledButUnvalidated or AccelerationStatus.MissingAppComponent or AccelerationStatus.DisabledByPolicy or AccelerationStatus.EvaluationOnly;
+    public bool IsStatusBad => !IsActive && Status is AccelerationStatus.MissingDriverComponent or AccelerationStatus.UnsupportedHardware or AccelerationStatus.FailedValidation;
 
     public bool IsActive
     {
@@ -176,20 +176,20 @@ public sealed class AccelerationCapabilityViewModel : ViewModelBase
     public bool ShowAdminNotice => RequiresAdmin;
     public bool ShowRestartNotice => RequiresRestart;
 
-    public bool CanRunValidation => BackendId != "cpu" && Status is AccelerationStatus.Ready or AccelerationStatus.NeedsValidation or AccelerationStatus.Broken;
-    public bool CanEnableAcceleration => BackendId != "cpu" && Status == AccelerationStatus.Ready && !IsActive;
-    public bool CanShowDriverGuidance => Status == AccelerationStatus.DriverUpdateRequired;
-    public bool CanResetFailureCache => Status == AccelerationStatus.Broken || ValidationFailed;
+    public bool CanRunValidation => BackendId != "cpu" && Status is AccelerationStatus.Available or AccelerationStatus.InstalledButUnvalidated or AccelerationStatus.FailedValidation;
+    public bool CanEnableAcceleration => BackendId != "cpu" && Status == AccelerationStatus.Available && !IsActive;
+    public bool CanShowDriverGuidance => Status == AccelerationStatus.MissingDriverComponent;
+    public bool CanResetFailureCache => Status == AccelerationStatus.FailedValidation || ValidationFailed;
 
     public string PrimaryActionLabel => Status switch
     {
         _ when CanEnableAcceleration => "Enable faster transcription",
-        AccelerationStatus.DownloadRequired when CanInstallFromApp && CapabilityId == "cuda-nvidia" => "Install CUDA acceleration pack",
-        AccelerationStatus.DownloadRequired when CanInstallFromApp => "Repair local acceleration files",
-        AccelerationStatus.DriverUpdateRequired => "View driver guidance",
+        AccelerationStatus.MissingAppComponent when CanInstallFromApp && CapabilityId == "cuda-nvidia" => "Install CUDA acceleration pack",
+        AccelerationStatus.MissingAppComponent when CanInstallFromApp => "Repair local acceleration files",
+        AccelerationStatus.MissingDriverComponent => "View driver guidance",
         AccelerationStatus.DisabledByPolicy => "Disabled by power policy",
-        AccelerationStatus.UnsupportedDevice => "Not supported",
-        AccelerationStatus.Evaluation => "Evaluation only",
+        AccelerationStatus.UnsupportedHardware => "Not supported",
+        AccelerationStatus.EvaluationOnly => "Evaluation only",
         _ when CanRunValidation => "Re-test acceleration",
         _ => "No action"
     };

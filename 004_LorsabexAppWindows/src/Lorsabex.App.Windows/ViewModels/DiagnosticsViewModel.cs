@@ -480,7 +480,6 @@ namespace Lorsabex.App.Windows.ViewModels
                         recentLogs,
                         RecentIncidents,
                         !string.IsNullOrWhiteSpace(accelerationDiagnostics),
-                        activeModelMetadata: null,
                         crashArtifacts: crashArtifacts))
                 {
                     Owner = System.Windows.Application.Current?.Windows
@@ -498,14 +497,14 @@ namespace Lorsabex.App.Windows.ViewModels
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                 Services.SupportBundleGenerator.SupportBundleCreationResult result =
                     await _supportBundleGenerator.CreateDetailedAsync(
-                        destinationDirectory: desktop,
-                        logFilePath: Lorsabex.Core.Diagnostics.DebugLog.GetLogPath(),
-                        errorLogFilePath: Lorsabex.Core.Diagnostics.DebugLog.GetErrorLogPath(),
+                        outputDirectory: desktop,
+                        textLogPath: Lorsabex.Core.Diagnostics.DebugLog.GetLogPath(),
+                        errorLogPath: Lorsabex.Core.Diagnostics.DebugLog.GetErrorLogPath(),
                         recentLogs: recentLogs,
                         recentIncidents: RecentIncidents,
-                        activeModelMetadata: _activeModelProvider?.Invoke(),
-                        accelerationDiagnostics: accelerationDiagnostics,
-                        userDescription: reviewWindow.UserNote,
+                        activeModel: _activeModelProvider?.Invoke(),
+                        accelerationDiagnosticsJson: accelerationDiagnostics,
+                        userNote: reviewWindow.UserNote,
                         crashArtifacts: crashArtifacts);
 
                 bool incidentLinksPersisted = await AttachSupportBundleToIncidentsAsync(result.SupportBundleId);
@@ -565,12 +564,11 @@ namespace Lorsabex.App.Windows.ViewModels
                         eventName: "support_bundle_incident_link_incomplete",
                         message: "[DiagnosticsViewModel] Support bundle was created but some incident links could not be persisted.",
                         severity: LogSeverity.Warning,
-                        category: LogCategory.Diagnostics,
+                        category: LogCategory.System,
                         component: nameof(DiagnosticsViewModel),
                         result: "partial",
                         errorCode: "DIAG-CORRELATION-002",
-                        properties: null,
-                        metrics: new Dictionary<string, object?>
+                        properties: new Dictionary<string, object?>
                         {
                             ["supportBundleId"] = supportBundleId,
                             ["requestedIncidentCount"] = incidentIds.Length,
@@ -608,12 +606,11 @@ namespace Lorsabex.App.Windows.ViewModels
                     eventName: "support_bundle_incident_link_failed",
                     message: $"[DiagnosticsViewModel] Support bundle was created but incident links could not be persisted: {ex.GetType().Name}",
                     severity: LogSeverity.Warning,
-                    category: LogCategory.Diagnostics,
+                    category: LogCategory.System,
                     component: nameof(DiagnosticsViewModel),
                     result: "partial",
                     errorCode: "DIAG-PIPELINE-001",
-                    properties: null,
-                    metrics: new Dictionary<string, object?>
+                    properties: new Dictionary<string, object?>
                     {
                         ["supportBundleId"] = supportBundleId,
                         ["incidentCount"] = incidentIds.Length,
@@ -640,7 +637,7 @@ namespace Lorsabex.App.Windows.ViewModels
                     eventName: "support_bundle_acceleration_diagnostics_failed",
                     message: $"[DiagnosticsViewModel] Acceleration diagnostics could not be added to the support bundle: {ex.GetType().Name}: {ex.Message}",
                     severity: LogSeverity.Warning,
-                    category: LogCategory.Diagnostics,
+                    category: LogCategory.System,
                     component: nameof(DiagnosticsViewModel),
                     result: "partial");
                 return null;
@@ -719,8 +716,8 @@ namespace Lorsabex.App.Windows.ViewModels
 
         internal static Lorsabex.Core.Acceleration.FieldEvidence.AccelerationFieldTestProfile ResolveCustomerFieldTestProfile(bool includeBenchmark)
             => includeBenchmark
-                ? Lorsabex.Core.Acceleration.FieldEvidence.AccelerationFieldTestProfile.Full
-                : Lorsabex.Core.Acceleration.FieldEvidence.AccelerationFieldTestProfile.Compatibility;
+                ? Lorsabex.Core.Acceleration.FieldEvidence.AccelerationFieldTestProfile.ComparativeBenchmark
+                : Lorsabex.Core.Acceleration.FieldEvidence.AccelerationFieldTestProfile.SafeValidation;
 
         private void CopyFieldEvidenceSummary()
         {
@@ -1382,15 +1379,15 @@ namespace Lorsabex.App.Windows.ViewModels
             return failureClass switch
             {
                 IncidentFailureClass.AppLifecycle => "App lifecycle",
-                IncidentFailureClass.TriggerAndInteraction => "Trigger and interaction",
+                IncidentFailureClass.TriggerInteraction => "Trigger and interaction",
                 IncidentFailureClass.AudioCapture => "Audio capture",
-                IncidentFailureClass.AudioQualityAndPreprocessing => "Audio quality and preprocessing",
-                IncidentFailureClass.TranscriptionEngine => "Transcription engine",
+                IncidentFailureClass.AudioQualityPreprocessing => "Audio quality and preprocessing",
+                IncidentFailureClass.AsrTranscription => "Transcription engine",
                 IncidentFailureClass.ServiceConnectivity => "Service connectivity",
-                IncidentFailureClass.OutputAndInsertion => "Output and insertion",
-                IncidentFailureClass.PerformanceAndDegradation => "Performance and degradation",
-                IncidentFailureClass.EnvironmentAndCompatibility => "Environment and compatibility",
-                IncidentFailureClass.TelemetryAndDiagnostics => "Telemetry and diagnostics",
+                IncidentFailureClass.OutputInsertion => "Output and insertion",
+                IncidentFailureClass.PerformanceDegradation => "Performance and degradation",
+                IncidentFailureClass.EnvironmentCompatibility => "Environment and compatibility",
+                IncidentFailureClass.TelemetryDiagnostics => "Telemetry and diagnostics",
                 _ => failureClass.ToString()
             };
         }
@@ -1433,12 +1430,11 @@ namespace Lorsabex.App.Windows.ViewModels
                     eventName: "telemetry_diagnostics_refresh_failed",
                     message: $"[DiagnosticsViewModel] Failed to refresh telemetry diagnostics: {ex.GetType().Name}: {ex.Message}",
                     severity: LogSeverity.Warning,
-                    category: LogCategory.Diagnostics,
+                    category: LogCategory.System,
                     component: nameof(DiagnosticsViewModel),
                     result: "failure",
                     errorCode: "PERSIST-TELEMETRY-002",
-                    properties: null,
-                    metrics: null);
+                    properties: null);
             }
         }
 

@@ -31,8 +31,7 @@ namespace Lorsabex.App.Windows
                 "Delete the retained crash diagnostic metadata from this device? This cannot be undone.",
                 "Discard crash diagnostics",
                 MessageBoxButton.YesNo,
-                MessageBoxImage.Warning,
-                allowDrag: true);
+                MessageBoxImage.Warning);
 
             if (confirmation != MessageBoxResult.Yes)
             {

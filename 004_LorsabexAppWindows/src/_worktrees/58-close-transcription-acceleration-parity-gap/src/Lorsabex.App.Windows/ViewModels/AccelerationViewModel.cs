@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Lorsabex.App.Windows.Commands;
 using Lorsabex.App.Windows.Services;
 using Lorsabex.Core.Acceleration;
 using Lorsabex.Core.Asr;
@@ -228,7 +227,7 @@ public sealed class AccelerationViewModel : ViewModelBase
 
     public string AccelerationPreferenceStatusText => AccelerationPreference switch
     {
-        AccelerationPreference.Prefer => "Lorsabex will use the validated GPU acceleration engine when it is available.",
+        AccelerationPreference.PreferSpeed => "Lorsabex will use the validated GPU acceleration engine when it is available.",
         AccelerationPreference.CpuOnly => "Lorsabex will use the CPU transcription engine only.",
         _ => "Lorsabex automatically selects the safest available engine and shows the active backend above."
     };
@@ -237,7 +236,7 @@ public sealed class AccelerationViewModel : ViewModelBase
     {
         _mainViewModel = mainViewModel;
         _telemetryService = telemetryService;
-        _accelerationPreference = mainViewModel?.AccelerationPreference ?? AccelerationPreference.Auto;
+        _accelerationPreference = mainViewModel?.AccelerationPreference ?? AccelerationPreference.Automatic;
 
         if (_mainViewModel is not null)
         {
@@ -480,7 +479,7 @@ public sealed class AccelerationViewModel : ViewModelBase
             SummaryHeadline = "CPU transcription is ready";
 
             var availableGpuCount = capabilities.Count(c =>
-                c.BackendId != "cpu" && c.Status is AccelerationStatus.Validated or AccelerationStatus.Available);
+                c.BackendId != "cpu" && c.Status is AccelerationStatus.Available);
 
             if (availableGpuCount > 0)
             {
@@ -560,8 +559,8 @@ public sealed class AccelerationViewModel : ViewModelBase
 
         try
         {
-            DebugLog.LogDiagnostic("acceleration_diagnostics_refresh_started", "[AccelerationViewModel] Refreshing acceleration diagnostics from inventory and cached validation state. source=diagnostics", LogSeverity.Info, LogCategory.Performance, nameof(AccelerationViewModel));
-            var result = await _orchestrator.InitializeAsync(AccelerationStartupMode.UseCachedValidation);
+            DebugLog.LogDiagnostic("acceleration_diagnostics_refresh_started", "[AccelerationViewModel] Refreshing acceleration diagnostics from inventory and cached validation state. source=diagnostics", LogSeverity.Info, LogCategory.Engine, nameof(AccelerationViewModel));
+            var result = await _orchestrator.InitializeAsync(AccelerationStartupMode.DiagnosticsOnly);
 
             var dispatcher = Application.Current?.Dispatcher;
             if (dispatcher is not null)
@@ -641,7 +640,7 @@ public sealed class AccelerationViewModel : ViewModelBase
 
         IsRefreshing = true;
         StatusMessage = "Optimizing transcription performance for this device...";
-        DebugLog.LogDiagnostic("acceleration_manual_validation_started", $"[AccelerationViewModel] Running acceleration validation for {card.CapabilityId}. source=manual", LogSeverity.Info, LogCategory.Performance, nameof(AccelerationViewModel));
+        DebugLog.LogDiagnostic("acceleration_manual_validation_started", $"[AccelerationViewModel] Running acceleration validation for {card.CapabilityId}. source=manual", LogSeverity.Info, LogCategory.Engine, nameof(AccelerationViewModel));
 
         try
         {
@@ -860,7 +859,7 @@ public sealed class AccelerationViewModel : ViewModelBase
             }
             catch (Exception ex)
             {
-                DebugLog.LogDiagnostic("telemetry_track_failed", $"[{nameof(AccelerationViewModel)}] Validation telemetry failed: {ex.GetType().Name}: {ex.Message}", LogSeverity.Warning, LogCategory.Performance, nameof(AccelerationViewModel), "failure");
+                DebugLog.LogDiagnostic("telemetry_track_failed", $"[{nameof(AccelerationViewModel)}] Validation telemetry failed: {ex.GetType().Name}: {ex.Message}", LogSeverity.Warning, LogCategory.Engine, nameof(AccelerationViewModel), "failure");
             }
         });
     }
