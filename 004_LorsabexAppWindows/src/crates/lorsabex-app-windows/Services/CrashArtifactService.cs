@@ -53,6 +53,13 @@ public sealed class CrashArtifactService
         return Read(filePath);
     }
 
+    /// <summary>
+    /// Records a metadata-only artifact when the unhandled object is not a CLR exception
+    /// (native/SEH failure); no memory dump is taken, matching <c>includes.fullDump = false</c>.
+    /// </summary>
+    public CrashArtifact WriteMinidumpBestEffort() =>
+        Write(new System.Runtime.InteropServices.ExternalException("Unhandled non-CLR exception object."), "appdomain-unhandled");
+
     public IReadOnlyList<CrashArtifact> Discover()
     {
         if (!Directory.Exists(_directory))
