@@ -42,6 +42,26 @@ public sealed class AppDictionaryTests
     }
 
     [Fact]
+    public async Task UnreadableDictionaryStaysUnavailableUntilItsStorageIsReset()
+    {
+        var dir = Directory.CreateTempSubdirectory("lorsabex-dictionary-").FullName;
+        var path = Path.Combine(dir, "dictionary.db");
+        await File.WriteAllTextAsync(path, "not a database");
+        var repository = new PersonalDictionaryRepository(new ReplacementTemplateParser(), path);
+
+        await repository.ReloadAsync();
+        Assert.False(repository.IsAvailable);
+        Assert.Equal("not a database", await File.ReadAllTextAsync(path));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => repository.SaveRuleAsync(Rule("Kubernetes", "cooper netties")));
+
+        await repository.ResetDatabaseAsync();
+        Assert.True(repository.IsAvailable);
+        Assert.Single(Directory.GetFiles(dir, "dictionary.db.unreadable-*"));
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public async Task CorrectionIsLearnedOnceAsAnAutomaticVariant()
     {
         var repository = new MemoryRepository();
