@@ -114,7 +114,9 @@ public partial class App
             privacyViewModel,
             services.GetRequiredService<IPersonalUsageQueryService>(),
             _telemetryService,
-            services.GetService<FeedbackViewModel>());
+            services.GetService<FeedbackViewModel>(),
+            dictionaryCalibrationCoordinator: new DictionaryCalibrationCoordinator(
+                () => _dictationSession, CreateAudioCaptureService, () => _settings.PreferredAudioInputDeviceId));
         _dashboardWindow = new DashboardWindow { DataContext = _dashboardViewModel };
         MainWindow = _dashboardWindow;
 
