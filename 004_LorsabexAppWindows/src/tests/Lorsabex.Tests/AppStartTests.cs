@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Lorsabex.App.Windows.Services;
 
 namespace Lorsabex.Tests;
@@ -56,5 +58,36 @@ public class AppStartTests
         }
 
         Assert.Equal(UserDataLifecycleGuard.SnapshotsToKeep, Directory.GetDirectories(snapshots).Length);
+    }
+
+    [Theory]
+    [InlineData(200, false)]
+    [InlineData(503, true)]
+    public async Task TelemetryQueueIsSentAndKeptOnlyWhenTheEndpointFails(int statusCode, bool keptQueued)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        string prefix = $"http://127.0.0.1:{port}/telemetry/";
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(prefix);
+        listener.Start();
+        string queue = NewDirectory();
+        using var client = new HttpClient();
+        var telemetry = new TelemetryService(client, new Uri(prefix), queue);
+        await telemetry.TrackAppSessionStartAsync("s1", "1.0.0", "win-x64", "alpha");
+        await telemetry.TrackEventAsync("dictation_completed");
+
+        var sending = telemetry.ProcessQueueAsync();
+        var context = await listener.GetContextAsync();
+        string body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+        context.Response.StatusCode = statusCode;
+        context.Response.Close();
+        await sending;
+
+        Assert.Contains("app_session_start", body);
+        Assert.Contains("dictation_completed", body);
+        Assert.Equal(keptQueued, File.Exists(Path.Combine(queue, "queue.jsonl")));
     }
 }
