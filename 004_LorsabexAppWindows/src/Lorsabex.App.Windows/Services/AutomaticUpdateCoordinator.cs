@@ -73,9 +73,9 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
             DebugLog.LogDiagnostic(
                 "automatic_update_check_skipped",
                 "Automatic update check skipped because updates are not supported.",
-                category: LogCategory.Update,
-                source: nameof(AutomaticUpdateCoordinator),
-                context: new Dictionary<string, object?>
+                category: LogCategory.System,
+                component: nameof(AutomaticUpdateCoordinator),
+                properties: new Dictionary<string, object?>
                 {
                     ["trigger"] = trigger,
                 });
@@ -87,9 +87,9 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
             DebugLog.LogDiagnostic(
                 "automatic_update_check_skipped",
                 "Automatic update check skipped because another automatic update flow is active.",
-                category: LogCategory.Update,
-                source: nameof(AutomaticUpdateCoordinator),
-                context: new Dictionary<string, object?>
+                category: LogCategory.System,
+                component: nameof(AutomaticUpdateCoordinator),
+                properties: new Dictionary<string, object?>
                 {
                     ["trigger"] = trigger,
                 });
@@ -101,9 +101,9 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
             DebugLog.LogDiagnostic(
                 "automatic_update_check_started",
                 "Automatic update check started.",
-                category: LogCategory.Update,
-                source: nameof(AutomaticUpdateCoordinator),
-                context: new Dictionary<string, object?>
+                category: LogCategory.System,
+                component: nameof(AutomaticUpdateCoordinator),
+                properties: new Dictionary<string, object?>
                 {
                     ["trigger"] = trigger,
                 });
@@ -114,10 +114,10 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
                 DebugLog.LogDiagnostic(
                     "automatic_update_check_completed",
                     "No automatic update is available.",
-                    category: LogCategory.Update,
-                    source: nameof(AutomaticUpdateCoordinator),
-                    flowStage: "no_update",
-                    context: new Dictionary<string, object?>
+                    category: LogCategory.System,
+                    component: nameof(AutomaticUpdateCoordinator),
+                    result: "no_update",
+                    properties: new Dictionary<string, object?>
                     {
                         ["trigger"] = trigger,
                     });
@@ -129,9 +129,9 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
                 DebugLog.LogDiagnostic(
                     "automatic_update_check_skipped",
                     $"Automatic update v{update.NewVersion} is already being handled.",
-                    category: LogCategory.Update,
-                    source: nameof(AutomaticUpdateCoordinator),
-                    context: new Dictionary<string, object?>
+                    category: LogCategory.System,
+                    component: nameof(AutomaticUpdateCoordinator),
+                    properties: new Dictionary<string, object?>
                     {
                         ["trigger"] = trigger,
                         ["version"] = update.NewVersion.ToString(),
@@ -144,9 +144,9 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
             DebugLog.LogDiagnostic(
                 "automatic_update_available",
                 $"Automatic update available: v{update.NewVersion}.",
-                category: LogCategory.Update,
-                source: nameof(AutomaticUpdateCoordinator),
-                context: new Dictionary<string, object?>
+                category: LogCategory.System,
+                component: nameof(AutomaticUpdateCoordinator),
+                properties: new Dictionary<string, object?>
                 {
                     ["trigger"] = trigger,
                     ["version"] = update.NewVersion.ToString(),
@@ -157,10 +157,10 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
             var progress = new Progress<int>(percent => DebugLog.LogDiagnostic(
                 "automatic_update_download_progress",
                 $"Automatic update download progress: {percent}%.",
-                severity: LogSeverity.Debug,
-                category: LogCategory.Update,
-                source: nameof(AutomaticUpdateCoordinator),
-                context: new Dictionary<string, object?>
+                severity: LogSeverity.Verbose,
+                category: LogCategory.System,
+                component: nameof(AutomaticUpdateCoordinator),
+                properties: new Dictionary<string, object?>
                 {
                     ["version"] = update.NewVersion.ToString(),
                     ["percent"] = percent,
@@ -168,8 +168,8 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
             DebugLog.LogDiagnostic(
                 "automatic_update_download_started",
                 $"Automatic update download started for v{update.NewVersion}.",
-                category: LogCategory.Update,
-                source: nameof(AutomaticUpdateCoordinator));
+                category: LogCategory.System,
+                component: nameof(AutomaticUpdateCoordinator));
             await _updateService.PrepareUpdateAsync(update, progress).ConfigureAwait(false);
 
             await WaitForIdleAsync(update, cancellationToken).ConfigureAwait(false);
@@ -181,9 +181,9 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
                 DebugLog.LogDiagnostic(
                     "automatic_update_waiting_for_idle",
                     $"Automatic update restart deferred because Lorsabex became busy: {idleState.Reason}.",
-                    category: LogCategory.Update,
-                    source: nameof(AutomaticUpdateCoordinator),
-                    context: new Dictionary<string, object?>
+                    category: LogCategory.System,
+                    component: nameof(AutomaticUpdateCoordinator),
+                    properties: new Dictionary<string, object?>
                     {
                         ["version"] = update.NewVersion.ToString(),
                         ["reason"] = idleState.Reason,
@@ -194,8 +194,8 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
             DebugLog.LogDiagnostic(
                 "automatic_update_restart_requested",
                 $"Automatic update v{update.NewVersion} is restarting Lorsabex.",
-                category: LogCategory.Update,
-                source: nameof(AutomaticUpdateCoordinator));
+                category: LogCategory.System,
+                component: nameof(AutomaticUpdateCoordinator));
             await _updateService.ApplyPreparedUpdateAsync(update).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
@@ -203,9 +203,9 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
             DebugLog.LogDiagnostic(
                 "automatic_update_cancelled",
                 "Automatic update flow was cancelled.",
-                category: LogCategory.Update,
-                source: nameof(AutomaticUpdateCoordinator),
-                context: new Dictionary<string, object?>
+                category: LogCategory.System,
+                component: nameof(AutomaticUpdateCoordinator),
+                properties: new Dictionary<string, object?>
                 {
                     ["trigger"] = trigger,
                 });
@@ -218,11 +218,11 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
                 "automatic_update_failed",
                 $"Automatic update failed: {ex.GetType().Name}: {ex.Message}",
                 severity: LogSeverity.Error,
-                category: LogCategory.Update,
-                source: nameof(AutomaticUpdateCoordinator),
-                flowStage: "failure",
+                category: LogCategory.System,
+                component: nameof(AutomaticUpdateCoordinator),
+                result: "failure",
                 errorCode: "SERVICE-UPDATE-001",
-                context: new Dictionary<string, object?>
+                properties: new Dictionary<string, object?>
                 {
                     ["trigger"] = trigger,
                     ["failureCount"] = _failureCount,
@@ -250,9 +250,9 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
             DebugLog.LogDiagnostic(
                 "automatic_update_waiting_for_idle",
                 $"Automatic update restart waiting for idle app state: {idleState.Reason}.",
-                category: LogCategory.Update,
-                source: nameof(AutomaticUpdateCoordinator),
-                context: new Dictionary<string, object?>
+                category: LogCategory.System,
+                component: nameof(AutomaticUpdateCoordinator),
+                properties: new Dictionary<string, object?>
                 {
                     ["version"] = update.NewVersion.ToString(),
                     ["reason"] = idleState.Reason,
@@ -287,9 +287,9 @@ public sealed class AutomaticUpdateCoordinator : IDisposable
 
     private static bool ShouldCheckForPolicy(AppControlResult result)
     {
-        return result.Status is AppControlStatus.OutdatedOptional
-            or AppControlStatus.OutdatedRequired
-            or AppControlStatus.Shutdown
+        return result.Status is AppControlStatus.UpdateRecommended
+            or AppControlStatus.MandatoryUpdateRequired
+            or AppControlStatus.UpdateRequiredOnRestart
             || result.LatestVersion is not null;
     }
 

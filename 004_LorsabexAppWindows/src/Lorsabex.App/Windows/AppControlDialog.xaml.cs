@@ -100,7 +100,7 @@ namespace Lorsabex.App.Windows
                     return;
                 }
 
-                if (outcome == AppControlActionOutcome.NoActionAvailable)
+                if (outcome == AppControlActionOutcome.NoAction)
                 {
                     LorsabexMessageBox.Show(
                         "No update action is available for this version.",
@@ -139,26 +139,26 @@ namespace Lorsabex.App.Windows
 
             switch (result.Status)
             {
-                case AppControlStatus.UpdateCheckFailed:
-                case AppControlStatus.UpdateRequired:
+                case AppControlStatus.UpdateRequiredOnRestart:
+                case AppControlStatus.MandatoryUpdateRequired:
                     iconKind = HeroIconKind.ArrowDownTray;
                     title = "Update Required";
                     actionLabel = "Update Now";
                     break;
 
-                case AppControlStatus.VersionExpired:
+                case AppControlStatus.Expired:
                     iconKind = HeroIconKind.Clock;
                     title = "Version Expired";
                     actionLabel = "Get Latest Version";
                     break;
 
-                case AppControlStatus.Blocked:
+                case AppControlStatus.AccessDenied:
                     iconKind = HeroIconKind.ExclamationTriangle;
                     title = "Access Restricted";
                     actionLabel = "More Information";
                     break;
 
-                case AppControlStatus.UpdateAvailable:
+                case AppControlStatus.UpdateRecommended:
                     iconKind = HeroIconKind.Sparkles;
                     title = "Update Available";
                     actionLabel = "Update Now";
@@ -169,9 +169,9 @@ namespace Lorsabex.App.Windows
                 !string.IsNullOrWhiteSpace(result.ActionUrl) ||
                 AppControlActionHandler.ShouldUseInAppUpdate(result);
             var showChangelog = result.Status is
-                AppControlStatus.UpdateAvailable or
-                AppControlStatus.UpdateRequired or
-                AppControlStatus.UpdateCheckFailed;
+                AppControlStatus.UpdateRecommended or
+                AppControlStatus.MandatoryUpdateRequired or
+                AppControlStatus.UpdateRequiredOnRestart;
             return new AppControlDialogConfiguration(iconKind, title, actionLabel, hasActionTarget, showChangelog);
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using Lorsabex.Platform.Windows.Update;
 using Lorsabex.App.Windows.ViewModels;
 
 namespace Lorsabex.App.Windows.Services.Feedback;

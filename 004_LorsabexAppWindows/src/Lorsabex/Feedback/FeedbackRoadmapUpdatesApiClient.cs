@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using Lorsabex.Core.Cloud;
 
 namespace Lorsabex.App.Windows.Services.Feedback;
 

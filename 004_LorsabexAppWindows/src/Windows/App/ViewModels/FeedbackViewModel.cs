@@ -1222,10 +1222,10 @@ public sealed class FeedbackViewModel : ViewModelBase, IViewActivationAware
             "feedback_activation_failed",
             $"[Feedback] Feedback pane activation failed: {ex.GetType().Name}: {ex.Message}",
             LogSeverity.Error,
-            LogCategory.Lifecycle,
+            LogCategory.System,
             "FeedbackViewModel",
             "failure",
-            outcome: null);
+            errorCode: null);
     }
 
     private async Task RefreshFeedbackAfterSearchDelayAsync(CancellationTokenSource cancellation)

@@ -38,10 +38,9 @@ internal static class AppStartupPolicy
 
     internal static bool ShouldBlockOnStartup(AppControlResult result)
     {
-        return result.Status is AppControlStatus.IncompatibleAppVersion
-            or AppControlStatus.AppVersionBlocked
-            or AppControlStatus.CatastrophicAccelerationFailure
-            or AppControlStatus.BackendArtifactBlocked;
+        return result.Status is AppControlStatus.MandatoryUpdateRequired
+            or AppControlStatus.AccessDenied
+            or AppControlStatus.Expired;
     }
 
     internal static TranscriptionPathDecision BuildCpuFirstStartupDecision(ModelMetadata model)
@@ -278,8 +277,8 @@ internal static class AppStartupPolicy
         bool batterySaverEnabled)
     {
         return string.Equals(engineId, "whisper-cpp", StringComparison.OrdinalIgnoreCase) && modelPathAvailable && onAcPower && !batterySaverEnabled
-            ? AccelerationFieldTestProfile.AcceleratedWhisperCpp
-            : AccelerationFieldTestProfile.CpuBaseline;
+            ? AccelerationFieldTestProfile.ComparativeBenchmark
+            : AccelerationFieldTestProfile.SafeValidation;
     }
 
     internal static bool ShouldUseCpuForPreference(AccelerationPreference preference, HardwareInfo? hardware)
@@ -288,19 +287,19 @@ internal static class AppStartupPolicy
         {
             AccelerationPreference.CpuOnly => true,
             _ when hardware is not null && hardware.BatterySaverEnabled && !hardware.OnAcPower => true,
-            _ when hardware is not null && preference is AccelerationPreference.BatteryAware && !hardware.OnAcPower => true,
+            _ when hardware is not null && preference is AccelerationPreference.PreferBattery && !hardware.OnAcPower => true,
             _ => false,
         };
     }
 
     internal static AccelerationStartupMode ResolveAccelerationStartupMode(AccelerationPreference preference)
     {
-        return AccelerationStartupMode.FastStartup;
+        return AccelerationStartupMode.FastNonBlocking;
     }
 
     internal static bool ShouldRunDeferredAccelerationValidation(AccelerationStartupResult result)
     {
-        if (result.Mode != AccelerationStartupMode.FastStartup ||
+        if (result.Mode != AccelerationStartupMode.FastNonBlocking ||
             result.Preference == AccelerationPreference.CpuOnly ||
             !result.FeatureFlags.EnableDirectMlValidation)
         {
@@ -312,20 +311,20 @@ internal static class AppStartupPolicy
             return false;
         }
 
-        if (result.Preference == AccelerationPreference.AcceleratedOptIn &&
+        if (result.Preference == AccelerationPreference.PreferSpeed &&
             !result.FeatureFlags.EnableDirectMlOptInSelection)
         {
             return false;
         }
 
-        if (result.Preference != AccelerationPreference.AcceleratedOptIn &&
+        if (result.Preference != AccelerationPreference.PreferSpeed &&
             !result.FeatureFlags.EnableDirectMlAutomaticSelection)
         {
             return false;
         }
 
         return result.Capabilities.Any(c => string.Equals(c.CapabilityId, "directml-onnx", StringComparison.OrdinalIgnoreCase) &&
-            c.Status is AccelerationStatus.VerifyOnDemand or AccelerationStatus.ReadyForValidation or AccelerationStatus.CatastrophicFailure);
+            c.Status is AccelerationStatus.EvaluationOnly or AccelerationStatus.InstalledButUnvalidated or AccelerationStatus.FailedValidation);
     }
 
     internal static bool ShouldReloadForAccelerationPolicy(
@@ -340,7 +339,7 @@ internal static class AppStartupPolicy
         if (!sameArtifact ||
             string.IsNullOrWhiteSpace(loadedModelId) ||
             !string.Equals(loadedModelId, activeModel.Id, StringComparison.OrdinalIgnoreCase) ||
-            engineState is AsrEngineState.Uninitialized or AsrEngineState.Unloaded)
+            engineState is AsrEngineState.Uninitialized or AsrEngineState.Disposed)
         {
             return true;
         }

@@ -50,9 +50,9 @@ public sealed class AppControlActionHandler
 
     internal static bool ShouldUseInAppUpdate(AppControlResult result)
     {
-        return result.Status is AppControlStatus.Discontinued
-            or AppControlStatus.RequiredUpdate
-            or AppControlStatus.ServiceEnded;
+        return result.Status is AppControlStatus.Expired
+            or AppControlStatus.MandatoryUpdateRequired
+            or AppControlStatus.AccessDenied;
     }
 
     private static void OpenExternalUrl(string url)

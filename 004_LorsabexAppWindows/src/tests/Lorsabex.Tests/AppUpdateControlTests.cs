@@ -1,0 +1,79 @@
+using Lorsabex.App.Windows.Services;
+using Lorsabex.Core.Licensing;
+using Lorsabex.Core.Updates;
+
+namespace Lorsabex.Tests;
+
+public sealed class AppUpdateControlTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("lorsabex-appcontrol-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private sealed class SlowUpdateService : IUpdateService
+    {
+        private int _running;
+        public int MaxConcurrent;
+        public Version CurrentVersion => new(1, 0, 0);
+        public bool IsUpdateSupported => true;
+
+        public async Task<UpdateInfo?> CheckForUpdatesAsync()
+        {
+            MaxConcurrent = Math.Max(MaxConcurrent, Interlocked.Increment(ref _running));
+            await Task.Delay(100);
+            Interlocked.Decrement(ref _running);
+            return new UpdateInfo(new Version(1, 1, 0), "", 10, false);
+        }
+
+        public Task ApplyUpdateAsync(UpdateInfo update, IProgress<int>? progress = null) => Task.CompletedTask;
+        public Task PrepareUpdateAsync(UpdateInfo update, IProgress<int>? progress = null) => Task.CompletedTask;
+        public Task ApplyPreparedUpdateAsync(UpdateInfo update) => Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task Serialized_update_service_runs_concurrent_checks_one_at_a_time()
+    {
+        var inner = new SlowUpdateService();
+        var service = new SerializedUpdateService(inner);
+
+        var results = await Task.WhenAll(service.CheckForUpdatesAsync(), service.CheckForUpdatesAsync());
+
+        Assert.Equal(1, inner.MaxConcurrent);
+        Assert.All(results, update => Assert.Equal(new Version(1, 1, 0), update!.NewVersion));
+    }
+
+    private AppControlService Service(Uri endpoint) =>
+        new(new HttpClient { Timeout = TimeSpan.FromSeconds(5) }, new Version(1, 2, 0), endpoint: endpoint, cachePath: Path.Combine(_dir, "policy.json"));
+
+    [Theory]
+    [InlineData("{\"minimumSupportedVersion\":\"1.0.0\",\"latestVersion\":\"1.2.0\"}", AppControlStatus.Allowed)]
+    [InlineData("{\"minimumSupportedVersion\":\"1.3.0\",\"latestVersion\":\"1.3.1\",\"actionUrl\":\"https://example.invalid/get\"}", AppControlStatus.MandatoryUpdateRequired)]
+    [InlineData("{\"blockedVersions\":[\"1.2.0\"],\"message\":\"This version is withdrawn.\"}", AppControlStatus.AccessDenied)]
+    public async Task App_control_reply_decides_the_status(string policy, AppControlStatus expected)
+    {
+        using var server = new LocalJsonServer(_ => (200, policy));
+
+        var result = await Service(server.BaseAddress).CheckStatusAsync(AppControlCheckContext.Startup);
+
+        Assert.Equal(expected, result.Status);
+        Assert.StartsWith("/api/?version=1.2.0&context=startup", Assert.Single(server.Requests).Path);
+    }
+
+    [Fact]
+    public async Task Unreachable_server_falls_back_to_the_cached_policy_then_the_bundled_one()
+    {
+        Uri endpoint;
+        using (var server = new LocalJsonServer(_ => (200, "{\"minimumSupportedVersion\":\"1.3.0\"}")))
+        {
+            endpoint = server.BaseAddress;
+            Assert.Equal(AppControlStatus.MandatoryUpdateRequired, (await Service(endpoint).CheckStatusAsync()).Status);
+        }
+
+        var cached = await Service(endpoint).CheckStatusAsync(AppControlCheckContext.Background);
+        Assert.Equal((AppControlStatus.MandatoryUpdateRequired, true), (cached.Status, cached.WasCachedPolicyUsed));
+
+        File.Delete(Path.Combine(_dir, "policy.json"));
+        var bundled = await Service(endpoint).CheckStatusAsync(AppControlCheckContext.Background);
+        Assert.Equal((AppControlStatus.Allowed, false, "bundled"), (bundled.Status, bundled.WasCachedPolicyUsed, bundled.AccelerationPolicyProvenance!.Source));
+    }
+}
