@@ -10,5 +10,7 @@ public enum AudioCaptureErrorKind
     Timeout,
     AudioServiceUnavailable,
     NoSignal,
-    PrivateModeUnavailable
+    PrivateModeUnavailable,
+    DeviceDisabled,
+    FormatUnsupported
 }
