@@ -690,7 +690,7 @@ public sealed class ModelsViewModel : ViewModelBase
     private static bool SupportsSelectableWhisperLanguage(ModelMetadata model, string languageCode)
     {
         return string.Equals(model.EngineId, "whisper-cpp", StringComparison.OrdinalIgnoreCase)
-            && model.LanguageBehavior == ModelLanguageBehavior.SelectableMultilingual
+            && model.LanguageBehavior == ModelLanguageBehavior.AutoDetectOrExplicit
             && WhisperLanguageCatalog.IsKnownLanguage(languageCode, model.SupportedLanguageSet);
     }
 
@@ -714,7 +714,7 @@ public sealed class ModelsViewModel : ViewModelBase
         return model.LanguageBehavior switch
         {
             ModelLanguageBehavior.FixedLanguage => $"{WhisperLanguageCatalog.GetDisplayName(model.FixedLanguageCode ?? model.Languages.FirstOrDefault() ?? "en")} only",
-            ModelLanguageBehavior.SelectableMultilingual => "Whisper languages",
+            ModelLanguageBehavior.AutoDetectOrExplicit => "Whisper languages",
             ModelLanguageBehavior.AutoDetectOnly when string.Equals(model.SupportedLanguageSet, "parakeet-tdt-v3", StringComparison.OrdinalIgnoreCase) => "25 European languages, auto-detect",
             ModelLanguageBehavior.AutoDetectOnly => "Auto-detect languages",
             _ => "Language support varies"
@@ -767,24 +767,24 @@ public sealed class ModelsViewModel : ViewModelBase
                 var isExpanded = _expandedDictationModelIds.Contains(model.Id);
                 return new DictationModelOption(
                     model,
-                    selected: model.Id == SelectedModel?.Id,
-                    recommended: model.Id == RecommendedModel?.Id,
-                    badgeText: badge,
-                    hasBadge: !string.IsNullOrWhiteSpace(badge),
-                    accuracyLevel: accuracy,
-                    speedLevel: speed,
-                    accuracyText: $"{accuracy:0.0}",
-                    speedText: $"{speed:0.0}",
-                    featureLabels: BuildFeatureLabels(model),
-                    languageOptions: BuildRowLanguageOptions(model),
-                    selectedLanguage: BuildRowSelectedLanguage(model),
-                    languageSelectionEnabled: BuildRowLanguageSelectionEnabled(model),
-                    languageHelperText: BuildRowLanguageHelperText(model),
-                    isExpanded: isExpanded,
-                    detailsButtonText: isExpanded ? "Collapse model details" : "Show model details",
-                    bestForItems: BuildBestForItems(model),
-                    tradeOffItems: BuildTradeOffItems(model),
-                    informationItems: BuildModelInformationItems(model, accuracy));
+                    model.Id == SelectedModel?.Id,
+                    model.Id == RecommendedModel?.Id,
+                    badge,
+                    !string.IsNullOrWhiteSpace(badge),
+                    accuracy,
+                    speed,
+                    $"{accuracy:0.0}",
+                    $"{speed:0.0}",
+                    BuildFeatureLabels(model),
+                    BuildRowLanguageOptions(model),
+                    BuildRowSelectedLanguage(model),
+                    BuildRowLanguageSelectionEnabled(model),
+                    BuildRowLanguageHelperText(model),
+                    isExpanded,
+                    isExpanded ? "Collapse model details" : "Show model details",
+                    BuildBestForItems(model),
+                    BuildTradeOffItems(model),
+                    BuildModelInformationItems(model, accuracy));
             })
             .ToArray();
     }
@@ -860,7 +860,7 @@ public sealed class ModelsViewModel : ViewModelBase
             labels.Add("Auto-detect");
         }
 
-        if (model.LanguageBehavior == ModelLanguageBehavior.SelectableMultilingual)
+        if (model.LanguageBehavior == ModelLanguageBehavior.AutoDetectOrExplicit)
         {
             labels.Add("Multilingual");
         }
@@ -918,7 +918,7 @@ public sealed class ModelsViewModel : ViewModelBase
         {
             items.Add($"{WhisperLanguageCatalog.GetDisplayName(model.FixedLanguageCode ?? model.Languages.FirstOrDefault() ?? "en")} speech");
         }
-        else if (model.LanguageBehavior == ModelLanguageBehavior.SelectableMultilingual)
+        else if (model.LanguageBehavior == ModelLanguageBehavior.AutoDetectOrExplicit)
         {
             items.Add("Multilingual dictation");
         }

@@ -10,5 +10,6 @@ public enum AudioCaptureErrorKind
     Timeout,
     AudioServiceUnavailable,
     NoSignal,
-    PrivateModeUnavailable
+    PrivateModeUnavailable,
+    UnsupportedFormat
 }

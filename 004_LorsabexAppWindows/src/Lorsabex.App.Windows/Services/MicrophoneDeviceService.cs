@@ -61,7 +61,7 @@ internal sealed class MicrophoneDeviceService : IMicrophoneDeviceService, IMMNot
                     Lorsabex.Core.Diagnostics.LogSeverity.Warning,
                     Lorsabex.Core.Diagnostics.LogCategory.System,
                     component: nameof(MicrophoneDeviceService),
-                    operation: "failure");
+                    result: "failure");
                 return Array.Empty<MicrophoneDeviceSnapshot>();
             }
         }, cancellationToken);

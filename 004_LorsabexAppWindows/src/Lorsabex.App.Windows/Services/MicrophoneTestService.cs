@@ -68,7 +68,7 @@ internal sealed class MicrophoneTestService : IMicrophoneTestService
         try
         {
             await Task.Run(
-                () => capture.Start(new AudioCaptureStartOptions(IgnoreLegacyEcho: false, DeviceId: deviceId)),
+                () => capture.Start(new AudioCaptureStartOptions(DeviceId: deviceId)),
                 cancellationToken)
                 .ConfigureAwait(false);
             await Task.Delay(_testDuration, cancellationToken).ConfigureAwait(false);
@@ -150,7 +150,7 @@ internal sealed class MicrophoneTestService : IMicrophoneTestService
         try
         {
             await Task.Run(
-                () => capture.Start(new AudioCaptureStartOptions(IgnoreLegacyEcho: false, DeviceId: deviceId)),
+                () => capture.Start(new AudioCaptureStartOptions(DeviceId: deviceId)),
                 cancellationToken)
                 .ConfigureAwait(false);
 
@@ -168,7 +168,7 @@ internal sealed class MicrophoneTestService : IMicrophoneTestService
             {
                 var noSignal = new MicrophoneTestResult(
                     false,
-                    AudioCaptureErrorKind.SignalPathBroken,
+                    AudioCaptureErrorKind.NoSignal,
                     "AUDIO-MIC-SIGNAL-001",
                     "No input signal was detected. Check mute, input device, and input volume.",
                     MicrophoneSignalQuality.Unknown);
@@ -209,9 +209,9 @@ internal sealed class MicrophoneTestService : IMicrophoneTestService
             result.SignalDetected ? LogSeverity.Info : LogSeverity.Warning,
             LogCategory.Audio,
             "MicrophoneTestService",
-            outcome: result.SignalDetected ? "success" : "failure",
+            result: result.SignalDetected ? "success" : "failure",
             errorCode: result.ErrorCode,
-            fields: new Dictionary<string, object?>
+            properties: new Dictionary<string, object?>
             {
                 ["duration_ms"] = Math.Round(duration.TotalMilliseconds, 1),
                 ["failure_kind"] = result.ErrorKind?.ToString()
@@ -247,7 +247,7 @@ internal sealed class MicrophoneTestService : IMicrophoneTestService
         {
             return new MicrophoneTestResult(
                 false,
-                AudioCaptureErrorKind.SignalPathBroken,
+                AudioCaptureErrorKind.NoSignal,
                 "AUDIO-MIC-SIGNAL-001",
                 "The microphone is detected, but no sound is reaching the app. Check its hardware mute switch and Windows input volume.",
                 MicrophoneSignalQuality.NoSignal);

@@ -209,12 +209,12 @@ public sealed class OnboardingViewModel : ViewModelBase, IViewActivationAware
     public string ShortcutPracticeInstruction => ShortcutTestCompleted ? "Shortcut captured" : $"Press {ShortcutDisplayText}, or use the on-screen practice button.";
     public string TranscriptionPreviewActionText => TranscriptionPreviewRunning ? "Creating preview..." : TranscriptionPreviewCompleted ? "Run preview again" : TranscriptionPreviewState == OnboardingTranscriptionPreviewState.Failed ? "Retry local preview" : "Create local preview";
     public bool CanShowTranscriptionPreviewProgress => TranscriptionPreviewRunning;
-    public bool CanShowTranscriptionPreviewMicrophoneRecovery => TranscriptionPreviewState == OnboardingTranscriptionPreviewState.Failed && _transcriptionPreviewErrorKind is AudioCaptureErrorKind.DeviceUnavailable or AudioCaptureErrorKind.DeviceInUse or AudioCaptureErrorKind.UnsupportedFormat or AudioCaptureErrorKind.NoSignal or AudioCaptureErrorKind.DeviceDisconnected;
-    public bool CanShowTranscriptionPreviewPrivacyRecovery => TranscriptionPreviewState == OnboardingTranscriptionPreviewState.Failed && _transcriptionPreviewErrorKind == AudioCaptureErrorKind.MicrophonePermissionRequired;
+    public bool CanShowTranscriptionPreviewMicrophoneRecovery => TranscriptionPreviewState == OnboardingTranscriptionPreviewState.Failed && _transcriptionPreviewErrorKind is AudioCaptureErrorKind.DeviceUnavailable or AudioCaptureErrorKind.DeviceInUse or AudioCaptureErrorKind.UnsupportedFormat or AudioCaptureErrorKind.NoSignal;
+    public bool CanShowTranscriptionPreviewPrivacyRecovery => TranscriptionPreviewState == OnboardingTranscriptionPreviewState.Failed && _transcriptionPreviewErrorKind == AudioCaptureErrorKind.PermissionDenied;
     public bool CanShowTranscriptionPreviewModelRecovery => TranscriptionPreviewState == OnboardingTranscriptionPreviewState.Failed && (_hostContext.SelectedModel is null || string.IsNullOrWhiteSpace(_hostContext.GetSelectedModelPath()));
     public bool HasNoMicrophones => Microphones.Count == 0;
-    public bool CanShowInputRecoveryActions => MicrophoneInputCheckFailed && _microphoneTestErrorKind != AudioCaptureErrorKind.MicrophonePermissionRequired;
-    public bool CanShowMicrophonePrivacyRecovery => MicrophoneInputCheckFailed && _microphoneTestErrorKind == AudioCaptureErrorKind.MicrophonePermissionRequired;
+    public bool CanShowInputRecoveryActions => MicrophoneInputCheckFailed && _microphoneTestErrorKind != AudioCaptureErrorKind.PermissionDenied;
+    public bool CanShowMicrophonePrivacyRecovery => MicrophoneInputCheckFailed && _microphoneTestErrorKind == AudioCaptureErrorKind.PermissionDenied;
     public string MicrophoneListeningStateText => MicrophoneInputDetected ? "Microphone recognized" : MicrophoneTestRunning ? "Listening" : MicrophoneInputCheckFailed ? "Needs attention" : SelectedMicrophone is null ? "Unavailable" : "Ready";
     public string ModelActionText => GetModelActionText(IsModelDownloading, ModelStatus);
     public bool CanShowModelRecoveryActions => !IsModelDownloading && IsRecoverableModelStatus(ModelStatus);

@@ -7,7 +7,6 @@ using Lorsabex.App.Windows.Services;
 using Lorsabex.App.Windows.Views;
 using Lorsabex.Core.Asr;
 using Lorsabex.Core.Asr.Models;
-using Lorsabex.Core.Readiness;
 
 namespace Lorsabex.App.Windows.ViewModels;
 

@@ -365,11 +365,10 @@ public sealed class MicrophoneSettingsViewModel : ViewModelBase, IViewActivation
         {
             Lorsabex.Core.Platform.AudioCaptureErrorKind.PermissionDenied => MicrophoneSettingsState.PermissionBlocked,
             Lorsabex.Core.Platform.AudioCaptureErrorKind.NoDevice => MicrophoneSettingsState.NoDevice,
-            Lorsabex.Core.Platform.AudioCaptureErrorKind.DeviceNotFound => MicrophoneSettingsState.DeviceUnavailable,
+            Lorsabex.Core.Platform.AudioCaptureErrorKind.DeviceUnavailable => MicrophoneSettingsState.DeviceUnavailable,
             Lorsabex.Core.Platform.AudioCaptureErrorKind.DeviceInUse => MicrophoneSettingsState.DeviceInUse,
-            Lorsabex.Core.Platform.AudioCaptureErrorKind.BackendInitializationFailed or
-            Lorsabex.Core.Platform.AudioCaptureErrorKind.Disposed => MicrophoneSettingsState.AudioServiceUnavailable,
-            Lorsabex.Core.Platform.AudioCaptureErrorKind.NoSignalDetected => MicrophoneSettingsState.NoSignal,
+            Lorsabex.Core.Platform.AudioCaptureErrorKind.AudioServiceUnavailable => MicrophoneSettingsState.AudioServiceUnavailable,
+            Lorsabex.Core.Platform.AudioCaptureErrorKind.NoSignal => MicrophoneSettingsState.NoSignal,
             _ => MicrophoneSettingsState.Error
         };
         StatusHeadline = State switch

@@ -13,7 +13,7 @@ internal static class MicrophoneSetupStateFactory
         => kind switch
         {
             AudioCaptureErrorKind.PermissionDenied => MicrophoneSetupState.PermissionBlocked,
-            AudioCaptureErrorKind.NoDevice or AudioCaptureErrorKind.DisconnectedDevice => MicrophoneSetupState.NoDevice,
+            AudioCaptureErrorKind.NoDevice or AudioCaptureErrorKind.DeviceUnavailable => MicrophoneSetupState.NoDevice,
             _ => MicrophoneSetupState.NoSignal
         };
 
@@ -27,7 +27,7 @@ internal static class MicrophoneSetupStateFactory
         return result.ErrorKind switch
         {
             AudioCaptureErrorKind.PermissionDenied => MicrophoneSetupState.PermissionBlocked,
-            AudioCaptureErrorKind.NoDevice or AudioCaptureErrorKind.DisconnectedDevice => MicrophoneSetupState.NoDevice,
+            AudioCaptureErrorKind.NoDevice or AudioCaptureErrorKind.DeviceUnavailable => MicrophoneSetupState.NoDevice,
             _ => MicrophoneSetupState.NoSignal
         };
     }
@@ -49,11 +49,11 @@ internal static class MicrophoneRecoveryContentFactory
     public static bool IsActionable(AudioCaptureErrorKind? kind)
         => kind is AudioCaptureErrorKind.PermissionDenied
             or AudioCaptureErrorKind.NoDevice
-            or AudioCaptureErrorKind.DisconnectedDevice
-            or AudioCaptureErrorKind.DeviceBusy
-            or AudioCaptureErrorKind.DeviceDisabled
-            or AudioCaptureErrorKind.ServiceUnavailable
-            or AudioCaptureErrorKind.FormatUnsupported;
+            or AudioCaptureErrorKind.DeviceUnavailable
+            or AudioCaptureErrorKind.DeviceInUse
+            or AudioCaptureErrorKind.DeviceUnavailable
+            or AudioCaptureErrorKind.AudioServiceUnavailable
+            or AudioCaptureErrorKind.UnsupportedFormat;
 
     public static MicrophoneRecoveryContent Create(
         AudioCaptureErrorKind kind,
@@ -68,19 +68,19 @@ internal static class MicrophoneRecoveryContentFactory
                 kind,
                 "ms-settings:sound",
                 errorCode ?? "AUDIO-MIC-DEVICE-001"),
-            AudioCaptureErrorKind.DisconnectedDevice => new MicrophoneRecoveryContent(
+            AudioCaptureErrorKind.DeviceUnavailable => new MicrophoneRecoveryContent(
                 kind,
                 "ms-settings:sound",
                 errorCode ?? "AUDIO-MIC-DEVICE-002"),
-            AudioCaptureErrorKind.DeviceBusy => new MicrophoneRecoveryContent(
+            AudioCaptureErrorKind.DeviceInUse => new MicrophoneRecoveryContent(
                 kind,
                 "ms-settings:sound",
                 errorCode ?? "AUDIO-MIC-DEVICE-003"),
-            AudioCaptureErrorKind.ServiceUnavailable => new MicrophoneRecoveryContent(
+            AudioCaptureErrorKind.AudioServiceUnavailable => new MicrophoneRecoveryContent(
                 kind,
                 "ms-settings:sound",
                 errorCode ?? "AUDIO-MIC-SERVICE-002"),
-            AudioCaptureErrorKind.FormatUnsupported => new MicrophoneRecoveryContent(
+            AudioCaptureErrorKind.UnsupportedFormat => new MicrophoneRecoveryContent(
                 kind,
                 "ms-settings:troubleshoot",
                 errorCode ?? "AUDIO-MIC-SERVICE-001"),

@@ -13,13 +13,16 @@ internal sealed partial class OnboardingTranscriptionPreviewService : IOnboardin
 
     private readonly Func<IAudioCaptureService> _captureFactory;
     private readonly TimeSpan _captureDuration;
+    private readonly Func<ModelMetadata, IAsrEngine> _engineFactory;
 
     public OnboardingTranscriptionPreviewService(
         Func<IAudioCaptureService>? captureFactory = null,
-        TimeSpan? captureDuration = null)
+        TimeSpan? captureDuration = null,
+        Func<ModelMetadata, IAsrEngine>? engineFactory = null)
     {
         _captureFactory = captureFactory ?? (() => new WasapiCaptureService(false, null, null));
         _captureDuration = captureDuration ?? DefaultCaptureDuration;
+        _engineFactory = engineFactory ?? CreateEngine;
     }
 
     public async Task<OnboardingTranscriptionPreviewResult> CreatePreviewAsync(
@@ -38,7 +41,7 @@ internal sealed partial class OnboardingTranscriptionPreviewService : IOnboardin
             return Failed("The selected local model is not available. Download the model, then run the preview again.");
         }
 
-        using var engine = CreateEngine(request.Model);
+        using var engine = _engineFactory(request.Model);
         using var capture = _captureFactory();
         AudioCaptureErrorEventArgs? captureError = null;
 
@@ -110,7 +113,7 @@ internal sealed partial class OnboardingTranscriptionPreviewService : IOnboardin
                 "onboarding_transcription_preview_failed",
                 $"[OnboardingTranscriptionPreviewService] Preview failed: {exception.GetType().Name}: {exception.Message}",
                 Lorsabex.Core.Diagnostics.LogSeverity.Error,
-                Lorsabex.Core.Diagnostics.LogCategory.Failure,
+                Lorsabex.Core.Diagnostics.LogCategory.Engine,
                 "OnboardingTranscriptionPreviewService");
             return Failed("The local preview could not be completed. Try again before finishing setup.");
         }
