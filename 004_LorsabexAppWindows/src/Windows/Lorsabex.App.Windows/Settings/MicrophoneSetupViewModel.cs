@@ -51,9 +51,9 @@ internal static class MicrophoneRecoveryContentFactory
             or AudioCaptureErrorKind.NoDevice
             or AudioCaptureErrorKind.DeviceUnavailable
             or AudioCaptureErrorKind.DeviceInUse
-            or AudioCaptureErrorKind.DeviceDisabled
+            or AudioCaptureErrorKind.DeviceUnavailable
             or AudioCaptureErrorKind.AudioServiceUnavailable
-            or AudioCaptureErrorKind.FormatUnsupported;
+            or AudioCaptureErrorKind.UnsupportedFormat;
 
     public static MicrophoneRecoveryContent Create(
         AudioCaptureErrorKind kind,
@@ -80,7 +80,7 @@ internal static class MicrophoneRecoveryContentFactory
                 kind,
                 "ms-settings:sound",
                 errorCode ?? "AUDIO-MIC-SERVICE-002"),
-            AudioCaptureErrorKind.FormatUnsupported => new MicrophoneRecoveryContent(
+            AudioCaptureErrorKind.UnsupportedFormat => new MicrophoneRecoveryContent(
                 kind,
                 "ms-settings:troubleshoot",
                 errorCode ?? "AUDIO-MIC-SERVICE-001"),
