@@ -66,6 +66,10 @@ public sealed class AppControlService : IAppControlService
         return await CheckLocalStartupStatusAsync(cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>The periodic re-check while the app runs.</summary>
+    public Task<AppControlResult> CheckStatusAsync(CancellationToken cancellationToken)
+        => CheckStatusAsync(AppControlCheckContext.Background, cancellationToken);
+
     public Task<AppControlResult> CheckLocalStartupStatusAsync(CancellationToken cancellationToken = default)
     {
         var cached = LoadCache();
