@@ -49,6 +49,7 @@ public sealed class AppUpdateControlTests : IDisposable
     [InlineData("{\"minimumSupportedVersion\":\"1.0.0\",\"latestVersion\":\"1.2.0\"}", AppControlStatus.Allowed)]
     [InlineData("{\"minimumSupportedVersion\":\"1.3.0\",\"latestVersion\":\"1.3.1\",\"actionUrl\":\"https://example.invalid/get\"}", AppControlStatus.MandatoryUpdateRequired)]
     [InlineData("{\"blockedVersions\":[\"1.2.0\"],\"message\":\"This version is withdrawn.\"}", AppControlStatus.AccessDenied)]
+    [InlineData("{\"latestVersion\":\"1.2.0\",\"expiresAt\":\"2020-01-01T00:00:00Z\"}", AppControlStatus.Expired)]
     public async Task App_control_reply_decides_the_status(string policy, AppControlStatus expected)
     {
         using var server = new LocalJsonServer(_ => (200, policy));
@@ -75,5 +76,28 @@ public sealed class AppUpdateControlTests : IDisposable
         File.Delete(Path.Combine(_dir, "policy.json"));
         var bundled = await Service(endpoint).CheckStatusAsync(AppControlCheckContext.Background);
         Assert.Equal((AppControlStatus.Allowed, false, "bundled"), (bundled.Status, bundled.WasCachedPolicyUsed, bundled.AccelerationPolicyProvenance!.Source));
+    }
+
+    [Fact]
+    public async Task Required_update_without_an_in_app_release_opens_the_action_url()
+    {
+        var opened = new List<string>();
+        var handler = new AppControlActionHandler(opened.Add);
+        var result = new AppControlResult(AppControlStatus.MandatoryUpdateRequired, ActionUrl: "https://example.invalid/download");
+
+        var outcome = await handler.ExecutePrimaryActionAsync(result, new NoUpdateService());
+
+        Assert.Equal(AppControlActionOutcome.OpenedExternalAction, outcome);
+        Assert.Equal(["https://example.invalid/download"], opened);
+    }
+
+    private sealed class NoUpdateService : IUpdateService
+    {
+        public Version CurrentVersion => new(1, 2, 0);
+        public bool IsUpdateSupported => true;
+        public Task<UpdateInfo?> CheckForUpdatesAsync() => Task.FromResult<UpdateInfo?>(null);
+        public Task ApplyUpdateAsync(UpdateInfo update, IProgress<int>? progress = null) => throw new InvalidOperationException();
+        public Task PrepareUpdateAsync(UpdateInfo update, IProgress<int>? progress = null) => throw new InvalidOperationException();
+        public Task ApplyPreparedUpdateAsync(UpdateInfo update) => throw new InvalidOperationException();
     }
 }
