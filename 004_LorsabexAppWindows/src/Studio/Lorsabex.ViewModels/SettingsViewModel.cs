@@ -1,4 +1,3 @@
-using Hardcodet.Wpf.TaskbarNotification;
 using Lorsabex.App.Windows.Controls;
 using Lorsabex.App.Windows.Services;
 using Lorsabex.Core.Dictation;
