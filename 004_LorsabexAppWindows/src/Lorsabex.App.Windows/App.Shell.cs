@@ -185,7 +185,7 @@ public partial class App
             using var timer = new PeriodicTimer(period);
             while (await timer.WaitForNextTickAsync(cancellation.Token).ConfigureAwait(false))
             {
-                var result = await _appControlService.CheckStatusAsync(cancellation.Token).ConfigureAwait(false);
+                var result = await _appControlService.CheckStatusAsync(AppControlCheckContext.Background, cancellation.Token).ConfigureAwait(false);
                 await Dispatcher.InvokeAsync(() =>
                 {
                     _viewModel.ApplyAccessStatus(result);
