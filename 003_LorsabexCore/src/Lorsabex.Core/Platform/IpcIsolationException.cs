@@ -11,6 +11,5 @@ public enum AudioCaptureErrorKind
     AudioServiceUnavailable,
     NoSignal,
     PrivateModeUnavailable,
-    DeviceDisabled,
-    FormatUnsupported
+    UnsupportedFormat
 }
