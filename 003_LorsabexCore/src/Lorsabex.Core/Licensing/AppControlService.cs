@@ -37,7 +37,13 @@ public enum AppControlStatus
     Expired,
 
     /// <summary>The active policy withdraws usage access for this installed version.</summary>
-    AccessDenied
+    AccessDenied,
+
+    /// <summary>An early-access trial licence is active.</summary>
+    ActiveTrial,
+
+    /// <summary>A paid early-access licence is active.</summary>
+    ActivePaid
 }
 
 public enum AppControlEnforcementLevel

@@ -43,9 +43,9 @@ public sealed class SettingsViewModel : ViewModelBase, IViewActivationAware, IVi
     internal SettingsViewModel(
         MainViewModel mainViewModel,
         AccelerationViewModel accelerationViewModel,
-        IMicrophoneDeviceService? microphoneDeviceService,
-        IMicrophoneTestService? microphoneTestService,
-        IWindowsSettingsLauncher? settingsLauncher,
+        IMicrophoneDeviceService? microphoneDeviceService = null,
+        IMicrophoneTestService? microphoneTestService = null,
+        IWindowsSettingsLauncher? settingsLauncher = null,
         IUpdateService? updateService = null,
         Action<UpdateInfo>? showUpdateNotification = null,
         PrivacyViewModel? privacyViewModel = null,
