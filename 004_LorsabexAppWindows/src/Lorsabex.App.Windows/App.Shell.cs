@@ -114,7 +114,9 @@ public partial class App
             privacyViewModel,
             services.GetRequiredService<IPersonalUsageQueryService>(),
             _telemetryService,
-            services.GetService<FeedbackViewModel>());
+            services.GetService<FeedbackViewModel>(),
+            dictionaryCalibrationCoordinator: new DictionaryCalibrationCoordinator(
+                () => _dictationSession, CreateAudioCaptureService, () => _settings.PreferredAudioInputDeviceId));
         _dashboardWindow = new DashboardWindow { DataContext = _dashboardViewModel };
         MainWindow = _dashboardWindow;
 
@@ -183,7 +185,7 @@ public partial class App
             using var timer = new PeriodicTimer(period);
             while (await timer.WaitForNextTickAsync(cancellation.Token).ConfigureAwait(false))
             {
-                var result = await _appControlService.CheckStatusAsync(cancellation.Token).ConfigureAwait(false);
+                var result = await _appControlService.CheckStatusAsync(AppControlCheckContext.Background, cancellation.Token).ConfigureAwait(false);
                 await Dispatcher.InvokeAsync(() =>
                 {
                     _viewModel.ApplyAccessStatus(result);
