@@ -139,7 +139,11 @@ public sealed class SettingsViewModel : ViewModelBase, IViewActivationAware, IVi
     public bool StartWithWindows
     {
         get => _mainViewModel.StartWithWindows;
-        set => _mainViewModel.StartWithWindows = value;
+        set
+        {
+            _mainViewModel.StartWithWindows = value;
+            new StartupRegistrationService().SetEnabled(value);
+        }
     }
 
     public bool MuteBackgroundAudioWhileSpeaking
