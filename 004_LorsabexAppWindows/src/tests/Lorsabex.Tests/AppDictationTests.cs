@@ -89,7 +89,7 @@ public class AppDictationTests : IDisposable
         matcher.Compile([new PersonalDictionaryEntry(Guid.NewGuid(), "jon doe", "John Doe", "en", true, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow)]);
         using var repository = new UsageSessionRepository(Path.Combine(Directory.CreateDirectory(_root).FullName, "usage.db"));
         await using var usage = new UsageSessionRecorder(repository);
-        var session = new DictationSession(new SpeechEngine("send it to jon doe"), fakes, fakes, fakes, new MetricsRecorder(dataDirectory: _root),
+        var session = new DictationSession(new ScriptedEngine("send it to jon doe"), fakes, fakes, fakes, new MetricsRecorder(dataDirectory: _root),
             new SpeechCapture(), fakes, fakes, fakes,
             new AsrSessionConfig { EngineId = "whisper-cpp", ModelName = "Whisper Base (English)", ModelId = "whisper-base-en", Language = "en", DictionaryLanguageCode = "en" },
             usageSessionRecorder: usage, transformationPipeline: new TranscriptTransformationPipeline(matcher),
@@ -103,30 +103,6 @@ public class AppDictationTests : IDisposable
         Assert.Equal("send it to John Doe", Assert.Single(fakes.History).Transcript);
         var row = Assert.Single((await new PersonalUsageQueryService(repository, usage).GetSnapshotAsync()).Sessions);
         Assert.Equal(5, row.WordCount);
-    }
-
-    private sealed class SpeechEngine(string transcript) : IAsrEngine
-    {
-        private int _samples;
-        public string EngineId => "whisper-cpp";
-        public string DisplayName => "Test speech";
-        public AsrEngineState State { get; private set; } = AsrEngineState.Ready;
-        public AsrEngineCapabilities Capabilities { get; } = new();
-        public event EventHandler<AsrPartialResultEventArgs>? PartialResultAvailable { add { } remove { } }
-        public event EventHandler<AsrFinalResultEventArgs>? FinalResultAvailable { add { } remove { } }
-        public event EventHandler<AsrErrorEventArgs>? ErrorOccurred { add { } remove { } }
-        public event EventHandler<AsrMetricsEventArgs>? MetricsAvailable { add { } remove { } }
-        public Task InitializeAsync(string modelPath, CancellationToken ct = default) => Task.CompletedTask;
-        public void StartSession(AsrSessionConfig config) => State = AsrEngineState.SessionActive;
-        public void PushAudio(ReadOnlyMemory<short> pcm) => _samples += pcm.Length;
-        public Task<AsrFinalResult> StopAndFinalizeAsync(CancellationToken ct = default)
-        {
-            State = AsrEngineState.Ready;
-            return Task.FromResult(new AsrFinalResult { Text = _samples > 0 ? transcript : "", AudioDuration = TimeSpan.FromSeconds(_samples / 16000d) });
-        }
-        public void CancelSession() => State = AsrEngineState.Ready;
-        public void Reset() => State = AsrEngineState.Ready;
-        public void Dispose() { }
     }
 
     // One second of 16 kHz speech-level tone in 100 ms frames.

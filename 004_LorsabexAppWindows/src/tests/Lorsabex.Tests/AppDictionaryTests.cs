@@ -122,25 +122,6 @@ public sealed class AppDictionaryTests
             : method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
     }
 
-    private sealed class ScriptedEngine(string transcript) : IAsrEngine
-    {
-        public string EngineId => "whisper-cpp";
-        public string DisplayName => "Scripted";
-        public AsrEngineState State => AsrEngineState.Ready;
-        public AsrEngineCapabilities Capabilities { get; } = new();
-        public event EventHandler<AsrPartialResultEventArgs>? PartialResultAvailable { add { } remove { } }
-        public event EventHandler<AsrFinalResultEventArgs>? FinalResultAvailable { add { } remove { } }
-        public event EventHandler<AsrErrorEventArgs>? ErrorOccurred { add { } remove { } }
-        public event EventHandler<AsrMetricsEventArgs>? MetricsAvailable { add { } remove { } }
-        public Task InitializeAsync(string modelPath, CancellationToken ct = default) => Task.CompletedTask;
-        public void StartSession(AsrSessionConfig config) { }
-        public void PushAudio(ReadOnlyMemory<short> pcm) { }
-        public Task<AsrFinalResult> StopAndFinalizeAsync(CancellationToken ct = default) => Task.FromResult(new AsrFinalResult { Text = transcript });
-        public void CancelSession() { }
-        public void Reset() { }
-        public void Dispose() { }
-    }
-
     private sealed class TestCapture : IAudioCaptureService
     {
         public bool IsCapturing { get; private set; }

@@ -47,7 +47,7 @@ public class AppOnboardingTests
         try
         {
             var model = new ModelMetadata { Id = "test", EngineId = "whisper-cpp", DisplayName = "Test", LanguageBehavior = ModelLanguageBehavior.AutoDetectOrExplicit, SupportedLanguageSet = "whisper" };
-            var service = new OnboardingTranscriptionPreviewService(() => new TestCapture([Tone, Tone]), TimeSpan.Zero, _ => new PreviewEngine("um  hello world"));
+            var service = new OnboardingTranscriptionPreviewService(() => new TestCapture([Tone, Tone]), TimeSpan.Zero, _ => new ScriptedEngine("um  hello world"));
 
             var result = await service.CreatePreviewAsync(new OnboardingTranscriptionPreviewRequest(model, modelPath, null, "en"));
 
@@ -99,27 +99,6 @@ public class AppOnboardingTests
             foreach (var frame in frames) OnPcmFrame?.Invoke(this, new PcmFrameEventArgs { PcmData = frame });
         }
         public void Stop() => IsCapturing = false;
-        public void Dispose() { }
-    }
-
-    private sealed class PreviewEngine(string transcript) : IAsrEngine
-    {
-        private int _samples;
-        public string EngineId => "whisper-cpp";
-        public string DisplayName => "Preview";
-        public AsrEngineState State { get; private set; } = AsrEngineState.Ready;
-        public AsrEngineCapabilities Capabilities { get; } = new();
-        public event EventHandler<AsrPartialResultEventArgs>? PartialResultAvailable { add { } remove { } }
-        public event EventHandler<AsrFinalResultEventArgs>? FinalResultAvailable { add { } remove { } }
-        public event EventHandler<AsrErrorEventArgs>? ErrorOccurred { add { } remove { } }
-        public event EventHandler<AsrMetricsEventArgs>? MetricsAvailable { add { } remove { } }
-        public Task InitializeAsync(string modelPath, CancellationToken ct = default) => Task.CompletedTask;
-        public void StartSession(AsrSessionConfig config) => State = AsrEngineState.SessionActive;
-        public void PushAudio(ReadOnlyMemory<short> pcm) => _samples += pcm.Length;
-        public Task<AsrFinalResult> StopAndFinalizeAsync(CancellationToken ct = default) =>
-            Task.FromResult(new AsrFinalResult { Text = _samples > 0 ? transcript : "" });
-        public void CancelSession() => State = AsrEngineState.Ready;
-        public void Reset() => State = AsrEngineState.Ready;
         public void Dispose() { }
     }
 }
