@@ -72,11 +72,11 @@ public
                     artifactIsSame)
                 && artifactIsSame
                 && _dictationSession != null
-                && _dictationSession.EngineState != AsrEngineState.Downloading
+                && _dictationSession.EngineState != AsrEngineState.Uninitialized
                 && _dictationSession.EngineState != AsrEngineState.Error)
             {
                 DebugLog.Log($"[App] Skipping redundant engine re-init for already loaded model '{currentModel.Id}' (state={_dictationSession.EngineState}).");
-                await UpdateActiveSessionLanguageAsync(currentModel);
+                await SwitchModelAsync(currentModel);
                 return;
             }
 
@@ -104,7 +104,7 @@ public
                 }
             }));
 
-            var modelPath = await Task.Run(() => _modelManager?.PrepareModelAsync(currentModel, progress, ct), ct);
+            var modelPath = await Task.Run(() => _modelManager?.EnsureModelAvailableAsync(currentModel, progress, ct), ct);
             if (modelPath is null)
             {
                 modelPath = _modelManager.GetModelPath(currentModel.Id);
@@ -173,9 +173,14 @@ public
                 _dashboardViewModel?.AccelerationViewModel.SetStatusMessage("Hardware acceleration is active.");
                 lock (_modelSwitchLock)
                 {
-                    _hotkeyController?.AttachSession(newSession);
-                    _overlayController?.AttachSession(newSession);
-                    _dictationSession = newSession;
+                    new ModelSwitchSessionScope
+                    {
+                        modelSwitch = new ModelSwitchScope { app = this, model = currentModel, ct = ct },
+                        newEngine = newEngine,
+                        newSession = newSession,
+                        modelPath = modelPath,
+                        actualBackendId = actualBackendId
+                    }.CommitSession();
                 }
             });
             DebugLog.Log("[App] Model switch complete.");

@@ -125,22 +125,18 @@ namespace Lorsabex.App.Windows
 			string? httpStatusClass = null,
 			int attemptNumber = 1)
 		{
-			TrackTelemetry(service => service.TrackAccelerationFieldEvidenceAutomationAsync(new
+			TrackTelemetry(new FieldEvidenceLifecycleScope
 			{
-				fieldTestId = AccelerationFieldEvidenceService.CurrentFieldTestId,
-				stage,
-				result,
-				reason,
-				attemptNumber,
-				collectionProfile,
-				hasPendingBundle,
-				uploadMode = "automatic-first-acceleration-validation",
-				appVersion = ApplicationVersionInfo.GetDisplayVersion(),
-				releaseChannel = "stable",
-				privateMode = _settings?.PrivateMode == true,
-				elapsedMs = elapsed?.TotalMilliseconds,
-				httpStatusClass
-			}));
+				stage = stage,
+				result = result,
+				reason = reason,
+				attemptNumber = attemptNumber,
+				collectionProfile = collectionProfile,
+				hasPendingBundle = hasPendingBundle,
+				elapsed = elapsed,
+				httpStatusClass = httpStatusClass,
+				app = this
+			}.TrackLifecycleAsync);
 		}
 
 		private static string ResolveAccelerationHardwareCohort(HardwareInventory? hardware)
@@ -500,14 +496,14 @@ namespace Lorsabex.App.Windows
 				await Dispatcher.InvokeAsync(() =>
 				{
 					_viewModel.AttachToDictationSession(newSession);
-					oldSession?.Dispose();
-					_dictationSession = newSession;
-					_loadedModelId = model.Id;
-					_loadedEngineId = cpuEngine.EngineId;
-					_activeBackendId = "cpu";
-					_modelManager?.SetLoadedModelForChat(model.Id);
-					DashboardViewModel.CurrentTranscriptClient = _viewModel;
-					DashboardViewModel.CurrentAsrEngine = cpuEngine;
+					new CpuFallbackSessionScope
+					{
+						fallback = new CpuFallbackScope { app = this, model = model, ct = ct },
+						cpuEngine = cpuEngine,
+						modelPath = modelPath,
+						oldSession = oldSession,
+						newSession = newSession
+					}.CommitSession();
 				});
 
 				DebugLog.LogDiagnostic(

@@ -78,15 +78,7 @@ public partial class App : System.Windows.Application
             pair => pair.Value,
             StringComparer.OrdinalIgnoreCase);
         validationMap[capabilityId] = validation;
-        TrackTelemetry(service => service.TrackEventAsync(AnalyticsInstallEventCatalog.BackendValidation, new
-        {
-            capability_id = capabilityId,
-            backend_id = selectedDecision.BackendId,
-            passed = validation.Passed,
-            failure_category = validation.FailureCategory.ToString(),
-            stage = validation.ValidationStage.ToString(),
-            duration_ms = validation.DurationMs
-        }));
+        TrackTelemetry(new ValidationTelemetryScope { validation = validation, result = result }.TrackValidationAsync);
 
         if (validation.Passed)
         {

@@ -25,6 +25,7 @@ namespace Lorsabex.App.Windows;
 /// </summary>
 public partial class App
 {
+    private static readonly TimeSpan WorkdayStreakCheckInterval = TimeSpan.FromMinutes(15);
     private const string AppGuid = "Lorsabex-5C0E8B7A-3F42-4D1B-9E6A-2B7D1C9F4A10";
 
     private IServiceProvider? _services;
@@ -43,7 +44,7 @@ public partial class App
     private IOverlayController? _overlayController;
     private IOutputRouter _outputRouter = null!;
     private IHistoryService _historyService = null!;
-    private IUsageSessionRecorder? _usageSessionRecorder;
+    private UsageSessionRecorder? _usageSessionRecorder;
     private MetricsRecorder? _metricsRecorder;
     private ITelemetryService? _telemetryService;
     private IncidentStore? _incidentStore;
@@ -64,6 +65,7 @@ public partial class App
     private RuntimeInventory? _lastRuntimeInventory;
     private IReadOnlyList<AccelerationCapability>? _lastCapabilities;
     private BackendValidationResult? _directMlValidation;
+    private AccelerationStartupResult? _lastAccelerationStartupResult;
     private AccelerationCompatibilityPolicy? _accelerationPolicy;
     private AccelerationPolicyProvenance? _accelerationPolicyProvenance;
     private AutomaticAccelerationFieldEvidenceCampaignCoordinator? _automaticFieldEvidenceCoordinator;
@@ -102,21 +104,42 @@ public partial class App
         var usageRecorder = services.GetRequiredService<UsageSessionRecorder>();
         _usageSessionRecorder = usageRecorder;
 
+        // The personal dictionary rewrites every transcript; its matcher is recompiled whenever an entry changes.
+        var templateParser = new ReplacementTemplateParser();
+        var personalFeatures = new PersonalFeaturesScope
+        {
+            app = this,
+            dictionaryRepository = new PersonalDictionaryRepository(templateParser),
+            dictionaryMatcher = new PersonalDictionaryMatcher(templateParser),
+            usageRecorder = usageRecorder,
+            personalUsageQueryService = services.GetRequiredService<IPersonalUsageQueryService>()
+        };
+        personalFeatures.RebuildDictionarySnapshot();
+        personalFeatures.dictionaryRepository.DictionaryChanged += personalFeatures.OnDictionaryChanged;
+        _transcriptTransformationPipeline = new TranscriptTransformationPipeline(personalFeatures.dictionaryMatcher);
+        _overlayController = new OverlayController(personalFeatures.GetOverlayStyle);
+
         var historyViewModel = new HistoryViewModel(_historyService, _settings);
         var privacyViewModel = new PrivacyViewModel(
             _settings,
             _viewModel.SettingsStore,
-            cutoff => usageRecorder.ApplyRetentionAsync(cutoff),
-            () => usageRecorder.ResetAllAsync());
+            personalFeatures.ApplyRetentionAsync,
+            personalFeatures.ResetUsageAsync);
         _dashboardViewModel = new DashboardViewModel(
             _viewModel,
             historyViewModel,
             privacyViewModel,
-            services.GetRequiredService<IPersonalUsageQueryService>(),
+            personalFeatures.personalUsageQueryService,
             _telemetryService,
             services.GetService<FeedbackViewModel>(),
+            dictionaryRepository: personalFeatures.dictionaryRepository,
+            replacementTemplateParser: templateParser,
             dictionaryCalibrationCoordinator: new DictionaryCalibrationCoordinator(
-                () => _dictationSession, CreateAudioCaptureService, () => _settings.PreferredAudioInputDeviceId));
+                personalFeatures.GetDictationSession, CreateAudioCaptureService, personalFeatures.GetPreferredAudioInputDeviceId));
+        _dashboardViewModel.AccelerationViewModel.SetFullDiagnosticRerunHandler(RerunAccelerationDiagnosticAsync);
+        _dashboardViewModel.AccelerationViewModel.SetBackgroundOptimizationCancellationHandler(CancelBackgroundAccelerationOptimization);
+        InitializeAutomaticAccelerationFieldEvidenceCoordinator();
+        TrackAutomaticAccelerationFieldEvidenceStartupEligibility();
         _dashboardWindow = new DashboardWindow { DataContext = _dashboardViewModel };
         MainWindow = _dashboardWindow;
 
@@ -128,12 +151,20 @@ public partial class App
                 UpdateTrayStatus();
         };
         _viewModel.ActivationHotkeyChangeRequested += OnActivationHotkeyChangeRequested;
+        // MainViewModel carries the settings' changes (private mode, usage retention) as its own property changes.
+        _viewModel.PropertyChanged += personalFeatures.OnSettingsPropertyChanged;
+        _workdayStreakTimer = new DispatcherTimer { Interval = WorkdayStreakCheckInterval };
+        _workdayStreakTimer.Tick += personalFeatures.OnWorkdayStreakTick;
+        _workdayStreakTimer.Start();
+        personalFeatures.OnWorkdayStreakTick(this, EventArgs.Empty);
+        _ = personalFeatures.ObserveStreakAvailabilityAsync();
 
         ActivateShell();
         QueueMinimalStartupTelemetry();
         StartTelemetryHeartbeat();
         StartTelemetryQueueFlush();
         await Dispatcher.Yield(DispatcherPriority.Background);
+        await personalFeatures.PresentAutomaticRecapAsync();
     }
 
     /// <summary>Shows the dashboard (also when a second launch signals this instance).</summary>
@@ -200,15 +231,15 @@ public partial class App
         }, cancellation.Token);
     }
 
-    /// <summary>A blocking policy (update required, access revoked) tells the user why and closes the app.</summary>
+    /// <summary>
+    /// A blocking policy (update required, expired, access denied) shows the app-control dialog, which offers the update,
+    /// the changelog and exit; the app closes when the dialog does.
+    /// </summary>
     private void EnforceBlockingAppControlResult(AppControlResult result)
     {
         DebugLog.Log($"[App] Application control blocks this version: {result.Status}");
-        LorsabexMessageBox.Show(
-            string.IsNullOrWhiteSpace(result.Message) ? "Lorsabex can no longer be used in this version." : result.Message,
-            $"{AppBrand.DisplayName} - Access Restricted",
-            MessageBoxButton.OK,
-            MessageBoxImage.Stop);
+        EnsureUpdateService();
+        new AppControlDialog(result, _updateService).ShowDialog();
         RequestShutdown("app-control-blocked", 1);
     }
 
@@ -243,6 +274,20 @@ public partial class App
         new StartupScope { app = this, crashArtifactService = crashArtifactService, discoveredCrashArtifacts = artifacts }
             .ShowCrashRecovery();
     }
+
+    /// <summary>After a model switch: the dashboard shows the model's state, and acceleration is re-evaluated for its files.</summary>
+    private void PublishModelRuntimeResolution(ModelMetadata model, ModelRuntimeResolution? resolution)
+    {
+        _viewModel.RefreshModelStatus();
+        if (resolution != null)
+            StartAccelerationInitializationInBackground(model, resolution.Path, resolution.Context, modelChange: true);
+    }
+
+    /// <summary>After a failed model switch the dashboard shows the model's state again.</summary>
+    private void PublishCurrentModelRuntimeFailure() => _viewModel.RefreshModelStatus();
+
+    /// <summary>Private mode: the running session forgets the destination it observed.</summary>
+    private void ApplyDestinationPrivacyRestriction() => _dictationSession?.DiscardDestinationObservationForPrivacy();
 
     /// <summary>Points the log at the error just captured, for a support request.</summary>
     private static void errorReport() =>

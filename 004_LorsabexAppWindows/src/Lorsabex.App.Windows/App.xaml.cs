@@ -73,14 +73,14 @@ public partial class App : Application
                     switch (result.Status)
                     {
                         case AppControlStatus.UpdateRecommended:
-                        case AppControlStatus.UpdateRequiredSoon:
+                        case AppControlStatus.UpdateRequiredOnRestart:
                             NotifyForNonBlockingAppControlResult(result, isStartup: false);
                             ScheduleAutomaticUpdateForPolicy(result, "startup-remote-app-control");
                             break;
 
-                        case AppControlStatus.UpdateBlocked:
-                        case AppControlStatus.Disabled:
-                        case AppControlStatus.Revoked:
+                        case AppControlStatus.MandatoryUpdateRequired:
+                        case AppControlStatus.Expired:
+                        case AppControlStatus.AccessDenied:
                             DebugLog.Log($"[App] Immediate app-control enforcement triggered by startup remote refresh: {result.Status}");
                             EnforceBlockingAppControlResult(result);
                             break;
@@ -127,9 +127,9 @@ public partial class App : Application
         _accelerationPolicyProvenance = result.AccelerationPolicyProvenance;
         if (!provenanceChanged
             || result.Status is
-                AppControlStatus.UpdateBlocked
-                    or AppControlStatus.Disabled
-                    or AppControlStatus.Revoked)
+                AppControlStatus.MandatoryUpdateRequired
+                    or AppControlStatus.Expired
+                    or AppControlStatus.AccessDenied)
         {
             return;
         }
@@ -157,8 +157,7 @@ public partial class App : Application
             activeModel,
             activePath,
             runtimeResolution?.Context,
-            forceProbe: true,
-            scheduleWarmupIfDirect: false);
+            policyRefresh: true);
     }
 
     private static TimeSpan NormalizeAppControlInterval(TimeSpan? interval)
@@ -191,7 +190,7 @@ public partial class App : Application
                 ShowTrayBalloon("Lorsabex update available", recommendedMessage, BalloonIcon.Info);
                 break;
 
-            case AppControlStatus.UpdateRequiredSoon:
+            case AppControlStatus.UpdateRequiredOnRestart:
                 var requiredMessage = result.Message ?? "An update is required before the next launch.";
                 DebugLog.Log($"[App] Update required on restart. Cached policy: {result.WasCachedPolicyUsed}");
                 ShowTrayBalloon("Lorsabex update required", requiredMessage, BalloonIcon.Warning);
@@ -673,9 +672,8 @@ public partial class App : Application
                     _incidentStore,
                     () => _modelManager?.ActiveModel,
                     _telemetryService,
-                    launchLorsabexSupport: null,
-                    buildAccelerationDiagnosticsReportAsync: BuildAccelerationDiagnosticsForSupportAsync,
-                    createAccelerationFieldEvidenceAsync: CreateAccelerationFieldEvidenceAsync);
+                    accelerationDiagnosticsProvider: BuildAccelerationDiagnosticsForSupportAsync,
+                    fieldEvidenceExporter: CreateAccelerationFieldEvidenceAsync);
                 _diagnosticsWindow = new DiagnosticsWindow();
                 _diagnosticsWindow.Closed += (s, e) => _diagnosticsWindow = null;
                 _diagnosticsWindow.DataContext = viewModel;
@@ -757,7 +755,7 @@ public partial class App : Application
 
             if (!string.IsNullOrWhiteSpace(activePath) && (File.Exists(activePath) || Directory.Exists(activePath)))
             {
-                StartAccelerationInitializationInBackground(activeModel, activePath, runtimeResolution?.Context, forceProbe: false, scheduleWarmupIfDirect: false);
+                StartAccelerationInitializationInBackground(activeModel, activePath, runtimeResolution?.Context);
                 return;
             }
         }

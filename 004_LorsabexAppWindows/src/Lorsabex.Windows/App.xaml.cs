@@ -258,7 +258,7 @@ namespace Lorsabex.App.Windows
 
             List<AccelerationCapability> installableCapabilities = result.Capabilities
                 .Where(c =>
-                    c.Status == AccelerationStatus.UpdateAvailable &&
+                    c.Status == AccelerationStatus.MissingAppComponent &&
                     c.CanInstallFromApp &&
                     !c.RequiresAdmin &&
                     !c.RequiresRestart)
@@ -294,7 +294,7 @@ namespace Lorsabex.App.Windows
             }
 
             await Dispatcher.InvokeAsync(() => _viewModel!.UpdateAutoSetup("Finishing performance setup.", finalPhasePercent));
-            return (await orchestrator.InitializeAsync(AccelerationStartupMode.ManualRefresh, ct).ConfigureAwait(false));
+            return (await orchestrator.InitializeAsync(AccelerationStartupMode.FullValidation, ct).ConfigureAwait(false));
         }
 
         private async Task<StartupFallbackInitialization?> TryInitializeInstalledFallbackModelAsync(
@@ -329,7 +329,7 @@ namespace Lorsabex.App.Windows
                         _settings?.AccelerationPreference ?? AccelerationPreference.Automatic,
                         _pathDecider);
                     fallbackEngine = CreateEngineFromDecision(fallbackDecision, fallbackModel.Id);
-                    await Task.Run(() => EnsureModelLoaded(fallbackEngine, runtimeResolution.Path));
+                    await Task.Run(() => fallbackEngine.InitializeAsync(runtimeResolution.Path));
                     string fallbackBackendId = ResolveActualBackendId(fallbackEngine, fallbackDecision);
 
                     await Dispatcher.InvokeAsync(() =>

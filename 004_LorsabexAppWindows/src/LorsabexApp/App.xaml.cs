@@ -63,17 +63,17 @@ public partial class App : System.Windows.Application
                 DebugLog.Log($"[App] Access Restricted: {controlResult.Status}");
                 await Dispatcher.InvokeAsync(() =>
                 {
-                    var msg = controlResult.Status == Lorsabex.Core.Licensing.AppControlStatus.UpdateRequired
+                    var msg = controlResult.Status == Lorsabex.Core.Licensing.AppControlStatus.MandatoryUpdateRequired
                         ? L("App_NewVersionRequired", "A new version is required to continue.")
                         : L("App_ApplicationAccessRestricted", "Application access is restricted.");
                     System.Windows.MessageBox.Show(
                         string.IsNullOrWhiteSpace(controlResult.Message) ? msg : controlResult.Message,
                         LF("App_StartupTitle_Format", "{0} - Startup", AppBrand.DisplayName),
                         System.Windows.MessageBoxButton.OK,
-                        controlResult.Status == Lorsabex.Core.Licensing.AppControlStatus.UpdateRequired
+                        controlResult.Status == Lorsabex.Core.Licensing.AppControlStatus.MandatoryUpdateRequired
                             ? MessageBoxImage.Warning
                             : MessageBoxImage.Stop);
-                    _viewModel.Status = controlResult.Status == Lorsabex.Core.Licensing.AppControlStatus.UpdateRequired
+                    _viewModel.Status = controlResult.Status == Lorsabex.Core.Licensing.AppControlStatus.MandatoryUpdateRequired
                         ? L("App_UpdateRequired", "Update Required")
                         : L("App_AccessRestricted", "Access Restricted");
                 });
@@ -81,7 +81,7 @@ public partial class App : System.Windows.Application
             }
 
             StartAppControlMonitoring(controlResult.PolicyRefreshInterval);
-            NotifyForNonBlockingAppControlResult(controlResult, showEntitlementWarning: true);
+            NotifyForNonBlockingAppControlResult(controlResult, isStartup: true);
             ScheduleAutomaticUpdateForPolicy(controlResult, "local-app-control");
             StartStartupAppControlRemoteRefresh();
 
@@ -199,7 +199,7 @@ public partial class App : System.Windows.Application
                     try
                     {
                         var modelResolution = await Task.Run(() =>
-                            _modelManager.EnsureModelAvailableWithContextAsync(selectedModel, progress, downloadIfMissing: true, ct: CancellationToken.None));
+                            _modelManager.EnsureModelRuntimeAvailableAsync(selectedModel, progress, CancellationToken.None));
                         modelPath = modelResolution?.Path;
                         var effectiveResolutionContext = modelResolution?.Context;
                         modelResolutionContext = effectiveResolutionContext;
@@ -351,13 +351,13 @@ public partial class App : System.Windows.Application
                     if (_incidentLifecycleManager != null)
                     {
                         await _incidentLifecycleManager.RecordFailureAsync(
-                            IncidentFailureClass.Inference,
+                            IncidentFailureClass.AsrTranscription,
                             "engine_init_failed",
                             LogSeverity.Error,
-                            errorCode: "ASR-INIT-001",
-                            action: $"ASR engine initialization failed for model '{activeModel.Id}': {startupEngineException.Message}",
+                            machineErrorCode: "ASR-INIT-001",
+                            summary: $"ASR engine initialization failed for model '{activeModel.Id}': {startupEngineException.Message}",
                             evidenceLinks: new IncidentEvidenceLinks(new[] { "engine_init_started", "engine_init_failed" }),
-                            source: $"engine-init:{activeModel.Id}");
+                            dedupeKey: $"engine-init:{activeModel.Id}");
                     }
                     await Dispatcher.InvokeAsync(() => _viewModel.Status = LS("App_Status_AiEngineFailed", "Could not prepare speech recognition"));
 
@@ -433,7 +433,8 @@ public partial class App : System.Windows.Application
                     DictionaryLanguageCode = ResolveDictionaryLanguage(selectedModel)
                 },
                 selectedModel,
-                _activeBackendId);
+                _activeBackendId,
+                engineInitializationMs: null);
 
             // Register model hot-swap event handler
             _modelManager.ActiveModelChanged += (s, model) => ScheduleActiveModelSwitch(model);

@@ -13,7 +13,9 @@ namespace Lorsabex.Core.Acceleration
         TimedOut,
         ValidationDisabled,
         UnknownFailure,
-        CpuSlowerThresholdFailed
+        CpuSlowerThresholdFailed,
+        /// <summary>Validation was cut short by the app's own lifecycle, not by the backend.</summary>
+        LifecycleInterrupted
     }
 
     public enum BackendValidationStage

@@ -33,25 +33,6 @@ namespace Lorsabex.App.Windows;
 
 public partial class App
 {
-    private sealed partial class ca
-    {
-        internal Task
-            TrackValidationAsync
-            (ITelemetryService service)
-            {
-                return
-                    service.TrackAccelerationValidationWithModelSourceAsync
-                    (
-                        validation,
-                        buk.result.Hardware,
-                        buk.result.Runtime,
-                        buk.bug.modelSourceContext
-                    );
-            }
-    }
-
-
-
     private sealed class ValidationTelemetryScope
     {
         public Lorsabex.Core.Acceleration.BackendValidationResult
@@ -1092,7 +1073,7 @@ public partial class App
             OnWorkdayStreakTick
             (object? sender, EventArgs args)
         {
-            _ = app.AdvanceWorkdayStreakAndMaybeRemindAsync(personalUsageQueryService);
+            _ = app.CheckWorkdayStreakMaintenanceAsync(personalUsageQueryService);
         }
 
 
@@ -1485,19 +1466,5 @@ public partial class App
                         "The selected engine could not be initialized."
                     );
         }
-    }
-
-
-
-    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-    private partial struct dl : System.Runtime.CompilerServices.IAsyncStateMachine
-    {
-        public int state;
-        public System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder;
-        public App app;
-        public Lorsabex.Core.Usage.IPersonalUsageQueryService queryService;
-        private Lorsabex.App.Windows.Services.AppSettings settings;
-        private System.Runtime.CompilerServices.TaskAwaiter<Lorsabex.Core.Usage.WorkdayStreakResult> streakResultAwaiter;
-        private System.Runtime.CompilerServices.TaskAwaiter<Lorsabex.Core.Usage.WorkdayStreakSnapshot> streakSnapshotAwaiter;
     }
 }

@@ -36,7 +36,7 @@ public partial class App : WpfApplication
 
         _viewModel.SelectModelFromAutoSetup(decision.SelectedModel);
         _viewModel.UpdateAutoSetup(
-            decision.RequiredAction == ModelSelectionAction.Install
+            decision.RequiredAction == ModelSelectionAction.DownloadTrustedModel
                 ? "Preparing the recommended transcription setup."
                 : "Preparing transcription for this device.",
             progress: 3);
@@ -62,7 +62,9 @@ public partial class App : WpfApplication
             return null;
         }
 
-        var fallback = FindInstalledStartupFallbackModel(failedModel);
+        var fallback = AppStartupPolicy
+            .BuildInstalledModelFallbackCandidates(_viewModel.EvaluateAutomaticModelSelection(), _modelManager.IsModelAvailable)
+            .FirstOrDefault(model => !string.Equals(model.Id, failedModel.Id, StringComparison.OrdinalIgnoreCase));
         if (fallback == null)
         {
             return null;
@@ -84,21 +86,21 @@ public partial class App : WpfApplication
                 ["modelPath"] = modelPath
             });
 
-        var decision = _viewModel.TranscriptionPathSelector.EvaluatePath(fallback, _lastHardwareInventory, _lastRuntimeInventory);
+        var decision = DecidePathForCurrentAccelerationPolicy(fallback);
         await TryReconcileEngineBackendAsync(fallback, modelPath, decision, CancellationToken.None);
 
-        var preparation = await Task.Run(() => _modelManager.PrepareTranscriptionRuntime(fallback.Id));
-        var runtimeResolution = preparation.RuntimeResolution ?? _modelManager.GetModelRuntimeResolution(fallback.Id);
-        var fallbackModelPath = runtimeResolution?.Path ?? modelPath;
+        // GetModelPath resolved above, so the runtime resolution (same resolver) is present.
+        var runtimeResolution = _modelManager.GetModelRuntimeResolution(fallback.Id)!;
+        var fallbackModelPath = runtimeResolution.Path;
         var engine = CreateEngineFromDecision(decision, fallback.Id);
-        await InitializeEngineWithConfiguredSettingsAsync(engine, fallbackModelPath);
+        await Task.Run(() => engine.InitializeAsync(fallbackModelPath));
 
-        return new StartupFallbackInitialization(fallback, fallbackModelPath, runtimeResolution?.Context, decision, engine);
+        return new StartupFallbackInitialization(engine, fallback, runtimeResolution, ResolveActualBackendId(engine, decision));
     }
 
     private bool ShouldAutoDownloadSelectedModel(ModelMetadata model)
-        => _viewModel?.ModelSelectionMode == ModelSelectionMode.AutoBest
-           && _viewModel.ModelDownloadPolicy == ModelDownloadPolicy.AutoDownload
+        => _viewModel?.ModelSelectionMode == ModelSelectionMode.Auto
+           && _viewModel.ModelDownloadPolicy == ModelDownloadPolicy.AutoDownloadTrusted
            && !string.IsNullOrWhiteSpace(model.File.Url);
 
     private void StartAccelerationInitializationInBackground(
@@ -182,14 +184,15 @@ public partial class App : WpfApplication
         try
         {
             var orchestrator = CreateAccelerationOrchestrator(activeModel, modelPath, modelSourceContext);
-            var preLoadResult = await orchestrator.PrepareBeforeModelLoadAsync(ct);
-            await InvokeUiMutationAsync(() => ResyncSessionAfterAccelerationBackendPreparation(activeModel.Id));
+            await Dispatcher.InvokeAsync(() => _dashboardViewModel?.AccelerationViewModel.SetOrchestrator(orchestrator));
+            var preLoadResult = await orchestrator.InitializeAsync(Lorsabex.Core.Acceleration.AccelerationStartupMode.FastNonBlocking, ct);
+            await Dispatcher.InvokeAsync(RefreshActiveSessionAccelerationContext);
 
             if (_enableAccelerationValidation)
             {
-                preLoadResult = await orchestrator.ValidateCurrentAsync(ct);
+                preLoadResult = await ValidateSelectedAcceleratedBackendAsync(preLoadResult, activeModel, orchestrator, modelPath, ct);
             }
-            else if (!AccelerationChoicePolicy.IsCpuOnly(preLoadResult.Report.InitialChoice.Backend))
+            else if (!string.Equals(preLoadResult.SelectedBackendId, "cpu", StringComparison.OrdinalIgnoreCase))
             {
                 await RunWhisperSpeedProbeIfNeededAsync(activeModel, modelPath, ct);
             }
@@ -205,91 +208,74 @@ public partial class App : WpfApplication
                         return;
                     }
 
-                    var activeEngine = _viewModel?.TranscriptionManager.Engine;
-                    if (activeEngine == null || !string.Equals(activeEngine.LoadedModelPath, modelPath, StringComparison.OrdinalIgnoreCase))
+                    var activeSession = _dictationSession;
+                    if (activeSession == null || !IsCurrentLoadedArtifact(activeModel))
                     {
                         DebugLog.LogDiagnostic("acceleration_background_init_skipped", "[App] Skipping acceleration initialization after model change.");
                         return;
                     }
 
-                    var reloadForSelectedChoice = preLoadResult.Report.InitialChoice.RequiresModelReload;
+                    var reloadForSelectedChoice = preLoadResult.SelectedBackendDecision is { } initialDecision
+                        && !string.Equals(_activeBackendId, initialDecision.BackendId, StringComparison.OrdinalIgnoreCase);
                     var selectedChoice = reloadForSelectedChoice
-                        ? preLoadResult.Report.InitialChoice
+                        ? preLoadResult.SelectedBackendDecision
                         : null;
-                    var selectedBackendId = selectedChoice?.Backend.BackendId
-                        ?? preLoadResult.Diagnostics.RuntimeActualBackendId;
-                    var action = selectedChoice?.Action ?? Lorsabex.Core.Acceleration.AccelerationAction.NoChange;
+                    var selectedBackendId = selectedChoice?.BackendId
+                        ?? preLoadResult.RuntimeActualBackendId ?? preLoadResult.ActiveBackendId;
+                    var isUpgrade = selectedChoice?.PreferGpu == true;
 
-                    bool canSelfHeal = !preLoadResult.Report.InitialChoice.UsedFallback || !string.Equals(_activeBackendId, "cpu", StringComparison.OrdinalIgnoreCase);
+                    bool canSelfHeal = !preLoadResult.UsedFallback || !string.Equals(_activeBackendId, "cpu", StringComparison.OrdinalIgnoreCase);
 
                     // Only apply the newly selected backend when it differs, the user changed policy, or the optimum was upgraded.
                     bool reloaded = false;
                     if (!string.Equals(_activeBackendId, selectedBackendId, StringComparison.OrdinalIgnoreCase)
                         || modelChange
                         || policyRefresh
-                        || action.IsUpgrade())
+                        || isUpgrade)
                     {
-                        var result = activeEngine;
                         if (selectedChoice != null)
                         {
-                            result = await orchestrator.ApplyAsync(activeEngine, selectedChoice, modelPath, ct);
+                            // Loads an engine for the selected backend and swaps it into the dictation session
+                            // (the replaced session and engine are disposed there).
+                            await TryReconcileEngineBackendAsync(activeModel, modelPath, selectedChoice, ct);
                         }
                         else if (policyRefresh || modelChange)
                         {
                             // If no backend reload is required (e.g. when switching from GPU policy
                             // to CPU policy with the same backend as CPU), explicitly update the
                             // reported runtime diagnostics to match the new user preference.
-                            result = await orchestrator.RefreshActiveBackendDiagnosticsAsync(activeEngine, canSelfHeal, ct);
+                            RefreshActiveSessionAccelerationContext();
                         }
 
-                        if (result is IDisposable disposableEngine
-                            && (!ReferenceEquals(disposableEngine, activeEngine)
-                                || !string.Equals(_activeBackendId, result.BackendType, StringComparison.OrdinalIgnoreCase)))
-                        {
-                            disposableEngine.Dispose();
-                        }
-
-                        if (result.BackendType.Equals("cpu", StringComparison.OrdinalIgnoreCase) && canSelfHeal)
+                        if (_activeBackendId.Equals("cpu", StringComparison.OrdinalIgnoreCase) && canSelfHeal)
                         {
                             // Ensure a healthy fallback by loading the CPU backend with the baseline thread count.
-                            result.LoadModel(modelPath, Lorsabex.Core.Asr.CpuInferenceThreadPolicy.BaselineStartupThreadCount);
+                            LoadCpuModelWithThreadCount(Lorsabex.Core.Asr.CpuInferenceThreadPolicy.BaselineStartupThreadCount);
                             DebugLog.LogDiagnostic("acceleration_init_cpu_baseline",
                                 $"[App] Initializing CPU backend with fixed baseline {Lorsabex.Core.Asr.CpuInferenceThreadPolicy.BaselineStartupThreadCount} threads for instantaneous startup and quality verification.");
                         }
 
                         // Run a fixed CPU baseline for GPU engines before the selected backend takes over.
                         // Skip CPU capture baseline when we are replacing the same CPU session for policy/model refresh.
-                        var isSameCpuRuntime = result.BackendType.Equals("cpu", StringComparison.OrdinalIgnoreCase)
-                                               && string.Equals(_activeBackendId, "cpu", StringComparison.OrdinalIgnoreCase);
-                        if (!result.BackendType.Equals("cpu", StringComparison.OrdinalIgnoreCase) && !isSameCpuRuntime)
+                        var isSameCpuRuntime = string.Equals(_activeBackendId, "cpu", StringComparison.OrdinalIgnoreCase);
+                        if (!isSameCpuRuntime)
                         {
-                            var workingResult = result;
                             bool fallbackBeforeSelectedBackendLoad = false;
-                            if (activeEngine.Engine is WhisperCppEngine whisperCpp)
+                            if (string.Equals(activeModel.EngineId, "whisper-cpp", StringComparison.OrdinalIgnoreCase))
                             {
-                                var cpuBaseline = await Task.Run(() =>
-                                {
-                                    whisperCpp.InitializeCpuBaselineForStartup(
-                                        modelPath,
-                                        () => workingResult.LoadModel(modelPath, workingResult.ThreadCount));
-                                    return (
-                                        RuntimeId: whisperCpp.RuntimeSessionId,
-                                        LoadedModelPath: whisperCpp.LoadedModelPath);
-                                });
+                                // The orchestrator's Whisper speed proof measures the CPU baseline against the
+                                // selected GPU backend on this model.
+                                await Task.Run(() => orchestrator.RunWhisperSpeedProofAsync(modelPath, ct));
                                 reloaded = true;
-                                RecordAccelerationDiagnosticBackendReplacement(
-                                    preLoadResult.Diagnostics,
-                                    cpuBaseline.RuntimeId,
-                                    cpuBaseline.LoadedModelPath);
                                 fallbackBeforeSelectedBackendLoad = true;
                             }
                             else
                             {
-                                result.LoadModel(modelPath, Lorsabex.Core.Asr.CpuInferenceThreadPolicy.BaselineStartupThreadCount);
+                                LoadCpuModelWithThreadCount(Lorsabex.Core.Asr.CpuInferenceThreadPolicy.BaselineStartupThreadCount);
                                 reloaded = true;
                                 DebugLog.LogDiagnostic(
                                     "acceleration_no_probe_cpu_baseline",
-                                    $"[App] Loaded CPU Whisper baseline before optimizer backend load: engine={result.GetType().Name}, threads={Lorsabex.Core.Asr.CpuInferenceThreadPolicy.BaselineStartupThreadCount}.");
+                                    $"[App] Loaded CPU Whisper baseline before optimizer backend load: engine={activeModel.EngineId}, threads={Lorsabex.Core.Asr.CpuInferenceThreadPolicy.BaselineStartupThreadCount}.");
                             }
 
                             // Keep the CPU instance active but WARM (model stays loaded in memory)
@@ -303,32 +289,24 @@ public partial class App : WpfApplication
                             });
 
                             // Run the adaptive optimizer to find the true optimum backend and thread count
-                            var validationResult = await orchestrator.ValidateCurrentAsync(ct);
+                            var validationResult = await ValidateSelectedAcceleratedBackendAsync(preLoadResult, activeModel, orchestrator, modelPath, ct);
 
                             // Double-check cancellation right before returning or replacing engine instances
                             ct.ThrowIfCancellationRequested();
 
-                            var freshActiveEngine = _viewModel?.TranscriptionManager.Engine;
-                            if (freshActiveEngine == null || !string.Equals(freshActiveEngine.LoadedModelPath, modelPath, StringComparison.OrdinalIgnoreCase))
+                            var freshActiveSession = _dictationSession;
+                            if (freshActiveSession == null || !IsCurrentLoadedArtifact(activeModel))
                             {
                                 DebugLog.LogDiagnostic("acceleration_background_init_stale", "[App] Discarding completed background optimization because the model or engine changed during execution.");
-                                if (validationResult is IDisposable validationDisposable
-                                    && !ReferenceEquals(validationDisposable, activeEngine)
-                                    && !ReferenceEquals(validationDisposable, freshActiveEngine))
-                                {
-                                    validationDisposable.Dispose();
-                                }
-
                                 return;
                             }
 
-                            bool engineReplaced = !ReferenceEquals(freshActiveEngine, activeEngine)
-                                                  || !string.Equals(_activeBackendId, validationResult.BackendType, StringComparison.OrdinalIgnoreCase);
+                            bool engineReplaced = !string.Equals(_activeBackendId, validationResult.ActiveBackendId, StringComparison.OrdinalIgnoreCase);
 
-                            if (engineReplaced)
+                            if (engineReplaced && validationResult.SelectedBackendDecision is { } validatedDecision)
                             {
-                                _viewModel.TranscriptionManager.ReplaceEngine(validationResult);
-                                _activeBackendId = validationResult.BackendType;
+                                // Swaps the validated backend's engine into the session and sets _activeBackendId.
+                                await TryReconcileEngineBackendAsync(activeModel, modelPath, validatedDecision, ct);
                             }
                         }
 
@@ -336,8 +314,8 @@ public partial class App : WpfApplication
                         _accelerationAnalysisPending = false;
                     }
 
-                    RecordAccelerationDiagnosticCompletion(preLoadResult.Diagnostics);
-                    _dashboardViewModel?.UpdateAccelerationDiagnostics(preLoadResult.Diagnostics);
+                    RecordAccelerationDiagnosticCompletion(preLoadResult, diagnosticRunId);
+                    _dashboardViewModel?.AccelerationViewModel.LoadState(preLoadResult, _activeBackendId);
                     var finalRuntimeState = CaptureLiveAccelerationRuntimeState();
                     _activeBackendId = finalRuntimeState.ActualBackendId;
                     RefreshActiveSessionAccelerationContext();
@@ -345,13 +323,12 @@ public partial class App : WpfApplication
                         "acceleration_background_init_completed",
                         $"[App] Background acceleration completed. Active backend: {_activeBackendId}, Reloaded: {reloaded}");
 
-                    await UploadAutomaticAccelerationFieldEvidenceOnceAsync(
+                    SignalAutomaticAccelerationFieldEvidenceReady(
                         orchestrator,
                         activeModel,
                         modelPath,
-                        modelSourceContext,
-                        _lastHardwareInventory,
-                        ct);
+                        modelSourceContext!,
+                        _lastHardwareInventory);
                 }
                 catch (OperationCanceledException)
                 {
@@ -371,7 +348,7 @@ public partial class App : WpfApplication
                     {
                         _accelerationAnalysisPending = false;
                     }
-                    RecordAccelerationDiagnosticFailure(ex);
+                    RecordAccelerationDiagnosticFailure(ex, diagnosticRunId);
                 }
             });
         }
@@ -393,7 +370,7 @@ public partial class App : WpfApplication
             {
                 _accelerationAnalysisPending = false;
             }
-            _ = Dispatcher.InvokeAsync(() => RecordAccelerationDiagnosticFailure(ex));
+            _ = Dispatcher.InvokeAsync(() => RecordAccelerationDiagnosticFailure(ex, diagnosticRunId));
         }
     }
 
@@ -411,13 +388,11 @@ public partial class App : WpfApplication
             Lorsabex.Core.Acceleration.AccelerationStartupResult result,
             CancellationToken ct)
     {
-        if (!ShouldRepairAfterStartupFailure(result.Diagnostics)
-            || _lastRuntimeInventory?.RuntimeLayout is not { } inventoryLayout
-            || _lastHardwareInventory is not { } hardwareInventory
-            || LocalAppDataPath.ResolveLorsabexPaths() is not { } paths)
+        if (!ShouldRepairAfterStartupFailure(result)
+            || _lastHardwareInventory is null)
         {
-            bool cpuBlocked = AccelerationChoicePolicy.IsCpuOnlyChoice(result.SelectedChoice)
-                || result.Diagnostics.ActiveRuntime?.IsCpuOnly == true;
+            bool cpuBlocked = string.Equals(result.SelectedBackendId, "cpu", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(result.ActiveBackendId, "cpu", StringComparison.OrdinalIgnoreCase);
             if (cpuBlocked)
             {
                 DebugLog.LogDiagnostic(
@@ -429,59 +404,44 @@ public partial class App : WpfApplication
             return result;
         }
 
-        var layout = new Lorsabex.Platform.Windows.Acceleration.AppManagedAccelerationLayout(paths);
-        var orchestratorResolution = layout.ResolveRuntimeLayout(inventoryLayout);
         try
         {
-            var orchestratorLease = orchestratorResolution.AcquireLease();
-            try
+            DebugLog.LogDiagnostic(
+                "acceleration_component_repair_started",
+                "[App] Attempting one-time startup repair of digest-pinned App-managed acceleration components.",
+                LogSeverity.Warning);
+
+            // The orchestrator repairs (downloads, verifies and validates) the App-installable
+            // component of each capability that failed.
+            var repairs = new List<Lorsabex.Core.Acceleration.AccelerationRepairResult>();
+            foreach (var capability in result.Capabilities.Where(IsRepairableAppComponent))
             {
-                var manifestService =
-                    new Lorsabex.Platform.Windows.Acceleration.WindowsComponentManifestService();
-                var installer =
-                    new Lorsabex.Platform.Windows.Acceleration.WindowsComponentInstaller();
-                var repairService =
-                    new Lorsabex.Platform.Windows.Acceleration.WindowsAccelerationComponentRepairService(
-                        manifestService,
-                        installer);
+                repairs.Add(await orchestrator.RepairAsync(capability.CapabilityId, null, ct).ConfigureAwait(false));
+            }
+
+            if (repairs.Any(repair => repair.Succeeded))
+            {
+                var repairedRuntime =
+                    new Lorsabex.Platform.Windows.Acceleration.WindowsRuntimeInventoryService()
+                        .GetInventory();
+                _lastRuntimeInventory = repairedRuntime;
+
+                var repairedResult = await orchestrator
+                    .InitializeAsync(Lorsabex.Core.Acceleration.AccelerationStartupMode.FastNonBlocking, ct)
+                    .ConfigureAwait(false);
 
                 DebugLog.LogDiagnostic(
-                    "acceleration_component_repair_started",
-                    "[App] Attempting one-time startup repair of digest-pinned App-managed acceleration components.",
-                    LogSeverity.Warning);
+                    "acceleration_component_repair_completed",
+                    "[App] Startup repair validated a pinned component update; retrying acceleration preparation once.",
+                    properties: new Dictionary<string, object>
+                    {
+                        ["componentIds"] = repairs
+                            .Where(repair => repair.Succeeded)
+                            .Select(repair => repair.ComponentId ?? repair.CapabilityId)
+                            .ToArray()
+                    });
 
-                var repair = await repairService.TryRepairAsync(
-                    hardwareInventory,
-                    orchestratorResolution.Layout,
-                    orchestratorLease,
-                    ct);
-
-                if (repair.Attempted && repair.Succeeded)
-                {
-                    var repairedRuntime =
-                        new Lorsabex.Platform.Windows.Acceleration.WindowsRuntimeInventoryService()
-                            .GetInventory(ct);
-                    _lastRuntimeInventory = repairedRuntime;
-
-                    var repairedResult = await orchestrator
-                        .PrepareBeforeModelLoadAsync(ct)
-                        .ConfigureAwait(false);
-
-                    DebugLog.LogDiagnostic(
-                        "acceleration_component_repair_completed",
-                        "[App] Startup repair validated a pinned component update; retrying acceleration preparation once.",
-                        properties: new Dictionary<string, object>
-                        {
-                            ["componentIds"] = repair.ComponentIds,
-                            ["availableBackends"] = repairedRuntime.AvailableBackends
-                        });
-
-                    return repairedResult;
-                }
-            }
-            finally
-            {
-                orchestratorResolution.ReleaseExternalLease(orchestratorLease);
+                return repairedResult;
             }
         }
         catch (OperationCanceledException)
@@ -561,7 +521,7 @@ public partial class App : WpfApplication
                 modelPath,
                 hardware,
                 runtime,
-                cancellationToken: ct).ConfigureAwait(false);
+                ct: ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -605,7 +565,7 @@ public partial class App : WpfApplication
             "[App] Running Backend Recommendation benchmark",
             properties: new Dictionary<string, object>
             {
-                ["hardwareLabel"] = hardware?.ProcessorName ?? "Unknown CPU (Vulkan/DXGI Metrics)",
+                ["hardwareLabel"] = hardware?.CpuName ?? "Unknown CPU (Vulkan/DXGI Metrics)",
                 ["gpuPresent"] = runtime?.SystemVulkanPresent ?? false
             });
 
@@ -616,28 +576,33 @@ public partial class App : WpfApplication
             "[App] Backend Recommendation benchmark completed",
             properties: new Dictionary<string, object>
             {
-                ["selectedBackend"] = result.Diagnostics.RuntimeActualBackendId ?? "unknown",
-                ["benchmarkComplete"] = diagnostics.BenchmarkComplete
+                ["selectedBackend"] = result.RuntimeActualBackendId ?? "unknown",
+                ["benchmarkComplete"] = diagnostics.WhisperSpeedProof?.MeasuredAt != null
             });
 
         DebugLog.LogDiagnostic(
-            result.Diagnostics.UsedFallback ? "backend_recommendation_fallback" : "backend_recommendation_selected",
-            result.Diagnostics.UsedFallback
+            result.UsedFallback ? "backend_recommendation_fallback" : "backend_recommendation_selected",
+            result.UsedFallback
                 ? "[App] Backend Recommendation selected a fallback backend"
                 : "backend_recommendation_applied Backend Recommendation applied directly",
             properties: new Dictionary<string, object>
             {
-                ["selectedBackend"] = result.Diagnostics.RuntimeActualBackendId ?? "unknown",
-                ["performanceGainPercent"] = diagnostics.BenchmarkSelectedBackend is null
-                    || diagnostics.BenchmarkComparisonBaseline is null
-                    || diagnostics.BenchmarkSelectedThreads <= 0
+                ["selectedBackend"] = result.RuntimeActualBackendId ?? "unknown",
+                // The Whisper speed proof times the selected (Vulkan) backend against the CPU baseline.
+                ["performanceGainPercent"] = diagnostics.WhisperSpeedProof is not { VulkanTotalMs: { } selectedMs, CpuTotalMs: { } baselineMs }
                         ? 0
-                        : ((double)(diagnostics.BenchmarkSelectedBackend.ThreadMeanMilliseconds[diagnostics.BenchmarkSelectedThreads]
-                                    - diagnostics.BenchmarkComparisonBaseline.ThreadMeanMilliseconds[diagnostics.BenchmarkComparisonBaseline.MaxThreads]) /
-                            Math.Max(1.0, diagnostics.BenchmarkComparisonBaseline.ThreadMeanMilliseconds[diagnostics.BenchmarkComparisonBaseline.MaxThreads])) * 100.0
+                        : ((double)(selectedMs - baselineMs) /
+                            Math.Max(1.0, baselineMs)) * 100.0
             });
 
-        return new Lorsabex.Core.Acceleration.AccelerationStartupResult(diagnostics.InitialChoice, diagnostics, result.Status);
+        return result with
+        {
+            SelectedBackendId = diagnostics.SelectedBackendId,
+            RuntimeActualBackendId = diagnostics.RuntimeActualBackendId,
+            ActiveBackendId = diagnostics.ActiveBackendId,
+            UsedFallback = diagnostics.UsedFallback,
+            SelectionEvidence = diagnostics.SelectionEvidence
+        };
     }
 
     private Lorsabex.Core.Asr.IAsrEngine CreateEngineFromDecision(TranscriptionPathDecision decision, string modelId)
@@ -674,33 +639,74 @@ public partial class App : WpfApplication
             return;
         }
 
-        var act = decision.PreferGpu ? Lorsabex.Core.Acceleration.AccelerationAction.UpgradeToGpu : Lorsabex.Core.Acceleration.AccelerationAction.NoChange;
-        var runtimeDetails = decision.BackendId == AccelerationBackend.CpuBackendId 
-            ? "CPU acceleration is active." 
-            : $"{SherpaVulkanBackendNames.GetBackendLabel(decision.BackendId)} acceleration is active.";
-
-        var allDetails = new Dictionary<string, string>(decision.Details)
+        // The loaded engine lives in the dictation session: applying the decision loads an engine for its
+        // backend and swaps it into a new session (the replaced session and its engine are disposed).
+        if (_dictationSession is null)
         {
-            ["runtimeDetails"] = runtimeDetails
-        };
+            return;
+        }
 
-        var choice = new Lorsabex.Core.Acceleration.AccelerationChoice(
-            act,
-            decision.BackendId,
-            decision.GpuDeviceId,
-            _lastHardwareInventory?.Processors.FirstOrDefault(p => p.IsGpu && p.DeviceId == decision.GpuDeviceId),
-            decision.PreferGpu ? "Runtime selected GPU backend." : "Runtime selected CPU backend.",
-            decision.Reasons.ToArray(),
-            decision.FallbackBackendIds.Count > 0 && decision.BackendId != AccelerationBackend.CpuBackendId,
-            decision.FallbackBackendIds.Count > 0 && decision.FallbackBackendIds.Last() != decision.BackendId ? decision.FallbackBackendIds.Last() : null,
-            decision.FallbackBackendIds.LastOrDefault(),
-            UsesMaximumThreads: decision.BackendId != AccelerationBackend.CpuBackendId,
-            ThreadCount: decision.RequestedThreadCount > 0 ? decision.RequestedThreadCount : CpuInferenceThreadPolicy.GetRecommendedThreadCount(),
-            Details: allDetails);
+        await WaitForInactiveSessionBeforeEngineSwapAsync("backend reconcile", ct);
+        var engine = CreateEngineFromDecision(decision, activeModel.Id);
+        var initStopwatch = Stopwatch.StartNew();
+        string actualBackendId;
+        Lorsabex.Core.Dictation.DictationSession newSession;
+        try
+        {
+            await Task.Run(() => engine.InitializeAsync(modelPath, ct), ct);
+            initStopwatch.Stop();
+            actualBackendId = ResolveActualBackendId(engine, decision);
+            newSession = CreateDictationSession(
+                engine,
+                _viewModel,
+                _outputRouter,
+                _viewModel,
+                _metricsRecorder,
+                CreateAudioCaptureService(),
+                _historyService,
+                _telemetryService,
+                _incidentLifecycleManager,
+                _settings,
+                new AsrSessionConfig
+                {
+                    EngineId = engine.EngineId,
+                    ModelName = activeModel.DisplayName,
+                    Language = ResolveSessionLanguage(activeModel, engine.EngineId),
+                    DictionaryLanguageCode = ResolveDictionaryLanguage(activeModel)
+                },
+                activeModel,
+                actualBackendId,
+                initStopwatch.ElapsedMilliseconds);
+        }
+        catch
+        {
+            engine.Dispose();
+            throw;
+        }
 
-        var orchestrator = CreateAccelerationOrchestrator(activeModel, modelPath, null);
-        var engine = _viewModel.TranscriptionManager.Engine;
-        await orchestrator.ApplyAsync(engine, choice, modelPath, ct);
+        await Dispatcher.InvokeAsync(() =>
+        {
+            _viewModel.AttachToDictationSession(newSession);
+            new EngineInitializationScope
+            {
+                newEngine = engine,
+                actualBackendId = actualBackendId,
+                initStopwatch = initStopwatch,
+                oldSession = _dictationSession,
+                replacement = new EngineReplacementScope
+                {
+                    replacementSession = newSession,
+                    reconcile = new BackendReconcileScope
+                    {
+                        app = this,
+                        decision = decision,
+                        modelPath = modelPath,
+                        ct = ct,
+                        activeModel = activeModel
+                    }
+                }
+            }.CommitReplacement();
+        });
     }
 
     private bool IsCurrentLoadedArtifact(ModelMetadata model)
@@ -729,6 +735,80 @@ public partial class App : WpfApplication
                         StringComparison.OrdinalIgnoreCase))
         };
         return Lorsabex.Core.Acceleration.AccelerationDiagnosticsJsonFormatter.Format(diagnostics);
+    }
+
+    /// <summary>
+    /// The Platform acceleration orchestrator for one model: hardware and runtime inventory, the
+    /// App-installable component catalog, backend validation and the persisted backend failures
+    /// (the same store <see cref="RecordBackendFailure"/> writes).
+    /// </summary>
+    private Lorsabex.Core.Acceleration.IAccelerationOrchestrator CreateAccelerationOrchestrator(
+        ModelMetadata activeModel,
+        string? modelPath = null,
+        ModelRuntimeSourceContext? modelSourceContext = null)
+    {
+        var appVersion = NormalizeVersion(GetApplicationVersion()).ToString();
+        return new Lorsabex.Platform.Windows.Acceleration.WindowsAccelerationOrchestrator(
+            hardwareInventoryService: new Lorsabex.Platform.Windows.Acceleration.WindowsHardwareInventoryService(),
+            runtimeInventoryService: new Lorsabex.Platform.Windows.Acceleration.WindowsRuntimeInventoryService(),
+            componentCatalog: new Lorsabex.Platform.Windows.Acceleration.StaticAccelerationComponentCatalog(),
+            failureStore: new Lorsabex.Platform.Windows.Acceleration.JsonBackendFailureStore(
+                Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    "Lorsabex",
+                    "BackendFailures")),
+            activeModel: activeModel,
+            activeModelPath: modelPath,
+            modelSourceContext: modelSourceContext,
+            featureFlags: new LocalAccelerationFeatureFlagProvider().GetFlags(),
+            accelerationPolicy: _accelerationPolicy,
+            accelerationPolicyProvenance: _accelerationPolicyProvenance,
+            startupPreference: _settings?.AccelerationPreference ?? Lorsabex.Core.Acceleration.AccelerationPreference.Automatic,
+            appVersion: appVersion);
+    }
+
+    /// <summary>Startup fell back or failed while a capability's App-installable component can be repaired.</summary>
+    private static bool ShouldRepairAfterStartupFailure(Lorsabex.Core.Acceleration.AccelerationStartupResult result)
+        => (result.UsedFallback || result.FailureReasons.Count > 0)
+           && result.Capabilities.Any(IsRepairableAppComponent);
+
+    private static bool IsRepairableAppComponent(Lorsabex.Core.Acceleration.AccelerationCapability capability)
+        => capability.CanInstallFromApp
+           && !capability.RequiresAdmin
+           && !capability.RequiresRestart
+           && capability.Status is Lorsabex.Core.Acceleration.AccelerationStatus.MissingAppComponent
+               or Lorsabex.Core.Acceleration.AccelerationStatus.FailedValidation;
+
+    /// <summary>
+    /// Runs the loaded engine with a fixed thread count: engines take their thread count from the
+    /// dictation session's config.
+    /// </summary>
+    private void LoadCpuModelWithThreadCount(int threadCount)
+    {
+        if (_dictationSession == null)
+        {
+            return;
+        }
+
+        _dictationSession.UpdateSessionConfig(_dictationSession.GetSessionConfigSnapshot() with { ThreadCount = threadCount });
+    }
+
+    /// <summary>Keeps the finished acceleration analysis for the dashboard and diagnostics and ends the optimization banner.</summary>
+    private void RecordAccelerationDiagnosticCompletion(Lorsabex.Core.Acceleration.AccelerationStartupResult result, long diagnosticRunId)
+    {
+        _lastAccelerationStartupResult = result;
+        _lastHardwareInventory = result.Hardware ?? _lastHardwareInventory;
+        _lastRuntimeInventory = result.Runtime ?? _lastRuntimeInventory;
+        _lastCapabilities = result.Capabilities;
+        _dashboardViewModel?.AccelerationViewModel.CompleteBackgroundOptimization(diagnosticRunId);
+    }
+
+    /// <summary>Ends the optimization banner of a failed acceleration analysis; CPU transcription stays as it is.</summary>
+    private void RecordAccelerationDiagnosticFailure(Exception exception, long diagnosticRunId)
+    {
+        _dashboardViewModel?.AccelerationViewModel.CompleteBackgroundOptimization(diagnosticRunId);
+        _dashboardViewModel?.AccelerationViewModel.SetStatusMessage(
+            $"Acceleration analysis failed ({exception.GetType().Name}). CPU transcription remains available.");
     }
 
     private async Task<AccelerationFieldEvidenceExportResult> CreateAccelerationFieldEvidenceAsync(
@@ -761,7 +841,7 @@ public partial class App : WpfApplication
             DebugLog.GetRecentLogs(),
             cancellationToken,
             modelSourceContext: runtimeResolution?.Context,
-            liveStateReader: CaptureLiveAccelerationRuntimeState);
+            liveRuntimeStateProvider: CaptureLiveAccelerationRuntimeState);
 
         if (!uploadConsentAccepted)
         {
@@ -771,7 +851,7 @@ public partial class App : WpfApplication
         var upload = await new AccelerationFieldEvidenceUploader().UploadAsync(bundlePath, cancellationToken);
         return new AccelerationFieldEvidenceExportResult(
             bundlePath,
-            uploadAttempted: true,
+            UploadRequested: true,
             upload.Uploaded,
             upload.SubmissionId,
             upload.UploadError);
@@ -793,7 +873,9 @@ public partial class App : WpfApplication
         TrackAutomaticFieldEvidenceLifecycle(
             stage: "eligibility",
             result: eligibility.Eligible ? "eligible" : "blocked",
-            reason: eligibility.Reason);
+            reason: eligibility.Reason,
+            collectionProfile: "not-selected",
+            hasPendingBundle: false);
         if (!eligibility.Eligible)
         {
             // Preserve the existing product decision: blocked automatic uploads do not
@@ -809,7 +891,9 @@ public partial class App : WpfApplication
             TrackAutomaticFieldEvidenceLifecycle(
                 stage: "eligibility",
                 result: "deferred",
-                reason: "in-progress");
+                reason: "in-progress",
+                collectionProfile: "not-selected",
+                hasPendingBundle: false);
             return;
         }
 
@@ -840,7 +924,8 @@ public partial class App : WpfApplication
                 stage: "generation",
                 result: "started",
                 reason: "none",
-                profileName: profileName);
+                collectionProfile: profileName,
+                hasPendingBundle: false);
             DebugLog.LogDiagnostic(
                 "automatic_acceleration_field_evidence_started",
                 $"[App] Starting one-time automatic acceleration field evidence campaign with profile {profile}.",
@@ -869,14 +954,14 @@ public partial class App : WpfApplication
                 DebugLog.GetRecentLogs(),
                 cancellationToken,
                 modelSourceContext: modelSourceContext,
-                liveStateReader: CaptureLiveAccelerationRuntimeState).ConfigureAwait(false);
+                liveRuntimeStateProvider: CaptureLiveAccelerationRuntimeState).ConfigureAwait(false);
             generationStopwatch.Stop();
             TrackAutomaticFieldEvidenceLifecycle(
                 stage: "generation",
                 result: "succeeded",
                 reason: "none",
-                profileName: profileName,
-                evidenceReadyOnDevice: true,
+                collectionProfile: profileName,
+                hasPendingBundle: true,
                 elapsed: generationStopwatch.Elapsed);
 
             // Automatic acceleration uploads require an additional session handshake.
@@ -885,8 +970,8 @@ public partial class App : WpfApplication
                 stage: "session_request",
                 result: "started",
                 reason: "none",
-                profileName: profileName,
-                evidenceReadyOnDevice: true);
+                collectionProfile: profileName,
+                hasPendingBundle: true);
             var upload = await new AccelerationFieldEvidenceUploader()
                 .UploadAsync(bundlePath, cancellationToken)
                 .ConfigureAwait(false);
@@ -896,8 +981,8 @@ public partial class App : WpfApplication
                     stage: upload.FailureStage ?? "session_request",
                     result: "failed",
                     reason: upload.FailureCategory ?? "upload-error",
-                    profileName: profileName,
-                    evidenceReadyOnDevice: true,
+                    collectionProfile: profileName,
+                    hasPendingBundle: true,
                     httpStatusClass: upload.HttpStatusClass);
                 DebugLog.LogDiagnostic(
                     "automatic_acceleration_field_evidence_upload_deferred",
@@ -914,15 +999,15 @@ public partial class App : WpfApplication
                 stage: "session_request",
                 result: "succeeded",
                 reason: "none",
-                profileName: profileName,
-                evidenceReadyOnDevice: true,
+                collectionProfile: profileName,
+                hasPendingBundle: true,
                 httpStatusClass: "2xx");
             TrackAutomaticFieldEvidenceLifecycle(
                 stage: "bundle_upload",
                 result: "succeeded",
                 reason: "none",
-                profileName: profileName,
-                evidenceReadyOnDevice: true,
+                collectionProfile: profileName,
+                hasPendingBundle: true,
                 httpStatusClass: "2xx");
             // Persist the one-shot campaign id only after success; updated settings are
             // saved here so an interruption never silently consumes a future campaign.
@@ -939,7 +1024,8 @@ public partial class App : WpfApplication
                 stage: "completion",
                 result: "succeeded",
                 reason: "none",
-                profileName: profileName);
+                collectionProfile: profileName,
+                hasPendingBundle: false);
         }
         catch (OperationCanceledException)
         {
@@ -947,8 +1033,8 @@ public partial class App : WpfApplication
                 stage: bundlePath == null ? "generation" : "bundle_upload",
                 result: "cancelled",
                 reason: "cancelled",
-                profileName: profileName,
-                evidenceReadyOnDevice: bundlePath != null);
+                collectionProfile: profileName,
+                hasPendingBundle: bundlePath != null);
             throw;
         }
         catch (Exception ex)
@@ -958,8 +1044,8 @@ public partial class App : WpfApplication
                 stage: "generation",
                 result: "failed",
                 reason: category,
-                profileName: profileName,
-                evidenceReadyOnDevice: bundlePath != null,
+                collectionProfile: profileName,
+                hasPendingBundle: bundlePath != null,
                 elapsed: generationStopwatch.Elapsed);
             DebugLog.LogDiagnostic(
                 "automatic_acceleration_field_evidence_upload_failed",
@@ -1018,6 +1104,8 @@ public partial class App : WpfApplication
         TrackAutomaticFieldEvidenceLifecycle(
             stage: decision.Stage,
             result: decision.Result,
-            reason: decision.Reason);
+            reason: decision.Reason,
+            collectionProfile: "not-selected",
+            hasPendingBundle: false);
     }
 }
