@@ -1,4 +1,6 @@
 using Lorsabex.App.Windows.Services;
+using Lorsabex.App.Windows.Startup;
+using Lorsabex.Core.Acceleration;
 using Lorsabex.Core.Licensing;
 using Lorsabex.Core.Updates;
 
@@ -46,18 +48,30 @@ public sealed class AppUpdateControlTests : IDisposable
         new(new HttpClient { Timeout = TimeSpan.FromSeconds(5) }, new Version(1, 2, 0), endpoint: endpoint, cachePath: Path.Combine(_dir, "policy.json"));
 
     [Theory]
-    [InlineData("{\"minimumSupportedVersion\":\"1.0.0\",\"latestVersion\":\"1.2.0\"}", AppControlStatus.Allowed)]
-    [InlineData("{\"minimumSupportedVersion\":\"1.3.0\",\"latestVersion\":\"1.3.1\",\"actionUrl\":\"https://example.invalid/get\"}", AppControlStatus.MandatoryUpdateRequired)]
-    [InlineData("{\"blockedVersions\":[\"1.2.0\"],\"message\":\"This version is withdrawn.\"}", AppControlStatus.AccessDenied)]
-    [InlineData("{\"latestVersion\":\"1.2.0\",\"expiresAt\":\"2020-01-01T00:00:00Z\"}", AppControlStatus.Expired)]
-    public async Task App_control_reply_decides_the_status(string policy, AppControlStatus expected)
+    [InlineData("{\"minimumSupportedVersion\":\"1.0.0\",\"latestVersion\":\"1.2.0\"}", AppControlStatus.Allowed, false)]
+    [InlineData("{\"minimumSupportedVersion\":\"1.3.0\",\"latestVersion\":\"1.3.1\",\"actionUrl\":\"https://example.invalid/get\"}", AppControlStatus.MandatoryUpdateRequired, true)]
+    [InlineData("{\"blockedVersions\":[\"1.2.0\"],\"message\":\"This version is withdrawn.\"}", AppControlStatus.AccessDenied, true)]
+    [InlineData("{\"latestVersion\":\"1.2.0\",\"expiresAt\":\"2020-01-01T00:00:00Z\"}", AppControlStatus.Expired, true)]
+    public async Task App_control_reply_decides_the_status_and_whether_the_start_is_blocked(string policy, AppControlStatus expected, bool blocksStart)
     {
         using var server = new LocalJsonServer(_ => (200, policy));
 
         var result = await Service(server.BaseAddress).CheckStatusAsync(AppControlCheckContext.Startup);
 
         Assert.Equal(expected, result.Status);
+        Assert.Equal(blocksStart, AppStartupPolicy.ShouldBlockOnStartup(result));
         Assert.StartsWith("/api/?version=1.2.0&context=startup", Assert.Single(server.Requests).Path);
+    }
+
+    [Fact]
+    public void Acceleration_is_reevaluated_only_when_a_refreshed_policy_differs()
+    {
+        var policy = new AccelerationCompatibilityPolicy();
+        var provenance = new AccelerationPolicyProvenance { Source = "remote" };
+
+        Assert.False(AppStartupPolicy.ShouldReevaluateAccelerationAfterPolicyRefresh(policy, provenance, policy with { }, provenance with { WasCachedPolicyUsed = true }));
+        Assert.True(AppStartupPolicy.ShouldReevaluateAccelerationAfterPolicyRefresh(policy, provenance, policy with { DefaultAction = "deny" }, provenance));
+        Assert.True(AppStartupPolicy.ShouldReevaluateAccelerationAfterPolicyRefresh(policy, provenance, policy, provenance with { DefaultAction = "deny" }));
     }
 
     [Fact]
