@@ -125,6 +125,7 @@ public partial class App
             _viewModel.SettingsStore,
             personalFeatures.ApplyRetentionAsync,
             personalFeatures.ResetUsageAsync);
+        EnsureUpdateService();
         _dashboardViewModel = new DashboardViewModel(
             _viewModel,
             historyViewModel,
@@ -132,6 +133,7 @@ public partial class App
             personalFeatures.personalUsageQueryService,
             _telemetryService,
             services.GetService<FeedbackViewModel>(),
+            updateService: _updateService,
             dictionaryRepository: personalFeatures.dictionaryRepository,
             replacementTemplateParser: templateParser,
             dictionaryCalibrationCoordinator: new DictionaryCalibrationCoordinator(
@@ -164,7 +166,8 @@ public partial class App
         StartTelemetryHeartbeat();
         StartTelemetryQueueFlush();
         await Dispatcher.Yield(DispatcherPriority.Background);
-        await personalFeatures.PresentAutomaticRecapAsync();
+        // A pending weekly or monthly recap opens once the start has finished.
+        _ = Dispatcher.InvokeAsync(() => _ = personalFeatures.PresentAutomaticRecapAsync(), DispatcherPriority.ApplicationIdle);
     }
 
     /// <summary>Shows the dashboard (also when a second launch signals this instance).</summary>
@@ -243,7 +246,8 @@ public partial class App
         RequestShutdown("app-control-blocked", 1);
     }
 
-    private void EnsureUpdateService() => _updateService ??= new VelopackUpdateService();
+    /// <summary>One update service for the whole app: the automatic coordinator and the Settings section share it, one operation at a time.</summary>
+    private void EnsureUpdateService() => _updateService ??= new SerializedUpdateService(new VelopackUpdateService());
 
     private void EnsureAutomaticUpdateCoordinator()
     {
