@@ -392,6 +392,8 @@ namespace Lorsabex.App.Windows
 					["errorMessage"] = result.ErrorMessage
 				});
 
+			_ = FallbackToCpuAfterRuntimeFailureAsync(result, CancellationToken.None);
+
 			if (_dashboardViewModel?.AccelerationViewModel is not null &&
 				_lastHardwareInventory is not null &&
 				_lastRuntimeInventory is not null &&

@@ -361,7 +361,7 @@ public partial class App : System.Windows.Application
                     }
                     await Dispatcher.InvokeAsync(() => _viewModel.Status = LS("App_Status_AiEngineFailed", "Could not prepare speech recognition"));
 
-                    var fallback = await TryInitializeInstalledStartupFallbackAsync(activeModel);
+                    var fallback = await TryInitializeInstalledFallbackModelAsync(activeModel);
                     if (fallback != null)
                     {
                         engine = fallback.Engine;
@@ -391,7 +391,7 @@ public partial class App : System.Windows.Application
                     await Dispatcher.InvokeAsync(() => _viewModel.Status = LS("App_Status_PreparingAi", "Preparing speech recognition..."));
                 }
 
-                var fallback = selectedModel == null ? null : await TryInitializeInstalledStartupFallbackAsync(selectedModel);
+                var fallback = selectedModel == null ? null : await TryInitializeInstalledFallbackModelAsync(selectedModel);
                 if (fallback != null)
                 {
                     engine = fallback.Engine;

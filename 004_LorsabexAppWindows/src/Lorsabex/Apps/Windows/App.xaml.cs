@@ -186,6 +186,7 @@ public partial class App : WpfApplication
             var orchestrator = CreateAccelerationOrchestrator(activeModel, modelPath, modelSourceContext);
             await Dispatcher.InvokeAsync(() => _dashboardViewModel?.AccelerationViewModel.SetOrchestrator(orchestrator));
             var preLoadResult = await orchestrator.InitializeAsync(Lorsabex.Core.Acceleration.AccelerationStartupMode.FastNonBlocking, ct);
+            preLoadResult = await EnsureAccelerationBackgroundPrepData(preLoadResult, ct, orchestrator);
             await Dispatcher.InvokeAsync(RefreshActiveSessionAccelerationContext);
 
             if (_enableAccelerationValidation)
