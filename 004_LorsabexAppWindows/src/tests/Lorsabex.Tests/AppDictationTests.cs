@@ -90,7 +90,7 @@ public class AppDictationTests : IDisposable
         using var repository = new UsageSessionRepository(Path.Combine(Directory.CreateDirectory(_root).FullName, "usage.db"));
         await using var usage = new UsageSessionRecorder(repository);
         var session = new DictationSession(new ScriptedEngine("send it to jon doe"), fakes, fakes, fakes, new MetricsRecorder(dataDirectory: _root),
-            new SpeechCapture(), fakes, fakes, fakes,
+            new FrameCapture(/* one second of speech-level tone */ Enumerable.Range(0, 16000).Select(i => (short)(8000 * Math.Sin(i * 0.2))).ToArray()), fakes, fakes, fakes,
             new AsrSessionConfig { EngineId = "whisper-cpp", ModelName = "Whisper Base (English)", ModelId = "whisper-base-en", Language = "en", DictionaryLanguageCode = "en" },
             usageSessionRecorder: usage, transformationPipeline: new TranscriptTransformationPipeline(matcher),
             destinationContextService: new NoOpDestinationContextService(), outputPreparer: new IdentityDictationOutputPreparer());
@@ -103,22 +103,6 @@ public class AppDictationTests : IDisposable
         Assert.Equal("send it to John Doe", Assert.Single(fakes.History).Transcript);
         var row = Assert.Single((await new PersonalUsageQueryService(repository, usage).GetSnapshotAsync()).Sessions);
         Assert.Equal(5, row.WordCount);
-    }
-
-    // One second of 16 kHz speech-level tone in 100 ms frames.
-    private sealed class SpeechCapture : IAudioCaptureService
-    {
-        public bool IsCapturing { get; private set; }
-        public event EventHandler<PcmFrameEventArgs>? OnPcmFrame;
-        public event EventHandler<AudioCaptureErrorEventArgs>? OnError { add { } remove { } }
-        public void Start(AudioCaptureStartOptions? options = null)
-        {
-            IsCapturing = true;
-            var tone = Enumerable.Range(0, 16000).Select(i => (short)(8000 * Math.Sin(i * 0.2))).ToArray();
-            foreach (var frame in tone.Chunk(1600)) OnPcmFrame?.Invoke(this, new PcmFrameEventArgs { PcmData = frame });
-        }
-        public void Stop() => IsCapturing = false;
-        public void Dispose() { }
     }
 
     private sealed class Fakes : IOutputRouter, ITranscriptSink, IInsertionModeProvider, IHistoryService, ITelemetryService, IPrivacySettings

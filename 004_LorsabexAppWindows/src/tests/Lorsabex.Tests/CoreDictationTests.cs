@@ -29,21 +29,6 @@ public class CoreDictationTests
     private static short[] Tone(int samples, short amplitude) =>
         Enumerable.Range(0, samples).Select(i => (short)(amplitude * Math.Sin(i * 0.2))).ToArray();
 
-    private sealed class FrameCapture(short[] audio, Exception? startFailure = null) : IAudioCaptureService
-    {
-        public bool IsCapturing { get; private set; }
-        public event EventHandler<PcmFrameEventArgs>? OnPcmFrame;
-        public event EventHandler<AudioCaptureErrorEventArgs>? OnError { add { } remove { } }
-        public void Start(AudioCaptureStartOptions? options = null)
-        {
-            IsCapturing = startFailure is null ? true : throw startFailure;
-            foreach (var frame in audio.Chunk(1600))
-                OnPcmFrame?.Invoke(this, new PcmFrameEventArgs { PcmData = frame });
-        }
-        public void Stop() => IsCapturing = false;
-        public void Dispose() { }
-    }
-
     private sealed class Fakes : IOutputRouter, ITranscriptSink, IInsertionModeProvider, IMetricsRecorder, IHistoryService, ITelemetryService, IPrivacySettings
     {
         public List<string> Inserted { get; } = [];
