@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using H.NotifyIcon;
+using BalloonIcon = H.NotifyIcon.Core.NotificationIcon;
 using Microsoft.Extensions.DependencyInjection;
 using Lorsabex.App.Windows.Services;
 using Lorsabex.App.Windows.ViewModels;
@@ -100,9 +101,18 @@ public partial class App
         _incidentLifecycleManager = new IncidentLifecycleManager(_incidentStore);
         _metricsRecorder = new MetricsRecorder();
         _telemetryService = new TelemetryService();
-        _historyService = new HistoryService(incidentLifecycleManager: _incidentLifecycleManager);
+        var historyService = new HistoryService(incidentLifecycleManager: _incidentLifecycleManager);
+        _historyService = historyService;
         var usageRecorder = services.GetRequiredService<UsageSessionRecorder>();
         _usageSessionRecorder = usageRecorder;
+        // Once a start, on the recorder's own queue (it logs its errors): sessions a crash left open are closed
+        // as interrupted, and the legacy history and totals are carried into usage (the repository does that only once).
+        _ = usageRecorder.RecoverInterruptedSessionsAsync();
+        _ = usageRecorder.MigrateLegacyHistoryAsync(new LegacyUsageMigrationRequest(
+            historyService.DatabasePath,
+            _settings.TotalWordsDictated,
+            _settings.TotalSpeakingDurationSeconds,
+            _settings.TotalTimeSavedSeconds));
 
         // The personal dictionary rewrites every transcript; its matcher is recompiled whenever an entry changes.
         var templateParser = new ReplacementTemplateParser();
@@ -116,6 +126,7 @@ public partial class App
         };
         personalFeatures.RebuildDictionarySnapshot();
         personalFeatures.dictionaryRepository.DictionaryChanged += personalFeatures.OnDictionaryChanged;
+        _ = Task.Run(() => personalFeatures.dictionaryRepository.ReloadAsync());
         _transcriptTransformationPipeline = new TranscriptTransformationPipeline(personalFeatures.dictionaryMatcher);
         _overlayController = new OverlayController(personalFeatures.GetOverlayStyle);
 
@@ -125,6 +136,12 @@ public partial class App
             _viewModel.SettingsStore,
             personalFeatures.ApplyRetentionAsync,
             personalFeatures.ResetUsageAsync);
+        // The Privacy page writes the setting itself; the app follows private mode through MainViewModel.
+        privacyViewModel.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(PrivacyViewModel.PrivateMode))
+                _viewModel.NotifyPrivateModeChanged();
+        };
         EnsureUpdateService();
         _dashboardViewModel = new DashboardViewModel(
             _viewModel,
@@ -258,7 +275,11 @@ public partial class App
                 ? new AutomaticUpdateIdleState(false, _viewModel.IsRecording ? "dictating" : "engine-switch")
                 : AutomaticUpdateIdleState.Idle,
             _settings,
-            _viewModel.SettingsStore);
+            _viewModel.SettingsStore,
+            notifyRestartCountdown: (update, seconds) => Dispatcher.InvokeAsync(() => ShowTrayBalloon(
+                "Lorsabex update ready",
+                $"Lorsabex {update.NewVersion} is ready. Lorsabex restarts in {seconds} seconds to finish the update.",
+                BalloonIcon.Info)));
     }
 
     private void CheckForUpdatesOnStartupAsync()

@@ -81,7 +81,7 @@ public partial class App : System.Windows.Application
             }
 
             StartAppControlMonitoring(controlResult.PolicyRefreshInterval);
-            NotifyForNonBlockingAppControlResult(controlResult, isStartup: true);
+            await Dispatcher.InvokeAsync(() => NotifyForNonBlockingAppControlResult(controlResult, isStartup: true));
             ScheduleAutomaticUpdateForPolicy(controlResult, "local-app-control");
             StartStartupAppControlRemoteRefresh();
 
@@ -435,6 +435,7 @@ public partial class App : System.Windows.Application
                 selectedModel,
                 _activeBackendId,
                 engineInitializationMs: null);
+            _viewModel.AttachToDictationSession(_dictationSession);
 
             // Register model hot-swap event handler
             _modelManager.ActiveModelChanged += (s, model) => ScheduleActiveModelSwitch(model);

@@ -71,6 +71,9 @@ public sealed partial class MainViewModel : ViewModelBase, ITranscriptSink, IIns
         set => SetSetting(Settings.PrivateMode, value, v => Settings.PrivateMode = v);
     }
 
+    /// <summary>Private mode was changed on the shared settings elsewhere (the Privacy page).</summary>
+    public void NotifyPrivateModeChanged() => OnPropertyChanged(nameof(PrivateMode));
+
     public DictationActivationMode ActivationMode
     {
         get => Settings.ActivationMode;

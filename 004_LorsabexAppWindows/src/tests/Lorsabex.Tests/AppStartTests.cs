@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Lorsabex.App.Windows.Services;
+using Lorsabex.Core.Usage;
 
 namespace Lorsabex.Tests;
 
@@ -58,6 +59,32 @@ public class AppStartTests
         }
 
         Assert.Equal(UserDataLifecycleGuard.SnapshotsToKeep, Directory.GetDirectories(snapshots).Length);
+    }
+
+    [Fact]
+    public void TrayIconIsEmbeddedWhereTheStartsPackUriLooksForIt()
+    {
+        using var resources = System.Reflection.Assembly.Load("Lorsabex").GetManifestResourceStream("Lorsabex.g.resources")!;
+        var keys = new System.Resources.ResourceReader(resources).Cast<System.Collections.DictionaryEntry>().Select(e => (string)e.Key);
+
+        Assert.Contains("assets/lorsabex.ico", keys);
+    }
+
+    [Fact]
+    public async Task SessionLeftOpenByACrashIsCountedInterruptedAfterTheNextStart()
+    {
+        using var repository = new UsageSessionRepository(Path.Combine(NewDirectory(), "usage.db"));
+        await using (var crashed = new UsageSessionRecorder(repository))
+        {
+            crashed.BeginSession(new UsageSessionStart("open", DateTimeOffset.UtcNow, "UTC", "whisper", "base", "cpu", "en", "1.0", false));
+            await crashed.DrainAsync();
+        }
+
+        await using var recorder = new UsageSessionRecorder(repository);
+        await recorder.RecoverInterruptedSessionsAsync();
+
+        var snapshot = await new PersonalUsageQueryService(repository, recorder).GetSnapshotAsync();
+        Assert.Equal(1, snapshot.Reliability.InterruptedCount);
     }
 
     [Theory]
