@@ -50,6 +50,28 @@ public class AppDictationTests : IDisposable
     }
 
     [Fact]
+    public void ShippedCatalogDownloadsEveryModelFromTheMirrorSettingWithItsSizeAndSha256()
+    {
+        Environment.SetEnvironmentVariable("LORSABEX_MODEL_BASE_URL", "https://mirror.test/models/");
+        try
+        {
+            var models = new FileModelCatalog(Path.Combine(AppContext.BaseDirectory, "Assets", "models_manifest.json")).GetModels().ToList();
+
+            Assert.Equal(8, models.Count);
+            Assert.All(models, m =>
+            {
+                Assert.StartsWith($"https://mirror.test/models/{m.EngineId}/{m.Id}/{m.Version}/ggml-", m.File.Url);
+                Assert.True(m.SizeBytes > 0);
+                Assert.Equal(64, m.File.Sha256.Length);
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("LORSABEX_MODEL_BASE_URL", null);
+        }
+    }
+
+    [Fact]
     public async Task DownloadIsRefusedAndNothingKeptWhenTheSha256DoesNotMatch()
     {
         var payload = "not the model the catalog describes"u8.ToArray();

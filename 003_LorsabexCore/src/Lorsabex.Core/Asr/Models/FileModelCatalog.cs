@@ -70,6 +70,9 @@ internal static class ApprovedModelEndpointMigration
 {
     private const string LorsabexModelHost = "models.vendor.example";
 
+    /// <summary>The model mirror's base address (setting LORSABEX_MODEL_BASE_URL); unset, the maker's host.</summary>
+    public const string BaseUrlEnvironmentVariable = "LORSABEX_MODEL_BASE_URL";
+
     private static readonly IReadOnlyDictionary<string, string> ApprovedWhisperArtifacts =
         new Dictionary<string, string>(StringComparer.Ordinal)
         {
@@ -90,7 +93,8 @@ internal static class ApprovedModelEndpointMigration
             return model;
         }
 
-        var baseUrl = $"https://{LorsabexModelHost}/{model.EngineId}/{model.Id}/{model.Version}";
+        var mirror = Environment.GetEnvironmentVariable(BaseUrlEnvironmentVariable)?.TrimEnd('/');
+        var baseUrl = $"{(string.IsNullOrWhiteSpace(mirror) ? $"https://{LorsabexModelHost}" : mirror)}/{model.EngineId}/{model.Id}/{model.Version}";
         return model with
         {
             File = model.File with
