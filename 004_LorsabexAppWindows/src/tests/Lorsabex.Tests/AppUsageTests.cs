@@ -21,10 +21,10 @@ public sealed class AppUsageTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private static async Task RecordAsync(UsageSessionRecorder recorder, string id, DateTimeOffset start, int words)
+    private static async Task RecordAsync(UsageSessionRecorder recorder, string id, DateTimeOffset start, int words, double? activeSpeech = 25)
     {
         recorder.BeginSession(new UsageSessionStart(id, start, "UTC", "whisper", "base", "cpu", "en", "1.0", false));
-        recorder.RecordStop(new UsageSessionStop(id, start.AddSeconds(30), 30, 25));
+        recorder.RecordStop(new UsageSessionStop(id, start.AddSeconds(30), 30, activeSpeech));
         recorder.CompleteSession(new UsageSessionCompletion(id, start.AddSeconds(31), UsageSessionOutcome.Completed, null, true,
             30, words, words * 5, 200, 40, 500, 600, 400, 0.1));
         await recorder.DrainAsync();
@@ -47,6 +47,20 @@ public sealed class AppUsageTests : IDisposable
         Assert.Equal(["a", "b"], oneDay.Sessions.Select(s => s.SessionId));
         Assert.Equal(100, oneDay.Sessions.Sum(s => s.WordCount));
         Assert.Equal(3, all.Reliability.InsertionSuccessCount);
+    }
+
+    [Fact]
+    public async Task DictationsWithoutActiveSpeechFigureGiveASpeakingSpeed()
+    {
+        await using var recorder = new UsageSessionRecorder(_repository);
+        var day = new DateTimeOffset(2026, 12, 7, 9, 0, 0, TimeSpan.Zero);
+        for (var i = 0; i < 4; i++)
+            await RecordAsync(recorder, $"s{i}", day.AddHours(i), 80, activeSpeech: null); // as DictationSession records a stop
+
+        var totals = (await new PersonalUsageQueryService(_repository, recorder).GetSnapshotAsync()).Totals;
+
+        Assert.Equal(120, totals.SpeakingDurationSeconds);
+        Assert.Equal(160, SpeakingSpeedBenchmarkCalculator.CalculateAggregate(totals.SessionCount, totals.WordCount, totals.SpeakingDurationSeconds).WordsPerMinute);
     }
 
     [Fact]

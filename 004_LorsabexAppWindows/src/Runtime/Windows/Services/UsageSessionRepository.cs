@@ -140,7 +140,7 @@ public sealed partial class UsageSessionRepository : IUsageSessionRepository, ID
                 SELECT
                     COUNT(*),
                     COALESCE(SUM(WordCount), 0) + COALESCE((SELECT Value FROM UsageLifetimeCarryForwards WHERE Metric='word-count'), 0),
-                    COALESCE(SUM(ActiveSpeechDurationSeconds), 0) + COALESCE((SELECT Value FROM UsageLifetimeCarryForwards WHERE Metric='captured-audio-duration-seconds'), 0),
+                    COALESCE(SUM(COALESCE(ActiveSpeechDurationSeconds, CapturedAudioDurationSeconds)), 0) + COALESCE((SELECT Value FROM UsageLifetimeCarryForwards WHERE Metric='captured-audio-duration-seconds'), 0),
                     COALESCE(SUM(TimeSavedSeconds), 0) + COALESCE((SELECT Value FROM UsageLifetimeCarryForwards WHERE Metric='time-saved-seconds'), 0)
                 FROM UsageSessions
                 WHERE LifecycleState='terminal' AND Outcome IN ('completed', 'empty');
@@ -218,7 +218,7 @@ public sealed partial class UsageSessionRepository : IUsageSessionRepository, ID
                 SELECT
                     COUNT(*),
                     COALESCE(SUM(WordCount), 0) + COALESCE((SELECT Value FROM UsageLifetimeCarryForwards WHERE Metric='word-count'), 0),
-                    COALESCE(SUM(ActiveSpeechDurationSeconds), 0) + COALESCE((SELECT Value FROM UsageLifetimeCarryForwards WHERE Metric='captured-audio-duration-seconds'), 0),
+                    COALESCE(SUM(COALESCE(ActiveSpeechDurationSeconds, CapturedAudioDurationSeconds)), 0) + COALESCE((SELECT Value FROM UsageLifetimeCarryForwards WHERE Metric='captured-audio-duration-seconds'), 0),
                     COALESCE(SUM(TimeSavedSeconds), 0) + COALESCE((SELECT Value FROM UsageLifetimeCarryForwards WHERE Metric='time-saved-seconds'), 0)
                 FROM UsageSessions
                 WHERE LifecycleState='terminal' AND Outcome IN ('completed', 'empty');
