@@ -13,12 +13,12 @@ public static class AccelerationDiagnosticsExportValidator
 
         Require(root, "generatedAt", JsonValueKind.String);
         var acceleration = Require(root, "acceleration", JsonValueKind.Object);
-        var hardware = Require(root, "hardware", JsonValueKind.Object);
+        var hardware = Require(root, "environment", JsonValueKind.Object);
         Require(root, "policy", JsonValueKind.Object);
-        Require(root, "runtime", JsonValueKind.Object);
+        Require(root, "runtimeComponents", JsonValueKind.Object);
         Require(root, "capabilities", JsonValueKind.Array);
         Require(root, "backendCandidates", JsonValueKind.Array);
-        Require(root, "validation", JsonValueKind.Array);
+        Require(root, "validationResults", JsonValueKind.Array);
         Require(root, "recentFailures", JsonValueKind.Array);
         Require(root, "featureFlags", JsonValueKind.Object);
         if (!root.TryGetProperty("preference", out _))
@@ -29,7 +29,7 @@ public static class AccelerationDiagnosticsExportValidator
         Require(acceleration, "requestedBackend", JsonValueKind.String);
         Require(acceleration, "selectedBackend", JsonValueKind.String);
         Require(acceleration, "activeBackend", JsonValueKind.String);
-        Require(acceleration, "fallbackUsed", JsonValueKind.False, JsonValueKind.True);
+        Require(acceleration, "usedFallback", JsonValueKind.False, JsonValueKind.True);
         var stateSummary = Require(acceleration, "stateSummary", JsonValueKind.Object);
         Require(stateSummary, "requestedBackend", JsonValueKind.String);
         Require(stateSummary, "selectedBackend", JsonValueKind.String);
