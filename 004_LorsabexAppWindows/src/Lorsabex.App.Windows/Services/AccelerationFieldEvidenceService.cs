@@ -60,7 +60,10 @@ public sealed class AccelerationFieldEvidenceService
             try
             {
                 var validation = await orchestrator
-                    .RunValidationAsync(snapshot.ActiveBackendId, hasModel ? modelPath : null, cancellationToken)
+                    .RunValidationAsync(
+                        BackendRuntimePerformanceWatchdog.ToCapabilityId(snapshot.ActiveBackendId) ?? CapabilityIds.CpuBaseline,
+                        hasModel ? modelPath : null,
+                        cancellationToken)
                     .ConfigureAwait(false);
                 validationState = validation.Passed ? "passed" : "failed";
             }
