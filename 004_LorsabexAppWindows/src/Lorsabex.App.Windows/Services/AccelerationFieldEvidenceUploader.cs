@@ -6,19 +6,23 @@ using System.Text.Json;
 
 namespace Lorsabex.App.Windows.Services;
 
+/// <summary>
+/// Submits field-evidence bundles to the upload endpoint, a setting (LORSABEX_FIELD_EVIDENCE_URL);
+/// without it no upload is attempted and every upload reports the feature unavailable.
+/// </summary>
 public sealed class AccelerationFieldEvidenceUploader
 {
-    internal static readonly Uri DefaultEndpoint =
-        new("https://field-evidence.example/api/field-evidence/uploads");
+    public const string EndpointEnvironmentVariable = "LORSABEX_FIELD_EVIDENCE_URL";
     private const int MaxAttempts = 3;
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _httpClient;
-    private readonly Uri _endpoint;
+    private readonly Uri? _endpoint;
 
     public AccelerationFieldEvidenceUploader(HttpClient? httpClient = null, Uri? endpoint = null)
     {
         _httpClient = httpClient ?? CreateDefaultHttpClient();
-        _endpoint = endpoint ?? DefaultEndpoint;
+        _endpoint = endpoint ??
+            (Uri.TryCreate(Environment.GetEnvironmentVariable(EndpointEnvironmentVariable), UriKind.Absolute, out var configured) ? configured : null);
     }
 
     public async Task<AccelerationFieldEvidenceUploadResult> UploadAsync(
@@ -36,6 +40,15 @@ public sealed class AccelerationFieldEvidenceUploader
         if (!File.Exists(bundlePath))
         {
             throw new FileNotFoundException("Field evidence bundle was not found.", bundlePath);
+        }
+
+        if (_endpoint is null)
+        {
+            return new AccelerationFieldEvidenceUploadResult(
+                false,
+                TryReadSubmissionId(bundlePath) ?? "unknown",
+                $"Field evidence upload is unavailable: {EndpointEnvironmentVariable} is not set.",
+                FailureCategory: "unavailable");
         }
 
         var failureStage = "local_validation";
@@ -201,7 +214,7 @@ public sealed class AccelerationFieldEvidenceUploader
         string submissionId,
         CancellationToken cancellationToken)
     {
-        var baseEndpoint = new Uri(_endpoint, ".");
+        var baseEndpoint = new Uri(_endpoint!, ".");
         var receiptUri = new Uri(baseEndpoint, $"receipts/{Uri.EscapeDataString(submissionId)}");
         return await SendWithRetryAsync(
                 () => new HttpRequestMessage(HttpMethod.Get, receiptUri),
