@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Lorsabex.Core.Diagnostics;
@@ -15,6 +16,9 @@ public sealed class TelemetryService : ITelemetryService
     private readonly Uri? _endpoint;
     private readonly string _queuePath;
     private readonly SemaphoreSlim _queueLock = new(1, 1);
+    private DateTimeOffset? _lastAttemptUtc, _lastResultUtc, _lastSuccessUtc;
+    private string _lastResult = "-", _lastHttpStatus = "-";
+    private int _consecutiveFailures;
 
     public TelemetryService(HttpClient? httpClient = null, Uri? endpoint = null, string? queueDirectory = null)
     {
@@ -63,25 +67,72 @@ public sealed class TelemetryService : ITelemetryService
         await _queueLock.WaitAsync().ConfigureAwait(false);
         try
         {
-            if (_endpoint == null || _httpClient == null || !File.Exists(_queuePath))
+            if (_endpoint == null || _httpClient == null)
                 return;
 
-            var events = (await File.ReadAllLinesAsync(_queuePath).ConfigureAwait(false))
-                .Where(line => !string.IsNullOrWhiteSpace(line))
-                .Select(line => JsonSerializer.Deserialize<TelemetryEvent>(line))
-                .ToList();
+            var events = await ReadQueueAsync().ConfigureAwait(false);
             if (events.Count == 0)
                 return;
 
+            // Counted as failed until a reply says otherwise, so a send that throws is a failure too.
+            _lastAttemptUtc = DateTimeOffset.UtcNow;
+            _lastResult = "network-error";
+            _consecutiveFailures++;
             using var response = await _httpClient.PostAsJsonAsync(_endpoint, events).ConfigureAwait(false);
+            _lastResultUtc = DateTimeOffset.UtcNow;
+            _lastHttpStatus = ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture);
+            _lastResult = response.IsSuccessStatusCode ? "success" : "http-error";
             if (response.IsSuccessStatusCode)
+            {
                 File.Delete(_queuePath);
+                _lastSuccessUtc = _lastResultUtc;
+                _consecutiveFailures = 0;
+            }
         }
         finally
         {
             _queueLock.Release();
         }
     }
+
+    /// <summary>What the Diagnostics window's Telemetry tab shows: the endpoint, the queued events and the last send.</summary>
+    public async Task<TelemetryDiagnosticsSnapshot> GetDiagnosticsSnapshotAsync()
+    {
+        await _queueLock.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            var events = await ReadQueueAsync().ConfigureAwait(false);
+            return new TelemetryDiagnosticsSnapshot
+            {
+                IsTelemetryEnabled = _endpoint != null && _httpClient != null,
+                EndpointHost = _endpoint?.Host ?? "-",
+                EndpointPath = _endpoint?.AbsolutePath ?? "-",
+                PendingWebsiteEventCount = events.Count,
+                PendingWebsiteEventsByName = events.GroupBy(e => e!.Name).ToDictionary(g => g.Key, g => (long)g.Count()),
+                LastUploadAttemptUtc = FormatUtc(_lastAttemptUtc),
+                LastUploadResultCategory = _lastResult,
+                LastUploadResultUtc = FormatUtc(_lastResultUtc),
+                LastUploadHttpStatus = _lastHttpStatus,
+                ConsecutiveFailureCount = _consecutiveFailures.ToString(CultureInfo.InvariantCulture),
+                LastSuccessfulUploadUtc = FormatUtc(_lastSuccessUtc),
+                OldestPendingWebsiteEventUtc = FormatUtc(events.Count == 0 ? null : events.Min(e => e!.TimestampUtc))
+            };
+        }
+        finally
+        {
+            _queueLock.Release();
+        }
+    }
+
+    private async Task<List<TelemetryEvent?>> ReadQueueAsync() => !File.Exists(_queuePath)
+        ? []
+        : (await File.ReadAllLinesAsync(_queuePath).ConfigureAwait(false))
+            .Where(line => !string.IsNullOrWhiteSpace(line))
+            .Select(line => JsonSerializer.Deserialize<TelemetryEvent>(line))
+            .ToList();
+
+    private static string FormatUtc(DateTimeOffset? value) =>
+        value?.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) ?? "-";
 
     private async Task EnqueueAsync(TelemetryEvent telemetryEvent)
     {
