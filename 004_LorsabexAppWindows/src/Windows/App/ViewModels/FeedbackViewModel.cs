@@ -775,7 +775,7 @@ public sealed class FeedbackViewModel : ViewModelBase, IViewActivationAware
                 await RefreshRoadmapAsync();
                 break;
             case FeedbackProductSection.Updates:
-                await LoadUpdatesPageAsync(_updatesCursor);
+                await LoadUpdatesPageAsync(null);
                 break;
         }
     }
