@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Lorsabex.App.Windows.Services;
+using Lorsabex.Core.Acceleration;
 using Lorsabex.Core.Diagnostics;
 using Microsoft.Data.Sqlite;
 
@@ -22,24 +23,46 @@ public sealed class AppDiagnosticsTests : IDisposable
     }
 
     [Fact]
-    public async Task SupportBundleHoldsLogsIncidentsAndNoteWithScrubbedSecrets()
+    public async Task SupportBundleHoldsLogsIncidentsNoteAndAccelerationDataWithScrubbedSecrets()
     {
         var store = new DiagnosticLogStore(Path.Combine(_root, "logs"), 10, 100_000, 2);
         store.Write("opened C:\\Users\\alice\\secret.txt", LogSeverity.Error, LogCategory.System);
         var logs = store.GetRecentEvents().Select(e => new LogEntry(e.UtcTimestamp.UtcDateTime, e.Severity, e.Category, e.Message, e)).ToList();
 
+        var acceleration = AccelerationDiagnosticsJsonFormatter.Format(new AccelerationDiagnosticsSnapshot
+        {
+            GeneratedAt = DateTimeOffset.UtcNow, AppVersion = "1.0.0", FeatureFlags = new AccelerationFeatureFlags(), Preference = AccelerationPreference.Automatic
+        });
+
         var zip = await new SupportBundleGenerator().CreateAsync(
-            Path.Combine(_root, "out"), store.TextLogPath, store.ErrorLogPath, logs, [], userNote: "  it froze  ");
+            Path.Combine(_root, "out"), store.TextLogPath, store.ErrorLogPath, logs, [], accelerationDiagnosticsJson: acceleration, userNote: "  it froze  ");
 
         using var archive = ZipFile.OpenRead(zip);
         var names = archive.Entries.Select(e => e.FullName).ToHashSet();
-        foreach (var name in new[] { "manifest.json", "support-summary.txt", "recent-events.jsonl", "recent-incidents.json", "debug.log", "errors.log", "user-note.txt", "included-files.txt" })
+        foreach (var name in new[] { "manifest.json", "support-summary.txt", "recent-events.jsonl", "recent-incidents.json", "debug.log", "errors.log", "user-note.txt", "included-files.txt", "acceleration-diagnostics.json" })
             Assert.Contains(name, names);
         foreach (var entry in archive.Entries)
         {
             using var reader = new StreamReader(entry.Open());
             Assert.DoesNotContain("alice", reader.ReadToEnd());
         }
+    }
+
+    [Fact]
+    public async Task TelemetrySnapshotShowsQueuedEventsAndTheLastFailedSend()
+    {
+        using var server = StartListener(out var endpoint, _ => (503, "busy"));
+        using var client = new HttpClient();
+        var telemetry = new TelemetryService(client, endpoint, Path.Combine(_root, "telemetry"));
+        await telemetry.TrackEventAsync("dictation_completed");
+        await telemetry.TrackEventAsync("dictation_completed");
+        await telemetry.ProcessQueueAsync();
+
+        var snapshot = await telemetry.GetDiagnosticsSnapshotAsync();
+
+        Assert.True(snapshot.IsTelemetryEnabled);
+        Assert.Equal(2, snapshot.PendingWebsiteEventsByName["dictation_completed"]);
+        Assert.Equal(("http-error", "503", "1"), (snapshot.LastUploadResultCategory, snapshot.LastUploadHttpStatus, snapshot.ConsecutiveFailureCount));
     }
 
     [Fact]
@@ -63,6 +86,21 @@ public sealed class AppDiagnosticsTests : IDisposable
         Assert.True(result.Uploaded, result.UploadError);
         Assert.Equal("sub-1", result.Receipt!.SubmissionId);
         Assert.Equal(1, requests);
+    }
+
+    [Fact]
+    public async Task UploaderWithoutTheSettingMakesNoRequestAndReportsItselfUnavailable()
+    {
+        var connections = 0;
+        using var client = new HttpClient(new SocketsHttpHandler { ConnectCallback = (_, _) => { connections++; throw new IOException("offline"); } });
+        Environment.SetEnvironmentVariable(AccelerationFieldEvidenceUploader.EndpointEnvironmentVariable, null);
+
+        var result = await new AccelerationFieldEvidenceUploader(client).UploadAsync(WriteEvidenceBundle());
+
+        Assert.False(result.Uploaded);
+        Assert.False(result.Retryable);
+        Assert.Equal("unavailable", result.FailureCategory);
+        Assert.Equal(0, connections);
     }
 
     [Fact]

@@ -18,7 +18,7 @@ public sealed class AppFieldEvidenceTests
         var bundle = await new AccelerationFieldEvidenceService().CreateAsync(
             new AccelerationFieldTestRequest
             {
-                Profile = AccelerationFieldTestProfile.PassiveSnapshot,
+                Profile = AccelerationFieldTestProfile.SafeValidation,
                 ConsentAcceptedAtUtc = DateTimeOffset.UtcNow,
                 AdvancedConsentAccepted = false,
                 OutputDirectory = output,
@@ -39,6 +39,7 @@ public sealed class AppFieldEvidenceTests
         Assert.True(report.RootElement.GetProperty("passed").GetBoolean());
         Assert.Equal("sub-42", root.RootElement.GetProperty("fieldTest").GetProperty("submissionId").GetString());
         Assert.Equal("cpu-only", root.RootElement.GetProperty("hardwareClassification").GetProperty("hardwareClass").GetString());
+        Assert.Equal("passed", root.RootElement.GetProperty("execution").GetProperty("validationState").GetString());
         Assert.DoesNotContain("alice", evidence);
         Assert.DoesNotContain("alice", new StreamReader(archive.GetEntry("logs/recent.log")!.Open()).ReadToEnd());
     }
@@ -57,7 +58,10 @@ public sealed class AppFieldEvidenceTests
 
         public Task<AccelerationStartupResult> InitializeAsync(AccelerationStartupMode mode, CancellationToken ct = default) => throw new NotSupportedException();
         public Task<AccelerationActivationResult> ActivateAsync(string capabilityId, AccelerationPreference preference, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<BackendValidationResult> RunValidationAsync(string capabilityId, string? modelPath = null, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<BackendValidationResult> RunValidationAsync(string capabilityId, string? modelPath = null, CancellationToken ct = default) =>
+            capabilityId == CapabilityIds.CpuBaseline
+                ? Task.FromResult(new BackendValidationResult { CapabilityId = capabilityId, Passed = true, ValidatedAt = DateTimeOffset.UtcNow, DurationMs = 1, CacheKey = new ValidationCacheKey { AppVersion = "1.0.0" } })
+                : throw new InvalidOperationException($"No validation handler registered for capability '{capabilityId}'.");
         public Task<WhisperBackendSpeedResult> RunWhisperSpeedProofAsync(string modelPath, CancellationToken ct = default) => throw new NotSupportedException();
         public Task<AccelerationRepairResult> RepairAsync(string capabilityId, IProgress<double>? progress = null, CancellationToken ct = default) => throw new NotSupportedException();
         public Task ResetFailuresAsync(string capabilityId, CancellationToken ct = default) => throw new NotSupportedException();
