@@ -32,6 +32,13 @@ namespace Lorsabex.App.Windows
 	{
 		private void InitializeAutomaticAccelerationFieldEvidenceCoordinator()
 		{
+			// Without its upload address the campaign is not started, so it is not spent on an upload that cannot be made.
+			if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(AccelerationFieldEvidenceUploader.EndpointEnvironmentVariable)))
+			{
+				DebugLog.Log($"[App] Automatic field evidence is unavailable: {AccelerationFieldEvidenceUploader.EndpointEnvironmentVariable} is not set.");
+				return;
+			}
+
 			_automaticFieldEvidenceCoordinator = new AutomaticAccelerationFieldEvidenceCampaignCoordinator(
 				new AutomaticAccelerationFieldEvidenceCampaignStore(),
 				new AccelerationFieldEvidenceUploader(),
