@@ -1,8 +1,9 @@
 // Stand-in for the maker's servers, which cannot be had here: the feedback portal API (LORSABEX_FEEDBACK_API_URL), the
-// app-control policy (LORSABEX_APP_CONTROL_URL), the acceleration field-evidence upload (LORSABEX_FIELD_EVIDENCE_URL) and
-// the model mirror (LORSABEX_MODEL_BASE_URL). Written from the app's callers (FeedbackSubmissionService,
-// FeedbackRoadmapUpdatesApi, AppControlService, AccelerationFieldEvidenceUploader, ModelInstallService): only the endpoints
-// and fields they use. Posts, votes, comments and uploads live in memory; nothing is preset.
+// app-control policy (LORSABEX_APP_CONTROL_URL), the acceleration field-evidence upload (LORSABEX_FIELD_EVIDENCE_URL),
+// the model mirror (LORSABEX_MODEL_BASE_URL) and the telemetry collector (LORSABEX_TELEMETRY_URL). Written from the app's
+// callers (FeedbackSubmissionService, FeedbackRoadmapUpdatesApi, AppControlService, AccelerationFieldEvidenceUploader,
+// ModelInstallService, TelemetryService): only the endpoints and fields they use. Posts, votes, comments, uploads and
+// telemetry events live in memory; nothing is preset.
 // Files, read on each request: --policy FILE (default app-control-policy.json) is served as is, 404 when absent, so the
 // app's own cached/bundled policy decides; the stand-in decides no status and grants nothing. --updates FILE (default
 // product-updates.json) holds a JSON array of product updates, none when absent. --models DIR is served as
@@ -24,6 +25,7 @@ var comments = new List<Comment>();
 var submissionReplies = new Dictionary<string, string>();
 var uploadSessions = new Dictionary<string, (string Token, string Sha256)>();
 var receipts = new Dictionary<string, Receipt>();
+var telemetryEvents = new List<TelemetryEvent>();
 
 // Feedback portal: the app resolves these paths below LORSABEX_FEEDBACK_API_URL.
 var api = app.MapGroup("/api");
@@ -275,6 +277,21 @@ app.MapGet("/models/{engineId}/{id}/{version}/{file}", (string engineId, string 
         : Results.NotFound();
 });
 
+// Telemetry collector: LORSABEX_TELEMETRY_URL is this address; the app posts its queued events as one JSON array.
+app.MapPost("/telemetry/events", (TelemetryEvent[]? events) =>
+{
+    if (events is null || events.Any(e => string.IsNullOrWhiteSpace(e.Name)))
+    {
+        return Results.BadRequest();
+    }
+
+    lock (gate)
+    {
+        telemetryEvents.AddRange(events);
+        return Results.Accepted(value: new { accepted = events.Length, stored = telemetryEvents.Count });
+    }
+});
+
 app.Run();
 
 IResult Error(int status, string code, string message, string? field = null) =>
@@ -349,3 +366,5 @@ record UploadMetadata(string? SubmissionId, string? Sha256);
 
 record Receipt(int SchemaVersion, string SubmissionId, string Status, DateTimeOffset ReceivedAtUtc, string BundleSha256,
     string StorageVerificationState);
+
+record TelemetryEvent(string? Name, DateTimeOffset TimestampUtc, Dictionary<string, string>? Properties, Dictionary<string, double>? Metrics);

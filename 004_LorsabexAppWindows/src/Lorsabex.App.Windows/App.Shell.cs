@@ -100,7 +100,12 @@ public partial class App
         _incidentStore = new IncidentStore(_appSessionId);
         _incidentLifecycleManager = new IncidentLifecycleManager(_incidentStore);
         _metricsRecorder = new MetricsRecorder();
-        _telemetryService = new TelemetryService();
+        _telemetryService = new TelemetryService(
+            new HttpClient(),
+            Uri.TryCreate(Environment.GetEnvironmentVariable(TelemetryService.EndpointEnvironmentVariable), UriKind.Absolute, out var telemetryEndpoint)
+                ? telemetryEndpoint
+                : null,
+            consentGranted: IsTelemetryConsentEnabled);
         var historyService = new HistoryService(incidentLifecycleManager: _incidentLifecycleManager);
         _historyService = historyService;
         var usageRecorder = services.GetRequiredService<UsageSessionRecorder>();

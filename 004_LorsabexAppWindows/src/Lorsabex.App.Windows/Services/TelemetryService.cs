@@ -7,23 +7,27 @@ namespace Lorsabex.App.Windows.Services;
 
 /// <summary>
 /// Usage analytics: events are queued as JSON lines on disk and sent to the configured endpoint when
-/// the queue is processed. Without an endpoint nothing leaves the machine and the queue is kept short.
+/// the queue is processed. Without an endpoint (the setting LORSABEX_TELEMETRY_URL) nothing leaves the machine and
+/// the queue is kept short; without consent (private mode) nothing is queued or sent.
 /// </summary>
 public sealed class TelemetryService : ITelemetryService
 {
+    public const string EndpointEnvironmentVariable = "LORSABEX_TELEMETRY_URL";
     internal const int MaxQueuedEvents = 500;
     private readonly HttpClient? _httpClient;
     private readonly Uri? _endpoint;
+    private readonly Func<bool>? _consentGranted;
     private readonly string _queuePath;
     private readonly SemaphoreSlim _queueLock = new(1, 1);
     private DateTimeOffset? _lastAttemptUtc, _lastResultUtc, _lastSuccessUtc;
     private string _lastResult = "-", _lastHttpStatus = "-";
     private int _consecutiveFailures;
 
-    public TelemetryService(HttpClient? httpClient = null, Uri? endpoint = null, string? queueDirectory = null)
+    public TelemetryService(HttpClient? httpClient = null, Uri? endpoint = null, string? queueDirectory = null, Func<bool>? consentGranted = null)
     {
         _httpClient = httpClient;
         _endpoint = endpoint;
+        _consentGranted = consentGranted;
         _queuePath = Path.Combine(
             queueDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lorsabex", "telemetry"),
             "queue.jsonl");
@@ -67,7 +71,7 @@ public sealed class TelemetryService : ITelemetryService
         await _queueLock.WaitAsync().ConfigureAwait(false);
         try
         {
-            if (_endpoint == null || _httpClient == null)
+            if (_endpoint == null || _httpClient == null || _consentGranted?.Invoke() == false)
                 return;
 
             var events = await ReadQueueAsync().ConfigureAwait(false);
@@ -104,7 +108,7 @@ public sealed class TelemetryService : ITelemetryService
             var events = await ReadQueueAsync().ConfigureAwait(false);
             return new TelemetryDiagnosticsSnapshot
             {
-                IsTelemetryEnabled = _endpoint != null && _httpClient != null,
+                IsTelemetryEnabled = _endpoint != null && _httpClient != null && _consentGranted?.Invoke() != false,
                 EndpointHost = _endpoint?.Host ?? "-",
                 EndpointPath = _endpoint?.AbsolutePath ?? "-",
                 PendingWebsiteEventCount = events.Count,
@@ -136,6 +140,9 @@ public sealed class TelemetryService : ITelemetryService
 
     private async Task EnqueueAsync(TelemetryEvent telemetryEvent)
     {
+        if (_consentGranted?.Invoke() == false)
+            return;
+
         await _queueLock.WaitAsync().ConfigureAwait(false);
         try
         {

@@ -117,4 +117,19 @@ public class AppStartTests
         Assert.Contains("dictation_completed", body);
         Assert.Equal(keptQueued, File.Exists(Path.Combine(queue, "queue.jsonl")));
     }
+
+    [Fact]
+    public async Task TelemetryInPrivateModeIsNeitherQueuedNorSent()
+    {
+        bool privateMode = false;
+        var telemetry = new TelemetryService(new HttpClient(), new Uri("http://localhost:9/telemetry/"), NewDirectory(), () => !privateMode);
+        await telemetry.TrackEventAsync("before_private_mode");
+        privateMode = true;
+        await telemetry.TrackEventAsync("in_private_mode");
+        await telemetry.ProcessQueueAsync(); // a send would fail on the closed port
+
+        var snapshot = await telemetry.GetDiagnosticsSnapshotAsync();
+        Assert.Equal(1, snapshot.PendingWebsiteEventCount);
+        Assert.False(snapshot.IsTelemetryEnabled);
+    }
 }
