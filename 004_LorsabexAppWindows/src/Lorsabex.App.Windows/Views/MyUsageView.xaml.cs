@@ -25,4 +25,10 @@ public partial class MyUsageView : UserControl
             return;
         new StreakShareWindow(snapshot) { Owner = Window.GetWindow(this) }.ShowDialog();
     }
+
+    private void Milestone_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (sender is ListBox { DataContext: DailyStreakSheetViewModel streaks, SelectedItem: StreakMilestone milestone })
+            streaks.SelectMilestone(milestone);
+    }
 }
