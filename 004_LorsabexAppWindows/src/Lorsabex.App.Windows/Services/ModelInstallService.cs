@@ -127,6 +127,7 @@ public sealed class ModelInstallService : IModelInstallService
         }
 
         var versionDirectory = GetVersionDirectory(model);
+        var createsVersionDirectory = !Directory.Exists(versionDirectory);
         Directory.CreateDirectory(versionDirectory);
         var artifactPath = Path.Combine(versionDirectory, GetArtifactFileName(model));
         var partialPath = artifactPath + ".part";
@@ -170,6 +171,11 @@ public sealed class ModelInstallService : IModelInstallService
             }
 
             progress?.Report(1);
+        }
+        catch when (createsVersionDirectory)
+        {
+            Directory.Delete(versionDirectory, recursive: true);
+            throw;
         }
         finally
         {

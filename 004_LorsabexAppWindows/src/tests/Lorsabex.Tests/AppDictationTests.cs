@@ -91,9 +91,14 @@ public class AppDictationTests : IDisposable
         };
         var goodModel = model with { File = model.File with { Sha256 = Convert.ToHexString(SHA256.HashData(payload)) } };
 
-        await Assert.ThrowsAsync<InvalidDataException>(() => install.DownloadModelAsync(model));
+        var manager = new ModelManager(
+            new FileModelCatalog(Path.Combine(AppContext.BaseDirectory, "Assets", "models_manifest.json")), install, new ModelRecommendationService());
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => manager.EnsureModelAvailableAsync(model));
         Assert.False(install.IsModelInstalled(model));
         Assert.Empty(Directory.GetFiles(_root, "*", SearchOption.AllDirectories));
+        Assert.Empty(install.GetInstalledModelVersions(model));
+        Assert.False(manager.IsModelUpdateAvailable(model with { Version = "2.0.0" }));
 
         await install.DownloadModelAsync(goodModel);
         Assert.Equal(payload, File.ReadAllBytes(install.GetInstalledModelPath(goodModel)));
