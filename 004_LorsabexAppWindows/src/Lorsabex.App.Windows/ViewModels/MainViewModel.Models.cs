@@ -233,7 +233,7 @@ public sealed partial class MainViewModel : IOnboardingHostContext
         else if (_modelManager.IsModelUpdateAvailable(model))
             ModelStatus = "Update available";
         else
-            ModelStatus = "Not downloaded";
+            ModelStatus = "Not installed";
 
         OnPropertyChanged(nameof(SelectedModelPathSource));
     }
@@ -265,21 +265,22 @@ public sealed partial class MainViewModel : IOnboardingHostContext
         if (dialog.ShowDialog() != true)
             return;
 
-        await RunModelTransferAsync(model, (progress, ct) => _modelManager.ImportModelAsync(model, dialog.FileName, progress, ct));
+        await RunModelTransferAsync(model, (progress, ct) => _modelManager.ImportModelAsync(model, dialog.FileName, progress, ct), import: true);
     }
 
-    private async Task RunModelTransferAsync(ModelMetadata model, Func<IProgress<double>, CancellationToken, Task<string?>> transfer)
+    private async Task RunModelTransferAsync(ModelMetadata model, Func<IProgress<double>, CancellationToken, Task<string?>> transfer, bool import = false)
     {
         _downloadCancellation = CancellationTokenSource.CreateLinkedTokenSource(ShutdownToken);
         _downloadingModelId = model.Id;
         DownloadProgress = 0;
+        ModelStatus = import ? "Importing..." : "Downloading...";
         RaiseTransferStateChanged();
         try
         {
             var progress = new Progress<double>(value => DownloadProgress = Math.Clamp(value, 0, 1) * 100);
             string? path = await transfer(progress, _downloadCancellation.Token);
             _unavailableModels.Remove(model.Id);
-            ModelStatus = path != null ? "Installed" : "Not downloaded";
+            ModelStatus = path != null ? "Installed" : "Not installed";
         }
         catch (OperationCanceledException)
         {
@@ -288,7 +289,12 @@ public sealed partial class MainViewModel : IOnboardingHostContext
         catch (Exception ex)
         {
             DebugLog.Log($"[MainViewModel] Model '{model.Id}' transfer failed: {ex.GetType().Name}: {ex.Message}", LogSeverity.Warning);
-            ModelStatus = "Download failed";
+            ModelStatus = !import ? "Download failed" : ex switch
+            {
+                InvalidDataException => "Import verification failed",
+                FileNotFoundException => "Missing file",
+                _ => "Import failed"
+            };
         }
         finally
         {
@@ -313,11 +319,17 @@ public sealed partial class MainViewModel : IOnboardingHostContext
             return;
 
         _deletingModelId = model.Id;
+        ModelStatus = "Deleting...";
         OnPropertyChanged(nameof(IsDeletingModel));
         OnPropertyChanged(nameof(IsSelectedModelDeleting));
+        var deleted = false;
         try
         {
-            _modelManager.DeleteModel(model);
+            deleted = _modelManager.DeleteModel(model);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            DebugLog.Log($"[MainViewModel] Model '{model.Id}' could not be deleted: {ex.GetType().Name}: {ex.Message}", LogSeverity.Warning);
         }
         finally
         {
@@ -326,6 +338,9 @@ public sealed partial class MainViewModel : IOnboardingHostContext
             OnPropertyChanged(nameof(IsSelectedModelDeleting));
             RefreshModelStatus();
         }
+
+        if (!deleted)
+            ModelStatus = "Delete failed";
     }
 
     private void OpenModelsFolder()
