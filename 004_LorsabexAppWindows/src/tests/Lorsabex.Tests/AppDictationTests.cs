@@ -111,7 +111,7 @@ public class AppDictationTests : IDisposable
     {
         // The pieces CreateDictationSession joins, with a test engine, capture and output; the App's
         // HistoryService encrypts with DPAPI (Windows only), so history is observed at its interface.
-        var fakes = new Fakes();
+        var fakes = new DictationFakes();
         var matcher = new PersonalDictionaryMatcher(new ReplacementTemplateParser());
         matcher.Compile([new PersonalDictionaryEntry(Guid.NewGuid(), "jon doe", "John Doe", "en", true, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow)]);
         using var repository = new UsageSessionRepository(Path.Combine(Directory.CreateDirectory(_root).FullName, "usage.db"));
@@ -130,33 +130,6 @@ public class AppDictationTests : IDisposable
         Assert.Equal("send it to John Doe", Assert.Single(fakes.History).Transcript);
         var row = Assert.Single((await new PersonalUsageQueryService(repository, usage).GetSnapshotAsync()).Sessions);
         Assert.Equal(5, row.WordCount);
-    }
-
-    private sealed class Fakes : IOutputRouter, ITranscriptSink, IInsertionModeProvider, IHistoryService, ITelemetryService, IPrivacySettings
-    {
-        public List<string> Inserted { get; } = [];
-        public List<HistoryEntry> History { get; } = [];
-        public Task<bool> InsertTextAsync(string text, InsertionMode mode, CancellationToken ct = default) { Inserted.Add(text); return Task.FromResult(true); }
-        public Task PreWarmClipboardAsync(CancellationToken ct = default) => Task.CompletedTask;
-        public void OnPartialResult(string text) { }
-        public void OnFinalResult(string text) { }
-        public InsertionMode PreferredInsertionMode => InsertionMode.Auto;
-        public event EventHandler<HistoryEntry> EntryAdded { add { } remove { } }
-        public Task AddEntryAsync(HistoryEntry entry) { History.Add(entry); return Task.CompletedTask; }
-        public Task<IEnumerable<HistoryEntry>> GetEntriesAsync(int limit) => Task.FromResult<IEnumerable<HistoryEntry>>(History);
-        public Task DeleteEntryAsync(string id) => Task.CompletedTask;
-        public Task ClearHistoryAsync() => Task.CompletedTask;
-        public Task CleanupOldEntriesAsync(int daysToKeep) => Task.CompletedTask;
-        public Task TrackEventAsync(string eventName, IDictionary<string, string>? properties = null, IDictionary<string, double>? metrics = null) => Task.CompletedTask;
-        public Task TrackErrorAsync(Exception ex, string? context = null, IDictionary<string, string>? properties = null) => Task.CompletedTask;
-        public Task ProcessQueueAsync() => Task.CompletedTask;
-        public bool SaveHistory => true;
-        public int HistoryLimit => 100;
-        public bool PrivateMode => false;
-        public bool HelpImproveTranscription => false;
-        public bool ShareTranscripts => false;
-        public bool ShareAudio => false;
-        public string? PreferredAudioInputDeviceId => null;
     }
 
     private static HttpListener StartListener(byte[] payload, out int port)

@@ -29,41 +29,9 @@ public class CoreDictationTests
     private static short[] Tone(int samples, short amplitude) =>
         Enumerable.Range(0, samples).Select(i => (short)(amplitude * Math.Sin(i * 0.2))).ToArray();
 
-    private sealed class Fakes : IOutputRouter, ITranscriptSink, IInsertionModeProvider, IMetricsRecorder, IHistoryService, ITelemetryService, IPrivacySettings
+    private static (DictationSession Session, DictationFakes Fakes, List<DictationState> States) NewSession(short[] audio, string transcript, Exception? startFailure = null)
     {
-        public List<string> Inserted { get; } = [];
-        public List<string> Finals { get; } = [];
-        public Task<bool> InsertTextAsync(string text, InsertionMode mode, CancellationToken ct = default) { Inserted.Add(text); return Task.FromResult(true); }
-        public Task PreWarmClipboardAsync(CancellationToken ct = default) => Task.CompletedTask;
-        public void OnPartialResult(string text) { }
-        public void OnFinalResult(string text) => Finals.Add(text);
-        public InsertionMode PreferredInsertionMode => InsertionMode.Auto;
-        public DictationMetrics BeginSession(string engineName, string modelName, DateTimeOffset sessionStartTs) =>
-            new() { SessionStartTs = sessionStartTs, DictationSessionId = Guid.NewGuid().ToString("N") };
-        public void CompleteSession(DictationMetrics metrics) => LastSession = metrics;
-        public DictationMetrics? LastSession { get; private set; }
-        public event EventHandler<DictationMetrics>? LastSessionUpdated { add { } remove { } }
-        public event EventHandler<HistoryEntry> EntryAdded { add { } remove { } }
-        public Task AddEntryAsync(HistoryEntry entry) => Task.CompletedTask;
-        public Task<IEnumerable<HistoryEntry>> GetEntriesAsync(int limit) => Task.FromResult(Enumerable.Empty<HistoryEntry>());
-        public Task DeleteEntryAsync(string id) => Task.CompletedTask;
-        public Task ClearHistoryAsync() => Task.CompletedTask;
-        public Task CleanupOldEntriesAsync(int daysToKeep) => Task.CompletedTask;
-        public Task TrackEventAsync(string eventName, IDictionary<string, string>? properties = null, IDictionary<string, double>? metrics = null) => Task.CompletedTask;
-        public Task TrackErrorAsync(Exception ex, string? context = null, IDictionary<string, string>? properties = null) => Task.CompletedTask;
-        public Task ProcessQueueAsync() => Task.CompletedTask;
-        public bool SaveHistory => false;
-        public int HistoryLimit => 0;
-        public bool PrivateMode => true;
-        public bool HelpImproveTranscription => false;
-        public bool ShareTranscripts => false;
-        public bool ShareAudio => false;
-        public string? PreferredAudioInputDeviceId => null;
-    }
-
-    private static (DictationSession Session, Fakes Fakes, List<DictationState> States) NewSession(short[] audio, string transcript, Exception? startFailure = null)
-    {
-        var fakes = new Fakes();
+        var fakes = new DictationFakes { PrivateMode = true };
         var session = new DictationSession(new ScriptedEngine(transcript), fakes, fakes, fakes, fakes, new FrameCapture(audio, startFailure), fakes, fakes, fakes,
             new AsrSessionConfig { EngineId = "whisper-cpp", ModelName = "base", ModelId = "base", Language = "en", DictionaryLanguageCode = "en" },
             transformationPipeline: new TranscriptTransformationPipeline(Matcher(Entry("jon doe", "John Doe"))));
