@@ -25,7 +25,7 @@ public sealed class WindowsWhisperBackendSpeedBenchmarkService
     private const double ContinuousBenchmarkDurationSeconds = 30.0;
     private static readonly WhisperBenchmarkTimeouts ProductionTimeouts = new(
         perFixture: TimeSpan.FromMinutes(8),
-        globalCampaign: TimeSpan.FromMinutes(2));
+        globalCampaign: TimeSpan.FromMinutes(8 * 8));
 
     private sealed record BenchmarkMeasurement(
         long TotalMs, long InitializationMs, long ProcessingMs,
