@@ -568,9 +568,21 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
         {
             var deadlineTask = _timeoutSignalFactory(_validationTimeout);
             var gateTask = _validationExecutionGate.WaitAsync();
-            var waitWinner = await Task.WhenAny(gateTask, deadlineTask).WaitAsync(ct).ConfigureAwait(false);
+            Task waitWinner;
+            try
+            {
+                waitWinner = await Task.WhenAny(gateTask, deadlineTask).WaitAsync(ct).ConfigureAwait(false);
+            }
+            catch
+            {
+                ReleaseGateWhenAcquired(gateTask);
+                throw;
+            }
             if (waitWinner != gateTask)
+            {
+                ReleaseGateWhenAcquired(gateTask);
                 throw new TimeoutException();
+            }
             await gateTask.ConfigureAwait(false);
 
             if (deadlineTask.IsCompleted)
@@ -626,6 +638,14 @@ public sealed class WindowsBackendValidationService : IBackendValidationService,
                 failureCategory: BackendValidationFailureCategory.TimedOut);
         }
     }
+
+    private void ReleaseGateWhenAcquired(Task gateTask) =>
+        _ = gateTask.ContinueWith(
+            static (_, state) => ((SemaphoreSlim)state!).Release(),
+            _validationExecutionGate,
+            CancellationToken.None,
+            TaskContinuationOptions.OnlyOnRanToCompletion | TaskContinuationOptions.ExecuteSynchronously,
+            TaskScheduler.Default);
 
     private static BackendValidationResult ValidateDirectMl(
         string capabilityId,
