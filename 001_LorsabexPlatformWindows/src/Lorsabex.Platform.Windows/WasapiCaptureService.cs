@@ -188,6 +188,7 @@ public sealed class WasapiCaptureService : IAudioCaptureService
                 ErrorCode = "AUDIO-MIC-SERVICE-002"
             });
             CleanupCapture();
+            _ = initTask.ContinueWith(_ => Stop(), TaskScheduler.Default);
             throw new AudioCaptureStartException(
                 AudioCaptureErrorKind.Timeout,
                 "Audio capture initialization timed out after 5 seconds. Audio services may be hung.",
@@ -413,6 +414,7 @@ public sealed class WasapiCaptureService : IAudioCaptureService
 
         lock (_stopLock)
         {
+            IsCapturing = false;
             _stopCompletion?.TrySetResult(result);
         }
     }
