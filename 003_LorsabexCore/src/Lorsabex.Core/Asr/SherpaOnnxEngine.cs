@@ -191,7 +191,10 @@ namespace Lorsabex.Core.Asr
                 config.ModelConfig.Transducer.Decoder = FindFile(modelPath, "*decoder*.onnx");
                 config.ModelConfig.Transducer.Joiner = FindFile(modelPath, "*joiner*.onnx");
                 config.ModelConfig.Tokens = FindFile(modelPath, "tokens.txt");
-                config = ConfigureNeMoTransducer(config);
+                if (!string.IsNullOrEmpty(config.ModelConfig.Transducer.Encoder))
+                {
+                    config = ConfigureNeMoTransducer(config);
+                }
 
                 DebugLog.Log($"[SherpaOnnx] Model files: Encoder={config.ModelConfig.Transducer.Encoder}; Decoder={config.ModelConfig.Transducer.Decoder}; Joiner={config.ModelConfig.Transducer.Joiner}; Tokens={config.ModelConfig.Tokens}", LogSeverity.Info, LogCategory.Engine);
 
