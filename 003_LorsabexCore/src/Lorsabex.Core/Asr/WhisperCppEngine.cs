@@ -168,6 +168,9 @@ public class WhisperCppEngine : IAsrEngine, IBackendAwareAsrEngine
         {
             if (_processor is null) throw new InvalidOperationException("Processor not initialized.");
 
+            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, _sessionCts?.Token ?? CancellationToken.None);
+            ct = linkedCts.Token;
+
             var processingStopwatch = Stopwatch.StartNew();
             var processorSetupDuration = _lastProcessorSetupDuration;
             var preprocessDuration = TimeSpan.Zero;
