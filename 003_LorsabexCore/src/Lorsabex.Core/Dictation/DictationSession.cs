@@ -287,6 +287,40 @@ public sealed class DictationSession : IDictationSession, IDisposable
                 HandleAudioCaptureStartFailure(ex);
                 throw;
             }
+            catch (Exception ex)
+            {
+                DebugLog.Log("[DictationSession] Engine session startup failed: " + ex.GetType().Name + ": " + ex.Message);
+                ClearDestinationContext();
+                _isActive = false;
+                _engineSessionStarted = false;
+                _startupPcmFrames.Clear();
+                _audioCaptureService.OnPcmFrame -= OnPcmFrame;
+                _audioCaptureService.OnError -= OnAudioCaptureError;
+                _engine.PartialResultAvailable -= OnPartialResultAvailable;
+                try
+                {
+                    _audioCaptureService.Stop();
+                }
+                catch (Exception cleanupEx)
+                {
+                    DebugLog.Log("[DictationSession] Audio capture cleanup after engine start failure failed: " + cleanupEx.GetType().Name + ": " + cleanupEx.Message);
+                }
+
+                try
+                {
+                    _engine.CancelSession();
+                    _engine.Reset();
+                }
+                catch (Exception resetEx)
+                {
+                    DebugLog.Log("[DictationSession] Engine reset after engine start failure failed: " + resetEx.GetType().Name + ": " + resetEx.Message);
+                }
+
+                SetMetricsOutcome("failed", null, ex.GetType().Name);
+                CompleteMetrics();
+                OnStateChanged(DictationState.Error);
+                throw;
+            }
         }
     }
 
