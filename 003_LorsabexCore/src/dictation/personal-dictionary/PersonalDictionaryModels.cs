@@ -30,8 +30,8 @@ public static class PersonalDictionaryScopeComparer
         string? rightEngine,
         string? rightModel)
     {
-        var leftAllModels = string.IsNullOrWhiteSpace(leftEngine) && string.IsNullOrWhiteSpace(leftModel);
-        var rightAllModels = string.IsNullOrWhiteSpace(rightEngine) && string.IsNullOrWhiteSpace(rightModel);
+        var leftAllModels = Normalize(leftEngine) is null && Normalize(leftModel) is null;
+        var rightAllModels = Normalize(rightEngine) is null && Normalize(rightModel) is null;
         if (leftAllModels || rightAllModels)
             return true;
 
