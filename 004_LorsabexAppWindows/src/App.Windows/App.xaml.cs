@@ -127,7 +127,15 @@ public
                 "App");
             await Dispatcher.InvokeAsync(() => _viewModel.Status = "Initializing...");
             var initStopwatch = Stopwatch.StartNew();
-            await Task.Run(() => newEngine.InitializeAsync(modelPath, ct), ct);
+            try
+            {
+                await Task.Run(() => newEngine.InitializeAsync(modelPath, ct), ct);
+            }
+            catch
+            {
+                newEngine.Dispose();
+                throw;
+            }
             initStopwatch.Stop();
             DebugLog.LogDiagnostic(
                 "engine_init_completed",

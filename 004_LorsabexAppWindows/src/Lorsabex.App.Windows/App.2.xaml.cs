@@ -477,7 +477,15 @@ namespace Lorsabex.App.Windows
 					model,
 					"Runtime watchdog disabled the accelerated backend for reliability.");
 				var cpuEngine = CreateEngineFromDecision(cpuDecision, model.Id);
-				await Task.Run(() => cpuEngine.InitializeAsync(modelPath), ct).ConfigureAwait(false);
+				try
+				{
+					await Task.Run(() => cpuEngine.InitializeAsync(modelPath), ct).ConfigureAwait(false);
+				}
+				catch
+				{
+					cpuEngine.Dispose();
+					throw;
+				}
 
 				var oldSession = _dictationSession;
 				var newSession = CreateDictationSession(
