@@ -554,18 +554,21 @@ public sealed class AnimatedSidebarIcon : Viewbox
             new PartDefinition(PartRole.SignalOuterLeft,
                 "M5.106 18.894c-3.808-3.807-3.808-9.98 0-13.788", new(1, 0.5)),
             new PartDefinition(PartRole.SignalOuterRight,
-                "M18.894 5.106c3.808 3.807 3.808 9.98 0 13.788", new(0, 0.5)),
+                "M18.894 5.106c3.808 3.807 3.808 9.98 0 13.788", new(0, 0.5),
+                AbsoluteTransformCenter: new(18.894, BookSpineCoordinate)),
             new PartDefinition(PartRole.SignalMiddleLeft,
                 "M7.227 16.773a6.75 6.75 0 010-9.546", new(1, 0.5)),
             new PartDefinition(PartRole.SignalMiddleRight,
-                "M16.773 7.227a6.75 6.75 0 010 9.546", new(0, 0.5)),
+                "M16.773 7.227a6.75 6.75 0 010 9.546", new(0, 0.5),
+                AbsoluteTransformCenter: new(16.773, BookSpineCoordinate)),
             new PartDefinition(PartRole.SignalInnerLeft,
                 "M9.348 14.652a3.75 3.75 0 010-5.304", new(1, 0.5)),
             new PartDefinition(PartRole.SignalInnerRight,
-                "M14.652 9.348a3.75 3.75 0 010 5.304", new(0, 0.5)),
+                "M14.652 9.348a3.75 3.75 0 010 5.304", new(0, 0.5),
+                AbsoluteTransformCenter: new(14.652, BookSpineCoordinate)),
             new PartDefinition(PartRole.SignalDot,
                 "M12 12h.008v.008H12V12Zm.375 0a.375.375 0 11-.75 0 .375.375 0 01.75 0Z",
-                new(0.5, 0.5))
+                new(0.5, 0.5), AbsoluteTransformCenter: new(BookSpineCoordinate, BookSpineCoordinate))
         ],
         // The resting pages and spine stay in place, so the book silhouette
         // stays resolvable during the gesture.
