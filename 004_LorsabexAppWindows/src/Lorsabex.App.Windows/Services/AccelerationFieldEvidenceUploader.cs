@@ -101,7 +101,8 @@ public sealed class AccelerationFieldEvidenceUploader
             ValidateReceipt(receipt, metadata.SubmissionId, sha256);
             return new AccelerationFieldEvidenceUploadResult(true, metadata.SubmissionId, null, null, null, null, receipt, false);
         }
-        catch (Exception exception) when (exception is not OperationCanceledException)
+        catch (Exception exception) when (
+            exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             var status = (exception as HttpRequestException)?.StatusCode;
             var failureCategory = ClassifyFailure(exception);
@@ -179,7 +180,7 @@ public sealed class AccelerationFieldEvidenceUploader
                 }
             }
             catch (Exception exception) when (
-                exception is not OperationCanceledException
+                (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 && attempt < MaxAttempts
                 && IsTransient(exception))
             {
@@ -318,6 +319,7 @@ public sealed class AccelerationFieldEvidenceUploader
     {
         HttpRequestException { StatusCode: { } status } => IsTransient(status),
         HttpRequestException or IOException or TimeoutException => true,
+        OperationCanceledException { InnerException: TimeoutException } => true,
         _ => false
     };
 
