@@ -89,7 +89,16 @@ public sealed class AppSettingsStore
             try
             {
                 var settings = Deserialize(File.ReadAllText(_backupPath));
-                RestorePrimaryFromBackup();
+                try
+                {
+                    RestorePrimaryFromBackup();
+                }
+                catch (Exception restoreEx) when (restoreEx is IOException or UnauthorizedAccessException)
+                {
+                    DebugLog.Log(
+                        $"[AppSettingsStore] Could not rewrite the primary settings file from the backup. {restoreEx.GetType().Name}: {restoreEx.Message}",
+                        LogSeverity.Warning);
+                }
                 DebugLog.Log(
                     "[AppSettingsStore] Restored settings from the last-known-good backup.",
                     LogSeverity.Info);
