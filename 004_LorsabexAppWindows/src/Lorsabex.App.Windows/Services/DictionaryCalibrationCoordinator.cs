@@ -356,6 +356,7 @@ internal sealed class DictionaryCalibrationCoordinator
         catch (OperationCanceledException) when (!IsCurrent(version) || cancellationToken.IsCancellationRequested)
         {
             // The session was cancelled while this bounded sample was processing.
+            CancelIfCurrent(version);
         }
         finally
         {
@@ -471,6 +472,7 @@ internal sealed class DictionaryCalibrationCoordinator
         catch (OperationCanceledException)
         {
             // The calibration was cancelled during the inter-sample cooldown.
+            CancelIfCurrent(version);
         }
     }
 
@@ -562,6 +564,15 @@ internal sealed class DictionaryCalibrationCoordinator
     }
 
     private bool IsCurrent(int version) => IsRecording && version == _operationVersion;
+
+    private void CancelIfCurrent(int version)
+    {
+        lock (_sync)
+        {
+            if (!IsCurrent(version)) return;
+        }
+        CancelCalibration();
+    }
 
     private void PublishState(
         CalibrationCaptureState state,
