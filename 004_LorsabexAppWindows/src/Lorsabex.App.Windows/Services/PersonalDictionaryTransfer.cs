@@ -27,7 +27,7 @@ public sealed class PersonalDictionaryImportItem
         Error = error;
         UseImported = useImported;
         // An alternation is described by its first spoken form.
-        var first = sourceRule?.Variants.FirstOrDefault();
+        var first = sourceRule?.Variants?.FirstOrDefault();
         Source = new PersonalDictionaryPortableEntry(
             first?.SpokenForm ?? sourceRule!.ReplacementTemplate, sourceRule!.ReplacementTemplate,
             sourceRule.LanguageCode, sourceRule.IsEnabled, sourceRule.RuleKey,
