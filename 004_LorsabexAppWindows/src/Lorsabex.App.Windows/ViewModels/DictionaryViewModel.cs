@@ -343,8 +343,8 @@ public sealed class DictionaryViewModel : ViewModelBase, IViewActivationAware, I
                 "Permanently delete every personal dictionary entry? History and usage data are not affected.",
                 "Delete all",
                 destructive: true)) return;
-        await _repository.DeleteAllAsync();
-        StatusMessage = "Personal dictionary deleted.";
+        try { await _repository.DeleteAllAsync(); StatusMessage = "Personal dictionary deleted."; }
+        catch (Exception exception) { StatusMessage = exception.Message; }
     }
 
     private async Task ResetRecoveryAsync()
@@ -373,7 +373,8 @@ public sealed class DictionaryViewModel : ViewModelBase, IViewActivationAware, I
             FileName = $"lorsabex-dictionary-{DateTime.Now:yyyy-MM-dd}.json",
         };
         if (dialog.ShowDialog() != true) return;
-        await File.WriteAllTextAsync(dialog.FileName, _transfer.Export(_repository.GetRuleSnapshot()));
+        try { await File.WriteAllTextAsync(dialog.FileName, _transfer.Export(_repository.GetRuleSnapshot())); }
+        catch (Exception exception) { StatusMessage = $"Export failed: {exception.Message}"; return; }
         StatusMessage = $"Exported {_repository.GetRuleSnapshot().Count:N0} rules.";
         Lorsabex.Core.Diagnostics.DebugLog.LogDiagnostic(
             "dictionary_export_completed",
