@@ -463,7 +463,10 @@ public sealed class OnboardingViewModel : ViewModelBase, IViewActivationAware
         MicrophoneTestStatus = "Starting live microphone input...";
         RaiseMicrophoneTestPropertiesChanged();
         RaiseStepPropertiesChanged();
-        StartMicrophoneTestIfReady();
+        if (CurrentStep == OnboardingStep.VoiceInput)
+        {
+            RunMicrophoneTest();
+        }
     }
 
     private void StartMicrophoneTestIfReady()
@@ -506,6 +509,7 @@ public sealed class OnboardingViewModel : ViewModelBase, IViewActivationAware
         {
             var progress = new Progress<MicrophoneTestResult>(result =>
             {
+                if (cancellation.IsCancellationRequested) return;
                 _microphoneTestErrorKind = result.ErrorKind;
                 if (result.SignalDetected)
                 {
@@ -526,6 +530,10 @@ public sealed class OnboardingViewModel : ViewModelBase, IViewActivationAware
                 RaiseStepPropertiesChanged();
             });
             await _microphoneTestService.MonitorAsync(levelProgress, progress, cancellation.Token, selectedDevice.Id);
+        }
+        catch (OperationCanceledException) when (!ReferenceEquals(_microphoneTestCancellation, cancellation))
+        {
+            // A newer test for another microphone replaced this one; its status stands.
         }
         catch (OperationCanceledException)
         {
