@@ -157,6 +157,8 @@ public sealed class PaperShaderView : Grid, IDisposable
         catch (Exception ex)
         {
             FailureReason = ex.Message;
+            _surface.Effect = null;
+            _effect = null;
             ShowFallback();
         }
         UpdatePlayback();
