@@ -137,7 +137,7 @@ public sealed class PersonalDictionaryRepository : IPersonalDictionaryRepository
             normalized.CorrectionPolicy,
             normalized.HasExplicitPolicyOverride,
             normalized.AmbiguityReason);
-        var duplicateVariant = existingRule?.Variants.FirstOrDefault(item => VariantKey(item) == VariantKey(variant));
+        var duplicateVariant = existingRule?.Variants.FirstOrDefault(item => item.Id != variant.Id && VariantKey(item) == VariantKey(variant));
         if (duplicateVariant is not null)
         {
             var existing = FlattenForTransfer(existingRule!).Single(item => item.Id == duplicateVariant.Id);
@@ -359,7 +359,10 @@ public sealed class PersonalDictionaryRepository : IPersonalDictionaryRepository
                 first.ReplacementTemplate,
                 first.LanguageCode,
                 first.IsEnabled,
-                group.Select(entry => new PersonalDictionaryVariant(
+                (GetRuleSnapshot().FirstOrDefault(existing => existing.Id == group.Key)?.Variants
+                    .Where(variant => group.All(entry => entry.Id != variant.Id))
+                    ?? Enumerable.Empty<PersonalDictionaryVariant>())
+                    .Concat(group.Select(entry => new PersonalDictionaryVariant(
                     entry.Id,
                     entry.SpokenForm,
                     entry.Origin,
@@ -371,7 +374,7 @@ public sealed class PersonalDictionaryRepository : IPersonalDictionaryRepository
                     entry.IsVariantEnabled,
                     entry.CorrectionPolicy,
                     entry.HasExplicitPolicyOverride,
-                    entry.AmbiguityReason)).ToArray(),
+                    entry.AmbiguityReason))).ToArray(),
                 group.Min(entry => entry.CreatedAtUtc),
                 group.Max(entry => entry.UpdatedAtUtc),
                 first.EntryKind);
