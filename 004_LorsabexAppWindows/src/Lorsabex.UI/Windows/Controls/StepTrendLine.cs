@@ -62,7 +62,7 @@ public sealed class StepTrendLine : FrameworkElement
         nameof(BaselineValue),
         typeof(double),
         typeof(StepTrendLine),
-        new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender));
+        new FrameworkPropertyMetadata(1.0, FrameworkPropertyMetadataOptions.AffectsRender));
 
     public static readonly DependencyProperty NeutralBrushProperty = RegisterBrush(nameof(NeutralBrush));
     public static readonly DependencyProperty PositiveBrushProperty = RegisterBrush(nameof(PositiveBrush));
