@@ -46,7 +46,22 @@ internal static class TextInputMouseWheelNavigation
             return false;
         }
 
-        scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - wheelDelta);
+        if (scrollViewer.CanContentScroll)
+        {
+            if (wheelDelta > 0)
+            {
+                scrollViewer.LineUp();
+            }
+            else
+            {
+                scrollViewer.LineDown();
+            }
+        }
+        else
+        {
+            scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - wheelDelta);
+        }
+
         return true;
     }
 
