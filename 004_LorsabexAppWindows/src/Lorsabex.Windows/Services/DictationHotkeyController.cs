@@ -537,6 +537,7 @@ namespace Lorsabex.App.Windows.Services
                         $"[HotkeyController] Recording activation failed: {ex.GetType().Name}: {ex.Message}",
                         LogSeverity.Error);
                     RestoreBackgroundAudio();
+                    var startFailed = false;
                     lock (_stateLock)
                     {
                         if (_flowVersion != flowVersion)
@@ -552,12 +553,17 @@ namespace Lorsabex.App.Windows.Services
                         else
                         {
                             _hasQueuedStart = false;
-                            DispatchToUiIfCurrent(flowVersion, () =>
-                            {
-                                _viewModel.Status = "Error starting";
-                            });
-                            ScheduleStateValidation("start_failed", TimeSpan.FromMilliseconds(250));
+                            startFailed = true;
                         }
+                    }
+
+                    if (startFailed)
+                    {
+                        DispatchToUiIfCurrent(flowVersion, () =>
+                        {
+                            _viewModel.Status = "Error starting";
+                        });
+                        ScheduleStateValidation("start_failed", TimeSpan.FromMilliseconds(250));
                     }
                 }
             });
