@@ -92,10 +92,19 @@ public sealed class AutomaticAccelerationFieldEvidenceCampaignCoordinator : IDis
 
     public void NotifyPrivacySettingsChanged()
     {
-        ApplyConsent();
-        if (_record?.State == AutomaticAccelerationFieldEvidenceCampaignState.AwaitingAccelerationReady
-            && _generate is not null)
-            StartRunner();
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await _gate.WaitAsync(_lifetime.Token).ConfigureAwait(false);
+                try { ApplyConsent(); }
+                finally { _gate.Release(); }
+                if (_record?.State == AutomaticAccelerationFieldEvidenceCampaignState.AwaitingAccelerationReady
+                    && _generate is not null)
+                    StartRunner();
+            }
+            catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
+        });
     }
 
     public static TimeSpan GetRetryDelay(int attemptCount, double jitterFraction)
@@ -127,6 +136,7 @@ public sealed class AutomaticAccelerationFieldEvidenceCampaignCoordinator : IDis
                     if (_generate is null) return;
                     await GenerateAsync(_generate, _lifetime.Token).ConfigureAwait(false);
                 }
+                ApplyConsent();
                 await UploadPendingAsync(_lifetime.Token).ConfigureAwait(false);
             }
             finally { _gate.Release(); }
@@ -162,7 +172,7 @@ public sealed class AutomaticAccelerationFieldEvidenceCampaignCoordinator : IDis
             });
             _track("generation", "succeeded", "none", true, null);
         }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
             Update(_record with
             {
