@@ -610,7 +610,7 @@ namespace Lorsabex.App.Windows.Controls
             if (e.OriginalSource is DependencyObject source)
             {
                 Button? button = FindAncestor<Button>(source);
-                if (button == null)
+                if (button == null && FindAncestor<ListBoxItem>(source) != null)
                 {
                     SelectActive();
                 }
