@@ -244,7 +244,6 @@ public sealed class IncidentStore : IIncidentStore, IIncidentSupportBundleLinker
             CREATE INDEX IF NOT EXISTS IX_Incidents_IncidentTimeUtc ON Incidents (IncidentTimeUtc DESC);
             CREATE INDEX IF NOT EXISTS IX_Incidents_PrimaryFailureClass ON Incidents (PrimaryFailureClass);
             CREATE INDEX IF NOT EXISTS IX_Incidents_MachineErrorCode ON Incidents (MachineErrorCode);
-            CREATE INDEX IF NOT EXISTS IX_Incidents_DictationOutcome ON Incidents (DictationOutcome);
         """;
         command.ExecuteNonQuery();
 
@@ -252,6 +251,11 @@ public sealed class IncidentStore : IIncidentStore, IIncidentSupportBundleLinker
         EnsureColumnExists(connection, "Incidents", "DiagnosticEventNames", "ALTER TABLE Incidents ADD COLUMN DiagnosticEventNames TEXT NULL;");
         EnsureColumnExists(connection, "Incidents", "MetricsCorrelationId", "ALTER TABLE Incidents ADD COLUMN MetricsCorrelationId TEXT NULL;");
         EnsureColumnExists(connection, "Incidents", "SupportBundleId", "ALTER TABLE Incidents ADD COLUMN SupportBundleId TEXT NULL;");
+
+        command.CommandText = """
+            CREATE INDEX IF NOT EXISTS IX_Incidents_DictationOutcome ON Incidents (DictationOutcome);
+        """;
+        command.ExecuteNonQuery();
     }
 
     private static IncidentEvidenceLinks? ReadEvidenceLinks(SqliteDataReader reader)
