@@ -204,7 +204,10 @@ public sealed class OverlayController : IOverlayController, IDisposable
                     return;
                 }
 
-                _currentState = update.State;
+                if (update.State != OverlayState.Idle)
+                {
+                    _currentState = update.State;
+                }
             }
 
             switch (update.State)
