@@ -126,6 +126,18 @@ public sealed class AppDiagnosticsTests : IDisposable
     }
 
     [Fact]
+    public async Task UploaderTurnsAClientTimeoutIntoARetryableFailure()
+    {
+        using var server = StartListener(out var endpoint, _ => { Thread.Sleep(500); return (503, "slow"); });
+        using var client = new HttpClient { Timeout = TimeSpan.FromMilliseconds(100) };
+
+        var result = await new AccelerationFieldEvidenceUploader(client, endpoint).UploadAsync(WriteEvidenceBundle());
+
+        Assert.False(result.Uploaded);
+        Assert.True(result.Retryable);
+    }
+
+    [Fact]
     public void CampaignIsBlockedInPrivateModeAndAwaitsAccelerationOtherwise()
     {
         AutomaticAccelerationFieldEvidenceCampaignState StartWith(bool privateMode, string dir)
@@ -145,6 +157,44 @@ public sealed class AppDiagnosticsTests : IDisposable
     }
 
     [Fact]
+    public async Task CampaignSendsNothingWhenPrivateModeIsTurnedOnWhileItsBundleIsGenerated()
+    {
+        var requests = 0;
+        using var server = StartListener(out var endpoint, _ => { requests++; return (503, "busy"); });
+        var privateMode = false;
+        var generating = new TaskCompletionSource();
+        var finishGeneration = new TaskCompletionSource();
+        using var coordinator = new AutomaticAccelerationFieldEvidenceCampaignCoordinator(
+            new AutomaticAccelerationFieldEvidenceCampaignStore(Path.Combine(_root, "campaign")),
+            new AccelerationFieldEvidenceUploader(endpoint: endpoint),
+            () => privateMode, (_, _, _, _, _) => { }, _ => { });
+        async Task<string?> Generate(string submissionId, string staging, CancellationToken ct)
+        {
+            generating.TrySetResult();
+            await finishGeneration.Task;
+            var bundle = Path.Combine(staging, submissionId + ".zip");
+            File.Copy(WriteEvidenceBundle(), bundle);
+            return bundle;
+        }
+
+        coordinator.Start("campaign-1", "1.0.0");
+        while (!generating.Task.IsCompleted)
+        {
+            // The runner that Start began may still hold the campaign; signal again until generation starts.
+            coordinator.SignalAccelerationReady(Generate);
+            await Task.WhenAny(generating.Task, Task.Delay(50));
+        }
+        privateMode = true;
+        coordinator.NotifyPrivacySettingsChanged();
+        finishGeneration.SetResult();
+        for (var i = 0; i < 200 && coordinator.Current!.State != AutomaticAccelerationFieldEvidenceCampaignState.BlockedPrivateMode; i++)
+            await Task.Delay(50);
+
+        Assert.Equal(AutomaticAccelerationFieldEvidenceCampaignState.BlockedPrivateMode, coordinator.Current!.State);
+        Assert.Equal(0, requests);
+    }
+
+    [Fact]
     public async Task IncidentsAreStoredAndListedNewestFirst()
     {
         var store = new IncidentStore("app-1", Path.Combine(_root, "incidents.db"));
@@ -154,6 +204,29 @@ public sealed class AppDiagnosticsTests : IDisposable
         var recent = await store.GetRecentAsync();
 
         Assert.Equal(["i-2", "i-1"], recent.Select(i => i.IncidentId));
+    }
+
+    [Fact]
+    public async Task IncidentStoreOpensADatabaseFromBeforeTheOutcomeColumn()
+    {
+        var path = Path.Combine(_root, "old-incidents.db");
+        using (var connection = new SqliteConnection($"Data Source={path}"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = """
+                CREATE TABLE Incidents (IncidentId TEXT PRIMARY KEY, IncidentTimeUtc TEXT NOT NULL, IncidentState TEXT NOT NULL,
+                    PrimaryFailureClass TEXT NOT NULL, UserVisibleOutcome TEXT NOT NULL, Severity TEXT NOT NULL, AppVersion TEXT NOT NULL,
+                    ReleaseChannel TEXT NOT NULL, OsVersion TEXT NOT NULL, OsBuild TEXT NOT NULL, AppSessionId TEXT NOT NULL,
+                    DictationSessionId TEXT NULL, MachineErrorCode TEXT NULL, Summary TEXT NULL);
+                """;
+            command.ExecuteNonQuery();
+        }
+
+        var store = new IncidentStore("app-1", path);
+        await store.RecordAsync(Incident("i-1", DateTimeOffset.UtcNow));
+
+        Assert.Equal("i-1", Assert.Single(await store.GetRecentAsync()).IncidentId);
     }
 
     [Fact]

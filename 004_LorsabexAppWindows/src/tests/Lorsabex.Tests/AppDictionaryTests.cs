@@ -42,6 +42,18 @@ public sealed class AppDictionaryTests
     }
 
     [Fact]
+    public void ImportRejectsARuleWithoutVariantsAndStillPreviewsTheOthers()
+    {
+        var transfer = new PersonalDictionaryTransferService(new ReplacementTemplateParser());
+        var json = transfer.Export([Rule("Kubernetes", "cooper netties")]).Replace(
+            "\"Rules\": [", "\"Rules\": [{ \"ruleKey\": \"bare\", \"replacementTemplate\": \"Helm\", \"languageCode\": \"en\", \"isEnabled\": true },");
+
+        var plan = transfer.PlanRules(json, []);
+
+        Assert.Equal([PersonalDictionaryImportDisposition.Rejected, PersonalDictionaryImportDisposition.New], plan.Items.Select(item => item.Disposition));
+    }
+
+    [Fact]
     public async Task UnreadableDictionaryStaysUnavailableUntilItsStorageIsReset()
     {
         var dir = Directory.CreateTempSubdirectory("lorsabex-dictionary-").FullName;

@@ -29,10 +29,10 @@ public class CoreDictationTests
     private static short[] Tone(int samples, short amplitude) =>
         Enumerable.Range(0, samples).Select(i => (short)(amplitude * Math.Sin(i * 0.2))).ToArray();
 
-    private static (DictationSession Session, DictationFakes Fakes, List<DictationState> States) NewSession(short[] audio, string transcript, Exception? startFailure = null)
+    private static (DictationSession Session, DictationFakes Fakes, List<DictationState> States) NewSession(short[] audio, string transcript, Exception? startFailure = null, Exception? engineStartFailure = null)
     {
         var fakes = new DictationFakes { PrivateMode = true };
-        var session = new DictationSession(new ScriptedEngine(transcript), fakes, fakes, fakes, fakes, new FrameCapture(audio, startFailure), fakes, fakes, fakes,
+        var session = new DictationSession(new ScriptedEngine(transcript, engineStartFailure), fakes, fakes, fakes, fakes, new FrameCapture(audio, startFailure), fakes, fakes, fakes,
             new AsrSessionConfig { EngineId = "whisper-cpp", ModelName = "base", ModelId = "base", Language = "en", DictionaryLanguageCode = "en" },
             transformationPipeline: new TranscriptTransformationPipeline(Matcher(Entry("jon doe", "John Doe"))));
         var states = new List<DictationState>();
@@ -79,6 +79,18 @@ public class CoreDictationTests
 
         Assert.False(session.IsActive);
         Assert.Equal(AudioCaptureErrorKind.PermissionDenied, error?.AudioCaptureErrorKind);
+        Assert.Equal(DictationState.Error, states[^1]);
+    }
+
+    [Fact]
+    public void EngineStartFailureEndsTheSessionSoDictationCanStartAgain()
+    {
+        var (session, fakes, states) = NewSession(Tone(1600, 8000), "", engineStartFailure: new InvalidOperationException("model not loaded"));
+
+        Assert.Throws<InvalidOperationException>(session.Start);
+
+        Assert.False(session.IsActive);
+        Assert.Equal("failed", fakes.LastSession?.Outcome);
         Assert.Equal(DictationState.Error, states[^1]);
     }
 

@@ -111,6 +111,33 @@ public sealed class PlatformAccelerationTests : IDisposable
         Assert.Equal("DirectML smoke inference failed.", result.ErrorMessage);
     }
 
+    [Fact]
+    public async Task ValidationService_WaitThatTimedOutForTheGate_DoesNotKeepItFromLaterValidations()
+    {
+        var deadlines = new List<TaskCompletionSource>();
+        var service = new WindowsBackendValidationService(_root, "1.0.0", timeoutSignalFactory: _ =>
+        {
+            var deadline = new TaskCompletionSource();
+            deadlines.Add(deadline);
+            return deadline.Task;
+        });
+        var release = new ManualResetEventSlim();
+        var key = new ValidationCacheKey { AppVersion = "1.0.0" };
+        Task<BackendValidationResult> Validate(Func<BackendValidationResult> run) => service.RunValidationWithTimeoutAsync(
+            CapabilityIds.DirectMlOnnx, null, key, DateTimeOffset.UtcNow, System.Diagnostics.Stopwatch.StartNew(), run, CancellationToken.None);
+        BackendValidationResult Passed() => new() { CapabilityId = CapabilityIds.DirectMlOnnx, Passed = true, ValidatedAt = DateTimeOffset.UtcNow, DurationMs = 1, CacheKey = key };
+
+        var hung = Validate(() => { release.Wait(); return Passed(); });
+        deadlines[0].SetResult();
+        Assert.False((await hung).Passed);
+        var waiting = Validate(Passed);
+        deadlines[1].SetResult();
+        Assert.False((await waiting).Passed);
+        release.Set();
+
+        Assert.True((await Validate(Passed).WaitAsync(TimeSpan.FromSeconds(10))).Passed);
+    }
+
     private IAccelerationOrchestrator Orchestrator(IBackendValidationService validation, IBackendFailureStore store) => new WindowsAccelerationOrchestrator(
         hardwareInventoryService: new Fixed(),
         runtimeInventoryService: new Fixed(),

@@ -2,8 +2,8 @@ using Lorsabex.Core.Asr;
 
 namespace Lorsabex.Tests;
 
-// A test engine that answers one transcript once it has heard audio.
-internal sealed class ScriptedEngine(string transcript) : IAsrEngine
+// A test engine that answers one transcript once it has heard audio, or fails to start its session.
+internal sealed class ScriptedEngine(string transcript, Exception? startFailure = null) : IAsrEngine
 {
     private int _samples;
     public string EngineId => "whisper-cpp";
@@ -15,7 +15,7 @@ internal sealed class ScriptedEngine(string transcript) : IAsrEngine
     public event EventHandler<AsrErrorEventArgs>? ErrorOccurred { add { } remove { } }
     public event EventHandler<AsrMetricsEventArgs>? MetricsAvailable { add { } remove { } }
     public Task InitializeAsync(string modelPath, CancellationToken ct = default) => Task.CompletedTask;
-    public void StartSession(AsrSessionConfig config) => State = AsrEngineState.SessionActive;
+    public void StartSession(AsrSessionConfig config) => State = startFailure is null ? AsrEngineState.SessionActive : throw startFailure;
     public void PushAudio(ReadOnlyMemory<short> pcm) => _samples += pcm.Length;
     public Task<AsrFinalResult> StopAndFinalizeAsync(CancellationToken ct = default)
     {
