@@ -268,7 +268,7 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
 
         var currentWords = current.Sum(item => item.Entry.WordCount ?? 0);
         var priorWords = prior.Sum(item => item.Entry.WordCount ?? 0);
-        var daysWithWords = current.Count(item => item.Entry.WordCount.HasValue);
+        var sessionsWithWords = current.Count(item => item.Entry.WordCount.HasValue);
         var recommended = WeeklyGoalCalculator.Calculate(entries, now, firstDayOfWeek);
         var nextWeekProjection = WeeklyGoalCalculator.CalculateNextWeekProjection(entries, now, firstDayOfWeek);
         var weeklyGoalWords = goalMode == WeeklyGoalMode.Custom
@@ -315,7 +315,7 @@ public sealed partial class PersonalUsageViewModel : ViewModelBase, IViewActivat
             recommended.Words, recommended.BaselineWeekCount,
             current.Sum(item => item.Entry.TimeSavedSeconds ?? 0),
             current.Select(item => item.LocalTimestamp.Date).Distinct().Count(), current.Length,
-            daysWithWords == 0 ? 0 : (int)Math.Round(currentWords / (double)daysWithWords),
+            sessionsWithWords == 0 ? 0 : (int)Math.Round(currentWords / (double)sessionsWithWords),
             comparison, bestDayText, bestWeekdayText,
             bestDay is not null || bestWeekday is not null,
             current.Any(item => item.Entry.WordCount is null));
