@@ -77,7 +77,7 @@ public sealed class DictionaryViewModel : ViewModelBase, IViewActivationAware, I
     public bool IsAvailable => _repository.IsAvailable;
     public bool IsEmpty => Entries.Count == 0;
     public string CountSummary => $"{Entries.Count:N0} entries";
-    public string DictionaryLimitSummary => $"Dictionary limit: {5000:N0} variants";
+    public string DictionaryLimitSummary => $"Dictionary limit: {PersonalDictionaryLimits.MaxEntries:N0} variants";
 
     public System.Windows.Input.ICommand AddCommand { get; }
     public System.Windows.Input.ICommand EditCommand { get; }

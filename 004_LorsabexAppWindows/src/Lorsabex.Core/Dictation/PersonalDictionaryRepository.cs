@@ -207,11 +207,11 @@ public sealed class PersonalDictionaryRepository : IPersonalDictionaryRepository
         foreach (var entry in FlattenForTransfer(normalized))
             Validate(entry);
 
-        if (GetRuleSnapshot().Count(item => item.Id != normalized.Id) + 1 > 5000)
-            throw new InvalidOperationException($"Personal dictionary supports up to {5000:N0} terms and rules.");
+        if (GetRuleSnapshot().Count(item => item.Id != normalized.Id) + 1 > PersonalDictionaryLimits.MaxRules)
+            throw new InvalidOperationException($"Personal dictionary supports up to {PersonalDictionaryLimits.MaxRules:N0} terms and rules.");
         var otherEntries = GetSnapshot().Where(entry => entry.RuleId != normalized.Id).ToArray();
-        if (otherEntries.Length + normalized.Variants.Count > 5000)
-            throw new InvalidOperationException($"Personal dictionary supports up to {5000:N0} spoken variants.");
+        if (otherEntries.Length + normalized.Variants.Count > PersonalDictionaryLimits.MaxEntries)
+            throw new InvalidOperationException($"Personal dictionary supports up to {PersonalDictionaryLimits.MaxEntries:N0} spoken variants.");
         foreach (var entry in FlattenForTransfer(normalized))
             EnsureNoDuplicate(otherEntries, entry);
         if (normalized.Variants
@@ -257,8 +257,8 @@ public sealed class PersonalDictionaryRepository : IPersonalDictionaryRepository
                 .ToArray(),
             UpdatedAtUtc = now,
         };
-        if (combined.Variants.Count > 5000)
-            throw new InvalidOperationException($"Personal dictionary supports up to {5000:N0} spoken variants.");
+        if (combined.Variants.Count > PersonalDictionaryLimits.MaxEntries)
+            throw new InvalidOperationException($"Personal dictionary supports up to {PersonalDictionaryLimits.MaxEntries:N0} spoken variants.");
 
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = await connection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
@@ -346,8 +346,8 @@ public sealed class PersonalDictionaryRepository : IPersonalDictionaryRepository
             current.Add(normalized);
             accepted.Add(normalized);
         }
-        if (current.Count > 5000)
-            throw new InvalidOperationException($"Import would exceed the {5000:N0}-entry limit.");
+        if (current.Count > PersonalDictionaryLimits.MaxEntries)
+            throw new InvalidOperationException($"Import would exceed the {PersonalDictionaryLimits.MaxEntries:N0}-entry limit.");
 
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = await connection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
@@ -428,10 +428,10 @@ public sealed class PersonalDictionaryRepository : IPersonalDictionaryRepository
             foreach (var entry in FlattenForTransfer(normalized)) EnsureNoDuplicate(existing, entry);
             accepted.Add(normalized);
         }
-        if (current.Count + accepted.Count > 5000)
-            throw new InvalidOperationException($"Import would exceed the {5000:N0}-rule limit.");
-        if (current.Sum(rule => rule.Variants.Count) + accepted.Sum(rule => rule.Variants.Count) > 5000)
-            throw new InvalidOperationException($"Import would exceed the {5000:N0}-variant limit.");
+        if (current.Count + accepted.Count > PersonalDictionaryLimits.MaxRules)
+            throw new InvalidOperationException($"Import would exceed the {PersonalDictionaryLimits.MaxRules:N0}-rule limit.");
+        if (current.Sum(rule => rule.Variants.Count) + accepted.Sum(rule => rule.Variants.Count) > PersonalDictionaryLimits.MaxEntries)
+            throw new InvalidOperationException($"Import would exceed the {PersonalDictionaryLimits.MaxEntries:N0}-variant limit.");
 
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = await connection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
