@@ -2,7 +2,7 @@ namespace Lorsabex.Core.Usage;
 
 /// <summary>
 /// An error raised by the usage store. <see cref="FailureKind"/> members are
-/// stable codes friendly text is keyed on (FR-015).
+/// stable codes friendly text is keyed on.
 /// </summary>
 public sealed class UsageStoreException : Exception
 {
