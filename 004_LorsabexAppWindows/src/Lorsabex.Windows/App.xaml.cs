@@ -364,7 +364,7 @@ namespace Lorsabex.App.Windows
                 }
                 catch (Exception fallbackEx)
                 {
-                    ((IDisposable?)fallbackEngine)?.Dispose();
+                    fallbackEngine?.Dispose();
                     await Dispatcher.InvokeAsync(() => _viewModel.MarkModelUnavailable(
                         fallbackModel.Id,
                         AppText.Get("ModelMessage.InstalledUnavailable", fallbackModel.DisplayName)));
