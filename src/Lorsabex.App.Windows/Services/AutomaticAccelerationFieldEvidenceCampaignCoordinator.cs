@@ -135,8 +135,8 @@ public sealed class AutomaticAccelerationFieldEvidenceCampaignCoordinator : IDis
                 {
                     if (_generate is null) return;
                     await GenerateAsync(_generate, _lifetime.Token).ConfigureAwait(false);
+                    ApplyConsent();
                 }
-                ApplyConsent();
                 await UploadPendingAsync(_lifetime.Token).ConfigureAwait(false);
             }
             finally { _gate.Release(); }
